@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using SWConfigDataClientLib.Proxies.Admin;
+
+using Gurock.SmartInspect;
+
+namespace PriviTro {
+
+	/// <summary>
+	/// Expands a user or group, given by name or internal number, into user names or numbers.
+	/// </summary>
+	public static class CachedUsers {
+
+		/// <summary>
+		/// Appends to UserNamesNumbers without clearing it. The return value is 1 only when the
+		/// input is an internal group number, and 0 in every other case, including unknown input
+		/// and errors.
+		/// </summary>
+		public static int UpdateUsers(string GroupNameNumber, ref List<string> UserNamesNumbers) {
+			
+			Tracing.Controller.EnterThread(Level.Message, "QueueController::CachedUsers:UpdateUsers");
+
+			int FilterFunctionConstant = 0;
+			try {				
+				string GroupNameNumber2 = GroupNameNumber;
+				// Checks run in this order. A value that matches several kinds is treated as the
+				// first kind it matches.
+				if (CDSCache.ContainsInternalUserNumber(GroupNameNumber2)) {
+					FilterFunctionConstant = 0;
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User number", GroupNameNumber2);
+					UserNamesNumbers.Add(GroupNameNumber2);
+				}
+				else
+				if (CDSCache.ContainsUserName(GroupNameNumber2)) {
+					FilterFunctionConstant = 0;
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User name", GroupNameNumber2);
+					UserNamesNumbers.Add(GroupNameNumber2);
+				}
+				else
+				if (CDSCache.ContainsInternalGroupNumber(GroupNameNumber2)) {
+					FilterFunctionConstant = 1;
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group number", GroupNameNumber2);
+					List<int> GroupMembersPlain = new List<int>();
+					List<int> GroupMembersSorted = new List<int>();
+					int GroupID;
+					CDSCache.TryGetGroupIDFromInternalNumber(GroupNameNumber2, out GroupID);
+					string GroupName;
+					CDSCache.TryGetGroupNameFromGroupID(GroupID, out GroupName);
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", GroupName);
+					// The member order comes from the companion group "<name> (sorted)". Only
+					// users that also belong to the plain group are kept, so a user who is only in
+					// the sorted group is dropped. If either group is missing, no members are
+					// added.
+					CDSCache.TryCheckGroups(GroupName);
+					int GroupIDPlain;
+					if (CDSCache.TryGetGroupIDFromGroupName(GroupName, out GroupIDPlain)) {
+						CDSCache.TryGetGroupMembersFromGroupID(GroupIDPlain, out GroupMembersPlain);
+					}
+					int GroupIDSorted;
+					if (CDSCache.TryGetGroupIDFromGroupName(GroupName + " (sorted)", out GroupIDSorted)) {
+						CDSCache.TryGetGroupMembersFromGroupID(GroupIDSorted, out GroupMembersSorted);
+					}
+					foreach (int GroupMember in GroupMembersSorted) {
+						string UserNumber;
+						if (GroupMembersPlain.Contains(GroupMember) && CDSCache.TryGetUserNumberFromUserID(GroupMember, out UserNumber)) {
+							UserNamesNumbers.Add(UserNumber);
+						}
+					}
+					Tracing.Controller.LogCollection(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group member numbers", UserNamesNumbers);
+				}
+				else
+				if (CDSCache.ContainsGroupName(GroupNameNumber2)) {
+					FilterFunctionConstant = 0;
+					if (GroupNameNumber.Equals("EveryOne", StringComparison.OrdinalIgnoreCase)) {
+						GroupNameNumber = CDSCache.EveryOneGroup;
+					}
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", GroupNameNumber2);
+					List<int> GroupMembersPlain = new List<int>();
+					List<int> GroupMembersSorted = new List<int>();
+					string GroupName = GroupNameNumber2;
+					CDSCache.TryCheckGroups(GroupName);
+					int GroupIDPlain;
+					if (CDSCache.TryGetGroupIDFromGroupName(GroupName, out GroupIDPlain)) {
+						CDSCache.TryGetGroupMembersFromGroupID(GroupIDPlain, out GroupMembersPlain);
+					}
+					int GroupIDSorted;
+					if (CDSCache.TryGetGroupIDFromGroupName(GroupName + " (sorted)", out GroupIDSorted)) {
+						CDSCache.TryGetGroupMembersFromGroupID(GroupIDSorted, out GroupMembersSorted);
+					}
+					foreach (int GroupMember in GroupMembersSorted) {
+						string UserName;
+						if (GroupMembersPlain.Contains(GroupMember) && CDSCache.TryGetUserNameFromUserID(GroupMember, out UserName)) {
+							UserNamesNumbers.Add(UserName);
+						}
+					}
+					Tracing.Controller.LogCollection(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group member names", UserNamesNumbers);
+				}
+				else {
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Name or number not found", GroupNameNumber);
+				}
+			}
+			catch (Exception e) {
+				Tracing.Controller.LogException("QueueController::CachedUsers:UpdateUsers", e);
+			}
+			finally {
+				Tracing.Controller.LeaveThread(Level.Message, "QueueController::CachedUsers:UpdateUsers");
+			}
+			return FilterFunctionConstant;
+		}
+
+		public static void Dispose() {
+		}
+	}
+}

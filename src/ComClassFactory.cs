@@ -1,0 +1,65 @@
+using System;
+using System.Runtime.InteropServices;
+using Gurock.SmartInspect;
+using PriviTro;
+
+namespace PriviTro
+{
+	/// <summary>
+	/// COM class factory that hands out a new QueueControllerClass for each CreateInstance request,
+	/// exposed through IQueueController.
+	/// </summary>
+	internal class COMClassFactory : IClassFactory
+	{
+		/// <summary>
+		/// Called by COM to create all instances.
+		/// An instance of the requested object is created by calling the
+		/// parameterless constructor for the real implementation class.
+		/// </summary>
+		/// <param name="pUnkOuter"></param>
+		/// <param name="riid">GUID that identifies the requested interface.</param>
+		/// <param name="ppvObject">receives the COM instance of the real implementation class.</param>
+		public int CreateInstance(System.IntPtr pUnkOuter, ref System.Guid riid, out System.IntPtr ppvObject)
+		{
+            Tracing.ScriptingEngine.EnterMethod(Level.Verbose, "QueueScriptingEngine:CreateInstance");
+			ppvObject = IntPtr.Zero;
+			try
+			{
+                Tracing.ScriptingEngine.LogString(Level.Verbose, "QueueScriptingEngine:CreateInstance called", riid.ToString());
+                // Aggregation is refused with CLASS_E_NOAGGREGATION, but the catch below swallows
+                // it, so the caller only sees a zero ppvObject.
+                if (pUnkOuter != IntPtr.Zero)
+				{
+                    Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:No aggregation");
+                    Marshal.ThrowExceptionForHR(unchecked((int)0x80040110)); // CLASS_E_NOAGGREGATION
+                }
+				// Only the IQueueController interface GUID and IUnknown are served; any other
+				// interface ends in E_NOINTERFACE, logged and swallowed.
+				if (riid == new Guid("F5B47F77-468B-45c7-A80C-6F41C99B7944") || riid == new Guid("00000000-0000-0000-C000-000000000046"))
+				{
+                    Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:Calling GetComInterfaceForObject");
+                    ppvObject = Marshal.GetComInterfaceForObject(new QueueControllerClass(), typeof(IQueueController));
+                    Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:GetComInterfaceForObject called");
+                }
+				else
+				{
+                    Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:No Interface");
+                    Marshal.ThrowExceptionForHR(unchecked((int)0x80004002)); // E_NOINTERFACE
+				}
+			}
+            catch (Exception e)
+            {
+                Tracing.ScriptingEngine.LogException("QueueScriptingEngine:CreateInstance", e);
+            }
+            Tracing.ScriptingEngine.LeaveMethod(Level.Verbose, "QueueScriptingEngine:CreateInstance");
+			// Always returns zero; a caller learns of failure only by finding ppvObject still
+			// IntPtr.Zero.
+			return 0;
+		}
+		/// <summary>Not Called</summary>
+		public int LockServer(System.Boolean lockIt)
+		{
+			return 0;
+		}
+	}
+}
