@@ -11,5 +11,6 @@ namespace PriviTro
         /// FreeAndBusy has no explicit value, so it takes 2.
         /// </summary>
         FreeAndBusy,
+        NoAlerting,
     }
 }

@@ -320,7 +320,7 @@ namespace PriviTro
         {
             // CDR collection needs the Professional licence tier or higher; lower tiers get
             // NotAllowed and no entry is kept.
-            if (License.Mode < LICENSE_MODE.Professional)
+            if (License.Mode < License.LicenseType.Professional)
             {
                 return RESULT.NotAllowed;
             }
@@ -435,7 +435,7 @@ namespace PriviTro
         // Manage CDR by CallID (Outgoing)
         public static RESULT SetCDRProperty(ActiveCallEntry CallEntry, bool Disconnected)
         {
-            if (License.Mode < LICENSE_MODE.Professional)
+            if (License.Mode < License.LicenseType.Professional)
             {
                 return RESULT.NotAllowed;
             }

@@ -2062,7 +2062,7 @@ namespace PriviTro
         public static RESULT SetPostProcessingTime(String UserName, int PostProcessingTime, int Logging)
         {
             // Check license
-            if (License.Mode < LicenseManagement.LicensModes.Basic)
+            if (License.Mode < License.LicenseType.Standard)
                 return RESULT.NotAllowed;
 
             // Enter
@@ -2101,7 +2101,7 @@ namespace PriviTro
         public static RESULT ClearPostProcessingTime(String UserName, int Logging)
         {
             // Check license
-            if (License.Mode < LicenseManagement.LicensModes.Basic)
+            if (License.Mode < License.LicenseType.Standard)
                 return RESULT.NotAllowed;
 
             // Enter
@@ -2139,7 +2139,7 @@ namespace PriviTro
         public static RESULT AddRemoveUserToOrFromAllGroups(String UserName, String Set, Boolean Remove, int Logging)
         {
             // Check license
-            if (License.Mode < LicenseManagement.LicensModes.Standard)
+            if (License.Mode < License.LicenseType.Standard)
                 return RESULT.NotAllowed;
 
             // Enter
@@ -2403,7 +2403,7 @@ namespace PriviTro
             Boolean RemoveRequested = true;
 
             // Check license
-            if (License.Mode < LicenseManagement.LicensModes.Standard)
+            if (License.Mode < License.LicenseType.Standard)
                 return RESULT.NotAllowed;
 
             // Enter
@@ -3438,7 +3438,7 @@ namespace PriviTro
                     else
                     {
                         // Debug log
-                        if(Action == Globals.PhoneCallEntryActions.Delete)
+                        if(Action == Globals.PhoneCallEntryActions.Remove)
                             Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:ChangeUserPhoneCallEntry:Start phone call deletion thread for user", UserName);
                         else if (Action == Globals.PhoneCallEntryActions.Change)
                             Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:ChangeUserPhoneCallEntry:Start phone call change thread for user", UserName);
@@ -3488,7 +3488,7 @@ namespace PriviTro
             // Try more times, a user could be still changing his phone on VelvodexPhone and a phone call entry can't be deleted or change immediately
             int i = 0;
             List<int> FoundIDs = new List<int>();
-            if (LocalParameters.Action == Globals.PhoneCallEntryActions.Delete)
+            if (LocalParameters.Action == Globals.PhoneCallEntryActions.Remove)
                 Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:ChangeSpecificUserPhoneCallEntry:Delete phone call entry for user", LocalParameters.UserName);
             if (LocalParameters.Action == Globals.PhoneCallEntryActions.Change)
                 Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:ChangeSpecificUserPhoneCallEntry:Change phone call entry for user", LocalParameters.UserName);
@@ -3520,7 +3520,7 @@ namespace PriviTro
                         if(PhoneCallEntryCollection.ContainsObjectByPrimaryKey(CallID))
                         {
                             UserPhoneCallListEntry PhoneCallEntry = PhoneCallEntryCollection.GetObjectByPrimaryKey(CallID);
-                            if (LocalParameters.Action == Globals.PhoneCallEntryActions.Delete)
+                            if (LocalParameters.Action == Globals.PhoneCallEntryActions.Remove)
                             {
                                 try
                                 {

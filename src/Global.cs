@@ -15,12 +15,12 @@ namespace PriviTro
         private static readonly ReaderWriterLockSlim GlobalLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 
         /// <summary>
-        /// Returns the stored value or DefaultValue when the key is absent. Below the FreeDN
+        /// Returns the stored value or DefaultValue when the key is absent. Below the Standard
         /// licence level it returns RESULT.NotOK instead of a property value.
         /// </summary>
         public static Object GetGlobalProperty(string PropertyName, object DefaultValue)
         {
-            if (License.Mode >= LicenseMode.FreeDN)
+            if (License.Mode >= License.LicenseType.Standard)
             {
                 Tracing.Controller.EnterThread(Level.Verbose, "QueueController::Global:GetGlobalProperty");
                 Tracing.Controller.LogVerbose("QueueController::Global:GetGlobalProperty:PropertyName=" + PropertyName + ", DefaultValue=" + DefaultValue);
@@ -64,7 +64,7 @@ namespace PriviTro
         /// </summary>
         public static RESULT SetGlobalProperty(string PropertyName, object PropertyValue)
         {
-            if (License.Mode >= LicenseMode.FreeDN)
+            if (License.Mode >= License.LicenseType.Standard)
             {
                 Tracing.Controller.EnterThread(Level.Verbose, "QueueController::Global:SetGlobalProperty");
                 Tracing.Controller.LogVerbose("QueueController::Global:SetGlobalProperty:PropertyName=" + PropertyName + ", PropertyValue=" + PropertyValue);

@@ -97,7 +97,8 @@ namespace PriviTro
             LoggedOn    = 5,
             LoggedOff   = 6,
             LoggedOnAndOff  = 7,
-            All         = 8
+            All         = 8,
+            Sorted      = 9
         }
 
         public enum CallType

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.Odbc;
 using System.Windows.Forms;
 using PriviTro;
-using PriviTro.Properties;
 using System.Diagnostics;
 using System.Reflection;
 using IO = System.IO;

@@ -110,5 +110,36 @@ namespace PriviTro
         #endregion Public Fields
     }
 
+    internal struct HTTPAPI_VERSION
+    {
+        #region Public Fields
+
+        public ushort HttpApiMajorVersion;
+
+        public ushort HttpApiMinorVersion;
+
+        #endregion Public Fields
+    }
+
+    internal struct HTTP_SERVICE_CONFIG_URLACL_KEY
+    {
+        #region Public Fields
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string UrlPrefix;
+
+        #endregion Public Fields
+    }
+
+    internal struct HTTP_SERVICE_CONFIG_URLACL_PARAM
+    {
+        #region Public Fields
+
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string StringSecurityDescriptor;
+
+        #endregion Public Fields
+    }
+
     #endregion
 }

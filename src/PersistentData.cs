@@ -126,12 +126,12 @@ namespace PriviTro
 
         /// <summary>
         /// An empty argument matches SQL NULL in that column, and any other value is bound as a
-        /// parameter. Expired rows are deleted before the lookup. Below the level above FreeDN this
+        /// parameter. Expired rows are deleted before the lookup. Below the level above Standard this
         /// returns RESULT.NotOK.
         /// </summary>
         public static Object GetPersistentProperty(string DataGroup, string DataKey, string AssociatedGroup, string AssociatedUser, string AssociatedQueueID, string AssociatedCallID)
         {
-            if (License.Mode > LicenseMode.FreeDN)
+            if (License.Mode > License.LicenseType.Standard)
             {
                 Tracing.Controller.EnterThread(Level.Message, "QueueController::PersistentData:GetPersistentProperty");
                 Tracing.Controller.LogMessage(
@@ -254,7 +254,7 @@ namespace PriviTro
         /// </summary>
         public static RESULT SetPersistentProperty(string DataGroup, string DataKey, string DataValue, string AssociatedGroup, string AssociatedUser, string AssociatedQueueID, string AssociatedCallID, int LifeTime)
         {
-            if (License.Mode > LicenseMode.FreeDN)
+            if (License.Mode > License.LicenseType.Standard)
             {
                 Tracing.Controller.EnterThread(Level.Message, "QueueController::PersistentData:SetPersistentProperty");
                 Tracing.Controller.LogMessage(

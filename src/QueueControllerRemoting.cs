@@ -59,10 +59,10 @@ namespace PriviTro
                               "QueueController::Remoting:GetVersion");
             ControllerTracing.ControllerSession.LogString(Level.Verbose,
                                "QueueController::Remoting:GetVersion:Version",
-                               License.InstalledVersion);
+                               License.InstalledProductVersion.ToString());
             ControllerTracing.ControllerSession.LeaveThread(Level.Message,
                               "QueueController::Remoting:GetVersion");
-            return License.InstalledVersion;
+            return License.InstalledProductVersion.ToString();
         }
 
         //Systemtyp abfragen
@@ -362,9 +362,9 @@ namespace PriviTro
         {
             ControllerTracing.ControllerSession.EnterThread(Level.Message,
                               "QueueController::Remoting:AddRemoveUserToOrFromGroup");
-            // MinMembers, MaxMembers, Remove and Logging are all passed through to Global
+            // MinMembers, MaxMembers, Remove and Logging are all passed through to CDSCache
             // unchanged.
-            RESULT result = Global.AddRemoveUserToOrFromGroup(UserName, GroupName, MinMembers, MaxMembers, Remove, Logging);
+            RESULT result = CDSCache.AddRemoveUserToOrFromGroup(UserName, GroupName, MinMembers, MaxMembers, Remove, Logging);
             ControllerTracing.ControllerSession.LeaveThread(Level.Message,
                               "QueueController::Remoting:AddRemoveUserToOrFromGroup");
             return (int)result;

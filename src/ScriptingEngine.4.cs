@@ -1247,10 +1247,10 @@ namespace PriviTro
 					};
 					GetDeliveryName(ref this.nDestination);
 				}
-				else if (pickupDestination == string.Empty && nDestination != null && nDestination.StateChecking == ScriptingEngine.StateCheckingModes.Pickup)
+				else if (pickupDestination == string.Empty && nDestination != null && nDestination.StateChecking == StateCheckingModes.Pickup)
 				{
 					LogString(string.Format("Call {0} from queue {1} pickup has been canceled", CallIdentifier, QueueIdentifier));
-					nDestination.StateChecking = ScriptingEngine.StateCheckingModes.Unknown;
+					nDestination.StateChecking = StateCheckingModes.Unknown;
 				}
 				if (Parameters["LastAgentDelivery"] == "1" || Parameters["LastAgentDelivery"] == "2" && Parameters["CallerNumber"] != string.Empty)
 				{
@@ -1361,17 +1361,17 @@ namespace PriviTro
 				}
 				else
 				{
-					if (nDestination != null && nDestination.StateChecking == ScriptingEngine.StateCheckingModes.Pickup)
+					if (nDestination != null && nDestination.StateChecking == StateCheckingModes.Pickup)
 					{
 						LogString(true, "Pickup delivery, call has been picked up");
 						deliver = true;
 					}
-					else if (nDestination != null && nDestination.DeliveryMapping == ScriptingEngine.DeliveryMappingModes.PickupToLastAgent)
+					else if (nDestination != null && nDestination.DeliveryMapping == DeliveryMappingModes.PickupToLastAgent)
 					{
 						LogString(true, "Last agent delivery, call will be delivered to last agent");
 						deliver = true;
 					}
-					else if (nDestination != null && nDestination.DeliveryMapping == ScriptingEngine.DeliveryMappingModes.PickupToLastEmployee)
+					else if (nDestination != null && nDestination.DeliveryMapping == DeliveryMappingModes.PickupToLastEmployee)
 					{
 						LogString(true, "Last employee delivery, call will be delivered to last employee");
 						deliver = true;
@@ -1409,7 +1409,7 @@ namespace PriviTro
 					{
 						// Normal selection runs unless a pickup or last-agent/employee destination
 						// is already chosen.
-						if (nDestination == null || (nDestination != null && nDestination.StateChecking != ScriptingEngine.StateCheckingModes.Pickup && nDestination.DeliveryMapping != ScriptingEngine.DeliveryMappingModes.PickupToLastAgent && nDestination.DeliveryMapping != ScriptingEngine.DeliveryMappingModes.PickupToLastEmployee))
+						if (nDestination == null || (nDestination != null && nDestination.StateChecking != StateCheckingModes.Pickup && nDestination.DeliveryMapping != DeliveryMappingModes.PickupToLastAgent && nDestination.DeliveryMapping != DeliveryMappingModes.PickupToLastEmployee))
 						{
 							foreach (DestinationSet clearedDestinationSet in DestinationSets)
 							{
@@ -1456,7 +1456,7 @@ namespace PriviTro
 											// Time stops at the first destination with state 0 or
 											// 1. TimeAdv1 stops only at state 1. TimeAdv2 skips
 											// every non-deliverable destination.
-											if ((logonState == 0 && deliveryMode == ScriptingEngine.DeliveryModes.Time) || (logonState == 1 && deliveryMode == ScriptingEngine.DeliveryModes.Time) || (logonState == 1 && deliveryMode == ScriptingEngine.DeliveryModes.TimeAdv1))
+											if ((logonState == 0 && deliveryMode == DeliveryModes.Time) || (logonState == 1 && deliveryMode == DeliveryModes.Time) || (logonState == 1 && deliveryMode == DeliveryModes.TimeAdv1))
 											{
 												break;
 											}
@@ -1483,7 +1483,7 @@ namespace PriviTro
 												continue;
 											}
 											logonState = CheckLogonState(sizeDestination, ref alternativeNumbers);
-											if ((logonState == 0 && deliveryMode == ScriptingEngine.DeliveryModes.Size) || (logonState == 1 && deliveryMode == ScriptingEngine.DeliveryModes.Size) || (logonState == 1 && deliveryMode == ScriptingEngine.DeliveryModes.SizeAdv1))
+											if ((logonState == 0 && deliveryMode == DeliveryModes.Size) || (logonState == 1 && deliveryMode == DeliveryModes.Size) || (logonState == 1 && deliveryMode == DeliveryModes.SizeAdv1))
 											{
 												break;
 											}
@@ -1579,7 +1579,7 @@ namespace PriviTro
 										// runs past the end, Adv4/Adv5 leave the queue, Adv2/Adv3
 										// stay on the last destination, and the other modes wrap
 										// to 0.
-										if (sequentialIndex > Destinations.Count - 1 && (deliveryMode == ScriptingEngine.DeliveryModes.SequentialAdv4 || deliveryMode == ScriptingEngine.DeliveryModes.SequentialAdv5))
+										if (sequentialIndex > Destinations.Count - 1 && (deliveryMode == DeliveryModes.SequentialAdv4 || deliveryMode == DeliveryModes.SequentialAdv5))
 										{
 											LogString(true, "Sequential delivery mode, sequence completed, exit queue...");
 											ReturnValue = 46;
@@ -1587,7 +1587,7 @@ namespace PriviTro
 											LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 											return;
 										}
-										else if (sequentialIndex > Destinations.Count - 1 && (deliveryMode == ScriptingEngine.DeliveryModes.SequentialAdv2 || deliveryMode == ScriptingEngine.DeliveryModes.SequentialAdv3))
+										else if (sequentialIndex > Destinations.Count - 1 && (deliveryMode == DeliveryModes.SequentialAdv2 || deliveryMode == DeliveryModes.SequentialAdv3))
 										{
 											LogString(true, "Sequential delivery mode, sequence completed, keep destination...");
 											sequentialIndex = Destinations.Count - 1;
@@ -1621,7 +1621,7 @@ namespace PriviTro
 												{
 													sequentialStartIndex = sequentialAgent.Key;
 												}
-												else if (sequentialAgent.Key == sequentialStartIndex && Parameters["SequenceCompleted"] == "0" && (deliveryMode == ScriptingEngine.DeliveryModes.SequentialAdv6 || deliveryMode == ScriptingEngine.DeliveryModes.SequentialAdv7))
+												else if (sequentialAgent.Key == sequentialStartIndex && Parameters["SequenceCompleted"] == "0" && (deliveryMode == DeliveryModes.SequentialAdv6 || deliveryMode == DeliveryModes.SequentialAdv7))
 												{
 													LogString(true, "Sequential delivery mode, sequence completed, set sequence completed flag...");
 													Parameters["SequenceCompleted"] = "1";
@@ -1675,7 +1675,7 @@ namespace PriviTro
 											{
 												rotaryStartIndex = rotaryAgent.Key;
 											}
-											else if (rotaryAgent.Key == rotaryStartIndex && Parameters["SequenceCompleted"] == "0" && (deliveryMode == ScriptingEngine.DeliveryModes.RotaryAdv6 || deliveryMode == ScriptingEngine.DeliveryModes.RotaryAdv7))
+											else if (rotaryAgent.Key == rotaryStartIndex && Parameters["SequenceCompleted"] == "0" && (deliveryMode == DeliveryModes.RotaryAdv6 || deliveryMode == DeliveryModes.RotaryAdv7))
 											{
 												LogString(true, "Rotary delivery mode, sequence completed, set sequence completed flag...");
 												Parameters["SequenceCompleted"] = "1";
@@ -1767,17 +1767,17 @@ namespace PriviTro
 							// Instant delivery proceeds only while the call's position does not
 							// exceed the free members of its destination set. Example: with 2 free
 							// members, positions 1 and 2 are delivered and position 3 waits.
-							if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking != ScriptingEngine.StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0" && DestinationSets[nDestination.DestinationSet - 1].FreeMembers != null && position <= DestinationSets[nDestination.DestinationSet - 1].FreeMembers)
+							if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking != StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0" && DestinationSets[nDestination.DestinationSet - 1].FreeMembers != null && position <= DestinationSets[nDestination.DestinationSet - 1].FreeMembers)
 							{
 								LogString(true, string.Format("Instant delivery, call will be delivered independend of queue position, number of free members: {0}", DestinationSets[nDestination.DestinationSet - 1].FreeMembers));
 								deliver = true;
 							}
-							else if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking != ScriptingEngine.StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0")
+							else if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking != StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0")
 							{
 								LogString(true, string.Format("Instant delivery, only {0}/{1} free members for instant delivery, waiting for members to become free...", DestinationSets[nDestination.DestinationSet - 1].FreeMembers, position));
 								deliver = false;
 							}
-							else if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking == ScriptingEngine.StateCheckingModes.Pickup)
+							else if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking == StateCheckingModes.Pickup)
 							{
 								deliver = true;
 							}
@@ -1814,7 +1814,7 @@ namespace PriviTro
 							{
 								PbxCall.Activate();
 							}
-							if (nDestination.StateChecking == ScriptingEngine.StateCheckingModes.Pickup)
+							if (nDestination.StateChecking == StateCheckingModes.Pickup)
 							{
 								Queues.SetCallProperty(QueueID, CallID, "Status", "Pickup");
 								Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusPickup, nDestination.Number));
@@ -1906,9 +1906,9 @@ namespace PriviTro
 									LogString(true, "Delete phone call entries");
 									foreach (Destination deliveredDestination in DeliveredDestinations)
 									{
-										// Only entries for IVR and group destinations are removed
+										// Only entries for user and group destinations are removed
 										// or changed.
-										if (deliveredDestination.NumberType != NumberTypes.Ivr && deliveredDestination.NumberType != ScriptingEngine.NumberTypes.Group)
+										if (deliveredDestination.NumberType != NumberTypes.User && deliveredDestination.NumberType != NumberTypes.Group)
 										{
 											continue;
 										}
@@ -1921,7 +1921,7 @@ namespace PriviTro
 									LogString(true, "Change phone call entries");
 									foreach (Destination changedDestination in DeliveredDestinations)
 									{
-										if (changedDestination.NumberType != NumberTypes.Ivr && changedDestination.NumberType != ScriptingEngine.NumberTypes.Group)
+										if (changedDestination.NumberType != NumberTypes.User && changedDestination.NumberType != NumberTypes.Group)
 										{
 											continue;
 										}
@@ -2019,7 +2019,7 @@ namespace PriviTro
 								// have waited longer.
 								if (connectResult != PBXResult.PBXSuccess && connectResult != PBXResult.PBXCallTermOriginatorDisconnected)
 								{
-									if (deliveryMode == ScriptingEngine.DeliveryModes.LongestWaiting)
+									if (deliveryMode == DeliveryModes.LongestWaiting)
 									{
 										LogString(true, string.Format("Save destination number in queue controller global store (GroupDelivery:LongestWaiting:{0}={1})", nDestination.Number, DateTime.Now));
 										Global.SetGlobalProperty(string.Concat("GroupDelivery:LongestWaiting:", nDestination.Number), DateTime.Now);

@@ -170,7 +170,7 @@ namespace PriviTro
                                                             }
                                                             // Only the first number of the user is taken; the
                                                             // loop breaks right after one item.
-                                                            foreach (PBXDispatchCollection number in (PBXDispatchCollection)pbxcu.Numbers)
+                                                            foreach (object number in (PBXVarCollection)pbxcu.Numbers)
                                                             {
                                                                 SelectedDestinations.Add(number.ToString());
                                                                 break;
@@ -342,10 +342,7 @@ namespace PriviTro
                                                                 {
                                                                     SelectedDestinations.Remove("Not set");
                                                                 }
-                                                                // Numbers are read here as a PBXVarCollection,
-                                                                // whereas the Device branch casts them to a
-                                                                // PBXDispatchCollection. Only the first entry is
-                                                                // used.
+                                                                // Only the first entry is used.
                                                                 foreach (object number in (PBXVarCollection)pbxcu.Numbers)
                                                                 {
                                                                     SelectedDestinations.Add(number.ToString());

@@ -7,10 +7,6 @@ using PriviTro;
 [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
 public class Service : WebService
 {
-    private readonly Queues QueueInstance = Queues.Instance;
-    private readonly Global GlobalInstance = Global.Instance;
-    private readonly License LicenseMode = License.Instance;
-
     public Service()
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::Service:Constructor");
@@ -22,7 +18,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetLicense");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetLicense");
-        switch (LicenseMode.Mode)
+        switch (License.Mode)
         {
             case License.LicenseType.Professional:   return "Professional";
             case License.LicenseType.Standard:       return "Standard";
@@ -35,7 +31,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:CreateQueue");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:CreateQueue");
-        return QueueInstance.CreateQueue(QueueID, QueueName, QueueSize);
+        return Queues.CreateQueue(QueueID, QueueName, QueueSize);
     }
 
     [WebMethod]
@@ -43,23 +39,23 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:DeleteQueue");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:DeleteQueue");
-        return QueueInstance.DeleteQueue(QueueID);
+        return Queues.DeleteQueue(QueueID);
     }
 
     [WebMethod]
-    public RESULT AddCallToQueue(string QueueID, int CallID, int Position)
+    public RESULT AddCallToQueue(string QueueID, string CallID, int Position)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:AddCallToQueue");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:AddCallToQueue");
-        return QueueInstance.AddCallToQueue(QueueID, CallID, Position);
+        return Queues.AddCallToQueue(QueueID, CallID, Position);
     }
 
     [WebMethod]
-    public RESULT RemoveCallFromQueue(string QueueID, int CallID)
+    public RESULT RemoveCallFromQueue(string QueueID, string CallID)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:RemoveCallFromQueue");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:RemoveCallFromQueue");
-        return QueueInstance.RemoveCallFromQueue(QueueID, CallID);
+        return Queues.RemoveCallFromQueue(QueueID, CallID);
     }
 
     [WebMethod]
@@ -67,7 +63,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetQueueAttributes");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetQueueAttributes");
-        return QueueInstance.GetQueueAttributes(QueueID, ref QueueName, ref QueueSize, ref ActQueueSize);
+        return Queues.GetQueueAttributes(QueueID, ref QueueName, ref QueueSize, ref ActQueueSize);
     }
 
     [WebMethod]
@@ -75,23 +71,23 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:SetQueueAttributes");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:SetQueueAttributes");
-        return QueueInstance.SetQueueAttributes(QueueID, QueueName, QueueSize);
+        return Queues.SetQueueAttributes(QueueID, QueueName, QueueSize);
     }
 
     [WebMethod]
-    public object GetCallProperty(string QueueID, int CallID, string PropertyName, object DefaultValue)
+    public object GetCallProperty(string QueueID, string CallID, string PropertyName, object DefaultValue)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetCallProperty");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetCallProperty");
-        return QueueInstance.GetCallProperty(QueueID, CallID, PropertyName, DefaultValue);
+        return Queues.GetCallProperty(QueueID, CallID, PropertyName, DefaultValue);
     }
 
     [WebMethod]
-    public RESULT SetCallProperty(string QueueID, int CallID, string PropertyName, object PropertyValue)
+    public RESULT SetCallProperty(string QueueID, string CallID, string PropertyName, object PropertyValue)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:SetCallProperty");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:SetCallProperty");
-        return QueueInstance.SetCallProperty(QueueID, CallID, PropertyName, PropertyValue);
+        return Queues.SetCallProperty(QueueID, CallID, PropertyName, PropertyValue);
     }
 
     [WebMethod]
@@ -99,7 +95,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetQueueProperty");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetQueueProperty");
-        return QueueInstance.GetQueueProperty(QueueID, PropertyName, DefaultValue);
+        return Queues.GetQueueProperty(QueueID, PropertyName, DefaultValue);
     }
 
     [WebMethod]
@@ -107,7 +103,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:SetQueueProperty");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:SetQueueProperty");
-        return QueueInstance.SetQueueProperty(QueueID, PropertyName, PropertyValue);
+        return Queues.SetQueueProperty(QueueID, PropertyName, PropertyValue);
     }
 
     [WebMethod]
@@ -115,7 +111,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetGlobalProperty");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetGlobalProperty");
-        return GlobalInstance.GetGlobalProperty(PropertyName, DefaultValue);
+        return Global.GetGlobalProperty(PropertyName, DefaultValue);
     }
 
     [WebMethod]
@@ -123,7 +119,7 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:SetGlobalProperty");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:SetGlobalProperty");
-        return GlobalInstance.SetGlobalProperty(PropertyName, PropertyValue);
+        return Global.SetGlobalProperty(PropertyName, PropertyValue);
     }
 
     [WebMethod]
@@ -131,39 +127,39 @@ public class Service : WebService
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetAllQueues");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetAllQueues");
-        return QueueInstance.GetAllQueuesIDs();
+        return Queues.GetAllQueueIDs();
     }
 
     [WebMethod]
-    public List<int> GetCallIDs(string QueueID, int CallType)
+    public List<string> GetCallIDs(string QueueID, int CallType)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:GetCallIDs");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:GetCallIDs");
-        return QueueInstance.GetCallIDs(QueueID, CallType);
+        return Queues.GetCallIDs(QueueID, CallType);
     }
 
     [WebMethod]
-    public RESULT MoveCall(string QueueID, int CallID, int Position)
+    public RESULT MoveCall(string QueueID, string CallID, int Position)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:MoveCall");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:MoveCall");
-        return QueueInstance.MoveCall(QueueID, CallID, Position);
+        return Queues.MoveCall(QueueID, CallID, Position);
     }
 
     [WebMethod]
-    public RESULT PickupCall(string QueueID, int CallID, string PickupDestination)
+    public RESULT PickupCall(string QueueID, string CallID, string PickupDestination)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:PickupCall");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:PickupCall");
-        return QueueInstance.PickupCall(QueueID, CallID, PickupDestination);
+        return Queues.PickupCall(QueueID, CallID, PickupDestination);
     }
 
     [WebMethod]
-    public RESULT PickupAbort(string QueueID, int CallID)
+    public RESULT PickupAbort(string QueueID, string CallID)
     {
         Gurock.SmartInspect.SiAuto.Main.EnterMethod("QueueController::WebService:PickupAbort");
         Gurock.SmartInspect.SiAuto.Main.LeaveMethod("QueueController::WebService:PickupAbort");
-        return QueueInstance.PickupAbort(QueueID, CallID);
+        return Queues.PickupAbort(QueueID, CallID);
     }
 
     [WebMethod]

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+
+namespace PriviTro.Tests
+{
+    /// <summary>
+    /// The rules the queue jobs rest on, through Queues as the program's callers use it.
+    /// </summary>
+    public class QueueTests
+    {
+        private static string NewQueue(int size)
+        {
+            Harness.Start();
+            string id = Guid.NewGuid().ToString("N");
+            Assert.Equal(RESULT.Created, Queues.CreateQueue(id, "Queue", size));
+            return id;
+        }
+
+        private static List<string> Waiting(string queue)
+        {
+            return Queues.GetCallIDs(queue, Globals.QueueCallType.Queued);
+        }
+
+        [Fact]
+        public void CallsAreOrderedByTheirPosition()
+        {
+            string queue = NewQueue(10);
+            Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "A", "2"));
+            Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "B", "2"));
+            Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "C", "1"));
+            Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "D", "3"));
+            Assert.Equal(new List<string> { "C", "D", "A", "B" }, Waiting(queue));
+
+            Assert.Equal(RESULT.OK, Queues.MoveCall(queue, "B", -1));
+            Assert.Equal(new List<string> { "C", "D", "B", "A" }, Waiting(queue));
+            Assert.Equal(RESULT.OK, Queues.MoveCall(queue, "A", -2));
+            Assert.Equal(RESULT.OK, Queues.MoveCall(queue, "C", 1));
+            Assert.Equal(new List<string> { "A", "D", "C", "B" }, Waiting(queue));
+            Assert.Equal(RESULT.NotOK, Queues.MoveCall(queue, "B", 1));
+        }
+
+        [Fact]
+        public void FullAndClosedQueuesRefuseCalls()
+        {
+            string queue = NewQueue(1);
+            Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "1", "2"));
+            Assert.Equal(RESULT.SizeExceeded, Queues.AddCallToQueue(queue, "2", "2"));
+
+            Assert.Equal(RESULT.OK, Queues.CloseQueue(queue));
+            Assert.Equal("Closed", Queues.GetQueueProperty(queue, "State", ""));
+            Assert.Equal(RESULT.QueueClosed, Queues.AddCallToQueue(queue, "3", "2"));
+            Assert.Equal(RESULT.OK, Queues.OpenQueue(queue));
+            foreach (string call in new[] { "1", "2", "3" })
+            {
+                Assert.Equal(RESULT.OK, Queues.RemoveCallFromQueue(queue, call));
+            }
+            Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "4", "2"));
+        }
+
+        [Fact]
+        public void UnknownQueuesAndCallsAreRefused()
+        {
+            string name = null; int size = 0, actual = 0;
+            Assert.Equal(RESULT.NotFound, Queues.GetQueueAttributes("nowhere", ref name, ref size, ref actual));
+            Assert.Equal(RESULT.NotFound, Queues.AddCallToQueue("nowhere", "1", "2"));
+            Assert.Equal(RESULT.NotFound, Queues.SetCallProperty("nowhere", "1", "Status", "Connected"));
+            Assert.Equal("default", Queues.GetQueueProperty("nowhere", "State", "default"));
+            Assert.Empty(Waiting("nowhere"));
+
+            string queue = NewQueue(5);
+            Assert.Equal(RESULT.NotOK, Queues.RemoveCallFromQueue(queue, "unknown"));
+            Assert.Equal(RESULT.NotOK, Queues.PickupCall(queue, "unknown", "201"));
+            Assert.Equal("default", Queues.GetCallProperty(queue, "unknown", "Status", "default"));
+        }
+
+        [Fact]
+        public void CheckCallsDropsWhatHasExpired()
+        {
+            string queue = NewQueue(5);
+            Queues.AddCallToQueue(queue, "dead", "2");
+            Queues.AddCallToQueue(queue, "alive", "2");
+            Queues.SetCallProperty(queue, "dead", "TriggerTime", DateTime.Now.AddSeconds(-61));
+            Queues.AddCallToQueue(queue, "lost", "2");
+            Queues.SetCallProperty(queue, "lost", "Status", "Lost");
+            Queues.SetCallProperty(queue, "lost", "LostTime", DateTime.Now.AddSeconds(-601));
+
+            Queues.CheckCalls(queue);
+
+            Assert.Equal(new List<string> { "alive" }, Waiting(queue));
+            Assert.Empty(Queues.GetCallIDs(queue, Globals.QueueCallType.Lost));
+        }
+    }
+}
