@@ -498,6 +498,11 @@ namespace PriviTro
                         Init();
                     }
 
+                    lock (CDRConnection)
+                    {
+                        lCDREntry.WriteCDREntry(CDRConnection, CDRCommand, CDRTableName, CDRFileIndex);
+                    }
+
                     try
                     {
                         CDRLock.EnterWriteLock();

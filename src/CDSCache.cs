@@ -2463,6 +2463,10 @@ namespace PriviTro
                     // Get origin group
                     GroupEntry GroupOrigin = Groups.PrimaryCollection.GetEntryFromLocalCollectionByName(GroupName);
                     GroupEntry GroupLoggedOff = Groups.PrimaryCollection.GetEntryFromLocalCollectionByName(GroupName + " (logged off)");
+                    // A logged off group just created by CheckGroups reaches the maps only with
+                    // the next groups update
+                    if (!GroupIDToGroupMembers.ContainsKey(GroupLoggedOff.GroupID))
+                        GroupIDToGroupMembers[GroupLoggedOff.GroupID] = new List<int>();
 
                     // Get user id
                     int UserID;

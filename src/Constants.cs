@@ -61,10 +61,10 @@ namespace PriviTro
         // or <%GlobalAllIncomingCallsList:<type>:[Group]%> or <%GlobalAllIncomingCallsList/Body:<type>:[Group]%>
         public static string Pattern_GlobalAllIncomingCallsList = "<%GlobalAllIncomingCallsList(/Body)*%>";
         /// <summary>
-        /// Here "&lt;type&gt;" is literal text that must appear in the template, not a captured
-        /// group. Only the group value is captured.
+        /// Colons split the same way as the outgoing pattern: the value is whatever follows the
+        /// last colon.
         /// </summary>
-        public static string Pattern_GlobalAllIncomingCallsList_Type = "<%GlobalAllIncomingCallsList(/Body)*:<type>:(?<group>.*)%>";
+        public static string Pattern_GlobalAllIncomingCallsList_Type = "<%GlobalAllIncomingCallsList(/Body)*:(?<type>.*):(?<value>.*)%>";
         // global all outgoing calls list pattern: <%GlobalAllOutgoingCallsList%> or <%GlobalAllOutgoingCallsList/Body%> 
         // or <%GlobalAllOutgoingCallsList:<type>:[value]%> or <%GlobalAllOutgoingCallsList/Body:<type>:[value]%>
         public static string Pattern_GlobalAllOutgoingCallsList = "<%GlobalAllOutgoingCallsList(/Body)*%>";

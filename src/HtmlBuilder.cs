@@ -129,6 +129,7 @@ namespace PriviTro
 
         public void AddTableText(string Header, string StyleSheetLeft, string StyleSheetCell, string Text, string Suffix, string Title, int SkipColumns)
         {
+            // The text goes out as markup: HtmlParser builds the cells' links and buttons into it.
             // A header that was never registered drops the cell silently. The row is still opened
             // by the next accepted cell, so callers can leave out columns without breaking the
             // markup.
@@ -220,7 +221,7 @@ namespace PriviTro
                 this.HtmlWriter.RenderBeginTag(HtmlTextWriterTag.Td);
                 if (Title != string.Empty)
                     this.HtmlWriter.AddAttribute(HtmlTextWriterAttribute.Title, Title);
-                this.HtmlWriter.WriteEncodedText(Text);
+                this.HtmlWriter.Write(Text);
                 this.HtmlWriter.RenderEndTag();
 
                 // This closes the nested <tr> and <table>. The outer <td> stays open for the
@@ -232,7 +233,7 @@ namespace PriviTro
             {
                 if (Title != string.Empty)
                     this.HtmlWriter.AddAttribute(HtmlTextWriterAttribute.Title, Title);
-                this.HtmlWriter.WriteEncodedText(Text);
+                this.HtmlWriter.Write(Text);
             }
 
             if (Suffix != string.Empty)

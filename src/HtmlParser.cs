@@ -51,7 +51,7 @@ namespace PriviTro
                 {
                     Tracing.Webserver.LogString(Level.Message, "QueueWebserver::HtmlParser:PickupCall:Number for user found", PickupDestinationNumber);
 
-                    Queues.PickupCall(QueueID, CallID, PickupDestination);
+                    Queues.PickupCall(QueueID, CallID, PickupDestinationNumber);
                 }
             }
             else
@@ -1170,7 +1170,7 @@ namespace PriviTro
                         errors.AddTableText(Language.HeaderStatus, ColorStyle, string.Empty, Status, StatusSuffix);
 
 
-                        if (License.Mode >= License.LicenseType.Evaluation)
+                        if (License.Mode >= License.LicenseType.Standard)
                         {
                             if (!RowActionMovingUpTopDisabled)
                             {
@@ -1891,7 +1891,7 @@ namespace PriviTro
                             errors.AddTableText(Language.HeaderStatus, ColorStyle, string.Empty, Status, StatusSuffix);
 
 
-                            if (License.Mode >= License.LicenseType.Evaluation)
+                            if (License.Mode >= License.LicenseType.Standard)
                             {
                                 if (!RowActionMovingUpTopDisabled)
                                 {
@@ -3194,7 +3194,7 @@ namespace PriviTro
                 Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:GetPage:Parameters", ParametersQuery);
                 Tracing.Webserver.LogVerbose("QueueWebserver::HtmlParser:GetPage:Checking for actions");
 
-                if (Action != null && License.Mode >= License.LicenseType.Evaluation)
+                if (Action != null && License.Mode >= License.LicenseType.Standard)
                 {
                     switch (Action.ToLower())
                     {
@@ -3347,11 +3347,11 @@ namespace PriviTro
                     {
                         QueueActiveCallsList(ref Query, ref ParametersQuery);
                     }
-                    else if (Tag.StartsWith("QueueLostCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueLostCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         QueueLostCallsList(URL, ref Query, ref ParametersQuery);
                     }
-                    else if (Tag.StartsWith("QueueCallbackCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueCallbackCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         QueueCallbackCallsList(URL, ref Query, ref ParametersQuery);
                     }
@@ -3363,19 +3363,19 @@ namespace PriviTro
                     {
                         QueueAllActiveCallsList(ref Query, ref ParametersQuery);
                     }
-                    else if (Tag.StartsWith("QueueAllLostCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueAllLostCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         QueueAllLostCallsList(URL, ref Query, ref ParametersQuery);
                     }
-                    else if (Tag.StartsWith("QueueAllCallbackCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueAllCallbackCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         QueueAllCallbackCallsList(URL, ref Query, ref ParametersQuery);
                     }
-                    else if (Tag.StartsWith("UserOrGroup", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("UserOrGroup", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         UserOrGroupState(ref Query);
                     }
-                    else if (Tag.StartsWith("QueueMembersLoggedOnList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueMembersLoggedOnList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnList_Group, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3383,7 +3383,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
                     }
-                    else if (Tag.StartsWith("QueueMembersLoggedOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueMembersLoggedOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOffList_Group, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3391,7 +3391,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
                     }
-                    else if (Tag.StartsWith("QueueMembersLoggedOnOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueMembersLoggedOnOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnOffList_Group, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3399,7 +3399,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOnAndOff, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
                     }
-                    else if (Tag.StartsWith("QueueMembersList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueMembersList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersList_Group, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3407,7 +3407,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.None, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
                     }
-                    else if (Tag.StartsWith("QueueMembersLoggedOnCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueMembersLoggedOnCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnCount_Group, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3415,7 +3415,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
                     }
-                    else if (Tag.StartsWith("QueueMembersLoggedOffCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("QueueMembersLoggedOffCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOffCount_Group, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3423,7 +3423,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
                     }
-                    else if ((Tag.StartsWith("GlobalAllOutgoingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllOutgoingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Evaluation))
+                    else if ((Tag.StartsWith("GlobalAllOutgoingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllOutgoingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllOutgoingCallsList_Type, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3443,7 +3443,7 @@ namespace PriviTro
                         else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
                             GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
                     }
-                    else if ((Tag.StartsWith("GlobalAllIncomingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllIncomingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Evaluation))
+                    else if ((Tag.StartsWith("GlobalAllIncomingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllIncomingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllIncomingCallsList_Type, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3463,7 +3463,7 @@ namespace PriviTro
                         else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
                             GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
                     }
-                    else if ((Tag.StartsWith("GlobalAllInternalCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllInternalCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Evaluation))
+                    else if ((Tag.StartsWith("GlobalAllInternalCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllInternalCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllInternalCallsList_Type, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3483,7 +3483,7 @@ namespace PriviTro
                         else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
                             GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
                     }
-                    else if ((Tag.StartsWith("GlobalAllCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Evaluation))
+                    else if ((Tag.StartsWith("GlobalAllCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllCallsList_Type, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3503,23 +3503,23 @@ namespace PriviTro
                         else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
                             GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
                     }
-                    else if (Tag.StartsWith("GlobalAllOutgoingCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("GlobalAllOutgoingCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.None, RegexMatch.Groups[1].Value, string.Empty);
                     }
-                    else if (Tag.StartsWith("GlobalAllIncomingCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("GlobalAllIncomingCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.None, RegexMatch.Groups[1].Value, string.Empty);
                     }
-                    else if (Tag.StartsWith("GlobalAllInternalCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("GlobalAllInternalCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.None, RegexMatch.Groups[1].Value, string.Empty);
                     }
-                    else if (Tag.StartsWith("GlobalAllCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("GlobalAllCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.None, RegexMatch.Groups[1].Value, string.Empty);
                     }
-                    else if (Tag.StartsWith("Report", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("Report", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_Report, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3527,7 +3527,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueReport(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["name"].Value);
                     }
-                    else if (Tag.StartsWith("PersistentProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("PersistentProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_PersistentProperty, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3535,7 +3535,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             PersistentProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property1"].Value, fil[0].Groups["property2"].Value, fil[0].Groups["property3"].Value, fil[0].Groups["property4"].Value, fil[0].Groups["property5"].Value, fil[0].Groups["property6"].Value);
                     }
-                    else if (Tag.StartsWith("GlobalProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation)
+                    else if (Tag.StartsWith("GlobalProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalProperty, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3543,7 +3543,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             GlobalProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property"].Value);
                     }
-                    else if (Tag.StartsWith("QueueProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation && QueueID != null)
+                    else if (Tag.StartsWith("QueueProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard && QueueID != null)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueProperty, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
@@ -3551,7 +3551,7 @@ namespace PriviTro
                         if (fil.Count != 0)
                             QueueProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property"].Value);
                     }
-                    else if (Tag.StartsWith("CallProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Evaluation && QueueID != null && CallID != null)
+                    else if (Tag.StartsWith("CallProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard && QueueID != null && CallID != null)
                     {
                         Regex reg = new Regex(Constants.Pattern_CallProperty, RegexOptions.IgnoreCase);
                         MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);

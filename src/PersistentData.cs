@@ -48,10 +48,11 @@ namespace PriviTro
 
                     // Write the values back to the Registry so that defaults are stored
                     key.SetValue("PersistentConnectionString", PersistentDataConnectionString, RegistryValueKind.String);
-                    // The timeout is stored as a DWORD but the disabled flag as a string. Both are
-                    // parsed back through ToString on the next read.
+                    // The timeout is stored as a DWORD but the disabled flag as a string (Mono's
+                    // registry takes only a string for a string value). Both are parsed back
+                    // through ToString on the next read.
                     key.SetValue("PersistentConnectionTimeout", PersistentDataConnectionTimeout, RegistryValueKind.DWord);
-                    key.SetValue("PersistentConnectionDisabled", PersistentDataConnectionDisabled, RegistryValueKind.String);
+                    key.SetValue("PersistentConnectionDisabled", PersistentDataConnectionDisabled.ToString(), RegistryValueKind.String);
                 }
 
                 Tracing.Controller.LogString(Level.Message, "QueueController::PersistentData:Init:ODBC data source", PersistentDataConnectionString);

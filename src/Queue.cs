@@ -398,6 +398,11 @@ namespace PriviTro
                 if (TryGetCall(CallID, out CurrentCall))
                 {
                     Result = CurrentCall.SetCallProperty(PropertyName, PropertyValue);
+                    // The call's CDR fields are handed on to its call detail record.
+                    if (CDR.CDRKeys.ContainsKey(PropertyName))
+                    {
+                        CDR.SetCDRProperty(CallID, PropertyName, PropertyValue);
+                    }
                     // NotAllowed is only logged here. The call is left in the queue.
                     if (Result == RESULT.NotAllowed)
                     {

@@ -102,6 +102,8 @@ namespace PriviTro
                 Tracing.Controller.LogException("QueueController::Service:OnStart:COM registration", ex);
             }
 
+            Webserver.Init();
+
             HousekeepingTimer = new System.Threading.Timer(Housekeeping, null, 1000, 1000);
             Tracing.Controller.LeaveProcess(Level.Message, "QueueController::Service:OnStart");
         }
@@ -145,6 +147,8 @@ namespace PriviTro
                 HousekeepingTimer.Dispose(TimerDisposed);
                 TimerDisposed.WaitOne();
             }
+
+            Webserver.Dispose();
 
             try
             {

@@ -1159,6 +1159,8 @@ namespace PriviTro
 					}
 				}
 				queueTime = Convert.ToInt32(Queues.GetCallProperty(QueueID, CallID, "Duration", queueTime));
+				// Each pass triggers the call, so Queue.CheckCalls keeps it while it waits.
+				Queues.SetCallProperty(QueueID, CallID, "TriggerTime", DateTime.Now);
 				position = Convert.ToInt32(Queues.GetCallProperty(QueueID, CallID, "Position", 0));
 				// Position 0 means the queue no longer knows this call. The call ends with error
 				// value 42.
@@ -2301,7 +2303,7 @@ namespace PriviTro
 							Parameters["SelectionAction"] = Parameters[string.Concat("SelectionKey", selectionKey)];
 							Parameters["SelectionDestination"] = Parameters[string.Concat("SelectionKey", selectionKey, "Destination")];
 							LogString(true, string.Format("Selection menu: (DTMF: {0} Action: {1} Destination: {2})", dtmfInput, Parameters["SelectionAction"], Parameters["SelectionDestination"]));
-							if (!string.IsNullOrEmpty(dtmfInput.ToString()))
+							if (!string.IsNullOrEmpty(pressedDigit))
 							{
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", string.Concat("DTMF", dtmfInput, "pressed"));
 							}

@@ -1,11 +1,15 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Gurock.SmartInspect;
 using IpPbxSrv;
 
@@ -586,6 +590,14 @@ namespace PriviTro
                 using (MailMessage Message = new MailMessage())
                 using (SmtpClient Client = new SmtpClient())
                 {
+                    // Mono's SmtpClient takes only the network settings from the configuration, so
+                    // a pickup folder set there is applied here; a relative one is in the program's folder.
+                    SmtpSection Settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+                    if (Settings != null && Settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                    {
+                        Client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                        Client.PickupDirectoryLocation = Directory.CreateDirectory(Path.Combine(Application.StartupPath, Settings.SpecifiedPickupDirectory.PickupDirectoryLocation)).FullName;
+                    }
                     foreach (string Address in Addresses.Split(new char[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
                         Message.To.Add(Address.Trim());
                     Message.Subject = Subject;

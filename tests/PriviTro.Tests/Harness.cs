@@ -22,6 +22,11 @@ namespace PriviTro.Tests
                 if (Service == null)
                 {
                     Service = new Harness();
+                    // The web server serves the Html folder beside the program: the test host's.
+                    string Html = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "Html");
+                    System.IO.Directory.CreateDirectory(Html);
+                    foreach (string File in System.IO.Directory.GetFiles(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Html")))
+                        System.IO.File.Copy(File, System.IO.Path.Combine(Html, System.IO.Path.GetFileName(File)), true);
                     Service.OnStart(new string[0]);
                     AppDomain.CurrentDomain.ProcessExit += (sender, e) => Service.OnStop();
                 }
