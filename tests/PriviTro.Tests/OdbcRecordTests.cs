@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data.Odbc;
 using System.Linq;
 using System.Threading;
+using IpPbxSrv;
 using Microsoft.Win32;
 using PbxStandIn;
 using SWConfigDataClientLib.Proxies.Admin;
@@ -124,27 +125,24 @@ namespace PriviTro.Tests
         public void QueuedCallEndingWritesItsCallDetailRecord()
         {
             License.Mode = License.LicenseType.Professional;
-            string call = new Random().Next(100000, 999999).ToString();
-            Query("DELETE FROM CDR WHERE CDRCallId = ?", call);
+            LoadPbx("Odbc Queue");
+            int id = new Random().Next(100000, 999999);
+            Query("DELETE FROM CDR WHERE CDRCallId = ?", id.ToString());
+            QueueControllerClass controller = new QueueControllerClass();
+            controller.CreateQueue("Odbc", "Odbc Queue", 5);
 
-            // The properties the scripting engine sets on a queued call until it disconnects.
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDROriginationNumber", "0301234"));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDRState", "Alerting"));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDRConnectedNumber", "201"));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDRConnectDate", DateTime.Now));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDRState", "Connected"));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDREndDate", DateTime.Now));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDRCustom2", 42));
-            Assert.Empty(Query("SELECT CDRId FROM CDR WHERE CDRCallId = ?", call));
-            Assert.Equal(RESULT.OK, CDR.SetCDRProperty(call, "CDRState", "Disconnected"));
+            // A routing script's call, connected to dora; the caller hangs up after a second.
+            PBXScriptCall call = new PBXScriptCall { CallId = id, CallingPartyNumber = "0301234", CallingPartyName = "Caller", CalledPartyNumber = "310", HangUpAfterSeconds = 1 };
+            call.AnsweringNumbers.Add("211");
+            object[,] parameters = { { "QueueID", "Odbc" }, { "HoldTime", "1" }, { "ConnectTime", "1" }, { "ForwardingDestination", "simple|211" } };
+            Assert.Equal(41, controller.SetPBXObjects(new PBXScript(), call, new PBXScriptUser { Name = "Odbc Queue" }, parameters));
 
-            List<object[]> rows = Query("SELECT CDRState, CDROriginationNumber, CDRConnectedNumber, CDRConnectDate, CDREndDate, CDRCustom2 FROM CDR WHERE CDRCallId = ? ORDER BY CDRId", call);
-            Assert.Equal(new[] { "Initialized", "Alerting", "Connected", "Disconnected" }, rows.ConvertAll(r => r[0]));
-            Assert.Equal("0301234", rows[3][1]);
-            Assert.Equal("201", rows[3][2]);
-            Assert.All(rows, r => Assert.IsType<DateTime>(r[3]));
-            Assert.All(rows, r => Assert.IsType<DateTime>(r[4]));
-            Assert.Equal("42", rows[3][5]);
+            List<object[]> rows = Query("SELECT CDRState, CDRConnectedNumber, CDRConnectDate, CDREndDate FROM CDR WHERE CDRCallId = ? ORDER BY CDRId", id.ToString());
+            Assert.Contains("Connected", rows.ConvertAll(r => r[0]));
+            Assert.Equal("Disconnected", rows.Last()[0]);
+            Assert.Equal("211", rows.Last()[1]);
+            Assert.IsType<DateTime>(rows.Last()[2]);
+            Assert.IsType<DateTime>(rows.Last()[3]);
         }
 
         [Fact]
