@@ -34,8 +34,7 @@ namespace PriviTro.Tests
         {
             Harness.Start();
             License.Mode = License.LicenseType.CallCenter;
-            Store.LoadXml(Pbx);
-            CDSCache.ReloadConfiguration();
+            Harness.LoadPbx(Pbx);
             Assert.Equal((int)RESULT.Created, Controller.CreateQueue(Queue, "Sales", 10));
         }
 

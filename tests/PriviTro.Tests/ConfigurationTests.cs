@@ -29,12 +29,11 @@ namespace PriviTro.Tests
         private static void LoadPbx(string groups, string calls = "")
         {
             Harness.Start();
-            Store.LoadXml("<Pbx><GlobalConfig DefaultLocationID='1'/>" +
+            Harness.LoadPbx("<Pbx><GlobalConfig DefaultLocationID='1'/>" +
                 "<User Name='alice' Id='1' State='UserStateLoggedOn'><Number>201</Number>" + calls + "</User>" +
                 "<User Name='bob' Id='2' State='UserStateLoggedOn'><Number>202</Number>" + calls + "</User>" +
                 "<User Name='carol' Id='3' State='UserStateLoggedOff'><Number>203</Number>" + calls + "</User>" +
                 groups + "</Pbx>");
-            CDSCache.ReloadConfiguration();
         }
 
         private static List<string> Members(string group)

@@ -33,6 +33,18 @@ namespace PriviTro.Tests
             }
         }
 
+        /// <summary>
+        /// Replaces the PBX stand-in's data and waits for CDSCache. Its three refresh threads run
+        /// side by side and the numbers one reads the groups that the groups one keeps, so a
+        /// second pass reads the numbers of the new groups.
+        /// </summary>
+        public static void LoadPbx(string Xml)
+        {
+            PbxStandIn.Store.LoadXml(Xml);
+            CDSCache.ReloadConfiguration();
+            CDSCache.ReloadConfiguration();
+        }
+
         public static QueueControllerInterface Remote()
         {
             Start();

@@ -114,11 +114,10 @@ namespace PriviTro.Tests
         /// <summary>Users dora 211 and eric 212, both members of the group given.</summary>
         private static void LoadPbx(string group)
         {
-            Store.LoadXml("<Pbx><GlobalConfig DefaultLocationID='1'/>" +
+            Harness.LoadPbx("<Pbx><GlobalConfig DefaultLocationID='1'/>" +
                 "<User Name='dora' Id='1' State='UserStateLoggedOn'><Number>211</Number></User>" +
                 "<User Name='eric' Id='2' State='UserStateLoggedOff'><Number>212</Number></User>" +
                 "<Group Name='" + group + "' Id='10'><Number>310</Number><Member User='dora' Position='1'/><Member User='eric' Position='2'/></Group></Pbx>");
-            CDSCache.ReloadConfiguration();
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace PriviTro.Tests
         public WebPageTests()
         {
             Harness.Start();
-            Store.LoadXml("<Pbx><GlobalConfig DefaultLocationID='1'/>" +
+            Harness.LoadPbx("<Pbx><GlobalConfig DefaultLocationID='1'/>" +
                 "<User Name='alice' Id='1' State='UserStateLoggedOn'><Number>201</Number></User>" +
                 "<User Name='bob' Id='2' State='UserStateLoggedOn'><Number>202</Number></User>" +
                 "<User Name='carol' Id='3' State='UserStateLoggedOff'><Number>203</Number></User>" +
@@ -40,7 +40,6 @@ namespace PriviTro.Tests
                 "<ActiveCall CallID='1' CallStatus='Connected' OriginationNumber='0301234' OriginationName='Extern' OriginationDeviceName='trunk' CalledNumber='201' CalledName='alice' DestinationNumber='201' DestinationName='alice'/>" +
                 "<ActiveCall CallID='2' CallStatus='Connected' OriginationNumber='202' OriginationName='bob' CalledNumber='0409876' DestinationNumber='0409876' DestinationDeviceName='trunk'/>" +
                 "<ActiveCall CallID='3' CallStatus='Alerting' OriginationNumber='201' OriginationName='alice' CalledNumber='203' CalledName='carol' DestinationNumber='203' DestinationName='carol'/></Pbx>");
-            CDSCache.ReloadConfiguration();
         }
 
         public void Dispose()
