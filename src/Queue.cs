@@ -245,7 +245,7 @@ namespace PriviTro
                         // re-queueing.
                         CurrentCall.SetCallProperty("CallbackRequestedTime", DateTime.MinValue);
                         CurrentCall.SetCallProperty("CallbackTime", DateTime.MinValue);
-                        CurrentCall.SetCallProperty("VoicemailTime", DateTime.Now);
+                        CurrentCall.SetCallProperty("VoicemailFinishedTime", DateTime.Now);
                         CurrentCall.SetCallProperty("LostTime", DateTime.Now);
                         CurrentCall.SetCallProperty("TriggerTime", DateTime.Now);
 

@@ -539,7 +539,7 @@ namespace PriviTro
           {
             LogString(true, string.Format("Setting employee for calling party number {0} to: {1}", Parameters["CallerNumber"], Parameters["ConnectedNumber"]));
             Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployee:" + Parameters["CallerNumber"], Parameters["ConnectedNumber"]);
-            Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployeeTime:" + Parameters["CallerNumber"], DateTime.Now);
+            Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployeeExpirationTime:" + Parameters["CallerNumber"], DateTime.Now.AddSeconds(int.TryParse(Parameters["LastAgentDeliveryExpirationTimeout"], out int ExpirationTimeout) ? ExpirationTimeout : 3600));
           }
 
           Queues.SetCallProperty(QueueID, CallID, "ConnectedName", Parameters["ConnectedName"]);

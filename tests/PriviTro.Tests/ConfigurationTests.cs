@@ -270,11 +270,25 @@ namespace PriviTro.Tests
                 Assert.True(CDSCache.IsStandbyServer);
                 Assert.True(Eventually(() => File.Exists(Path.Combine(Application.StartupPath, @"Skins\Replicated.cab"))));
                 Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Application.StartupPath, @"Skins\Replicated.cab")));
+
+                // Master: the queue controller user's logon group sets go up with a help file that
+                // wakes the standby servers, and a file written later is uploaded by its watcher.
+                WriteFile(@"Config\Logon groups", "replicated.ini", "[GroupSet1]\r\nState=LoggedOn\r\n");
+                options.SetValue("StandbyType", "Master");
+                CDSCache.IsStandbyServer = false;
+                CDSCache.Dispose();
+                CDSCache.Init();
+                Assert.True(CDSCache.IsMasterServer);
+                Assert.True(Eventually(() => CDSCache.QueueControllerUser != null && files.GetFileList("replicated.ini", FileScope.User, "QueueUserConfigFiles", CDSCache.QueueControllerUser.UserID, false).Count == 1));
+                Assert.True(Eventually(() => files.GetFileList("{%}", FileScope.User, CDSCache.QueueControllerUser.UserID, true).Count > 0));
+                Thread.Sleep(1000);
+                WriteFile("Scripts", "Watched.ase", "watched");
+                Assert.True(Eventually(() => files.GetFileList("Watched.ase", FileScope.All, "CallRoutingScripts", 0, false).Count == 1));
             }
             finally
             {
                 options.DeleteValue("StandbyType", false);
-                CDSCache.IsStandbyServer = false;
+                CDSCache.IsStandbyServer = CDSCache.IsMasterServer = false;
             }
         }
 
