@@ -288,7 +288,10 @@ namespace PriviTro.Tests
             finally
             {
                 options.DeleteValue("StandbyType", false);
+                // CDSCache.Init never clears them: back to the standalone start.
                 CDSCache.IsStandbyServer = CDSCache.IsMasterServer = false;
+                CDSCache.Dispose();
+                CDSCache.Init();
             }
         }
 
