@@ -37,7 +37,7 @@ namespace PriviTro
                     {
                         Result = RESULT.AlreadyExists;
                     }
-                    else
+                    else if (QueueSize > 0)
                     {
                         Queue NewQueue = new Queue(QueueID, QueueName, QueueSize);
                         NewQueue.SetQueueProperty("State", "Open");

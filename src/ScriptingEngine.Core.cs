@@ -592,7 +592,11 @@ namespace PriviTro
                 {
                     // Mono's SmtpClient takes only the network settings from the configuration, so
                     // a pickup folder set there is applied here; a relative one is in the program's folder.
-                    SmtpSection Settings = ConfigurationManager.GetSection("system.net/mailSettings/smtp") as SmtpSection;
+                    // The file is opened itself: once System.Web has taken over the configuration of a
+                    // host's domain, GetSection gives the defaults, and the SmtpClient no sender.
+                    SmtpSection Settings = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).GetSection("system.net/mailSettings/smtp") as SmtpSection;
+                    if (Settings != null && !string.IsNullOrEmpty(Settings.From))
+                        Message.From = new MailAddress(Settings.From);
                     if (Settings != null && Settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
                     {
                         Client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;

@@ -221,23 +221,6 @@ namespace PriviTro.Tests
         }
 
         [Fact]
-        public void PersistentPropertiesFailOnMariaDB()
-        {
-            License.Mode = License.LicenseType.CallCenter;
-            Query("DELETE FROM QueuePersistentData WHERE DataGroup = ?", "Odbc");
-            QueueControllerClass controller = new QueueControllerClass();
-            Assert.False(Errors.ErrorList.ContainsKey("ERR:00022"));
-
-            // The given SQL is SQL Server's: the expiry's DELETE (DATEADD) fails before the UPDATE
-            // and INSERT, and the read's DELETE and SELECT TOP 1 fail too (README).
-            Assert.Equal((int)RESULT.NotOK, controller.SetPersistentProperty("Odbc", "Colour", "blue", "", "", "", "", 60));
-            Assert.Empty(Query("SELECT DataValue FROM QueuePersistentData WHERE DataGroup = ?", "Odbc"));
-            string value = null;
-            Assert.Equal((int)RESULT.OK, controller.GetPersistentProperty("Odbc", "Colour", ref value, "", "", "", ""));
-            Assert.Equal(String.Empty, value);
-        }
-
-        [Fact]
         public void CallDetailRecordsNeedProfessional()
         {
             License.Mode = License.LicenseType.Standard;

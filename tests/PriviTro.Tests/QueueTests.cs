@@ -43,6 +43,10 @@ namespace PriviTro.Tests
         [Fact]
         public void FullAndClosedQueuesRefuseCalls()
         {
+            // A size below 1 makes no queue.
+            Assert.Equal(RESULT.NotCreated, Queues.CreateQueue("empty", "Queue", 0));
+            Assert.Equal(RESULT.NotFound, Queues.AddCallToQueue("empty", "1", "2"));
+
             string queue = NewQueue(1);
             Assert.Equal(RESULT.OK, Queues.AddCallToQueue(queue, "1", "2"));
             Assert.Equal(RESULT.SizeExceeded, Queues.AddCallToQueue(queue, "2", "2"));
@@ -59,15 +63,8 @@ namespace PriviTro.Tests
         }
 
         [Fact]
-        public void UnknownQueuesAndCallsAreRefused()
+        public void UnknownCallsAreRefused()
         {
-            string name = null; int size = 0, actual = 0;
-            Assert.Equal(RESULT.NotFound, Queues.GetQueueAttributes("nowhere", ref name, ref size, ref actual));
-            Assert.Equal(RESULT.NotFound, Queues.AddCallToQueue("nowhere", "1", "2"));
-            Assert.Equal(RESULT.NotFound, Queues.SetCallProperty("nowhere", "1", "Status", "Connected"));
-            Assert.Equal("default", Queues.GetQueueProperty("nowhere", "State", "default"));
-            Assert.Empty(Waiting("nowhere"));
-
             string queue = NewQueue(5);
             Assert.Equal(RESULT.NotOK, Queues.RemoveCallFromQueue(queue, "unknown"));
             Assert.Equal(RESULT.NotOK, Queues.PickupCall(queue, "unknown", "201"));

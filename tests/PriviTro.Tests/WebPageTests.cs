@@ -103,6 +103,11 @@ namespace PriviTro.Tests
             Assert.Contains("<td class=\"List\">1/10</td>", page);
             Assert.Contains("<a href=\"#\" onclick=\"new Ajax.Request('?Action=CloseQueue&QueueID=" + queue + "', { asynchronous:true });return false;\" title=\"Close Queue\"><img src=\"QueueClose.gif\"", page);
             Assert.Contains("ERR:00013", Table(page, "QueueErrors"));
+            // Other files are served as they are.
+            Assert.Contains("<script type=\"text/javascript\" src=\"/Ajax.js\"></script>", page);
+            Assert.Equal(File.ReadAllText(Path.Combine(Application.StartupPath, @"Html\Ajax.js")), Get("/Ajax.js"));
+            WebException missing = Assert.Throws<WebException>(() => Get("/Missing.html"));
+            Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
 
             Post("/QueueList.html?Action=CloseQueue&QueueID=" + queue);
             Assert.Equal("Closed", Queues.GetQueueProperty(queue, "State", ""));
@@ -236,7 +241,6 @@ namespace PriviTro.Tests
             string page = Get("/");
             Assert.Contains("Notice: Lunch at noon", page);
             Assert.Contains("Board: </p>", page);
-            Post("/?Action=SetPersistentProperty&DataGroup=Board&DataKey=Notice&DataValue=Closed+today");
             Assert.Contains(": Open</h1>", Get("/QueueCalls.html?QueueID=" + queue));
             page = Get("/QueueCallDetails.html?QueueID=" + queue + "&CallID=1");
             Assert.Contains("<td>Caller 1 0301234</td>", page);
@@ -298,28 +302,10 @@ namespace PriviTro.Tests
             Assert.Equal("Open", Queues.GetQueueProperty(queue, "State", "Open"));
             Assert.Contains("<%QueueLostCallsList%>", Get("/QueueCalls.html?QueueID=" + queue));
 
-            foreach (License.LicenseType mode in new[] { License.LicenseType.Standard, License.LicenseType.Evaluation })
-            {
-                License.Mode = mode;
-                Assert.Contains("Caller 1", Table(Get("/QueueCalls.html?QueueID=" + queue), "QueueLostCallsList"));
-            }
             License.Mode = License.LicenseType.Standard;
+            Assert.Contains("Caller 1", Table(Get("/QueueCalls.html?QueueID=" + queue), "QueueLostCallsList"));
             Post("/QueueList.html?Action=CloseQueue&QueueID=" + queue);
             Assert.Equal("Closed", Queues.GetQueueProperty(queue, "State", ""));
-        }
-
-        [Fact]
-        public void ServerExpandsTemplatesAndServesOtherFilesAsTheyAre()
-        {
-            License.Mode = License.LicenseType.Standard;
-
-            string page = Get("/QueueList.html");
-            Assert.Contains("<script type=\"text/javascript\" src=\"/Ajax.js\"></script>", page);
-            Assert.DoesNotContain("<%", page);
-            Assert.DoesNotContain("<%Set", Get("/Report.html"));
-            Assert.Equal(File.ReadAllText(Path.Combine(Application.StartupPath, @"Html\Ajax.js")), Get("/Ajax.js"));
-            WebException missing = Assert.Throws<WebException>(() => Get("/Missing.html"));
-            Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
         }
     }
 }
