@@ -247,8 +247,6 @@ namespace PriviTro.Tests
         {
             LoadPbx("");
             FilesFacade files = new LibManager().GetFilesFacade();
-            foreach (string folder in new[] { "Scripts", @"Scripts\Soundfiles", "Skins" })
-                Directory.CreateDirectory(Path.Combine(Application.StartupPath, folder));
             WriteFile("Scripts", "Replicated.ase", "script");
             WriteFile(@"Scripts\Soundfiles", "Replicated.wav", "sound");
             RegistryKey options = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Velvodex\IpPbxSrv\CurrentVersion\Options");

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Windows.Forms;
 using IpPbxSrv;
 using Xunit;
 
@@ -22,11 +24,15 @@ namespace PriviTro.Tests
                 if (Service == null)
                 {
                     Service = new Harness();
-                    // The web server serves the Html folder beside the program: the test host's.
-                    string Html = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, "Html");
-                    System.IO.Directory.CreateDirectory(Html);
-                    foreach (string File in System.IO.Directory.GetFiles(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Html")))
-                        System.IO.File.Copy(File, System.IO.Path.Combine(Html, System.IO.Path.GetFileName(File)), true);
+                    // The program's folder is the test host's: it gets the Html files and the empty
+                    // folders that the build leaves beside the program.
+                    string Output = AppDomain.CurrentDomain.BaseDirectory, Program = Application.StartupPath;
+                    Directory.CreateDirectory(Path.Combine(Program, "Html"));
+                    foreach (string Name in Directory.GetFiles(Path.Combine(Output, "Html")))
+                        File.Copy(Name, Path.Combine(Program, "Html", Path.GetFileName(Name)), true);
+                    foreach (string Folder in Directory.GetDirectories(Output, "*", SearchOption.AllDirectories))
+                        if (Directory.GetFileSystemEntries(Folder).Length == 0)
+                            Directory.CreateDirectory(Path.Combine(Program, Folder.Substring(Output.Length).TrimStart(Path.DirectorySeparatorChar)));
                     Service.OnStart(new string[0]);
                     AppDomain.CurrentDomain.ProcessExit += (sender, e) => Service.OnStop();
                 }
