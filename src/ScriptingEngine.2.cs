@@ -539,7 +539,12 @@ namespace PriviTro
           {
             LogString(true, string.Format("Setting employee for calling party number {0} to: {1}", Parameters["CallerNumber"], Parameters["ConnectedNumber"]));
             Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployee:" + Parameters["CallerNumber"], Parameters["ConnectedNumber"]);
-            Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployeeExpirationTime:" + Parameters["CallerNumber"], DateTime.Now.AddSeconds(int.TryParse(Parameters["LastAgentDeliveryExpirationTimeout"], out int ExpirationTimeout) ? ExpirationTimeout : 3600));
+            int ExpirationTimeout;
+            if (!int.TryParse(Parameters["LastAgentDeliveryExpirationTimeout"], out ExpirationTimeout))
+            {
+              ExpirationTimeout = 3600;
+            }
+            Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployeeExpirationTime:" + Parameters["CallerNumber"], DateTime.Now.AddSeconds(ExpirationTimeout));
           }
 
           Queues.SetCallProperty(QueueID, CallID, "ConnectedName", Parameters["ConnectedName"]);

@@ -241,12 +241,21 @@ namespace PriviTro
                 // The parameters are kept as call properties. A value the licence does not allow
                 // there is not used either; the parameter keeps its default.
                 foreach (string Name in Passed)
+                {
                     if (Queues.SetCallProperty(QueueID, CallID, Name, this.Parameters[Name]) == RESULT.NotAllowed && DefaultParameters.ContainsKey(Name))
                     {
                         LogString(true, string.Format("Parameter {0}={1} is not allowed by the licence, using {2}", Name, this.Parameters[Name], DefaultParameters[Name]), Color.Red);
                         this.Parameters[Name] = DefaultParameters[Name];
                     }
+                }
                 LogDictionary(true, "Parameters", this.Parameters);
+
+                // The mails name the queue and the caller, also on the closed and full paths,
+                // which leave before BlockProcessCall.
+                int Size = 0, Calls = 0;
+                Queues.GetQueueAttributes(QueueID, ref QueueName, ref Size, ref Calls);
+                this.Parameters["CallerName"] = PbxCall.CallingPartyName;
+                this.Parameters["CallerNumber"] = PbxScript.ConvertToCanonical(PbxCall.CallingPartyNumber);
 
                 if (Result == RESULT.QueueClosed)
                 {
@@ -330,8 +339,10 @@ namespace PriviTro
         public static void SweepEngines()
         {
             lock (Globals.ScriptingEnginesGC)
+            {
                 foreach (ScriptingEngine Engine in Globals.ScriptingEnginesGC.Where(Entry => DateTime.Now.Subtract(Entry.Value).TotalMinutes >= 10).Select(Entry => Entry.Key).ToList())
                     Globals.ScriptingEnginesGC.Remove(Engine);
+            }
         }
 
         #endregion

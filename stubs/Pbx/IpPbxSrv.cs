@@ -174,12 +174,6 @@ namespace IpPbxSrv
         public PBXResult Status { get; private set; }
         public bool Terminated { get; private set; }
 
-        /// <summary>The caller hangs up now.</summary>
-        public void HangUp()
-        {
-            HangUpAfterSeconds = clock.Elapsed.TotalSeconds;
-        }
-
         public int IsOnHold { get { return onHold ? 1 : 0; } }
 
         public int IsOriginatorDisconnected { get { return CallerGone ? -1 : 0; } }

@@ -174,13 +174,13 @@ namespace PriviTro.Tests
             PBXScriptCall destination = NewCall(1, "202");
             Assert.Equal(71, Route(destination, "ClosedDestination=202;ClosedMailNotification=" + notified));
             Assert.Equal(new[] { "202" }, destination.DialledNumbers);
-            Assert.Contains("Closed notification", Mail(notified));
+            Assert.Contains("callername: " + destination.CallingPartyName, Mail(notified));
 
             PBXScriptCall special = NewCall(3);
             Assert.Equal(72, Route(special, "ClosedVoicemail=1;ClosedVoicemailFile=closed.wav;ClosedVoicemailAddress=" + voicemail));
             Assert.Equal("VoicemailFinished", Status(special));
             Assert.Contains("closed.wav", special.PlayedFiles);
-            Assert.Contains("for call (" + special.CallId + ")", Mail(voicemail));
+            Assert.Contains("Subject: Call queue Sales (" + Queue + "): voicemail from " + special.CallingPartyName + " " + special.CallingPartyNumber, Mail(voicemail));
 
             PBXScriptCall standard = NewCall(1);
             Assert.Equal(73, Route(standard, "ClosedVoicemail=1", user: new PBXScriptUser { VoicemailEMailAddress = voicemail, VoicemailWelcomeMessage = "greeting.wav" }));
