@@ -3075,12 +3075,12 @@ namespace PriviTro
 
                     RegistryKey Reporting = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services");
 
+                    errors.SetTableName("QueueReport", ref Query);
+
                     if (Reporting != null)
                     {
                         string ReportingPath = Reporting.GetValue("InstallPath", string.Empty).ToString();
                         string FileName = Path.Combine(ReportingPath, @"Reports\" + Description + ".csv");
-
-                        errors.SetTableName("QueueReport", ref Query);
 
                         if (ReportingPath != string.Empty && File.Exists(FileName))
                         {

@@ -39,7 +39,8 @@ namespace PriviTro.Tests
                 "<Group Name='Hotline (sorted)' Id='12'><Member User='alice' Position='0'/><Member User='bob' Position='1'/><Member User='carol' Position='2'/></Group>" +
                 "<ActiveCall CallID='1' CallStatus='Connected' OriginationNumber='0301234' OriginationName='Extern' OriginationDeviceName='trunk' CalledNumber='201' CalledName='alice' DestinationNumber='201' DestinationName='alice'/>" +
                 "<ActiveCall CallID='2' CallStatus='Connected' OriginationNumber='202' OriginationName='bob' CalledNumber='0409876' DestinationNumber='0409876' DestinationDeviceName='trunk'/>" +
-                "<ActiveCall CallID='3' CallStatus='Alerting' OriginationNumber='201' OriginationName='alice' CalledNumber='203' CalledName='carol' DestinationNumber='203' DestinationName='carol'/></Pbx>");
+                "<ActiveCall CallID='3' CallStatus='Alerting' OriginationNumber='201' OriginationName='alice' CalledNumber='203' CalledName='carol' DestinationNumber='203' DestinationName='carol'/>" +
+                "<ActiveCall CallID='4' CallStatus='Connected' OriginationNumber='0305555' OriginationName='Other' OriginationDeviceName='trunk' CalledNumber='202' CalledName='bob' DestinationNumber='202' DestinationName='bob'/></Pbx>");
         }
 
         public void Dispose()
@@ -211,7 +212,8 @@ namespace PriviTro.Tests
             CachedCalls.UpdateActiveCalls();
 
             string page = Get("/GlobalAllCalls.html");
-            Assert.Contains("Incoming (1)", page);
+            // Each count is that of the list under it: all incoming calls, not the group's.
+            Assert.Contains("Incoming (2)", page);
             Assert.Contains("Outgoing (1)", page);
             Assert.Contains("Internal (1)", page);
             string all = Table(page, "GlobalAllCallsList");
@@ -223,6 +225,7 @@ namespace PriviTro.Tests
             Assert.DoesNotContain("Extern", Table(page, "GlobalAllOutgoingCallsList"));
             Assert.Contains("carol", Table(page, "GlobalAllInternalCallsList"));
             Assert.Contains("Extern", Table(page, "GlobalAllIncomingCallsList:Group:Hotline"));
+            Assert.DoesNotContain("Other", Table(page, "GlobalAllIncomingCallsList:Group:Hotline"));
             string alice = Table(page, "GlobalAllCallsList:User:alice");
             Assert.Contains("Extern", alice);
             Assert.Contains("carol", alice);
@@ -241,7 +244,8 @@ namespace PriviTro.Tests
             string page = Get("/");
             Assert.Contains("Notice: Lunch at noon", page);
             Assert.Contains("Board: </p>", page);
-            Assert.Contains(": Open</h1>", Get("/QueueCalls.html?QueueID=" + queue));
+            // The queue's page names its queue also when the query doesn't, as from the details page.
+            Assert.Contains("Queue Sales (" + queue + "): Open</h1>", Get("/QueueCalls.html?QueueID=" + queue));
             page = Get("/QueueCallDetails.html?QueueID=" + queue + "&CallID=1");
             Assert.Contains("<td>Caller 1 0301234</td>", page);
             Assert.Contains("<td>VIP</td>", page);
@@ -266,6 +270,8 @@ namespace PriviTro.Tests
             File.WriteAllText(Path.Combine(folder, @"Reports\QueueReport.csv"), "Queue;Calls\r\nSales;12\r\n");
             try
             {
+                // Without Reporting Services the page shows its table, empty.
+                Assert.Contains("id=\"QueueReport\"", Get("/Report.html"));
                 using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\valdaNo\Reporting Services"))
                     key.SetValue("InstallPath", folder);
 
