@@ -219,8 +219,6 @@ namespace PriviTro
                 if (Title != string.Empty)
                     this.HtmlWriter.AddAttribute(HtmlTextWriterAttribute.Title, Title);
                 this.HtmlWriter.RenderBeginTag(HtmlTextWriterTag.Td);
-                if (Title != string.Empty)
-                    this.HtmlWriter.AddAttribute(HtmlTextWriterAttribute.Title, Title);
                 this.HtmlWriter.Write(Text);
                 this.HtmlWriter.RenderEndTag();
 
@@ -231,8 +229,6 @@ namespace PriviTro
             }
             else
             {
-                if (Title != string.Empty)
-                    this.HtmlWriter.AddAttribute(HtmlTextWriterAttribute.Title, Title);
                 this.HtmlWriter.Write(Text);
             }
 

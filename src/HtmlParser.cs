@@ -883,14 +883,15 @@ namespace PriviTro
                         if (!RowActionsDisabled)
                         {
                             errors.AddTableText(Language.HeaderActions, rowColor, 
-                                string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action={0}&UserName={1}&GroupName={2}&MinMembers={3}&Logging={4}{5}', {{ asynchronous:true }});return false;\" title=\"{6}\"><img src=\"{7}\" border=\"0\"></a>", UserStateLoggedOn ? "RemoveUserFromGroup" : "AddUserToGroup", 
+                                string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action={0}&UserName={1}&GroupName={2}&MinMembers={3}&MaxMembers={8}&Logging={4}{5}', {{ asynchronous:true }});return false;\" title=\"{6}\"><img src=\"{7}\" border=\"0\"></a>", UserStateLoggedOn ? "RemoveUserFromGroup" : "AddUserToGroup", 
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     HttpUtility.UrlEncode(FilterValue, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersMin:" + FilterValue]),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     Query["Parameters&"],
                                     UserStateLoggedOn ? Language.ActionLogOff : Language.ActionLogOn,
-                                    UserStateLoggedOn ? "MemberLogOff.gif" : "MemberLogOn.gif"));
+                                    UserStateLoggedOn ? "MemberLogOff.gif" : "MemberLogOn.gif",
+                                    EscapeParameter(Query["QueueMembersMax:" + FilterValue])));
                         }
 
 
@@ -899,7 +900,7 @@ namespace PriviTro
                         {
                             if (!string.IsNullOrEmpty(MemberPostProcessingTime))
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" \" title=\"{4}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
+                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" title=\"{4}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     EscapeParameter(MemberPostProcessingTime),
@@ -908,7 +909,7 @@ namespace PriviTro
                             }
                             else
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" \" title=\"{3}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
+                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     Query["Parameters&"],
@@ -921,7 +922,7 @@ namespace PriviTro
                         {
                             if (!string.IsNullOrEmpty(MemberPostProcessingTime))
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" \" title=\"{4}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
+                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" title=\"{4}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     EscapeParameter(MemberPostProcessingTime),
@@ -930,7 +931,7 @@ namespace PriviTro
                             }
                             else
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" \" title=\"{3}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
+                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     Query["Parameters&"],
@@ -946,7 +947,7 @@ namespace PriviTro
                             else if (postprocessingElapsedTime.TotalSeconds <= 0)
                                 errors.AddTableText(Language.HeaderTime, rowColor, "-");
                             else if (MemberPostProcessingFormat.Equals("Offset", StringComparison.OrdinalIgnoreCase))
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:0}:{1:00}", postprocessingElapsedTime.Minutes, postprocessingElapsedTime.Seconds));
+                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:0}:{1:00}", (int)postprocessingElapsedTime.TotalMinutes, postprocessingElapsedTime.Seconds));
                             else if (MemberPostProcessingFormat.Equals("Absolute", StringComparison.OrdinalIgnoreCase))
                                 errors.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:T}", postprocessingEnd));
                             else
@@ -1156,9 +1157,9 @@ namespace PriviTro
                         errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
                             errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
@@ -1390,9 +1391,9 @@ namespace PriviTro
                         errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
                             errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
@@ -1554,9 +1555,9 @@ namespace PriviTro
                         errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
                             errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
@@ -1682,9 +1683,9 @@ namespace PriviTro
                         errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
                             errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
@@ -1877,9 +1878,9 @@ namespace PriviTro
                             errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
                                 errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
@@ -2133,9 +2134,9 @@ namespace PriviTro
                             errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
                                 errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
@@ -2312,9 +2313,9 @@ namespace PriviTro
                             errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
                                 errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
@@ -2473,9 +2474,9 @@ namespace PriviTro
                             errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallerName, CallerNumber));
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, CallerName);
+                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
                                 errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
@@ -2743,9 +2744,9 @@ namespace PriviTro
                     }
 
                     if (CallEntry.OriginationName != string.Empty && CallEntry.OriginationNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallEntry.OriginationName, CallEntry.OriginationNumber));
+                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallEntry.OriginationName), CallEntry.OriginationNumber));
                     else if (CallEntry.OriginationName != string.Empty && CallEntry.OriginationNumber == string.Empty)
-                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0}", CallEntry.OriginationName));
+                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0}", HttpUtility.HtmlEncode(CallEntry.OriginationName)));
                     else if (CallEntry.OriginationName == string.Empty && CallEntry.OriginationNumber != string.Empty)
                         errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.OriginationNumber));
                     else
@@ -2915,7 +2916,7 @@ namespace PriviTro
 
                 string Value = Queues.GetCallProperty(Query["QueueID"], Query["CallID"], FilterValue, string.Empty).ToString();
 
-                Query[OriginalQuery] = Value;
+                Query[OriginalQuery] = HttpUtility.HtmlEncode(Value);
 
 
                 Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:CallProperty:Query", Query);
@@ -3044,13 +3045,13 @@ namespace PriviTro
                 {
                     Tracing.Webserver.LogString(Level.Message, "QueueWebserver::HtmlParser:QueueReport:Report scheduled for execution", ReportName);
 
-                    RegistryKey Reports = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services\Reports");
+                    using RegistryKey Reports = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services\Reports");
 
                     if (Reports != null)
                     {
                         foreach (string Key in Reports.GetSubKeyNames())
                         {
-                            RegistryKey Report = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services\Reports\" + Key, true);
+                            using RegistryKey Report = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services\Reports\" + Key, true);
 
                             if (Report == null || Report.GetValue("Name", string.Empty).ToString() != ReportName)
                                 continue;
@@ -3073,14 +3074,14 @@ namespace PriviTro
                 {
                     Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:QueueReport:Parameters", Properties);
 
-                    RegistryKey Reporting = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services");
+                    using RegistryKey Reporting = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services");
 
                     errors.SetTableName("QueueReport", ref Query);
 
                     if (Reporting != null)
                     {
                         string ReportingPath = Reporting.GetValue("InstallPath", string.Empty).ToString();
-                        string FileName = Path.Combine(ReportingPath, @"Reports\" + Description + ".csv");
+                        string FileName = Path.Combine(ReportingPath, @"Reports\" + Path.GetFileName((Description ?? string.Empty).Replace('\\', '/')) + ".csv");
 
                         if (ReportingPath != string.Empty && File.Exists(FileName))
                         {
@@ -3140,7 +3141,7 @@ namespace PriviTro
                             errors.AddTableHeader("Error");
                             errors.RenderTableHeader();
 
-                            errors.AddTableText("Error", "Warning", "Report file '" + FileName + "' cannot be found.");
+                            errors.AddTableText("Error", "Warning", "Report file '" + HttpUtility.HtmlEncode(FileName) + "' cannot be found.");
                             errors.RenderTableBodyLine();
 
                             errors.AddTableText("Error", "Warning", "Maybe report file has not been generated by reporting services yet. Waiting...");
@@ -3184,6 +3185,7 @@ namespace PriviTro
                 string QueueID;
                 string CallID;
                 string Action;
+                Dictionary<string, string> RequestQuery = new Dictionary<string, string>(ParametersQuery);
 
                 Query.TryGetValue("QueueID", out QueueID);
                 Query.TryGetValue("CallID", out CallID);
@@ -3627,7 +3629,8 @@ namespace PriviTro
 
                 foreach (KeyValuePair<string, string> RegexReplace in Query)
                 {
-                    Page = Page.Replace("<%" + RegexReplace.Key + "%>", RegexReplace.Value);
+                    string RequestValue;
+                    Page = Page.Replace("<%" + RegexReplace.Key + "%>", RequestQuery.TryGetValue(RegexReplace.Key, out RequestValue) && RequestValue == RegexReplace.Value ? HttpUtility.HtmlEncode(RegexReplace.Value) : RegexReplace.Value);
                 }
 
                 Tracing.Webserver.LogSource(Level.Verbose, "QueueWebserver::HtmlParser:GetPage:Page", Page, SourceId.Html);

@@ -72,6 +72,15 @@ namespace PriviTro.Tests
             return page.Substring(start, Regex.Match(page.Substring(start), "</table>(?!</td>)").Index);
         }
 
+        /// <summary>A page of its own in the program's Html folder, as a user writes one.</summary>
+        private string Page(string text)
+        {
+            string name = Guid.NewGuid().ToString("N") + ".html";
+            Created.Add(Path.Combine(Application.StartupPath, @"Html\" + name));
+            File.WriteAllText(Created[Created.Count - 1], text);
+            return "/" + name;
+        }
+
         private static string NewQueue(string name, params string[] calls)
         {
             string queue = Guid.NewGuid().ToString("N");
@@ -181,7 +190,13 @@ namespace PriviTro.Tests
             string page = Get("/QueueMembers.html");
             Assert.Contains("Logged on: 2, logged off: 1", page);
             Assert.Contains("id=\"carol\"", Table(page, "QueueMembersLoggedOnList"));
-            Assert.Contains("'?Action=AddUserToGroup&UserName=bob&GroupName=Hotline&MinMembers=0&Logging=0'", Table(page, "QueueMembersLoggedOffList"));
+            Assert.Contains("'?Action=AddUserToGroup&UserName=bob&GroupName=Hotline&MinMembers=0&MaxMembers=0&Logging=0'", Table(page, "QueueMembersLoggedOffList"));
+            Assert.Contains("return false;\" title=\"" + Language.ActionSetUserActive + "\">", page);
+            // The log-on button keeps the group's maximum: Hotline has its two members.
+            string logOn = Regex.Match(Get("/QueueMembers.html?QueueMembersMax:Hotline=2"), "'(\\?Action=AddUserToGroup[^']*)'").Groups[1].Value;
+            Assert.Contains("&MaxMembers=2&", logOn);
+            Post("/QueueMembers.html" + logOn);
+            Assert.Equal(new List<string> { "alice", "carol" }, Members("Hotline"));
 
             Post("/QueueMembers.html?Action=AddUserToGroup&UserName=bob&GroupName=Hotline&MinMembers=0&Logging=0");
             Assert.Equal(new List<string> { "alice", "bob", "carol" }, Members("Hotline"));
@@ -201,6 +216,8 @@ namespace PriviTro.Tests
             Post("/QueueMembers.html?Action=SetPostProcessingTime&UserName=bob&PostProcessingTime=90");
             Assert.Equal(90, Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:bob", 0));
             Assert.Matches("<td class=\"List\">1:[0-2][0-9]</td>", Get("/QueueMembers.html"));
+            Post("/QueueMembers.html?Action=SetPostProcessingTime&UserName=bob&PostProcessingTime=4500");
+            Assert.Matches("<td class=\"List\">7[45]:[0-5][0-9]</td>", Get("/QueueMembers.html"));
             Post("/QueueMembers.html?Action=ClearPostProcessingTime&UserName=bob");
             Assert.Equal(0, Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:bob", -1));
         }
@@ -236,9 +253,10 @@ namespace PriviTro.Tests
         public void PropertyTagsShowTheGlobalQueueCallAndPersistentProperties()
         {
             License.Mode = License.LicenseType.Professional;
-            string queue = NewQueue("Sales", "1");
+            string queue = NewQueue("Sales", "1", "2");
             Queues.SetCallProperty(queue, "1", "CallerNumber", "0301234");
             Queues.SetCallProperty(queue, "1", "Tag", "VIP");
+            Queues.SetCallProperty(queue, "2", "CallerName", "Smith & Co <Sales>");
             Global.SetGlobalProperty("Notice", "Lunch at noon");
 
             string page = Get("/");
@@ -249,6 +267,10 @@ namespace PriviTro.Tests
             page = Get("/QueueCallDetails.html?QueueID=" + queue + "&CallID=1");
             Assert.Contains("<td>Caller 1 0301234</td>", page);
             Assert.Contains("<td>VIP</td>", page);
+            // Names and request values are shown as text.
+            Assert.Contains("<td>Smith &amp; Co &lt;Sales&gt; </td>", Get("/QueueCallDetails.html?QueueID=" + queue + "&CallID=2"));
+            Assert.Contains(">Smith &amp; Co &lt;Sales&gt;</td>", Table(Get("/QueueCalls.html?QueueID=" + queue), "QueueCallsList"));
+            Assert.Contains("<p>Tom&#39;s</p>", Get(Page("<p><%QueueName%></p>") + "?QueueName=Tom's"));
         }
 
         [Fact]
@@ -279,11 +301,36 @@ namespace PriviTro.Tests
                 Assert.Contains(">Queue</td>", report);
                 Assert.Contains(">Sales</td>", report);
                 Assert.Contains(">12</td>", report);
+                // A description with a folder names the report of the reports folder.
+                string page = Page("<%Report:QueueReport%>");
+                Assert.Contains(">Sales</td>", Table(Get(page + "?ReportDescription=Archive/QueueReport"), "QueueReport"));
+                Assert.Contains(@"Reports\Tom&#39;s.csv' cannot be found.", Get(page + "?ReportDescription=Tom's"));
             }
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\valdaNo\Reporting Services", false);
                 Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void CellTitlesStayOnTheirCells()
+        {
+            using (HtmlBuilder table = new HtmlBuilder())
+            {
+                table.SetTableName("Titles");
+                table.AddTableHeader("A");
+                table.AddTableHeader("B");
+                table.AddTableHeader("C");
+                table.RenderTableHeader();
+                table.AddTableText("A", "ColorSetDefault", string.Empty, "x", string.Empty, "First");
+                table.AddTableText("B", string.Empty, string.Empty, "y", string.Empty, "Second");
+                table.AddTableText("C", string.Empty, "z");
+                table.RenderTableBodyLine();
+                table.Render();
+
+                Assert.Contains("<td class=\"List\" title=\"Second\">y</td>", table.Html);
+                Assert.Contains("<td class=\"List\">z</td>", table.Html);
             }
         }
 
