@@ -128,7 +128,7 @@ namespace PriviTro
                     CDRType = SoftwareKey.GetValue("CDRType", "Text").ToString();
                     CDRFileIndex = Int32.Parse(SoftwareKey.GetValue("CDRFileIndex", 0).ToString());
                     CDRFileMaxSize = Int32.Parse(SoftwareKey.GetValue("CDRFileMaxSize", 5242880).ToString());
-                    CDRFileSchema = SoftwareKey.GetValue("CDRFileSchema", Globals.AssemblyVersion.ToString()).ToString();
+                    CDRFileSchema = SoftwareKey.GetValue("CDRFileSchema", Globals.FileVersion).ToString();
                     
                     #region Table Schema
 
@@ -163,6 +163,7 @@ namespace PriviTro
                         SoftwareKey.SetValue("CDRFileSchema", Globals.FileVersion);
                     }
                     SoftwareKey.SetValue("CDRFileMaxSize", CDRFileMaxSize, RegistryValueKind.DWord);
+                    SoftwareKey.Close();
                 }
 
                 Tracing.Controller.LogString(Level.Message, "QueueController::CDR:Init:ODBC data source", CDRConnectionString);
@@ -173,6 +174,10 @@ namespace PriviTro
                 if (CDRConnection.State != ConnectionState.Closed)
                 {
                     CDRConnection.Close();
+                }
+                if (CDRCommand != null)
+                {
+                    CDRCommand.Dispose();
                 }
 
                 CDRConnection.ConnectionString = CDRConnectionString;
@@ -609,6 +614,10 @@ namespace PriviTro
                         // in-memory index moves on, so the next file name uses index + 1 while the
                         // registry keeps the old value until the next Init writes it back.
                         SoftwareKey.SetValue("CDRFileIndex", CDRFileIndex++);
+                        SoftwareKey.Close();
+                        // The next file gets its header and Schema.ini section now, before the
+                        // write that follows this check.
+                        CheckCDRFile();
                     }
                 }
             }

@@ -62,9 +62,9 @@ namespace PriviTro
                     LoggingFileIndex = Int32.Parse(registryTemp.GetValue("LogonGroupsFileIndex", 0).ToString());
                     // The default limit is 5242880 bytes, which is 5 MiB per text file.
                     LoggingFileMaxSize = Int32.Parse(registryTemp.GetValue("LogonGroupsFileMaxSize", 5242880).ToString());
-                    // With no stored schema the assembly version is the default, so a first run
-                    // with a different file version also advances the index.
-                    LoggingFileSchema = registryTemp.GetValue("LogonGroupsFileSchema", Globals.AssemblyVersion.ToString()).ToString();
+                    // With no stored schema the current file version is the default, so a first
+                    // run keeps the index.
+                    LoggingFileSchema = registryTemp.GetValue("LogonGroupsFileSchema", Globals.FileVersion).ToString();
                     
                     // Up file index counter -> Create new file (Only if I reset the file format/a file already exists)
                     if ((LoggingType.Equals("Text", StringComparison.OrdinalIgnoreCase)) && (LoggingFileSchema != Globals.FileVersion))
@@ -87,6 +87,7 @@ namespace PriviTro
                         registryTemp.SetValue("LogonGroupsFileSchema", Globals.FileVersion);
                     }
                     registryTemp.SetValue("LogonGroupsFileMaxSize", LoggingFileMaxSize);
+                    registryTemp.Close();
                 }
 
                 // Trace ODBC connection string
@@ -97,6 +98,12 @@ namespace PriviTro
                 if (LoggingConnection.State != ConnectionState.Closed)
                 {
                     LoggingConnection.Close();
+                }
+
+                // Dispose the previous command (if there is one)
+                if (LoggingCommand != null)
+                {
+                    LoggingCommand.Dispose();
                 }
 
                 // Update Connectionstring
@@ -337,15 +344,15 @@ namespace PriviTro
                 // Write to the CSV File or the database
                 if (!String.IsNullOrEmpty(SQLString))
                 {
-                    LoggingCommand.CommandType = CommandType.Text;
-                    LoggingCommand.CommandText = SQLString;
-
-                    Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
-                    // The shared static command and connection are locked around execution so
-                    // concurrent callers don't run commands against the same connection at the
-                    // same time.
+                    // The shared static command and connection are locked around setting the
+                    // command text and execution so concurrent callers don't replace each other's
+                    // statement or run commands against the same connection at the same time.
                     lock (LoggingConnection)
                     {
+                        LoggingCommand.CommandType = CommandType.Text;
+                        LoggingCommand.CommandText = SQLString;
+
+                        Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
                         // Execute the SQL String
                         i = LoggingCommand.ExecuteNonQuery();
                     }
@@ -359,12 +366,12 @@ namespace PriviTro
                 // extended.
                 if (!String.IsNullOrEmpty(SQLString1) && i == 0)
                 {
-                    LoggingCommand.CommandType = CommandType.Text;
-                    LoggingCommand.CommandText = SQLString1;
-
-                    Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
                     lock (LoggingConnection)
                     {
+                        LoggingCommand.CommandType = CommandType.Text;
+                        LoggingCommand.CommandText = SQLString1;
+
+                        Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
                         // Execute the SQL String
                         i = LoggingCommand.ExecuteNonQuery();
                     }
@@ -466,6 +473,10 @@ namespace PriviTro
                     {
                         // Write registry entries
                         registryTemp.SetValue("LogonGroupsFileIndex", ++LoggingFileIndex);
+                        registryTemp.Close();
+
+                        // Create the next file with its schema section before the insert that follows
+                        CheckLoggingFile();
                     }
                 }
             }

@@ -83,7 +83,7 @@ namespace PriviTro
                     LoggingType = lKey.GetValue("LogonStateType", "Text").ToString();
                     LoggingFileIndex = int.Parse(lKey.GetValue("LogonStateFileIndex", 0).ToString());
                     LoggingFileMaxSize = int.Parse(lKey.GetValue("LogonStateFileMaxSize", 5242880).ToString());
-                    LoggingFileSchema = lKey.GetValue("LogonStateFileSchema", Globals.AssemblyVersion.ToString()).ToString();
+                    LoggingFileSchema = lKey.GetValue("LogonStateFileSchema", Globals.FileVersion).ToString();
 
                     // if the file schema is different than when first created, and type is text, we increase fileindex
                     if (LoggingType.Equals("Text", StringComparison.OrdinalIgnoreCase) && (LoggingFileSchema != Globals.FileVersion))
@@ -113,6 +113,7 @@ namespace PriviTro
                     }
 
                     lKey.SetValue("LogonStateFileMaxSize", LoggingFileMaxSize);
+                    lKey.Close();
                 }
         
                 Tracing.Controller.LogString(Level.Message, "QueueController::LogonState:Init:ODBC data source", LoggingConnectionString);
@@ -124,6 +125,11 @@ namespace PriviTro
                 if (LoggingConnection.State != ConnectionState.Closed)
                 {
                     LoggingConnection.Close();
+                }
+
+                if (LoggingCommand != null)
+                {
+                    LoggingCommand.Dispose();
                 }
 
                 LoggingConnection.ConnectionString = LoggingConnectionString;
@@ -314,23 +320,23 @@ namespace PriviTro
 
                 if (!string.IsNullOrEmpty(lSql))
                 {
-                    LoggingCommand.CommandType = CommandType.Text;
-                    LoggingCommand.CommandText = lSql;
-                    LoggingCommand.Parameters.Clear();
-                    foreach (object lValue in lParameters)
-                    {
-                        // ODBC uses positional "?" markers, so the order of lParameters must match
-                        // the order of the markers in lSql. Null values are sent as empty strings.
-                        LoggingCommand.Parameters.AddWithValue("?", lValue ?? string.Empty);
-                    }
-
-                    Tracing.Controller.LogSql(Level.Message, "QueueController::LogonState:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
-
                     int lRows;
-                    // The lock is taken only around execution. Command text and parameters are set
-                    // before it on the shared command.
+                    // The lock covers setting command text and parameters on the shared command as
+                    // well as execution, so concurrent callers can't overwrite them in between.
                     lock (LoggingConnection)
                     {
+                        LoggingCommand.CommandType = CommandType.Text;
+                        LoggingCommand.CommandText = lSql;
+                        LoggingCommand.Parameters.Clear();
+                        foreach (object lValue in lParameters)
+                        {
+                            // ODBC uses positional "?" markers, so the order of lParameters must match
+                            // the order of the markers in lSql. Null values are sent as empty strings.
+                            LoggingCommand.Parameters.AddWithValue("?", lValue ?? string.Empty);
+                        }
+
+                        Tracing.Controller.LogSql(Level.Message, "QueueController::LogonState:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
+
                         lRows = LoggingCommand.ExecuteNonQuery();
                     }
 
@@ -409,9 +415,8 @@ namespace PriviTro
                     else if (lFileInfo.Length >= LoggingFileMaxSize)
                     {
                         Tracing.Controller.LogString(Level.Message, "QueueController::LogonState:CheckLoggingFile:File exists but max file size reached", lPathToLoggingFile);
-                        // Only the index and the registry change here. The file for the new index
-                        // is created and given its header on the next check, which happens before
-                        // the following write.
+                        // The index and the registry change below, and the file for the new index
+                        // is then created and given its header before the write that follows.
                         lIncreaseFileIndex = true;
                     }
                 }
@@ -453,6 +458,8 @@ namespace PriviTro
                         // The index is saved at once so that a restart keeps writing to the new
                         // file instead of the full one.
                         lKey.SetValue("LogonStateFileIndex", ++LoggingFileIndex);
+                        lKey.Close();
+                        CheckLoggingFile();
                     }
                 }
             }

@@ -53,6 +53,7 @@ namespace PriviTro
                     // through ToString on the next read.
                     key.SetValue("PersistentConnectionTimeout", PersistentDataConnectionTimeout, RegistryValueKind.DWord);
                     key.SetValue("PersistentConnectionDisabled", PersistentDataConnectionDisabled.ToString(), RegistryValueKind.String);
+                    key.Close();
                 }
 
                 Tracing.Controller.LogString(Level.Message, "QueueController::PersistentData:Init:ODBC data source", PersistentDataConnectionString);
@@ -63,6 +64,7 @@ namespace PriviTro
                 {
                     PersistentDataConnection.Close();
                 }
+                if (PersistentDataCommand != null) PersistentDataCommand.Dispose();
 
                 PersistentDataConnection.ConnectionString = PersistentDataConnectionString;
                 PersistentDataConnection.ConnectionTimeout = PersistentDataConnectionTimeout;
@@ -183,15 +185,14 @@ namespace PriviTro
                     // Delete outdated items
                     if (!String.IsNullOrEmpty(DeleteCommandText))
                     {
-                        PersistentDataCommand.CommandType = System.Data.CommandType.Text;
-                        PersistentDataCommand.CommandText = DeleteCommandText;
-                        SetCommandParameters(new List<string>());
-                        Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:GetPersistentProperty:SQL delete string", PersistentDataCommand.CommandText);
                         // The lock serialises use of the shared command and connection across
-                        // threads. Parameters and CommandText set outside the lock can still be
-                        // overwritten by another thread.
+                        // threads, from setting CommandText and parameters to the execution.
                         lock (PersistentDataConnection)
                         {
+                            PersistentDataCommand.CommandType = System.Data.CommandType.Text;
+                            PersistentDataCommand.CommandText = DeleteCommandText;
+                            SetCommandParameters(new List<string>());
+                            Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:GetPersistentProperty:SQL delete string", PersistentDataCommand.CommandText);
                             RowsAffected = PersistentDataCommand.ExecuteNonQuery();
                         }
                         Tracing.Controller.LogInt(Level.Message, "QueueController::PersistentData:GetPersistentProperty:SQL delete rows affected", RowsAffected);
@@ -200,27 +201,26 @@ namespace PriviTro
                     // Read the stored value
                     if (!String.IsNullOrEmpty(SelectCommandText))
                     {
-                        PersistentDataCommand.CommandType = System.Data.CommandType.Text;
-                        PersistentDataCommand.CommandText = SelectCommandText;
-                        SetCommandParameters(SelectParameters);
-                        Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:GetPersistentProperty:SQL query string", PersistentDataCommand.CommandText);
                         OdbcDataReader reader;
                         lock (PersistentDataConnection)
                         {
+                            PersistentDataCommand.CommandType = System.Data.CommandType.Text;
+                            PersistentDataCommand.CommandText = SelectCommandText;
+                            SetCommandParameters(SelectParameters);
+                            Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:GetPersistentProperty:SQL query string", PersistentDataCommand.CommandText);
                             reader = PersistentDataCommand.ExecuteReader();
                             while (reader.Read())
                             {
                                 // Column index 3 is DataValue, going by the column order in CREATE
-                                // TABLE, because the query selects "*". GetString throws when
-                                // DataValue is NULL, and that exception is logged by the general
-                                // catch.
-                                PersistentDataValue = reader.GetString(3);
+                                // TABLE, because the query selects "*". A NULL DataValue, as stored
+                                // for an empty value, reads as empty.
+                                PersistentDataValue = reader.IsDBNull(3) ? String.Empty : reader.GetString(3);
                                 break;
                             }
-                        }
 
-                        reader.Close();
-                        reader.Dispose();
+                            reader.Close();
+                            reader.Dispose();
+                        }
 
                         Tracing.Controller.LogString(Level.Message, "QueueController::PersistentData:GetPersistentProperty:DataValue", PersistentDataValue);
                     }
@@ -328,12 +328,12 @@ namespace PriviTro
                     // Delete outdated items
                     if (!String.IsNullOrEmpty(DeleteCommandText))
                     {
-                        PersistentDataCommand.CommandType = System.Data.CommandType.Text;
-                        PersistentDataCommand.CommandText = DeleteCommandText;
-                        SetCommandParameters(new List<string>());
-                        Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL delete string", PersistentDataCommand.CommandText);
                         lock (PersistentDataConnection)
                         {
+                            PersistentDataCommand.CommandType = System.Data.CommandType.Text;
+                            PersistentDataCommand.CommandText = DeleteCommandText;
+                            SetCommandParameters(new List<string>());
+                            Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL delete string", PersistentDataCommand.CommandText);
                             RowsAffected = PersistentDataCommand.ExecuteNonQuery();
                         }
                         Tracing.Controller.LogInt(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL delete rows affected", RowsAffected);
@@ -342,12 +342,12 @@ namespace PriviTro
                     // Update existing values
                     if (!String.IsNullOrEmpty(UpdateCommandText))
                     {
-                        PersistentDataCommand.CommandType = System.Data.CommandType.Text;
-                        PersistentDataCommand.CommandText = UpdateCommandText;
-                        SetCommandParameters(UpdateParameters);
-                        Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL update string", PersistentDataCommand.CommandText);
                         lock (PersistentDataConnection)
                         {
+                            PersistentDataCommand.CommandType = System.Data.CommandType.Text;
+                            PersistentDataCommand.CommandText = UpdateCommandText;
+                            SetCommandParameters(UpdateParameters);
+                            Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL update string", PersistentDataCommand.CommandText);
                             RowsAffected = PersistentDataCommand.ExecuteNonQuery();
                         }
                         Tracing.Controller.LogInt(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL update rows affected", RowsAffected);
@@ -356,12 +356,12 @@ namespace PriviTro
                     // Insert new values
                     if (!String.IsNullOrEmpty(InsertCommandText) && RowsAffected == 0)
                     {
-                        PersistentDataCommand.CommandType = System.Data.CommandType.Text;
-                        PersistentDataCommand.CommandText = InsertCommandText;
-                        SetCommandParameters(ValueParameters);
-                        Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL insert string", PersistentDataCommand.CommandText);
                         lock (PersistentDataConnection)
                         {
+                            PersistentDataCommand.CommandType = System.Data.CommandType.Text;
+                            PersistentDataCommand.CommandText = InsertCommandText;
+                            SetCommandParameters(ValueParameters);
+                            Tracing.Controller.LogSql(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL insert string", PersistentDataCommand.CommandText);
                             RowsAffected = PersistentDataCommand.ExecuteNonQuery();
                         }
                         Tracing.Controller.LogInt(Level.Message, "QueueController::PersistentData:SetPersistentProperty:SQL insert rows affected", RowsAffected);

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Data.Odbc;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using IpPbxSrv;
 using Microsoft.Win32;
 using PbxStandIn;
@@ -21,7 +23,8 @@ namespace PriviTro.Tests
         /// <summary>The database, user and schema (src/Sql/MariaDB.sql) that .ci/run sets up.</summary>
         private const string MariaDB = "Driver={MariaDB Unicode};Server=localhost;Database=privitro;User=privitro;Password=privitro;Option=67108864;InitStmt=SET sql_mode='MSSQL'";
         private const string KeyPath = @"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare";
-        private static readonly string[] Names = { "CDRType", "CDRConnectionString", "LogonStateType", "LogonStateConnectionString", "LogonGroupsType", "LogonGroupsConnectionString", "PersistentConnectionString" };
+        private static readonly string[] Names = { "CDRType", "CDRConnectionString", "LogonStateType", "LogonStateConnectionString", "LogonGroupsType", "LogonGroupsConnectionString", "PersistentConnectionString",
+            "CDRFileIndex", "CDRFileMaxSize", "LogonStateFileIndex", "LogonStateFileMaxSize", "LogonGroupsFileIndex", "LogonGroupsFileMaxSize" };
         private readonly Dictionary<string, object> Saved = new Dictionary<string, object>();
 
         public OdbcRecordTests()
@@ -218,6 +221,54 @@ namespace PriviTro.Tests
             Assert.Equal((int)RESULT.OK, controller.ClearPostProcessingTime("eric", 1));
             rows = Query("SELECT LogOnDate, LogOffDate FROM QueueLogonGroups WHERE UserName = ? AND PostProcessing = 1", "eric");
             Assert.InRange(((DateTime)rows[0][1] - (DateTime)rows[0][0]).TotalSeconds, 0, 2);
+        }
+
+        [Fact]
+        public void FullTextFileRollsOverToANewFileWithItsHeader()
+        {
+            License.Mode = License.LicenseType.Professional;
+            string call = new Random().Next(100000, 999999).ToString();
+            // The text type's registry prefix, folder and file name, its first header column, and
+            // a write. With the default connection string (no Text driver here) Init fails and the
+            // insert fails, but the file check before the insert runs.
+            var logs = new[] {
+                Tuple.Create("LogonState", "Logon system", "QueueLogonState", "\"Date\"", (Action)(() => { LoggingSystem.Init(); LoggingSystem.WriteLoggingEntry("Roll", "dora", "logged off", "logged on"); })),
+                Tuple.Create("LogonGroups", "Logon groups", "QueueLogonGroups", "\"Date\"", (Action)(() => { LoggingGroups.Init(); LoggingGroups.WriteLoggingEntry("Roll", "dora", "logged on", 0, call); })),
+                Tuple.Create("CDR", "CDR", "CDR", "\"CDRCallId\"", (Action)(() => { CDR.Init(); CDR.SetCDRProperty(call, "CDRCustom0", "roll"); })) };
+            foreach (var log in logs)
+            {
+                string folder = Path.Combine(Application.StartupPath, "Reports", log.Item2), schema = Path.Combine(folder, "Schema.ini");
+                bool made = !Directory.Exists(folder);
+                string savedSchema = File.Exists(schema) ? File.ReadAllText(schema) : null;
+                Directory.CreateDirectory(folder);
+                try
+                {
+                    using (RegistryKey key = Registry.LocalMachine.CreateSubKey(KeyPath))
+                    {
+                        key.SetValue(log.Item1 + "Type", "Text");
+                        key.DeleteValue(log.Item1 + "ConnectionString", false);
+                        key.SetValue(log.Item1 + "FileIndex", 9000);
+                        key.SetValue(log.Item1 + "FileMaxSize", 1);
+                    }
+                    File.WriteAllText(Path.Combine(folder, log.Item3 + "9000.txt"), "full" + Environment.NewLine);
+                    log.Item5();
+                    string next = Path.Combine(folder, log.Item3 + "9001.txt");
+                    Assert.True(File.Exists(next), next);
+                    Assert.StartsWith(log.Item4, File.ReadAllText(next));
+                    Assert.Contains("[" + log.Item3 + "9001.txt]", File.ReadAllText(schema));
+                }
+                finally
+                {
+                    foreach (string file in Directory.GetFiles(folder, log.Item3 + "900?.txt"))
+                        File.Delete(file);
+                    if (made)
+                        Directory.Delete(folder, true);
+                    else if (savedSchema == null)
+                        File.Delete(schema);
+                    else
+                        File.WriteAllText(schema, savedSchema);
+                }
+            }
         }
 
         [Fact]
