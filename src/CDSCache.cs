@@ -1199,10 +1199,18 @@ namespace PriviTro
                             else if (E.ChangeType == WatcherChangeTypes.Deleted)
                             {
                                 // Delete file
-                                DeleteLocalFile(E.FullPath);
+                                if (DeleteLocalFile(E.FullPath) != RESULT.NotSuccessful)
 
-                                // Remove deleted event from queue
-                                UploadChangedFilesQueue.Dequeue();
+                                    // Remove deleted event from queue
+                                    UploadChangedFilesQueue.Dequeue();
+                                else
+                                {
+                                    // Sleep
+                                    Thread.Sleep(1000);
+
+                                    // Wake up thread
+                                    UploadFilesThreadEvent.Set();
+                                }
                             }
 
                             // More files to be processed?
@@ -1224,7 +1232,7 @@ namespace PriviTro
                                 DeleteLocalFile(E.OldFullPath);
 
                                 //  Upload the new one...
-                                if (UploadLocalFile(E.FullPath) != RESULT.NotOK)
+                                if (UploadLocalFile(E.FullPath) != RESULT.NotSuccessful)
 
                                     // Remove upload event from queue
                                     UploadRenamedFilesQueue.Dequeue();
@@ -1529,11 +1537,12 @@ namespace PriviTro
                     try
                     {
                         // Compute hash value
-                        FileStream File = System.IO.File.OpenRead(LocalFile);
-                        System.Security.Cryptography.MD5 MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                        Byte[] Hash = MD5.ComputeHash(File);
-                        FileDescription = "MD5:" + BitConverter.ToString(Hash);
-                        File.Close();
+                        using (FileStream File = System.IO.File.OpenRead(LocalFile))
+                        using (System.Security.Cryptography.MD5 MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
+                        {
+                            Byte[] Hash = MD5.ComputeHash(File);
+                            FileDescription = "MD5:" + BitConverter.ToString(Hash);
+                        }
                     }
                     catch (IOException)
                     {
@@ -1678,7 +1687,7 @@ namespace PriviTro
                 {
                     // Lookup uses All scope for every category. For user-scoped categories the
                     // QueueController user id narrows it, and that needs QueueControllerUser to be
-                    // set; otherwise the call throws and NotOK is returned.
+                    // set; otherwise the call throws and NotSuccessful is returned.
                     FileListPrimaryCollection FileFound = FilesFacade.GetFileList(FileName, FileScope.All, new String[] { FileCategory }, ContainsAll ? 0 : QueueControllerUser.UserID, false);
                     if (FileFound.Count != 0)
                     {
@@ -1700,8 +1709,11 @@ namespace PriviTro
                     return RESULT.NotFound;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                // Trace message
+                Tracing.Controller.LogException("QueueController::CDSCache:Replication", e);
+                return RESULT.NotSuccessful;
             }
 
             // Error
@@ -1926,11 +1938,12 @@ namespace PriviTro
                     // Compute MD5 hash value from file
                     try
                     {
-                        FileStream File = System.IO.File.OpenRead(LocalFile);
-                        System.Security.Cryptography.MD5 MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
-                        Byte[] Hash = MD5.ComputeHash(File);
-                        FileDescription = "MD5:" + BitConverter.ToString(Hash);
-                        File.Close();
+                        using (FileStream File = System.IO.File.OpenRead(LocalFile))
+                        using (System.Security.Cryptography.MD5 MD5 = new System.Security.Cryptography.MD5CryptoServiceProvider())
+                        {
+                            Byte[] Hash = MD5.ComputeHash(File);
+                            FileDescription = "MD5:" + BitConverter.ToString(Hash);
+                        }
                     }
                     catch (Exception)
                     {
@@ -2036,7 +2049,7 @@ namespace PriviTro
             if (Path.GetExtension(e.FullPath) != String.Empty)
             {
                 // Add rename event to queue
-                lock (UploadRenamedFilesQueue) { UploadRenamedFilesQueue.Enqueue(e); }
+                lock (UploadChangedFilesQueue) { UploadRenamedFilesQueue.Enqueue(e); }
 
                 // Debug log
                 Tracing.Controller.LogCollection(Level.Verbose, "QueueController::CDSCache:FileRenamed:Execution queue", UploadRenamedFilesQueue);
@@ -3040,7 +3053,7 @@ namespace PriviTro
                             SortedGroupPosition = Member.Position;
                     }
                     // Increment logged on position if there was at least on logged on member in sorted group
-                    if (SortedGroupPosition != 0)
+                    if (SortedGroup.MembershipEntryCollection.Count != 0)
                         SortedGroupPosition++;
 
                     // Logged on group not synchronized

@@ -72,8 +72,10 @@ namespace PriviTro {
 
 				// The presence of this key alone turns on directory lookups. Its values are read
 				// later in ResolveNumbers.
-				if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare") != null) {
-					ADDomainConfigured = true;
+				using (RegistryKey DirectoryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare")) {
+					if (DirectoryKey != null) {
+						ADDomainConfigured = true;
+					}
 				}
 
 				Tracing.Controller.LogMessage("QueueController::CachedCalls:UpdateActiveCalls:Get active calls from VelvodexWare");
@@ -113,9 +115,7 @@ namespace PriviTro {
 							}
 						}
 						if (!ResolveNumbersEnabled && !String.IsNullOrEmpty(Call.DestinationNumber) && !ResolvedNumbers.ContainsKey(Call.DestinationNumber) && !CDSCache.ContainsUserName(Call.DestinationNumber) && !CDSCache.ContainsGroupName(Call.DestinationNumber) && !CDSCache.ContainsInternalUserNumber(Call.DestinationNumber) && !CDSCache.ContainsInternalGroupNumber(Call.DestinationNumber)) {
-							// When the destination name marks call routing, that marker is kept in
-							// front of the resolved name.
-							string ResolvedNumber = (Call.DestinationName.IndexOf("(call routing)", StringComparison.OrdinalIgnoreCase) != -1 ? "(call routing) " + ResolveNumbers(Call.DestinationNumber) : ResolveNumbers(Call.DestinationNumber));
+							string ResolvedNumber = ResolveNumbers(Call.DestinationNumber);
 							if (ResolvedNumber != null) {
 								ResolvedNumbers[Call.DestinationNumber] = ResolvedNumber;
 							}
@@ -170,7 +170,7 @@ namespace PriviTro {
 						ActiveInternalCalls.Add(Call);
 					}
 					// false marks the call as still active. Ended calls are finalised with true
-					// after the lock is released.
+					// further below.
 					CDR.SetCDRProperty(Call, false);
 				}
 				// A call from the previous pass that is absent from this snapshot is moved to
@@ -206,6 +206,7 @@ namespace PriviTro {
 				LockCalls.ExitWriteLock();
 			}
 			try {
+				LockCalls.EnterWriteLock();
 				// Each ended call is finalised once and then removed from AllCalls, so it is not
 				// reported as ended again on the next pass.
 				foreach (KeyValuePair<uint, ActiveCallEntry> EndedCall in EndedCalls) {
@@ -219,6 +220,9 @@ namespace PriviTro {
 			}
 			catch (Exception PropertyException) {
 				Tracing.Controller.LogException("QueueController::CachedCalls:UpdateActiveCalls", PropertyException);
+			}
+			finally {
+				LockCalls.ExitWriteLock();
 			}
 			Tracing.Controller.LeaveThread(Level.Message, "QueueController::CachedCalls:UpdateActiveCalls");
 		}
@@ -312,6 +316,7 @@ namespace PriviTro {
 			Tracing.Controller.EnterThread(Level.Message, "QueueController::CachedCalls:ResolveNumbers");
 
 			String Name = String.Empty;
+			LdapConnection LDAPConnection = null;
 			try {
 				String LDAPServer = "";
 				int LDAPPort = 389;
@@ -323,17 +328,18 @@ namespace PriviTro {
 				int TimeOut = 2;
 				int SearchLimit = 5;
 
-				RegistryKey RegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare");
-				if (RegistryKey != null) {
-					LDAPServer = RegistryKey.GetValue("LDAPServer", "localhost").ToString();
-					// A non-numeric registry value throws here. The general catch below then
-					// leaves Name empty rather than null.
-					LDAPPort = int.Parse(RegistryKey.GetValue("LDAPPort", "389").ToString());
-					SearchBaseStage1 = RegistryKey.GetValue("SearchBaseStage1","valdanoserver").ToString();
-					SearchBaseStage2 = RegistryKey.GetValue("SearchBaseStage2","valdanophonebook").ToString();
-					DisplayString = RegistryKey.GetValue("LDAPDisplayString", @"""%sn!', '%%givenname!%%' ('company')'%%' 'streetaddress' '%%postalcode' '%%l%"";""%displayname%%' ('company')'%%' 'streetaddress' '%%postalcode' '%%l%""").ToString();
-					TimeOut = int.Parse(RegistryKey.GetValue("LDAPTimeout",1).ToString());
-					SearchLimit = int.Parse(RegistryKey.GetValue("LDAPSearchLimit",5).ToString());
+				using (RegistryKey RegistryKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare")) {
+					if (RegistryKey != null) {
+						LDAPServer = RegistryKey.GetValue("LDAPServer", "localhost").ToString();
+						// A non-numeric registry value throws here. The general catch below then
+						// leaves Name empty rather than null.
+						LDAPPort = int.Parse(RegistryKey.GetValue("LDAPPort", "389").ToString());
+						SearchBaseStage1 = RegistryKey.GetValue("SearchBaseStage1","valdanoserver").ToString();
+						SearchBaseStage2 = RegistryKey.GetValue("SearchBaseStage2","valdanophonebook").ToString();
+						DisplayString = RegistryKey.GetValue("LDAPDisplayString", @"""%sn!', '%%givenname!%%' ('company')'%%' 'streetaddress' '%%postalcode' '%%l%"";""%displayname%%' ('company')'%%' 'streetaddress' '%%postalcode' '%%l%""").ToString();
+						TimeOut = int.Parse(RegistryKey.GetValue("LDAPTimeout",1).ToString());
+						SearchLimit = int.Parse(RegistryKey.GetValue("LDAPSearchLimit",5).ToString());
+					}
 				}
 
 				Tracing.Controller.LogString(Level.Message, "QueueController::CachedCalls:ResolveNumbers:LDAP server", LDAPServer);
@@ -345,7 +351,7 @@ namespace PriviTro {
 
 				Tracing.Controller.LogMessage("QueueController::CachedCalls:ResolveNumbers:Connecting to LDAP server");
 				LdapDirectoryIdentifier LDAPConnectionIdentifier = new LdapDirectoryIdentifier(LDAPServer, LDAPPort);
-				LdapConnection LDAPConnection = new LdapConnection(LDAPConnectionIdentifier);
+				LDAPConnection = new LdapConnection(LDAPConnectionIdentifier);
 				LDAPConnection.AuthType = AuthType.Anonymous;
 				LDAPConnection.SessionOptions.ProtocolVersion = 3;
 				// One timeout covers both the bind and the search.
@@ -428,9 +434,6 @@ namespace PriviTro {
 				}
 
 				SearchRequest = null;
-				// The connection is disposed only on the success path. An exception skips this
-				// line.
-				LDAPConnection.Dispose();
 				LDAPConnectionIdentifier = null;
 			}
 			catch (LdapException LDAPException) {
@@ -439,6 +442,11 @@ namespace PriviTro {
 			}
 			catch (Exception CatchedException) {
 				Tracing.Controller.LogException("QueueController::CachedCalls:ResolveNumbers", CatchedException);
+			}
+			finally {
+				if (LDAPConnection != null) {
+					LDAPConnection.Dispose();
+				}
 			}
 
 			Tracing.Controller.LeaveThread(Level.Message, "QueueController::CachedCalls:ResolveNumbers");

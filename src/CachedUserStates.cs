@@ -15,8 +15,8 @@ namespace PriviTro
         #region Member variables
         /// <summary>
         /// When set, the next UpdateUserStates call bypasses the group cache, and the per-user
-        /// cache where this flag is checked. UpdateUserStates clears it on every return, including
-        /// a failed one.
+        /// cache where this flag is checked. An UpdateUserStates call that found it set clears it
+        /// on return, including a failed one.
         /// </summary>
         public static bool ForceUpdate;
         /// <summary>
@@ -52,6 +52,7 @@ namespace PriviTro
             Tracing.Controller.EnterThread(Level.Message, "QueueController::CachedUserStates:UpdateUserStates");
 
             bool Result = true;
+            bool Forced = ForceUpdate;
             // For a filter type not handled below, the key stays the name exactly as passed in,
             // before the 'EveryOne' mapping.
             string GroupNameLock = GroupName;
@@ -109,19 +110,21 @@ namespace PriviTro
 
                     // The lock makes the check-and-create atomic, so two threads cannot install
                     // different locks for the same key.
+                    ReaderWriterLockSlim LockGroup;
                     lock (LockProcessing)
                     {
                         if (!LockProcessing.ContainsKey(GroupNameLock))
                         {
                             LockProcessing[GroupNameLock] = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
                         }
+                        LockGroup = LockProcessing[GroupNameLock];
                     }
 
                     #endregion
 
                     // lock whole method if more than one thread tries to get state for same group at the same time
                     // increases performance if more than one VelvodexWare/NetPhone event is fired
-                    LockProcessing[GroupNameLock].EnterWriteLock();
+                    LockGroup.EnterWriteLock();
                     try
                     {
                         // Re-read after getting the write lock, because another thread may have
@@ -146,7 +149,7 @@ namespace PriviTro
                     }
                     finally
                     {
-                        LockProcessing[GroupNameLock].ExitWriteLock();
+                        LockGroup.ExitWriteLock();
                     }
                 }
             }
@@ -161,8 +164,11 @@ namespace PriviTro
                 Tracing.Controller.LeaveThread(Level.Message, "QueueController::CachedUserStates:UpdateUserStates");
             }
 
-            // Runs after the try block, so a failed call also clears the flag.
-            ForceUpdate = false;
+            // Runs after the try block, so a failed call also clears the flag it found set.
+            if (Forced)
+            {
+                ForceUpdate = false;
+            }
             return Result;
         }
 

@@ -23,6 +23,9 @@ namespace PriviTro {
 			int FilterFunctionConstant = 0;
 			try {				
 				string GroupNameNumber2 = GroupNameNumber;
+				if (GroupNameNumber2.Equals("EveryOne", StringComparison.OrdinalIgnoreCase)) {
+					GroupNameNumber2 = CDSCache.EveryOneGroup;
+				}
 				// Checks run in this order. A value that matches several kinds is treated as the
 				// first kind it matches.
 				if (CDSCache.ContainsInternalUserNumber(GroupNameNumber2)) {
@@ -71,9 +74,6 @@ namespace PriviTro {
 				else
 				if (CDSCache.ContainsGroupName(GroupNameNumber2)) {
 					FilterFunctionConstant = 0;
-					if (GroupNameNumber.Equals("EveryOne", StringComparison.OrdinalIgnoreCase)) {
-						GroupNameNumber = CDSCache.EveryOneGroup;
-					}
 					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", GroupNameNumber2);
 					List<int> GroupMembersPlain = new List<int>();
 					List<int> GroupMembersSorted = new List<int>();

@@ -176,7 +176,10 @@ namespace PriviTro.Tests
         {
             LoadPbx("<Group Name='Members' Id='10'><Number>310</Number><Member User='alice' Position='1'/><Member User='bob' Position='2'/></Group>" +
                 "<Group Name='Members (logged off)' Id='11'><Member User='carol' Position='0'/></Group>" +
-                "<Group Name='Members (sorted)' Id='12'><Member User='bob' Position='0'/><Member User='carol' Position='1'/><Member User='alice' Position='2'/></Group>");
+                "<Group Name='Members (sorted)' Id='12'><Member User='bob' Position='0'/><Member User='carol' Position='1'/><Member User='alice' Position='2'/></Group>" +
+                "<Group Name='Members All' Id='20' IsEveryoneGroup='true'><Member User='alice' Position='1'/><Member User='bob' Position='2'/></Group>" +
+                "<Group Name='Members All (logged off)' Id='21'/>" +
+                "<Group Name='Members All (sorted)' Id='22'><Member User='alice' Position='0'/></Group>");
             QueueControllerClass controller = new QueueControllerClass();
 
             string members = null;
@@ -186,6 +189,11 @@ namespace PriviTro.Tests
             Assert.Equal("202;201", members);
             Assert.Equal(0, controller.GetGroupMembers("201", ref members));
             Assert.Equal("201", members);
+            // The everyone group in any letter case; its sorted group takes bob after alice.
+            Assert.True(Eventually(() => controller.GetGroupMembers("EVERYONE", ref members) == 0 && members == "alice;bob"));
+            GroupEnum groups = new LibManager().GetGroupEnum();
+            groups.ExecuteNameFilter("Members All (sorted)", null);
+            Assert.Equal(new[] { 0, 1 }, groups.PrimaryCollection.GetEntryFromLocalCollectionByName("Members All (sorted)").MembershipEntryCollection.Select(m => m.Position).OrderBy(p => p));
             int count = 0;
             Assert.Equal(0, controller.GetGroupMembersCount("Members", ref count));
             Assert.Equal(2, count);
@@ -312,6 +320,20 @@ namespace PriviTro.Tests
             CachedCalls.UpdateActiveCalls();
             Assert.False(CachedCalls.ContainsActiveCall(2));
             Assert.True(CachedCalls.ContainsActiveCall(1));
+
+            // With the directory configured, a number it does not resolve keeps its name.
+            Store.AddActiveCall(new ActiveCallEntry { CallID = 4, OriginationNumber = "201", DestinationNumber = "0307777", DestinationName = "(call routing) Hotline" });
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare").Close();
+            try
+            {
+                CachedCalls.UpdateActiveCalls();
+                Assert.True(CachedCalls.TryGetInternalCalls(out internals));
+                Assert.Equal("(call routing) Hotline", internals.Single(c => c.CallID == 4).DestinationName);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare");
+            }
         }
     }
 }
