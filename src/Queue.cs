@@ -182,7 +182,7 @@ namespace PriviTro
                             // call exists, it goes to the end.
                             foreach (var ExistingCall in ExistingCalls)
                             {
-                                if (Added == false && ((string)ExistingCall.Value.GetCallProperty("Priority", 0)) == "2")
+                                if (Added == false && ((string)ExistingCall.Value.GetCallProperty("Priority", string.Empty)) == "2")
                                 {
                                     CallsCollection.Add(CallID, Call);
                                     Added = true;
@@ -316,7 +316,7 @@ namespace PriviTro
             RESULT Result = RESULT.NotOK;
             try
             {
-                LockQueue.EnterReadLock();
+                LockQueue.EnterWriteLock();
                 foreach (KeyValuePair<string, Call> Call in CallsCollection)
                 {
                     if ((string)Call.Value.GetCallProperty("PickupDestination", string.Empty) == string.Empty)
@@ -333,7 +333,7 @@ namespace PriviTro
             }
             finally
             {
-                LockQueue.ExitReadLock();
+                LockQueue.ExitWriteLock();
                 Tracing.Controller.LogVerbose("QueueController::Queue:PickupQueueCall:Result=" + Result);
                 Tracing.Controller.LeaveThread(Level.Verbose, "QueueController::Queue:PickupQueueCall");
             }

@@ -58,7 +58,7 @@ namespace PriviTro
             Queues.SetCallProperty(QueueID, CallID, "ConnectedName", Parameters["ConnectedName"]);
             Queues.SetCallProperty(QueueID, CallID, "ConnectedNameSuffix", Language.StatusSuffixSelection);
             Queues.SetCallProperty(QueueID, CallID, "ConnectedNumber", Parameters["ConnectedNumber"]);
-            Queues.SetCallProperty(QueueID, CallID, "CDRConnectedName", "Selection  destination");
+            Queues.SetCallProperty(QueueID, CallID, "CDRConnectedName", "Selection destination");
             Queues.SetCallProperty(QueueID, CallID, "CDRConnectedNumber", Parameters["ConnectedNumber"]);
             Queues.SetCallProperty(QueueID, CallID, "CDRConnectDate", DateTime.Now);
             Queues.SetCallProperty(QueueID, CallID, "CDRState", "Destination script");
@@ -183,7 +183,7 @@ namespace PriviTro
           object DTMFInput = null;
           if (PbxCall.GetDtmfInput("Call Queue - Callback number.wav", 0,
             0, "0123456789#", 30, ref DTMFInput, 0, null) ==
-              PBXResult.PBXSuccess)
+              PBXResult.PBXSuccess && DTMFInput.ToString() != "#")
           {
             LogString(true, "Digit collected: " + DTMFInput);
             PbxCall.PlayMessage("Beep.wav", 0,
@@ -200,8 +200,8 @@ namespace PriviTro
               LogString(true, "Digit collected: " + DTMFInput);
               PbxCall.PlayMessage("Beep.wav", 0,
                 0);
-              // "#" ends entry and is never added to the number. Only the first digit, taken
-              // before this loop, is appended without this check.
+              // "#" ends entry and is never added to the number. A first "#" ends entry before
+              // this loop, with no number.
               if (DTMFInput.ToString() == "#")
                 break;
               CallbackNumber = CallbackNumber + DTMFInput;
@@ -212,9 +212,8 @@ namespace PriviTro
             }
           }
 
-          // Registration goes ahead when digits were entered. It also goes ahead when
-          // CheckSituationAndSendMail returns true, even with an empty number.
-          if (CallbackNumber !=  string.Empty || CheckSituationAndSendMail(true, MailNotifications.None, null))
+          // Registration goes ahead only when digits were entered.
+          if (CallbackNumber !=  string.Empty)
           {
             PbxCall.PlayMessage("Call Queue - Callback registered.wav",
               0,

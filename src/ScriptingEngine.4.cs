@@ -1725,7 +1725,7 @@ namespace PriviTro
 												}
 											}
 										}
-										while (Destinations.Count != checkedNumbers.Count);
+										while (Destinations.Select(checkedDestination => checkedDestination.Number).Distinct(StringComparer.OrdinalIgnoreCase).Count() != checkedNumbers.Count);
 										break;
 									}
 							}
@@ -1786,7 +1786,7 @@ namespace PriviTro
 						}
 					}
 					// After a transfer the call id may change. This waits up to 10 s for it.
-					if (Parameters["WaitForTransferComplete"] == "1" && CallID != TryGetCallId().ToString())
+					if (Parameters["WaitForTransferComplete"] == "1" && CallID == TryGetCallId().ToString())
 					{
 						LogString("Waiting for transfer complete...");
 						int transferWaitCount = 0;

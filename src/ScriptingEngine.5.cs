@@ -450,8 +450,8 @@ namespace PriviTro
                         try
                         {
                             WebRequest webRequest = WebRequest.Create(answerServer);
-                            WebResponse webResponse = webRequest.GetResponse();
-                            StreamReader streamReader = new StreamReader(webResponse.GetResponseStream(), Encoding.ASCII);
+                            using WebResponse webResponse = webRequest.GetResponse();
+                            using StreamReader streamReader = new StreamReader(webResponse.GetResponseStream(), Encoding.ASCII);
                             StringBuilder builder = new StringBuilder();
                             while (streamReader.Peek() != -1)
                             {
@@ -571,7 +571,7 @@ namespace PriviTro
                 LogString(true, string.Format("Save delivery attempts in queue controller global store (GroupDelivery:DeliveryAttempts:{0}={1})", member, deliveryFailures));
 
 		        // save fail count in global store
-		        Global.SetGlobalProperty("GroupDelivery:DeliveryFailure:" + member, deliveryFailures);
+		        Global.SetGlobalProperty("GroupDelivery:DeliveryAttempts:" + member, deliveryFailures);
                 switch (Destination.AutoLogOff)
                 {
                     case AutoLogOffModes.LogOffOn1TimeOuts:

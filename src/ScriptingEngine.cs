@@ -229,10 +229,7 @@ namespace PriviTro
                         Queues.SetCallProperty(QueueID, CallID, "ConnectedName", Parameters["ConnectedName"]);
                         Queues.SetCallProperty(QueueID, CallID, "ConnectedNameSuffix", Language.StatusSuffixEscalation);
                         Queues.SetCallProperty(QueueID, CallID, "ConnectedNumber", Parameters["ConnectedNumber"]);
-                        // This CDR name has a double space, unlike the one in the direct-connect
-                        // branch below. Reports that group by the exact text will treat the two as
-                        // different values.
-                        Queues.SetCallProperty(QueueID, CallID, "CDRConnectedName", "Escalation  destination");
+                        Queues.SetCallProperty(QueueID, CallID, "CDRConnectedName", "Escalation destination");
                         Queues.SetCallProperty(QueueID, CallID, "CDRConnectedNumber", Parameters["ConnectedNumber"]);
                         Queues.SetCallProperty(QueueID, CallID, "CDRConnectDate", DateTime.Now);
                         Queues.SetCallProperty(QueueID, CallID, "CDRState", "Destination script");

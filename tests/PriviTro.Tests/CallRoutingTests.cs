@@ -132,6 +132,14 @@ namespace PriviTro.Tests
             third.CallingPartyNumber = call.CallingPartyNumber;
             Assert.Equal(41, Route(third, "ForwardingDestination=simple|202;LastAgentDelivery=1"));
             Assert.Equal(new[] { "202" }, third.DialledNumbers);
+
+            // With WaitForTransferComplete the call is delivered once its transfer has given it a new call id.
+            PBXScriptCall transferred = NewCall(8, "202");
+            int dialledBeforeTransfer = -1;
+            using (new System.Threading.Timer(state => { lock (transferred.DialledNumbers) dialledBeforeTransfer = transferred.DialledNumbers.Count; transferred.CallId += 100000; }, null, 3000, Timeout.Infinite))
+                Assert.Equal(41, Route(transferred, "ForwardingDestination=simple|202;WaitForTransferComplete=1"));
+            Assert.Equal(0, dialledBeforeTransfer);
+            Assert.Equal(new[] { "202" }, transferred.DialledNumbers);
         }
 
         [Fact]
@@ -157,6 +165,14 @@ namespace PriviTro.Tests
             PBXScriptCall waiting = NewCall(1, "201", "202");
             Assert.Equal(41, Route(waiting, "ForwardingDestination=longestwaiting|300"));
             Assert.Equal(new[] { "202" }, waiting.DialledNumbers);
+
+            // Random: a number given twice that cannot take the call is checked once, and the call waits.
+            PBXScriptCall random = NewCall(3);
+            int randomResult = 0;
+            Thread routing = new Thread(() => randomResult = Route(random, "ForwardingDestination=random|203|203;StayIfUserLoggedOff=1;CallTimeout=1")) { IsBackground = true };
+            routing.Start();
+            Assert.True(routing.Join(TimeSpan.FromSeconds(30)));
+            Assert.Equal(46, randomResult);
 
             // Simple: only the first destination, even when it is busy and the second is free.
             Store.SetUserState("alice", UserState.UserStateSpeakingExternal);
@@ -257,6 +273,11 @@ namespace PriviTro.Tests
 
             PBXScriptCall standard = NewCall(3);
             Assert.Equal(23, Route(standard, Waiting + "EscalationVoicemail=1"));
+
+            // The destination's script takes the call: the call record names the destination as the direct connect does.
+            PBXScriptCall script = NewCall(3, "202");
+            Assert.Equal(21, Route(script, Waiting + "EscalationDestination=202;EscalationProceedWithDestinationScript=1"));
+            Assert.Equal("Escalation destination", Status(script, "CDRConnectedName"));
         }
 
         [Fact]
@@ -279,6 +300,9 @@ namespace PriviTro.Tests
             PBXScriptCall connect = keyed("1", 1, new[] { "202" });
             Assert.Equal(61, Route(connect, Menu));
             Assert.Equal(new[] { "202" }, connect.DialledNumbers);
+            PBXScriptCall script = keyed("1", 1, new[] { "202" });
+            Assert.Equal(61, Route(script, Menu + "SelectionProceedWithDestinationScript=1"));
+            Assert.Equal("Selection destination", Status(script, "CDRConnectedName"));
 
             PBXScriptCall special = keyed("2", 3, new string[0]);
             Assert.Equal(62, Route(special, Menu + "SelectionVoicemailFile=menuvm.wav;SelectionVoicemailAddress=" + voicemail));
@@ -296,6 +320,17 @@ namespace PriviTro.Tests
             PBXScriptCall advanced = keyed("6", 3, new string[0]);
             Assert.Equal(64, Route(advanced, Menu));
             Assert.Equal("Callback requested", Status(advanced));
+
+            // A caller without a number who hangs up without keying one, or keys only the end key, registers no callback.
+            foreach (string digits in new[] { null, "#" })
+            {
+                PBXScriptCall unnumbered = keyed("6", 3, new string[0]);
+                unnumbered.CallingPartyNumber = "";
+                if (digits != null)
+                    unnumbered.KeyedDigits.Enqueue(digits);
+                Assert.NotEqual(64, Route(unnumbered, Menu));
+                Assert.Equal("", Status(unnumbered, "CallerNumber"));
+            }
 
             // A key set to Nothing is not taken: the caller's 5 counts as no key, the timeout key exits.
             PBXScriptCall nothing = keyed("5", 3, new string[0]);

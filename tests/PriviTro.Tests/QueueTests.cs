@@ -38,6 +38,13 @@ namespace PriviTro.Tests
             Assert.Equal(RESULT.OK, Queues.MoveCall(queue, "C", 1));
             Assert.Equal(new List<string> { "A", "D", "C", "B" }, Waiting(queue));
             Assert.Equal(RESULT.NotOK, Queues.MoveCall(queue, "B", 1));
+
+            // A call without a stored priority stays when a priority 3 call comes after it.
+            Queue plain = new Queue(queue, "Queue", 10);
+            plain.SetQueueProperty("State", "Open");
+            Assert.Equal(RESULT.OK, plain.AddQueueCall("A", "2"));
+            Assert.Equal(RESULT.OK, plain.AddQueueCall("B", "3"));
+            Assert.Equal(new List<string> { "A", "B" }, plain.GetAllCallsIDs());
         }
 
         [Fact]
