@@ -23,18 +23,18 @@ namespace PriviTro
 		{
             Tracing.ScriptingEngine.EnterMethod(Level.Verbose, "QueueScriptingEngine:CreateInstance");
 			ppvObject = IntPtr.Zero;
+			int Result = 0;
 			try
 			{
                 Tracing.ScriptingEngine.LogString(Level.Verbose, "QueueScriptingEngine:CreateInstance called", riid.ToString());
-                // Aggregation is refused with CLASS_E_NOAGGREGATION, but the catch below swallows
-                // it, so the caller only sees a zero ppvObject.
+                // Aggregation is refused with CLASS_E_NOAGGREGATION, which the catch below returns.
                 if (pUnkOuter != IntPtr.Zero)
 				{
                     Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:No aggregation");
                     Marshal.ThrowExceptionForHR(unchecked((int)0x80040110)); // CLASS_E_NOAGGREGATION
                 }
 				// Only the IQueueController interface GUID and IUnknown are served; any other
-				// interface ends in E_NOINTERFACE, logged and swallowed.
+				// interface ends in E_NOINTERFACE, logged and returned.
 				if (riid == new Guid("F5B47F77-468B-45c7-A80C-6F41C99B7944") || riid == new Guid("00000000-0000-0000-C000-000000000046"))
 				{
                     Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:Calling GetComInterfaceForObject");
@@ -50,11 +50,12 @@ namespace PriviTro
             catch (Exception e)
             {
                 Tracing.ScriptingEngine.LogException("QueueScriptingEngine:CreateInstance", e);
+                Result = e.HResult;
             }
             Tracing.ScriptingEngine.LeaveMethod(Level.Verbose, "QueueScriptingEngine:CreateInstance");
-			// Always returns zero; a caller learns of failure only by finding ppvObject still
-			// IntPtr.Zero.
-			return 0;
+			// S_OK, or the HRESULT of the exception that stopped the creation; ppvObject then
+			// stays IntPtr.Zero.
+			return Result;
 		}
 		/// <summary>Not Called</summary>
 		public int LockServer(System.Boolean lockIt)

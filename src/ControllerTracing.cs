@@ -68,12 +68,12 @@ namespace PriviTro
             string sTracingPipe = "0";
             string sTracingFile = "1";
             string sTracingLevel = "4";
-            // Any failure in here is reported to the event log and the default SiAuto TCP
-            // connection, and the next tick tries again.
+            // Any failure in here is reported to the event log (where that can be written) and
+            // the default SiAuto TCP connection, and the next tick tries again.
             try
             {
                 //Registry öffnen und Einstellungen laden
-                RegistryKey key =
+                using RegistryKey key =
                     Registry.LocalMachine.OpenSubKey(
                          @"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare\Tracing", true);
                 // The key is opened writable, so a missing key or one the account cannot write to
@@ -104,11 +104,19 @@ namespace PriviTro
                     if (key != null)
                     {
                         // Writing the values back creates any that were missing, which lets an
-                        // administrator find and edit them later.
-                        key.SetValue("QueueController", TracingController, RegistryValueKind.DWord);
-                        key.SetValue("LogPipe", TracingPipe, RegistryValueKind.DWord);
-                        key.SetValue("LogFile", TracingFile, RegistryValueKind.DWord);
-                        key.SetValue("LogLevel", TracingLevel, RegistryValueKind.DWord);
+                        // administrator find and edit them later. A value that is no number stops
+                        // the writing, not the settings below.
+                        try
+                        {
+                            key.SetValue("QueueController", TracingController, RegistryValueKind.DWord);
+                            key.SetValue("LogPipe", TracingPipe, RegistryValueKind.DWord);
+                            key.SetValue("LogFile", TracingFile, RegistryValueKind.DWord);
+                            key.SetValue("LogLevel", TracingLevel, RegistryValueKind.DWord);
+                        }
+                        catch (Exception ex)
+                        {
+                            Gurock.SmartInspect.SiAuto.Main.LogException("QueueController::Tracing:Constructor", ex);
+                        }
                     }
                     //Wenn Tracing für den Controller gesetzt ist, soll geloggt werden
                     if (TracingController == "1")
@@ -190,9 +198,15 @@ namespace PriviTro
                 // own configuration may be what failed.
                 Gurock.SmartInspect.SiAuto.Si.Connections = "tcp(host=\"localhost\", reconnect=true, reconnect.interval=15s)";
                 Gurock.SmartInspect.SiAuto.Main.LogException("QueueController::Tracing:Constructor", ex);
-                System.Diagnostics.EventLog.WriteEntry("valdaNo Call Queue Controller for VelvodexWare",
-                                    ex.ToString(),
-                                    System.Diagnostics.EventLogEntryType.Error);
+                try
+                {
+                    System.Diagnostics.EventLog.WriteEntry("valdaNo Call Queue Controller for VelvodexWare",
+                                        ex.ToString(),
+                                        System.Diagnostics.EventLogEntryType.Error);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }

@@ -73,9 +73,9 @@ namespace PriviTro
                 // caller's two-dimensional array.
                 ScriptingEngine.StartCallProcessing( ref Parameters );
                 
-                Tracing.ScriptingEngine.LeaveMethod(Level.Verbose, Call.CallId + ": QueueScriptingEngine::SetPBXObjects");
+                Tracing.ScriptingEngine.LeaveThread(Level.Message, Call.CallId + ": QueueScriptingEngine::SetPBXObjects");
                 // On success the caller gets the engine's own ReturnValue. If an exception is
-                // thrown, it is logged and the method falls through to return OK.
+                // thrown, it is logged and the method falls through to return NotOK.
                 return ScriptingEngine.ReturnValue;
             }
             catch (Exception Exception)
@@ -84,7 +84,7 @@ namespace PriviTro
             }
 
             Tracing.ScriptingEngine.LeaveThread(Level.Message, Call.CallId + ": QueueScriptingEngine::SetPBXObjects");
-            return (int)RESULT.OK;
+            return (int)RESULT.NotOK;
         }
 
         public int GetParameter([MarshalAs(UnmanagedType.IDispatch)] PBXScript Script, string CallID, string ParameterName, ref string ParameterValue, string DefaultValue)

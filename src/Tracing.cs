@@ -152,7 +152,7 @@ namespace PriviTro
 				// CreateSubKey opens the key or creates it, which needs write access to HKLM. If
 				// it throws, the catch below runs and the previously applied settings stay in
 				// effect.
-				RegistryKey sKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare\Tracing");
+				using RegistryKey sKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare\Tracing");
 				if (sKey != null)
 				{
 					// A missing value falls back to the given default. A DWORD comes back as an
@@ -179,16 +179,24 @@ namespace PriviTro
 					TracingLevel = logLevel;
 
 					// The values are written back as DWORDs, so defaults for missing values show
-					// up in the registry.
+					// up in the registry. A value that is no number stops the writing, not the
+					// settings below.
 					if (sKey != null)
 					{
-						sKey.SetValue("QueueController", TracingController, RegistryValueKind.DWord);
-						sKey.SetValue("QueueWebserver", TracingWebserver, RegistryValueKind.DWord);
-						sKey.SetValue("QueueScripting", TracingScripting, RegistryValueKind.DWord);
-						sKey.SetValue("QueueScriptingEngine", TracingScriptingEngine, RegistryValueKind.DWord);
-						sKey.SetValue("LogPipe", TracingPipe, RegistryValueKind.DWord);
-						sKey.SetValue("LogFile", TracingFile, RegistryValueKind.DWord);
-						sKey.SetValue("LogLevel", TracingLevel, RegistryValueKind.DWord);
+						try
+						{
+							sKey.SetValue("QueueController", TracingController, RegistryValueKind.DWord);
+							sKey.SetValue("QueueWebserver", TracingWebserver, RegistryValueKind.DWord);
+							sKey.SetValue("QueueScripting", TracingScripting, RegistryValueKind.DWord);
+							sKey.SetValue("QueueScriptingEngine", TracingScriptingEngine, RegistryValueKind.DWord);
+							sKey.SetValue("LogPipe", TracingPipe, RegistryValueKind.DWord);
+							sKey.SetValue("LogFile", TracingFile, RegistryValueKind.DWord);
+							sKey.SetValue("LogLevel", TracingLevel, RegistryValueKind.DWord);
+						}
+						catch (Exception ex)
+						{
+							SiAuto.Main.LogException("QueueController::Tracing:Constructor", ex);
+						}
 					}
 
 					// LogLevel 0–6 maps from Control up to Debug, for the four switchable channels
@@ -391,10 +399,17 @@ namespace PriviTro
 			catch (Exception ex)
 			{
 				// If configuration fails, the error goes to the library's default instance over a
-				// pipe and also to the Windows event log.
+				// pipe and also to the Windows event log, unless that refuses it (e.g. an event
+				// source that can't be created without admin rights).
 				SiAuto.Si.Connections = @"pipe(reconnect=true, reconnect.interval=10)";
 				SiAuto.Main.LogException("QueueController::Tracing:Constructor", ex);
-				EventLog.WriteEntry(Application.ProductName, ex.ToString(), EventLogEntryType.Warning);
+				try
+				{
+					EventLog.WriteEntry(Application.ProductName, ex.ToString(), EventLogEntryType.Warning);
+				}
+				catch (Exception)
+				{
+				}
 			}
 		}
 
@@ -409,12 +424,13 @@ namespace PriviTro
 			try
 			{
 				// The session-name check keeps an entry from being copied into its own channel.
-				if (e.LogEntry.LogEntryType == LogEntryType.Error && e.LogEntry.SessionName != "Exceptions")
+				// CDSClient holds only copies, which their own channel has copied already.
+				if (e.LogEntry.LogEntryType == LogEntryType.Error && e.LogEntry.SessionName != "Exceptions" && e.LogEntry.SessionName != "CDSClient")
 				{
 					Exceptions.SendCustomLogEntry(Level.Message, e.LogEntry.Title, e.LogEntry.LogEntryType, e.LogEntry.ViewerId, e.LogEntry.Data);
 				}
 
-				if (e.LogEntry.LogEntryType == LogEntryType.Debug && e.LogEntry.SessionName != "Debug")
+				if (e.LogEntry.LogEntryType == LogEntryType.Debug && e.LogEntry.SessionName != "Debug" && e.LogEntry.SessionName != "CDSClient")
 				{
 					Debug.SendCustomLogEntry(Level.Message, e.LogEntry.Title, e.LogEntry.LogEntryType, e.LogEntry.ViewerId, e.LogEntry.Data);
 				}

@@ -67,12 +67,12 @@ namespace PriviTro
             string sTracingPipe = "0";
             string sTracingFile = "1";
             string sTracingLevel = "4";
-            // Any exception is written to the event log and to SiAuto, and the next tick tries
-            // again.
+            // Any exception is written to the event log (where that can be written) and to
+            // SiAuto, and the next tick tries again.
             try
             {
                 //Registry öffnen und Einstellungen laden
-                RegistryKey key =
+                using RegistryKey key =
                     Registry.LocalMachine.OpenSubKey(
                         @"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare\Tracing", true);
                 // LogPipe, LogFile and LogLevel are shared with ControllerTracing, so changing one
@@ -103,11 +103,19 @@ namespace PriviTro
                     if (key != null)
                     {
                         // Writing the values back creates missing entries with the current values
-                        // as DWORDs.
-                        key.SetValue("QueueWebserver", TracingWebserver, RegistryValueKind.DWord);
-                        key.SetValue("LogPipe", TracingPipe, RegistryValueKind.DWord);
-                        key.SetValue("LogFile", TracingFile, RegistryValueKind.DWord);
-                        key.SetValue("LogLevel", TracingLevel, RegistryValueKind.DWord);
+                        // as DWORDs. A value that is no number stops the writing, not the settings
+                        // below.
+                        try
+                        {
+                            key.SetValue("QueueWebserver", TracingWebserver, RegistryValueKind.DWord);
+                            key.SetValue("LogPipe", TracingPipe, RegistryValueKind.DWord);
+                            key.SetValue("LogFile", TracingFile, RegistryValueKind.DWord);
+                            key.SetValue("LogLevel", TracingLevel, RegistryValueKind.DWord);
+                        }
+                        catch (Exception ex)
+                        {
+                            Gurock.SmartInspect.SiAuto.Main.LogException("QueueWebserver::Tracing:Constructor", ex);
+                        }
                     }
                     //Wenn Tracing für den Webserver gesetzt ist, soll geloggt werden
                     if (TracingWebserver == "1")
@@ -198,9 +206,15 @@ namespace PriviTro
                 // that just failed.
                 Gurock.SmartInspect.SiAuto.Si.Connections = "tcp(host=\"localhost\", reconnect=true, reconnect.interval=15s)";
                 Gurock.SmartInspect.SiAuto.Main.LogException("QueueWebserver::Tracing:Constructor", ex);
-                System.Diagnostics.EventLog.WriteEntry("valdaNo Call Queue Controller for VelvodexWare",
-                                    ex.ToString(),
-                                    System.Diagnostics.EventLogEntryType.Error);
+                try
+                {
+                    System.Diagnostics.EventLog.WriteEntry("valdaNo Call Queue Controller for VelvodexWare",
+                                        ex.ToString(),
+                                        System.Diagnostics.EventLogEntryType.Error);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }

@@ -389,6 +389,22 @@ namespace PriviTro.Tests
             Assert.Equal("simple|203", seen.First());
             Assert.Equal(new[] { "202" }, call.DialledNumbers);
             Assert.Equal("Disconnected", Status(call));
+            // Each of the two SetPBXObjects leaves the thread it entered in the trace.
+            Assert.Equal(2, Harness.Trace("VelvodexQueueScriptingEngine.sil").Split('\n').Count(line => line.Contains("LeaveThread\t" + call.CallId + ": QueueScriptingEngine::SetPBXObjects")));
+        }
+
+        [Fact]
+        public void FailuresAreAnsweredAsFailures()
+        {
+            // A script that passes no parameters: the call can't be processed.
+            Assert.Equal((int)RESULT.NotOK, Controller.SetPBXObjects(new PBXScript(), NewCall(1), new PBXScriptUser(), null));
+
+            // The class factory refuses aggregation and interfaces the class doesn't have.
+            Guid unknown = new Guid(ComAPI.guidIUnknown), other = Guid.NewGuid();
+            IntPtr instance;
+            Assert.Equal(ComAPI.CLASS_E_NOAGGREGATION, new COMClassFactory().CreateInstance(new IntPtr(1), ref unknown, out instance));
+            Assert.Equal(ComAPI.E_NOINTERFACE, new COMClassFactory().CreateInstance(IntPtr.Zero, ref other, out instance));
+            Assert.Equal(IntPtr.Zero, instance);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Gurock.SmartInspect;
 using IpPbxSrv;
 using Microsoft.Win32;
 using PbxStandIn;
@@ -334,6 +335,36 @@ namespace PriviTro.Tests
             {
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\valdaNo\Metaservices for VelvodexWare");
             }
+        }
+
+        [Fact]
+        public void TracingCopiesEachEntryOnceAndAppliesItsSettings()
+        {
+            // An error with a directory title goes once into Exceptions, though CDSClient gets a copy too.
+            Harness.Start();
+            string title = "QueueController::CDSCache:" + Guid.NewGuid().ToString("N");
+            Tracing.Controller.SendCustomLogEntry(Level.Error, title, LogEntryType.Error, ViewerId.Title, null);
+            Assert.Single(Harness.Trace("VelvodexQueueExceptions.sil").Split('\n'), line => line.Contains(title));
+
+            // LogLevel 6 lets debug entries through, though LogPipe is no number.
+            Func<bool> debug = () => { string text = Guid.NewGuid().ToString("N"); Tracing.Controller.LogMessage(text); return Harness.Trace("PriviTro.sil").Contains(text); };
+            // Each write opens the key anew: under Mono the program's closing of the key cuts off every other open instance.
+            const string key = @"HKEY_LOCAL_MACHINE\SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare\Tracing";
+            object pipe = Registry.GetValue(key, "LogPipe", 0), level = Registry.GetValue(key, "LogLevel", 4);
+            bool applied;
+            try
+            {
+                Registry.SetValue(key, "LogPipe", "none");
+                Registry.SetValue(key, "LogLevel", 6, RegistryValueKind.DWord);
+                applied = Eventually(debug);
+            }
+            finally
+            {
+                Registry.SetValue(key, "LogPipe", pipe, RegistryValueKind.DWord);
+                Registry.SetValue(key, "LogLevel", level, RegistryValueKind.DWord);
+            }
+            Assert.True(Eventually(() => !debug()));
+            Assert.True(applied);
         }
     }
 }

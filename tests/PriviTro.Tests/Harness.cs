@@ -51,6 +51,13 @@ namespace PriviTro.Tests
             CDSCache.ReloadConfiguration();
         }
 
+        /// <summary>The text of a trace file in the program's Traces folder, which the program holds open.</summary>
+        public static string Trace(string Name)
+        {
+            using (StreamReader Reader = new StreamReader(new FileStream(Path.Combine(Application.StartupPath, "Traces", Name), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+                return Reader.ReadToEnd();
+        }
+
         public static QueueControllerInterface Remote()
         {
             Start();
