@@ -76,62 +76,56 @@ namespace PriviTro
             {
                 // Order of locks is essential!!!! Upgradeable lock before end write lock. Otherwise deadlock is possible!
                 this.CDRLock.EnterUpgradeableReadLock ( );
+                // Rows and fields change below, so the write lock keeps WriteCDREntry and GetCDRProperty out.
+                this.CDRLock.EnterWriteLock ( );
                 #region Handle transition (save current CDR line/row before setting new)
-                try
+                // Is a transition between two states happening?
+                if ( (PropertyName.ToLower ( ) == "cdrstate") && (this.CDRFieldsCollection [ "CDRState" ].ToString ( ) != PropertyValue.ToString ( )) )
                 {
-                    // Rows and fields change below, so the write lock keeps WriteCDREntry and GetCDRProperty out.
-                    this.CDRLock.EnterWriteLock ( );
-                    // Is a transition between two states happening?
-                    if ( (PropertyName.ToLower ( ) == "cdrstate") && (this.CDRFieldsCollection [ "CDRState" ].ToString ( ) != PropertyValue.ToString ( )) )
+                    #region a) Changing peer by call? Add old data to log (this), so no information gets lost
+                    DataRow NewRow = this.CDRDataTable.NewRow ( );
+                    foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
                     {
-                        #region a) Changing peer by call? Add old data to log (this), so no information gets lost
-                        DataRow NewRow = this.CDRDataTable.NewRow ( );
-                        foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
-                        {
-                            // DataRow columns reject a plain null, so unset fields are stored as
-                            // DBNull.
-                            NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
-                        }
-                        // Whatever CDRTimeStamp field value exists, each row is stamped with the
-                        // moment it was captured.
-                        NewRow [ "CDRTimeStamp" ] = DateTime.Now;
-                        this.CDRDataTable.Rows.Add ( NewRow );
-                        #endregion
+                        // DataRow columns reject a plain null, so unset fields are stored as
+                        // DBNull.
+                        NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
                     }
-                    // Is the call disconnected?
-                    if ( (PropertyName.ToLower ( ) == "cdrstate") && (PropertyValue.ToString ( ) == "Disconnected") )
-                    {
-                        #region b) Add column since call is disconnected - so we have an entry for original peer
-                        // Holds new/changed peer
-                        this.CDRFieldsCollection [ PropertyName ] = PropertyValue;
-                        // Also add a new row with same information since it is missing now at all
-                        DataRow NewRow = this.CDRDataTable.NewRow ( );
-                        foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
-                        {
-                            NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
-                        }
-                        NewRow [ "CDRTimeStamp" ] = DateTime.Now;
-                        this.CDRDataTable.Rows.Add ( NewRow );
-                        #endregion
-                        #region c) Enrich ALL lines since these information are only now available 
-                        // Earlier rows were captured before the connect and end times were known, so
-                        // every row gets the final values. A missing value becomes DBNull.
-                        foreach ( DataRow Row in this.CDRDataTable.Rows )
-                        {
-                            Row [ "CDRConnectDate" ] = this.CDRFieldsCollection [ "CDRConnectDate" ] ?? DBNull.Value;
-                            Row [ "CDREndDate" ] = this.CDRFieldsCollection [ "CDREndDate" ] ?? DBNull.Value;
-                        }
-                        #endregion
-                        #region d) Flag to indicate that write is required NOW!
-                        WriteCDR = true;
-                        #endregion
-                    }
+                    // Whatever CDRTimeStamp field value exists, each row is stamped with the
+                    // moment it was captured.
+                    NewRow [ "CDRTimeStamp" ] = DateTime.Now;
+                    this.CDRDataTable.Rows.Add ( NewRow );
+                    #endregion
                 }
-                finally
+                // Is the call disconnected?
+                if ( (PropertyName.ToLower ( ) == "cdrstate") && (PropertyValue.ToString ( ) == "Disconnected") )
                 {
-                    this.CDRLock.ExitWriteLock ( );
+                    #region b) Add column since call is disconnected - so we have an entry for original peer
+                    // Holds new/changed peer
+                    this.CDRFieldsCollection [ PropertyName ] = PropertyValue;
+                    // Also add a new row with same information since it is missing now at all
+                    DataRow NewRow = this.CDRDataTable.NewRow ( );
+                    foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
+                    {
+                        NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
+                    }
+                    NewRow [ "CDRTimeStamp" ] = DateTime.Now;
+                    this.CDRDataTable.Rows.Add ( NewRow );
+                    #endregion
+                    #region c) Enrich ALL lines since these information are only now available 
+                    // Earlier rows were captured before the connect and end times were known, so
+                    // every row gets the final values. A missing value becomes DBNull.
+                    foreach ( DataRow Row in this.CDRDataTable.Rows )
+                    {
+                        Row [ "CDRConnectDate" ] = this.CDRFieldsCollection [ "CDRConnectDate" ] ?? DBNull.Value;
+                        Row [ "CDREndDate" ] = this.CDRFieldsCollection [ "CDREndDate" ] ?? DBNull.Value;
+                    }
+                    #endregion
+                    #region d) Flag to indicate that write is required NOW!
+                    WriteCDR = true;
+                    #endregion
                 }
                 #endregion
+                this.CDRLock.ExitWriteLock ( );
                 #region Add as new property/entry
                 try
                 {
@@ -156,6 +150,8 @@ namespace PriviTro
             }
             finally
             {
+                if ( this.CDRLock.IsWriteLockHeld )
+                    this.CDRLock.ExitWriteLock ( );
                 this.CDRLock.ExitUpgradeableReadLock ( );
                 Tracing.Controller.LeaveThread ( Gurock.SmartInspect.Level.Message , "QueueController::CDREntry:SetCDRProperty" );
             }
@@ -177,25 +173,54 @@ namespace PriviTro
             {
                 // Order of locks is essential!!!! Upgradeable lock before end write lock. Otherwise deadlock is possible!
                 this.CDRLock.EnterUpgradeableReadLock ( );
+                // Rows and fields change below, so the write lock keeps WriteCDREntry and GetCDRProperty out.
+                this.CDRLock.EnterWriteLock ( );
                 #region Handle transition (save current CDR line/row before setting new)
 
-                try
+                // Is a transition between two states happening?
+                if ((Disconnected) ||
+                    // Inform may come more then once, only add if something really changed
+                    (CallEntry.CallStatus.ToString ( ) != (string) this.CDRFieldsCollection [ "CDRState" ]) ||
+                    (CallEntry.CalledName != (string) this.CDRFieldsCollection [ "CDRCalledName" ]) ||
+                    (CallEntry.CalledNumber != (string) this.CDRFieldsCollection [ "CDRCalledNumber" ]) ||
+                    (CallEntry.DestinationName != (string) this.CDRFieldsCollection [ "CDRDestinationName" ]) ||
+                    (CallEntry.DestinationNumber != (string) this.CDRFieldsCollection [ "CDRDestinationNumber" ]) ||
+                    (CallEntry.OriginationName != (string) this.CDRFieldsCollection [ "CDROriginationName" ]) ||
+                    (CallEntry.OriginationNumber != (string) this.CDRFieldsCollection [ "CDROriginationNumber" ]))
                 {
-                    // Rows and fields change below, so the write lock keeps WriteCDREntry and GetCDRProperty out.
-                    this.CDRLock.EnterWriteLock ( );
-                    // Is a transition between two states happening?
-                    if ((Disconnected) ||
-                        // Inform may come more then once, only add if something really changed
-                        (CallEntry.CallStatus.ToString ( ) != (string) this.CDRFieldsCollection [ "CDRState" ]) ||
-                        (CallEntry.CalledName != (string) this.CDRFieldsCollection [ "CDRCalledName" ]) ||
-                        (CallEntry.CalledNumber != (string) this.CDRFieldsCollection [ "CDRCalledNumber" ]) ||
-                        (CallEntry.DestinationName != (string) this.CDRFieldsCollection [ "CDRDestinationName" ]) ||
-                        (CallEntry.DestinationNumber != (string) this.CDRFieldsCollection [ "CDRDestinationNumber" ]) ||
-                        (CallEntry.OriginationName != (string) this.CDRFieldsCollection [ "CDROriginationName" ]) ||
-                        (CallEntry.OriginationNumber != (string) this.CDRFieldsCollection [ "CDROriginationNumber" ]))
+                    #region a) Changing peer by call? Add old data to log (this), so no information gets lost
+                    DataRow NewRow = this.CDRDataTable.NewRow ( );
+                    foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
                     {
-                        #region a) Changing peer by call? Add old data to log (this), so no information gets lost
-                        DataRow NewRow = this.CDRDataTable.NewRow ( );
+                        NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
+                    }
+                    NewRow [ "CDRTimeStamp" ] = DateTime.Now;
+                    this.CDRDataTable.Rows.Add ( NewRow );
+                    #endregion
+
+
+                    #region b) Add line/row to store destination information
+                    // Connect data is recorded only on the step into "Connected", so later repeats
+                    // of that status do not move the connect time.
+                    if ((CallEntry.CallStatus.ToString ( ) != (string) this.CDRFieldsCollection [ "CDRState" ]) && (CallEntry.CallStatus.ToString ( ) == "Connected"))
+                    {
+                        this.CDRFieldsCollection [ "CDRConnectedName" ] = CallEntry.DestinationName;
+                        this.CDRFieldsCollection [ "CDRConnectedNumber" ] = CallEntry.DestinationNumber;
+                        this.CDRFieldsCollection [ "CDRConnectDate" ] = DateTime.Now;
+                    } 
+                    #endregion
+
+
+                    // Is the call disconnected?
+                    if ( Disconnected )
+                    {
+                        // This is set before the final row is copied so that row already shows
+                        // "Disconnected". The assignment further down repeats the same value.
+                        this.CDRFieldsCollection [ "CDRState" ] = "Disconnected";
+
+                        #region c) Add line/row in case call is disconnected - this line gets written
+                        // Also add a new row with same information since it is potentially missing now at all
+                        NewRow = this.CDRDataTable.NewRow ( );
                         foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
                         {
                             NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
@@ -204,59 +229,24 @@ namespace PriviTro
                         this.CDRDataTable.Rows.Add ( NewRow );
                         #endregion
 
-
-                        #region b) Add line/row to store destination information
-                        // Connect data is recorded only on the step into "Connected", so later repeats
-                        // of that status do not move the connect time.
-                        if ((CallEntry.CallStatus.ToString ( ) != (string) this.CDRFieldsCollection [ "CDRState" ]) && (CallEntry.CallStatus.ToString ( ) == "Connected"))
+                        #region d) Enrich ALL not written lines since some additional information are only now available 
+                        // Every row, including those saved earlier, gets the connect date and the
+                        // same end time, taken at the moment of disconnect.
+                        foreach ( DataRow Row in this.CDRDataTable.Rows )
                         {
-                            this.CDRFieldsCollection [ "CDRConnectedName" ] = CallEntry.DestinationName;
-                            this.CDRFieldsCollection [ "CDRConnectedNumber" ] = CallEntry.DestinationNumber;
-                            this.CDRFieldsCollection [ "CDRConnectDate" ] = DateTime.Now;
-                        } 
-                        #endregion
-
-
-                        // Is the call disconnected?
-                        if ( Disconnected )
-                        {
-                            // This is set before the final row is copied so that row already shows
-                            // "Disconnected". The assignment further down repeats the same value.
-                            this.CDRFieldsCollection [ "CDRState" ] = "Disconnected";
-
-                            #region c) Add line/row in case call is disconnected - this line gets written
-                            // Also add a new row with same information since it is potentially missing now at all
-                            NewRow = this.CDRDataTable.NewRow ( );
-                            foreach ( KeyValuePair<string , object> Item in this.CDRFieldsCollection )
-                            {
-                                NewRow [ Item.Key ] = Item.Value ?? DBNull.Value;
-                            }
-                            NewRow [ "CDRTimeStamp" ] = DateTime.Now;
-                            this.CDRDataTable.Rows.Add ( NewRow );
-                            #endregion
-
-                            #region d) Enrich ALL not written lines since some additional information are only now available 
-                            // Every row, including those saved earlier, gets the connect date and the
-                            // same end time, taken at the moment of disconnect.
-                            foreach ( DataRow Row in this.CDRDataTable.Rows )
-                            {
-                                Row [ "CDRConnectDate" ] = this.CDRFieldsCollection [ "CDRConnectDate" ] ?? DBNull.Value;
-                                Row [ "CDREndDate" ] = DateTime.Now;
-                            }
-                            #endregion                     
-
-                            #region e) Flag to indicate that write is required NOW!
-                            WriteCDR = true;
-                            #endregion
+                            Row [ "CDRConnectDate" ] = this.CDRFieldsCollection [ "CDRConnectDate" ] ?? DBNull.Value;
+                            Row [ "CDREndDate" ] = DateTime.Now;
                         }
+                        #endregion                     
+
+                        #region e) Flag to indicate that write is required NOW!
+                        WriteCDR = true;
+                        #endregion
                     }
-                }
-                finally
-                {
-                    this.CDRLock.ExitWriteLock ( );
                 }
                 #endregion
 
+                this.CDRLock.ExitWriteLock ( );
                 #region Add as new property/entry
                 try
                 {
@@ -293,6 +283,8 @@ namespace PriviTro
             }
             finally
             {
+                if ( this.CDRLock.IsWriteLockHeld )
+                    this.CDRLock.ExitWriteLock ( );
                 this.CDRLock.ExitUpgradeableReadLock ( );
                 Tracing.Controller.LeaveThread ( Gurock.SmartInspect.Level.Message , "QueueController::CDREntry:SetCDRProperty" );
             }
