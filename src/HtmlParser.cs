@@ -393,7 +393,7 @@ namespace PriviTro
         {
             Tracing.Webserver.EnterThread(Level.Message, "QueueWebserver::HtmlParser:QueueList");
 
-            HtmlBuilder errors = new HtmlBuilder();
+            HtmlBuilder Table = new HtmlBuilder();
             HtmlBuilder result = new HtmlBuilder();
 
             try
@@ -444,22 +444,22 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName("QueueList", ref Query);
+                Table.SetTableName("QueueList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderID);
+                    Table.AddTableHeader(Language.HeaderID);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderName);
+                    Table.AddTableHeader(Language.HeaderName);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderSize);
+                    Table.AddTableHeader(Language.HeaderSize);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
 
             
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
             
 
                 foreach (string QueueID in QueueIDs)
@@ -480,25 +480,25 @@ namespace PriviTro
 
                     string ColorStyle = QueueCallsOnHold > 0 ? "ColorSetQueueBusy" : QueueState == "Open" ? "ColorSetQueueOpen" : "ColorSetQueueClosed";
 
-                    errors.AddTableText(Language.HeaderID, ColorStyle, string.Format("<a href=\"{0}?QueueID={1}&QueueName={2}{3}\">{4}</a>", LinkAttribute(QueueCallsURL, "/QueueCalls.html"), HttpUtility.UrlEncode(QueueID, Encoding.UTF8), HttpUtility.UrlEncode(QueueName, Encoding.UTF8), Query["Parameters&"], QueueID));
-                    errors.AddTableText(Language.HeaderName, ColorStyle, string.Format("<a href=\"{0}?QueueID={1}&QueueName={2}{3}\">{4}</a>", LinkAttribute(QueueCallsURL, "/QueueCalls.html"), HttpUtility.UrlEncode(QueueID, Encoding.UTF8), HttpUtility.UrlEncode(QueueName, Encoding.UTF8), Query["Parameters&"], QueueState == "Open" ? QueueName : QueueName + string.Format(" ({0})", Language.StatusQueueClosed)));
+                    Table.AddTableText(Language.HeaderID, ColorStyle, string.Format("<a href=\"{0}?QueueID={1}&QueueName={2}{3}\">{4}</a>", LinkAttribute(QueueCallsURL, "/QueueCalls.html"), HttpUtility.UrlEncode(QueueID, Encoding.UTF8), HttpUtility.UrlEncode(QueueName, Encoding.UTF8), Query["Parameters&"], QueueID));
+                    Table.AddTableText(Language.HeaderName, ColorStyle, string.Format("<a href=\"{0}?QueueID={1}&QueueName={2}{3}\">{4}</a>", LinkAttribute(QueueCallsURL, "/QueueCalls.html"), HttpUtility.UrlEncode(QueueID, Encoding.UTF8), HttpUtility.UrlEncode(QueueName, Encoding.UTF8), Query["Parameters&"], QueueState == "Open" ? QueueName : QueueName + string.Format(" ({0})", Language.StatusQueueClosed)));
 
                     if (ListOnlyMode)
-                        errors.AddTableText(Language.HeaderSize, ColorStyle, string.Format("{0}/{1}", QueueCallsOnHold, QueueSize));
+                        Table.AddTableText(Language.HeaderSize, ColorStyle, string.Format("{0}/{1}", QueueCallsOnHold, QueueSize));
                     else
-                        errors.AddTableText(Language.HeaderSize, ColorStyle, string.Format("{0}", QueueCallsOnHold));
+                        Table.AddTableText(Language.HeaderSize, ColorStyle, string.Format("{0}", QueueCallsOnHold));
                     
 
-                    errors.AddTableText(Language.HeaderActions, ColorStyle,
+                    Table.AddTableText(Language.HeaderActions, ColorStyle,
                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action={0}&QueueID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"{4}\" border=\"0\"></a>",
                                 QueueState == "Open" ? "CloseQueue" : "OpenQueue", HttpUtility.UrlEncode(QueueID, Encoding.UTF8), Query["Parameters&"], 
                                 QueueState == "Open" ? Language.ActionCloseQueue : Language.ActionOpenQueue, 
                                 QueueState == "Open" ? "QueueClose.gif" : "QueueOpen.gif"));
                     
-                    errors.RenderTableBodyLine();
+                    Table.RenderTableBodyLine();
                 }
 
-                errors.Render();
+                Table.Render();
             }
             catch (TypeInitializationException ex)
             {
@@ -579,17 +579,17 @@ namespace PriviTro
 
                     result.Render();
 
-                    errors.Html = errors.Html + "<table>" + Environment.NewLine;
-                    errors.Html = errors.Html + "<tr height=\"10\"><td></td></tr>" + Environment.NewLine;
-                    errors.Html = errors.Html + "</thead>" + Environment.NewLine;
+                    Table.Html = Table.Html + "<table>" + Environment.NewLine;
+                    Table.Html = Table.Html + "<tr height=\"10\"><td></td></tr>" + Environment.NewLine;
+                    Table.Html = Table.Html + "</thead>" + Environment.NewLine;
 
-                    errors.Html += result.Html;
+                    Table.Html += result.Html;
                 }
 
-                Query["QueueList"] = errors.Html;
-                Query["QueueList/Body"] = errors.Html;
+                Query["QueueList"] = Table.Html;
+                Query["QueueList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
 
                 result.Dispose();
             }
@@ -623,7 +623,7 @@ namespace PriviTro
                     return;
                 }
 
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
                 string UserStateColorStyle = string.Empty;
 
                 string MemberListURL;
@@ -715,29 +715,29 @@ namespace PriviTro
                 }
 
                 if (SelectedFilterType == Globals.FilterType.LoggedOnAndOff)
-                    errors.SetTableName("QueueMembersLoggedOnOffList", ref Query);
+                    Table.SetTableName("QueueMembersLoggedOnOffList", ref Query);
                 else if (SelectedFilterType == Globals.FilterType.LoggedOn)
-                    errors.SetTableName("QueueMembersLoggedOnList", ref Query);
+                    Table.SetTableName("QueueMembersLoggedOnList", ref Query);
                 else if (SelectedFilterType == Globals.FilterType.LoggedOff)
-                    errors.SetTableName("QueueMembersLoggedOffList", ref Query);
+                    Table.SetTableName("QueueMembersLoggedOffList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(FilterValue);
+                    Table.AddTableHeader(FilterValue);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderNumber);
+                    Table.AddTableHeader(Language.HeaderNumber);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderStatus);
+                    Table.AddTableHeader(Language.HeaderStatus);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderActions, MaxTableColumns);
+                    Table.AddTableHeader(Language.HeaderActions, MaxTableColumns);
 
                 if (!HiddenColumns.Contains("5") && MaxRowActions != 0)
-                    errors.AddTableHeader(Language.HeaderTime, MaxRowActions);
+                    Table.AddTableHeader(Language.HeaderTime, MaxRowActions);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 try
                 {
@@ -859,30 +859,30 @@ namespace PriviTro
 
                         Tracing.Webserver.LogMessage("QueueWebserver::HtmlParser:QueueMembersLoggedOnOffList:UserName=" + pair.Key + ", Number=" + number + ", State=" + pair.Value.State);
                         
-                        errors.SetRowID(pair.Key);
+                        Table.SetRowID(pair.Key);
 
                         if (LinkToMakeCall == "1")
-                            errors.AddTableText(FilterValue, rowColor, string.Format("<a href=\"callto:{0}\">{1}</a>", HttpUtility.HtmlEncode(number), pair.Key));
+                            Table.AddTableText(FilterValue, rowColor, string.Format("<a href=\"callto:{0}\">{1}</a>", HttpUtility.HtmlEncode(number), pair.Key));
                         else
-                            errors.AddTableText(FilterValue, rowColor, pair.Key);
+                            Table.AddTableText(FilterValue, rowColor, pair.Key);
 
-                        errors.AddTableText(Language.HeaderNumber, rowColor, string.Format("<a href=\"callto:{0}\">{0}</a>", HttpUtility.HtmlEncode(number)));
+                        Table.AddTableText(Language.HeaderNumber, rowColor, string.Format("<a href=\"callto:{0}\">{0}</a>", HttpUtility.HtmlEncode(number)));
 
                         if (ShowState == "0" && ShowRedirect == "0")
-                            errors.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, UserStateDescription);
+                            Table.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, UserStateDescription);
                         else if (ShowState == "0" && ShowRedirect == "1" && UserStateInformation != string.Empty && LinkToMakeCallTo == "0")
-                            errors.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, UserStateDescription, string.Empty, UserStateInformation);
+                            Table.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, UserStateDescription, string.Empty, UserStateInformation);
                         else if (ShowState == "0" && ShowRedirect == "1" && UserStateInformation != string.Empty && LinkToMakeCallTo == "1")
-                            errors.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, string.Format("<a href=\"callto:{0}\" title=\"{1}\">{2}</a>", UserStateForwardURI, UserStateInformation, UserStateDescription), string.Empty, UserStateInformation);
+                            Table.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, string.Format("<a href=\"callto:{0}\" title=\"{1}\">{2}</a>", UserStateForwardURI, UserStateInformation, UserStateDescription), string.Empty, UserStateInformation);
                         else if (ShowState == "0" && ShowRedirect == "1")
-                            errors.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, UserStateDescription, string.Empty, UserStateInformation);
+                            Table.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, UserStateDescription, string.Empty, UserStateInformation);
                         else if (ShowState == "1")
-                            errors.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, string.Empty, string.Empty, UserStateInformation);
+                            Table.AddTableText(Language.HeaderStatus, rowColor, UserStateColorStyle, string.Empty, string.Empty, UserStateInformation);
 
 
                         if (!RowActionsDisabled)
                         {
-                            errors.AddTableText(Language.HeaderActions, rowColor, 
+                            Table.AddTableText(Language.HeaderActions, rowColor, 
                                 string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action={0}&UserName={1}&GroupName={2}&MinMembers={3}&MaxMembers={8}&Logging={4}{5}', {{ asynchronous:true }});return false;\" title=\"{6}\"><img src=\"{7}\" border=\"0\"></a>", UserStateLoggedOn ? "RemoveUserFromGroup" : "AddUserToGroup", 
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     HttpUtility.UrlEncode(FilterValue, Encoding.UTF8),
@@ -900,7 +900,7 @@ namespace PriviTro
                         {
                             if (!string.IsNullOrEmpty(MemberPostProcessingTime))
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" title=\"{4}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
+                                Table.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" title=\"{4}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     EscapeParameter(MemberPostProcessingTime),
@@ -909,7 +909,7 @@ namespace PriviTro
                             }
                             else
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
+                                Table.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=ClearPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"MemberTimeReset.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     Query["Parameters&"],
@@ -922,7 +922,7 @@ namespace PriviTro
                         {
                             if (!string.IsNullOrEmpty(MemberPostProcessingTime))
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" title=\"{4}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
+                                Table.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}&PostProcessingTime={2}{3}', {{ asynchronous:true }});return false;\" title=\"{4}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     EscapeParameter(MemberPostProcessingTime),
@@ -931,7 +931,7 @@ namespace PriviTro
                             }
                             else
                             {
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
+                                Table.AddTableText(Language.HeaderTime, rowColor, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=SetPostProcessingTime&UserName={0}&Logging={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"MemberTimeAdd.gif\" border=\"0\"></a>",
                                     HttpUtility.UrlEncode(pair.Key, Encoding.UTF8),
                                     EscapeParameter(Query["QueueMembersLogging:" + FilterValue]),
                                     Query["Parameters&"],
@@ -943,20 +943,20 @@ namespace PriviTro
                         if (!HideTimeColumn)
                         {
                             if (postprocessingTime == -1)
-                                errors.AddTableText(Language.HeaderTime, rowColor, Language.UserStatePostProcessingInfinite);
+                                Table.AddTableText(Language.HeaderTime, rowColor, Language.UserStatePostProcessingInfinite);
                             else if (postprocessingElapsedTime.TotalSeconds <= 0)
-                                errors.AddTableText(Language.HeaderTime, rowColor, "-");
+                                Table.AddTableText(Language.HeaderTime, rowColor, "-");
                             else if (MemberPostProcessingFormat.Equals("Offset", StringComparison.OrdinalIgnoreCase))
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:0}:{1:00}", (int)postprocessingElapsedTime.TotalMinutes, postprocessingElapsedTime.Seconds));
+                                Table.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:0}:{1:00}", (int)postprocessingElapsedTime.TotalMinutes, postprocessingElapsedTime.Seconds));
                             else if (MemberPostProcessingFormat.Equals("Absolute", StringComparison.OrdinalIgnoreCase))
-                                errors.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:T}", postprocessingEnd));
+                                Table.AddTableText(Language.HeaderTime, rowColor, string.Format("{0:T}", postprocessingEnd));
                             else
-                                errors.AddTableText(Language.HeaderTime, rowColor, "-");
+                                Table.AddTableText(Language.HeaderTime, rowColor, "-");
                         }
 
 
 
-                        errors.RenderTableBodyLine();
+                        Table.RenderTableBodyLine();
                     }
                 }
                 catch (Exception ex)
@@ -966,11 +966,11 @@ namespace PriviTro
                 }
 
 
-                errors.Render();
+                Table.Render();
 
-                Query[OriginalQuery] = errors.Html;
+                Query[OriginalQuery] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
 
                 Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:QueueMembersLoggedOnOffList:Query", Query);
             }
@@ -1036,7 +1036,7 @@ namespace PriviTro
                 if (!Query.TryGetValue("QueueID", out QueueID))
                     return;
 
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
 
                 string CallDetailsURL;
                 if (!Query.TryGetValue("QueueCallDetailsURL", out CallDetailsURL))
@@ -1102,34 +1102,34 @@ namespace PriviTro
                     }
                 }
 
-                errors.SetTableName("QueueCallsList", ref Query);
+                Table.SetTableName("QueueCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderPosition);
+                    Table.AddTableHeader(Language.HeaderPosition);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderStatus);
+                    Table.AddTableHeader(Language.HeaderStatus);
 
                 if (!HiddenColumns.Contains("7") && MaxRowActions != 0)
-                    errors.AddTableHeader(Language.HeaderActions, MaxRowActions);
+                    Table.AddTableHeader(Language.HeaderActions, MaxRowActions);
 
                 if (!HiddenColumns.Contains("8"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 int CallIndex = 0;
 
@@ -1151,24 +1151,24 @@ namespace PriviTro
                         string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
 
-                        errors.SetRowID(CallID);
+                        Table.SetRowID(CallID);
 
-                        errors.AddTableText(Language.HeaderPosition, ColorStyle, Position.ToString());
-                        errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                        Table.AddTableText(Language.HeaderPosition, ColorStyle, Position.ToString());
+                        Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
-                        errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
-                        errors.AddTableText(Language.HeaderDuration, ColorStyle, string.Format("{0}", DateTime.Now.Subtract(StartTime).ToString().Substring(0, 8)));
+                        Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
+                        Table.AddTableText(Language.HeaderDuration, ColorStyle, string.Format("{0}", DateTime.Now.Subtract(StartTime).ToString().Substring(0, 8)));
 
-                        errors.AddTableText(Language.HeaderStatus, ColorStyle, string.Empty, Status, StatusSuffix);
+                        Table.AddTableText(Language.HeaderStatus, ColorStyle, string.Empty, Status, StatusSuffix);
 
 
                         if (License.Mode >= License.LicenseType.Standard)
@@ -1178,11 +1178,11 @@ namespace PriviTro
                                 if (CallIndex > 1)
                                 {
 
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Top&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallTop.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallToTop));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Top&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallTop.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallToTop));
                                 }
                                 else
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<img src=\"CallTopDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on top position"));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<img src=\"CallTopDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on top position"));
                                 }
                             }
                             
@@ -1190,11 +1190,11 @@ namespace PriviTro
                             {
                                 if (CallIndex > 1)
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Up&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallUp.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallUp));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Up&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallUp.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallUp));
                                 }
                                 else
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<img src=\"CallUpDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on top position"));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<img src=\"CallUpDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on top position"));
                                 }
                             }
                             
@@ -1203,11 +1203,11 @@ namespace PriviTro
                             {
                                 if (CallIndex < CallIDs.Count)
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Down&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallDown.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallDown));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Down&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallDown.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallDown));
                                 }
                                 else
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<img src=\"CallDownDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on last position"));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<img src=\"CallDownDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on last position"));
                                 }
                             }
                             
@@ -1216,23 +1216,23 @@ namespace PriviTro
                             {
                                 if (Callback)
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusCallbackRequested);
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusCallbackRequested);
                                 }
                                 else if (!Query.ContainsKey("PickupDestination"))
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusPickupNotSet);
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusPickupNotSet);
                                 }
                                 else if (PickupDestination == string.Empty)
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Pickup&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusPickupActive));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Pickup&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusPickupActive));
                                 }
                                 else if (PickupDestination != string.Empty && DenyPickupAbort != "1")
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=PickupAbort&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusAbort));
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=PickupAbort&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusAbort));
                                 }
                                 else if (PickupDestination != string.Empty && DenyPickupAbort == "1")
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusAbortDenied);
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusAbortDenied);
                                 }
                             }
 
@@ -1240,13 +1240,13 @@ namespace PriviTro
                             {
                                 if (Callback)
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, 
                                         string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Remove&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                             QueueID, CallID, Query["Parameters&"], Language.ActionRemoveCall));
                                 }
                                 else
                                 {
-                                    errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                                    Table.AddTableText(Language.HeaderActions, ColorStyle, 
                                         string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Cancel&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                             QueueID, CallID, Query["Parameters&"], Language.ActionCancelCall));
                                 }
@@ -1255,16 +1255,16 @@ namespace PriviTro
                         }
                         else
                         {
-                            errors.AddTableText(Language.HeaderActions, ColorStyle, Language.ActionNoActions, 5);
+                            Table.AddTableText(Language.HeaderActions, ColorStyle, Language.ActionNoActions, 5);
                         }
 
 
-                        errors.AddTableText(Language.HeaderDetails, ColorStyle, 
+                        Table.AddTableText(Language.HeaderDetails, ColorStyle, 
                             string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>", 
                                 QueueID, CallID, Query["Parameters&"], Language.ActionCallDetails, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
 
-                        errors.RenderTableBodyLine();
+                        Table.RenderTableBodyLine();
                     }
                     catch (Exception ex)
                     {
@@ -1273,12 +1273,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueCallsList"] = errors.Html;
-                Query["QueueCallsList/Body"] = errors.Html;
+                Query["QueueCallsList"] = Table.Html;
+                Query["QueueCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -1305,7 +1305,7 @@ namespace PriviTro
                     return;
                 }
 
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
 
                 string CallDetailsURL;
 
@@ -1336,34 +1336,34 @@ namespace PriviTro
                     }
                 }
 
-                errors.SetTableName("QueueActiveCallsList", ref Query);
+                Table.SetTableName("QueueActiveCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderConnectedTo);
+                    Table.AddTableHeader(Language.HeaderConnectedTo);
                 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
                 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
                 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderStatus);
+                    Table.AddTableHeader(Language.HeaderStatus);
                 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
                 
                 if (!HiddenColumns.Contains("8"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 foreach (string CallID in CallIDs)
                 {
@@ -1388,43 +1388,43 @@ namespace PriviTro
                         string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
 
-                        errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                        Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
                         if (ConnectedName != string.Empty && ConnectedNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", ConnectedName, ConnectedNumber), ConnectedNameSuffix);
+                            Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", ConnectedName, ConnectedNumber), ConnectedNameSuffix);
                         else if (ConnectedName != string.Empty && ConnectedNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedName, ConnectedNameSuffix);
+                            Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedName, ConnectedNameSuffix);
                         else if (ConnectedName == string.Empty && ConnectedNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("<a href=\"callto:{0}\">{0}</a>", ConnectedNumber), ConnectedNameSuffix);
+                            Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("<a href=\"callto:{0}\">{0}</a>", ConnectedNumber), ConnectedNameSuffix);
                         else
-                            errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedNameSuffix);
+                            Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedNameSuffix);
                         
-                        errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", ConnectedTime));
+                        Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", ConnectedTime));
 
                         if (Connected)
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
                         else if (Voicemail)
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
                         else if (VoicemailFinished)
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, VoicemailFinishedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, VoicemailFinishedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
                         else if (Disconnected)
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, DisconnectedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, DisconnectedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
                         else if (Aborted)
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, AbortedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, AbortedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
                         else
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, string.Empty);
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, string.Empty);
             
 
-                        errors.AddTableText(Language.HeaderStatus, ColorStyle, Status);
+                        Table.AddTableText(Language.HeaderStatus, ColorStyle, Status);
 
 
                         string Actions = string.Empty;
@@ -1434,14 +1434,14 @@ namespace PriviTro
                             Actions = Actions + string.Format(@"<a class=""Monitoring"" href=""callto:{0}*24*2#"">{1}</a><br>", ConnectedNumber, Language.ActionMonitoringOneWay) + Environment.NewLine;
                             Actions += string.Format(@"<a class=""Monitoring"" href=""callto:{0}*24*3#"">{1}</a>", ConnectedNumber, Language.ActionMonitoringTwoWay);
                         }
-                        errors.AddTableText(Language.HeaderActions, ColorStyle, Actions);
+                        Table.AddTableText(Language.HeaderActions, ColorStyle, Actions);
 
 
-                        errors.AddTableText(Language.HeaderDetails, ColorStyle,
+                        Table.AddTableText(Language.HeaderDetails, ColorStyle,
                             string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>",
                                 QueueID, CallID, Query["Parameters&"], Language.ActionCallDetails, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
-                        errors.RenderTableBodyLine();
+                        Table.RenderTableBodyLine();
                     }
                     catch (Exception ex)
                     {
@@ -1450,12 +1450,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueActiveCallsList"] = errors.Html;
-                Query["QueueActiveCallsList/Body"] = errors.Html;
+                Query["QueueActiveCallsList"] = Table.Html;
+                Query["QueueActiveCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -1482,7 +1482,7 @@ namespace PriviTro
                     return;
                 }
 
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
 
                 string CallDetailsURL;
                 if (!Query.TryGetValue("QueueCallDetailsURL", out CallDetailsURL))
@@ -1513,31 +1513,31 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName("QueueCallbackCallsList", ref Query);
+                Table.SetTableName("QueueCallbackCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderWaiting);
+                    Table.AddTableHeader(Language.HeaderWaiting);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 foreach (string CallID in CallIDs)
                 {
@@ -1552,31 +1552,31 @@ namespace PriviTro
                         string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
 
-                        errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                        Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
-                        errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", RequestTime));
-                        errors.AddTableText(Language.HeaderDuration, ColorStyle, RequestTime.Subtract(StartTime).ToString().Substring(0, 8));
-                        errors.AddTableText(Language.HeaderWaiting, ColorStyle, DateTime.Now.Subtract(CallbackTime).ToString().Substring(0, 8));
+                        Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", RequestTime));
+                        Table.AddTableText(Language.HeaderDuration, ColorStyle, RequestTime.Subtract(StartTime).ToString().Substring(0, 8));
+                        Table.AddTableText(Language.HeaderWaiting, ColorStyle, DateTime.Now.Subtract(CallbackTime).ToString().Substring(0, 8));
 
-                        errors.AddTableText(Language.HeaderActions, ColorStyle,
+                        Table.AddTableText(Language.HeaderActions, ColorStyle,
                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Remove&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                 QueueID, CallID, Query["Parameters&"], Language.ActionRemoveCall));
 
-                        errors.AddTableText(Language.HeaderDetails, ColorStyle, 
+                        Table.AddTableText(Language.HeaderDetails, ColorStyle, 
                             string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>", 
                                 QueueID, CallID, Query["Parameters&"], Language.ActionCancelCall, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
 
-                        errors.RenderTableBodyLine();
+                        Table.RenderTableBodyLine();
                     }
                     catch (Exception ex)
                     {
@@ -1585,12 +1585,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueCallbackCallsList"] = errors.Html;
-                Query["QueueCallbackCallsList/Body"] = errors.Html;
+                Query["QueueCallbackCallsList"] = Table.Html;
+                Query["QueueCallbackCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -1614,7 +1614,7 @@ namespace PriviTro
                 if (!Query.TryGetValue("QueueID", out QueueID))
                     return;
 
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
 
                 string CallDetailsURL;
                 if (!Query.TryGetValue("QueueCallDetailsURL", out CallDetailsURL))
@@ -1645,28 +1645,28 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName("QueueLostCallsList", ref Query);
+                Table.SetTableName("QueueLostCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 foreach (string CallID in CallIDs)
                 {
@@ -1680,31 +1680,31 @@ namespace PriviTro
                         string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
 
-                        errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                        Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                         if (CallerName != string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                         else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                         else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                         else
-                            errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                            Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
-                        errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
-                        errors.AddTableText(Language.HeaderDuration, ColorStyle, LostTime.Subtract(StartTime).ToString().Substring(0, 8));
+                        Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
+                        Table.AddTableText(Language.HeaderDuration, ColorStyle, LostTime.Subtract(StartTime).ToString().Substring(0, 8));
 
 
-                        errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                        Table.AddTableText(Language.HeaderActions, ColorStyle, 
                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Remove&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                 QueueID, CallID, Query["Parameters&"], Language.ActionRemoveCall));
 
-                        errors.AddTableText(Language.HeaderDetails, ColorStyle, 
+                        Table.AddTableText(Language.HeaderDetails, ColorStyle, 
                             string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>", 
                                 QueueID, CallID, Query["Parameters&"], Language.ActionCallDetails, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
 
-                        errors.RenderTableBodyLine();
+                        Table.RenderTableBodyLine();
                     }
                     catch (Exception ex)
                     {
@@ -1713,12 +1713,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueLostCallsList"] = errors.Html;
-                Query["QueueLostCallsList/Body"] = errors.Html;
+                Query["QueueLostCallsList"] = Table.Html;
+                Query["QueueLostCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -1737,7 +1737,7 @@ namespace PriviTro
 
             try
             {
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
                 List<List<string>> CallIDsAll = new List<List<string>>();
 
                 string CallDetailsURL;
@@ -1804,37 +1804,37 @@ namespace PriviTro
                     }
                 }
 
-                errors.SetTableName("QueueAllCallsList", ref Query);
+                Table.SetTableName("QueueAllCallsList", ref Query);
 
                 if(!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderID);
+                    Table.AddTableHeader(Language.HeaderID);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderPosition);
+                    Table.AddTableHeader(Language.HeaderPosition);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderStatus);
+                    Table.AddTableHeader(Language.HeaderStatus);
 
                 if (!HiddenColumns.Contains("8") && MaxRowActions != 0)
-                    errors.AddTableHeader(Language.HeaderActions, MaxRowActions);
+                    Table.AddTableHeader(Language.HeaderActions, MaxRowActions);
 
                 if (!HiddenColumns.Contains("9"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 int MaxCalls = 0;
 
@@ -1871,25 +1871,25 @@ namespace PriviTro
                             string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
 
-                            errors.SetRowID(CallID);
+                            Table.SetRowID(CallID);
 
-                            errors.AddTableText(Language.HeaderID, ColorStyle, QueueID);
-                            errors.AddTableText(Language.HeaderPosition, ColorStyle, Position.ToString());
-                            errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                            Table.AddTableText(Language.HeaderID, ColorStyle, QueueID);
+                            Table.AddTableText(Language.HeaderPosition, ColorStyle, Position.ToString());
+                            Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
-                            errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, string.Format("{0}", DateTime.Now.Subtract(StartTime).ToString().Substring(0, 8)));
+                            Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, string.Format("{0}", DateTime.Now.Subtract(StartTime).ToString().Substring(0, 8)));
 
-                            errors.AddTableText(Language.HeaderStatus, ColorStyle, string.Empty, Status, StatusSuffix);
+                            Table.AddTableText(Language.HeaderStatus, ColorStyle, string.Empty, Status, StatusSuffix);
 
 
                             if (License.Mode >= License.LicenseType.Standard)
@@ -1899,13 +1899,13 @@ namespace PriviTro
                                     if (CallIndex > 0)
                                     {
 
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle,
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle,
                                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Top&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallTop.gif\" border=\"0\"></a>",
                                                 QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallToTop));
                                     }
                                     else
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, 
                                             string.Format("<img src=\"CallTopDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on top position"));
                                     }
                                 }
@@ -1914,12 +1914,12 @@ namespace PriviTro
                                 {
                                     if (CallIndex > 0)
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle,
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle,
                                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Up&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallUp.gif\" border=\"0\"></a>", QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallUp));
                                     }
                                     else
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle,
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle,
                                             string.Format("<img src=\"CallUpDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on top position"));
                                     }
                                 }
@@ -1928,13 +1928,13 @@ namespace PriviTro
                                 {
                                     if (CallIndex < CallIDsAll[CallIndexQueueID].Count - 1)
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle,
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle,
                                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Down&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallDown.gif\" border=\"0\"></a>",
                                                 QueueID, CallID, Query["Parameters&"], Language.ActionMoveCallDown));
                                     }
                                     else
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle,
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle,
                                             string.Format("<img src=\"CallDownDisabled.gif\" border=\"0\" alt=\"{0}\">", "Call is already on last position"));
                                     }
                                 }
@@ -1943,23 +1943,23 @@ namespace PriviTro
                                 {
                                     if (Callback)
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusCallbackRequested);
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusCallbackRequested);
                                     }
                                     else if (!Query.ContainsKey("PickupDestination"))
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusPickupNotSet);
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusPickupNotSet);
                                     }
                                     else if (PickupDestination == string.Empty)
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Pickup&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusPickupActive));
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Pickup&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusPickupActive));
                                     }
                                     else if (PickupDestination != string.Empty && DenyPickupAbort != "1")
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=PickupAbort&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusAbort));
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=PickupAbort&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\">{3}</a>", QueueID, CallID, Query["Parameters&"], Language.StatusAbort));
                                     }
                                     else if (PickupDestination != string.Empty && DenyPickupAbort == "1")
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusAbortDenied);
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, Language.StatusAbortDenied);
                                     }
                                 }
 
@@ -1967,13 +1967,13 @@ namespace PriviTro
                                 {
                                     if (Callback)
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, 
                                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Remove&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                                 QueueID, CallID, Query["Parameters&"], Language.ActionRemoveCall));
                                     }
                                     else
                                     {
-                                        errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                                        Table.AddTableText(Language.HeaderActions, ColorStyle, 
                                             string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Cancel&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                                 QueueID, CallID, Query["Parameters&"], Language.ActionCancelCall));
                                     }
@@ -1981,15 +1981,15 @@ namespace PriviTro
                             }
                             else
                             {
-                                errors.AddTableText(Language.HeaderActions, ColorStyle, Language.ActionNoActions, 5);
+                                Table.AddTableText(Language.HeaderActions, ColorStyle, Language.ActionNoActions, 5);
                             }
 
 
-                            errors.AddTableText(Language.HeaderDetails, ColorStyle, 
+                            Table.AddTableText(Language.HeaderDetails, ColorStyle, 
                                 string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>", 
                                     QueueID, CallID, Query["Parameters&"], Language.ActionCallDetails, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
-                            errors.RenderTableBodyLine();
+                            Table.RenderTableBodyLine();
                         }
                         catch (Exception ex)
                         {
@@ -1999,12 +1999,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueAllCallsList"] = errors.Html;
-                Query["QueueAllCallsList/Body"] = errors.Html;
+                Query["QueueAllCallsList"] = Table.Html;
+                Query["QueueAllCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -2023,7 +2023,7 @@ namespace PriviTro
 
             try
             {
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
                 List<List<string>> CallIDsAll = new List<List<string>>();
 
                 string CallDetailsURL;
@@ -2051,37 +2051,37 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName("QueueAllActiveCallsList", ref Query);
+                Table.SetTableName("QueueAllActiveCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderID);
+                    Table.AddTableHeader(Language.HeaderID);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderConnectedTo);
+                    Table.AddTableHeader(Language.HeaderConnectedTo);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderStatus);
+                    Table.AddTableHeader(Language.HeaderStatus);
 
                 if (!HiddenColumns.Contains("8"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
 
                 if (!HiddenColumns.Contains("9"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 int MaxCalls=0;
 
@@ -2130,44 +2130,44 @@ namespace PriviTro
                             string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
 
-                            errors.AddTableText(Language.HeaderID, ColorStyle, QueueID);
-                            errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                            Table.AddTableText(Language.HeaderID, ColorStyle, QueueID);
+                            Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
                             if (ConnectedName != string.Empty && ConnectedNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", ConnectedName, ConnectedNumber), ConnectedNameSuffix);
+                                Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", ConnectedName, ConnectedNumber), ConnectedNameSuffix);
                             else if (ConnectedName != string.Empty && ConnectedNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedName, ConnectedNameSuffix);
+                                Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedName, ConnectedNameSuffix);
                             else if (ConnectedName == string.Empty && ConnectedNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("<a href=\"callto:{0}\">{0}</a>", ConnectedNumber), ConnectedNameSuffix);
+                                Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, string.Format("<a href=\"callto:{0}\">{0}</a>", ConnectedNumber), ConnectedNameSuffix);
                             else
-                                errors.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedNameSuffix);
+                                Table.AddTableText(Language.HeaderConnectedTo, ColorStyle, string.Empty, ConnectedNameSuffix);
 
-                            errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", ConnectedTime));
+                            Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", ConnectedTime));
 
                             if (Connected)
-                                errors.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                                Table.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
                             else if (Voicemail)
-                                errors.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                                Table.AddTableText(Language.HeaderDuration, ColorStyle, DateTime.Now.Subtract(ConnectedTime).ToString().Substring(0, 8));
                             else if (VoicemailFinished)
-                                errors.AddTableText(Language.HeaderDuration, ColorStyle, VoicemailFinishedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                                Table.AddTableText(Language.HeaderDuration, ColorStyle, VoicemailFinishedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
                             else if (Disconnected)
-                                errors.AddTableText(Language.HeaderDuration, ColorStyle, DisconnectedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                                Table.AddTableText(Language.HeaderDuration, ColorStyle, DisconnectedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
                             else if (Aborted)
-                                errors.AddTableText(Language.HeaderDuration, ColorStyle, AbortedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
+                                Table.AddTableText(Language.HeaderDuration, ColorStyle, AbortedTime.Subtract(ConnectedTime).ToString().Substring(0, 8));
                             else
-                                errors.AddTableText(Language.HeaderDuration, ColorStyle, string.Empty);
+                                Table.AddTableText(Language.HeaderDuration, ColorStyle, string.Empty);
 
 
-                            errors.AddTableText(Language.HeaderStatus, ColorStyle, Status);
+                            Table.AddTableText(Language.HeaderStatus, ColorStyle, Status);
 
 
                             string Actions = string.Empty;
@@ -2177,16 +2177,16 @@ namespace PriviTro
                                 Actions = Actions + string.Format(@"<a class=""Monitoring"" href=""callto:{0}*24*2#"">{1}</a><br>", ConnectedNumber, Language.ActionMonitoringOneWay) + Environment.NewLine;
                                 Actions += string.Format(@"<a class=""Monitoring"" href=""callto:{0}*24*3#"">{1}</a>", ConnectedNumber, Language.ActionMonitoringTwoWay);
                             }
-                            errors.AddTableText(Language.HeaderActions, ColorStyle, Actions);
+                            Table.AddTableText(Language.HeaderActions, ColorStyle, Actions);
 
 
-                            errors.AddTableText(Language.HeaderDetails, ColorStyle,
+                            Table.AddTableText(Language.HeaderDetails, ColorStyle,
                                 string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>",
                                     QueueID, CallID, Query["Parameters&"], Language.ActionCallDetails, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
 
 
-                            errors.RenderTableBodyLine();
+                            Table.RenderTableBodyLine();
                         }
                         catch (Exception ex)
                         {
@@ -2196,12 +2196,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueAllActiveCallsList"] = errors.Html;
-                Query["QueueAllActiveCallsList/Body"] = errors.Html;
+                Query["QueueAllActiveCallsList"] = Table.Html;
+                Query["QueueAllActiveCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -2220,7 +2220,7 @@ namespace PriviTro
 
             try
             {
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
                 List<List<string>> CallIDsAll = new List<List<string>>();
 
                 string CallDetailsURL;
@@ -2253,31 +2253,31 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName("QueueAllLostCallsList", ref Query);
+                Table.SetTableName("QueueAllLostCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderID);
+                    Table.AddTableHeader(Language.HeaderID);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 int MaxCalls = 0;
 
@@ -2309,32 +2309,32 @@ namespace PriviTro
                             string CallerNumber = (string)Queues.GetCallProperty(QueueID, CallID, "CallerNumber", string.Empty);
                             string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
-                            errors.AddTableText(Language.HeaderID, ColorStyle, QueueID);
-                            errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                            Table.AddTableText(Language.HeaderID, ColorStyle, QueueID);
+                            Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
-                            errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, LostTime.Subtract(StartTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, LostTime.Subtract(StartTime).ToString().Substring(0, 8));
 
 
-                            errors.AddTableText(Language.HeaderActions, ColorStyle, 
+                            Table.AddTableText(Language.HeaderActions, ColorStyle, 
                                 string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Remove&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                     QueueID, CallID, Query["Parameters&"], Language.ActionRemoveCall));
 
-                            errors.AddTableText(Language.HeaderDetails, ColorStyle, 
+                            Table.AddTableText(Language.HeaderDetails, ColorStyle, 
                                 string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>", 
                                     QueueID, CallID, Query["Parameters&"], Language.ActionCallDetails, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
 
 
-                            errors.RenderTableBodyLine();
+                            Table.RenderTableBodyLine();
                         }
                         catch (Exception ex)
                         {
@@ -2344,12 +2344,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueAllLostCallsList"] = errors.Html;
-                Query["QueueAllLostCallsList/Body"] = errors.Html;
+                Query["QueueAllLostCallsList"] = Table.Html;
+                Query["QueueAllLostCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -2368,7 +2368,7 @@ namespace PriviTro
 
             try
             {
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
                 List<List<string>> CallIDsAll = new List<List<string>>();
 
                 string CallDetailsURL;
@@ -2401,34 +2401,34 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName("QueueAllCallbackCallsList", ref Query);
+                Table.SetTableName("QueueAllCallbackCallsList", ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderID);
+                    Table.AddTableHeader(Language.HeaderID);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderTag);
+                    Table.AddTableHeader(Language.HeaderTag);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderCaller);
+                    Table.AddTableHeader(Language.HeaderCaller);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderWaiting);
+                    Table.AddTableHeader(Language.HeaderWaiting);
 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderActions);
+                    Table.AddTableHeader(Language.HeaderActions);
 
                 if (!HiddenColumns.Contains("8"))
-                    errors.AddTableHeader(Language.HeaderDetails);
+                    Table.AddTableHeader(Language.HeaderDetails);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 int MaxCalls = 0;
 
@@ -2470,34 +2470,34 @@ namespace PriviTro
                             string CallerNumber = (string)Queues.GetCallProperty(QueueID, CallID, "CallerNumber", string.Empty);
                             string ColorStyle = (string)Queues.GetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetDefault");
 
-                            errors.AddTableText(Language.HeaderID, ColorStyle, QueueID);
-                            errors.AddTableText(Language.HeaderTag, ColorStyle, Tag);
+                            Table.AddTableText(Language.HeaderID, ColorStyle, QueueID);
+                            Table.AddTableText(Language.HeaderTag, ColorStyle, Tag);
 
                             if (CallerName != string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallerName), CallerNumber));
                             else if (CallerName != string.Empty && CallerNumber == string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, HttpUtility.HtmlEncode(CallerName));
                             else if (CallerName == string.Empty && CallerNumber != string.Empty)
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallerNumber));
                             else
-                                errors.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
+                                Table.AddTableText(Language.HeaderCaller, ColorStyle, string.Empty);
 
 
-                            errors.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
-                            errors.AddTableText(Language.HeaderDuration, ColorStyle, CallbackRequestedTime.Subtract(StartTime).ToString().Substring(0, 8));
-                            errors.AddTableText(Language.HeaderWaiting, ColorStyle, DateTime.Now.Subtract(CallbackTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderStarted, ColorStyle, string.Format("{0:T}", StartTime));
+                            Table.AddTableText(Language.HeaderDuration, ColorStyle, CallbackRequestedTime.Subtract(StartTime).ToString().Substring(0, 8));
+                            Table.AddTableText(Language.HeaderWaiting, ColorStyle, DateTime.Now.Subtract(CallbackTime).ToString().Substring(0, 8));
 
 
-                            errors.AddTableText(Language.HeaderActions, ColorStyle,
+                            Table.AddTableText(Language.HeaderActions, ColorStyle,
                                 string.Format("<a href=\"#\" onclick=\"new Ajax.Request('?Action=Remove&QueueID={0}&CallID={1}{2}', {{ asynchronous:true }});return false;\" title=\"{3}\"><img src=\"CallCancel.gif\" border=\"0\"></a>",
                                     QueueID, CallID, Query["Parameters&"], Language.ActionRemoveCall));
 
-                            errors.AddTableText(Language.HeaderDetails, ColorStyle, 
+                            Table.AddTableText(Language.HeaderDetails, ColorStyle, 
                                 string.Format("<a href=\"{4}?QueueID={0}&CallID={1}{2}\" title=\"{3}\"><img src=\"CallInfo.gif\" border=\"0\"></a>", 
                                     QueueID, CallID, Query["Parameters&"], Language.ActionCancelCall, LinkAttribute(CallDetailsURL, "/QueueCallDetails.html")));
                         
 
-                            errors.RenderTableBodyLine();
+                            Table.RenderTableBodyLine();
                         }
                         catch (Exception ex)
                         {
@@ -2507,12 +2507,12 @@ namespace PriviTro
                     }
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query["QueueAllCallbackCallsList"] = errors.Html;
-                Query["QueueAllCallbackCallsList/Body"] = errors.Html;
+                Query["QueueAllCallbackCallsList"] = Table.Html;
+                Query["QueueAllCallbackCallsList/Body"] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
             }
             catch (Exception ex)
             {
@@ -2543,7 +2543,7 @@ namespace PriviTro
                     return;
                 }
                 
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
 
                 FilterValue = FilterValue.Trim();
                 
@@ -2558,40 +2558,40 @@ namespace PriviTro
                 }
 
 
-                errors.SetTableName(OriginalQuery, ref Query);
+                Table.SetTableName(OriginalQuery, ref Query);
 
                 if (!HiddenColumns.Contains("1"))
-                    errors.AddTableHeader(Language.HeaderCallingParty);
+                    Table.AddTableHeader(Language.HeaderCallingParty);
 
                 if (!HiddenColumns.Contains("2"))
-                    errors.AddTableHeader(Language.HeaderCalledParty);
+                    Table.AddTableHeader(Language.HeaderCalledParty);
 
                 if (!HiddenColumns.Contains("3"))
-                    errors.AddTableHeader(Language.HeaderDestination);
+                    Table.AddTableHeader(Language.HeaderDestination);
 
                 if (!HiddenColumns.Contains("4"))
-                    errors.AddTableHeader(Language.HeaderStatus);
+                    Table.AddTableHeader(Language.HeaderStatus);
 
                 if (!HiddenColumns.Contains("5"))
-                    errors.AddTableHeader(Language.HeaderStarted);
+                    Table.AddTableHeader(Language.HeaderStarted);
 
                 if (!HiddenColumns.Contains("6"))
-                    errors.AddTableHeader(Language.HeaderDuration);
+                    Table.AddTableHeader(Language.HeaderDuration);
 
                 if (!HiddenColumns.Contains("7"))
-                    errors.AddTableHeader(Language.HeaderCharges);
+                    Table.AddTableHeader(Language.HeaderCharges);
 
                 if (!HiddenColumns.Contains("8"))
-                    errors.AddTableHeader(Language.HeaderProject);
+                    Table.AddTableHeader(Language.HeaderProject);
 
                 if (!HiddenColumns.Contains("9"))
-                    errors.AddTableHeader(Language.HeaderID);
+                    Table.AddTableHeader(Language.HeaderID);
 
                 if (!HiddenColumns.Contains("10"))
-                    errors.AddTableHeader(Language.HeaderDevice);
+                    Table.AddTableHeader(Language.HeaderDevice);
 
 
-                errors.RenderTableHeader();
+                Table.RenderTableHeader();
 
                 if (SelectedCallType == Globals.CallType.Outgoing)
                     GlobalAllOutgoingCallsCount = 0;
@@ -2744,41 +2744,41 @@ namespace PriviTro
                     }
 
                     if (CallEntry.OriginationName != string.Empty && CallEntry.OriginationNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallEntry.OriginationName), CallEntry.OriginationNumber));
+                        Table.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", HttpUtility.HtmlEncode(CallEntry.OriginationName), CallEntry.OriginationNumber));
                     else if (CallEntry.OriginationName != string.Empty && CallEntry.OriginationNumber == string.Empty)
-                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0}", HttpUtility.HtmlEncode(CallEntry.OriginationName)));
+                        Table.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("{0}", HttpUtility.HtmlEncode(CallEntry.OriginationName)));
                     else if (CallEntry.OriginationName == string.Empty && CallEntry.OriginationNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.OriginationNumber));
+                        Table.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.OriginationNumber));
                     else
-                        errors.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Empty);
+                        Table.AddTableText(Language.HeaderCallingParty, ColorStyle, string.Empty);
 
                     if (CallEntry.CalledName != string.Empty && CallEntry.CalledNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallEntry.CalledName, CallEntry.CalledNumber));
+                        Table.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallEntry.CalledName, CallEntry.CalledNumber));
                     else if (CallEntry.CalledName != string.Empty && CallEntry.CalledNumber == string.Empty)
-                        errors.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Format("{0}", CallEntry.CalledName));
+                        Table.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Format("{0}", CallEntry.CalledName));
                     else if (CallEntry.CalledName == string.Empty && CallEntry.CalledNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.CalledNumber));
+                        Table.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.CalledNumber));
                     else
-                        errors.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Empty);
+                        Table.AddTableText(Language.HeaderCalledParty, ColorStyle, string.Empty);
 
                     if (CallEntry.DestinationName != string.Empty && CallEntry.DestinationNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderDestination, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallEntry.DestinationName, CallEntry.DestinationNumber));
+                        Table.AddTableText(Language.HeaderDestination, ColorStyle, string.Format("{0} <a href=\"callto:{1}\">({1})</a>", CallEntry.DestinationName, CallEntry.DestinationNumber));
                     else if (CallEntry.DestinationName != string.Empty && CallEntry.DestinationNumber == string.Empty)
-                        errors.AddTableText(Language.HeaderDestination, ColorStyle, string.Format("{0}", CallEntry.DestinationName));
+                        Table.AddTableText(Language.HeaderDestination, ColorStyle, string.Format("{0}", CallEntry.DestinationName));
                     else if (CallEntry.DestinationName == string.Empty && CallEntry.DestinationNumber != string.Empty)
-                        errors.AddTableText(Language.HeaderDestination, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.DestinationNumber));
+                        Table.AddTableText(Language.HeaderDestination, ColorStyle, string.Format("<a href=\"callto:{0}\">{0}</a>", CallEntry.DestinationNumber));
                     else
-                        errors.AddTableText(Language.HeaderDestination, ColorStyle, string.Empty);
+                        Table.AddTableText(Language.HeaderDestination, ColorStyle, string.Empty);
 
-                    errors.AddTableText(Language.HeaderStatus, ColorStyle, CallEntry.CallStatus.ToString());
-                    errors.AddTableText(Language.HeaderStarted, ColorStyle, CallEntry.Start.DateTime.ToString());
-                    errors.AddTableText(Language.HeaderDuration, ColorStyle, CallEntry.DurationTimeSpan.ToString());
-                    errors.AddTableText(Language.HeaderCharges, ColorStyle, CallEntry.Charges);
-                    errors.AddTableText(Language.HeaderProject, ColorStyle, CallEntry.ProjectNumber);
-                    errors.AddTableText(Language.HeaderID, ColorStyle, CallEntry.CallID.ToString());
-                    errors.AddTableText(Language.HeaderDevice, ColorStyle, DeviceName);
+                    Table.AddTableText(Language.HeaderStatus, ColorStyle, CallEntry.CallStatus.ToString());
+                    Table.AddTableText(Language.HeaderStarted, ColorStyle, CallEntry.Start.DateTime.ToString());
+                    Table.AddTableText(Language.HeaderDuration, ColorStyle, CallEntry.DurationTimeSpan.ToString());
+                    Table.AddTableText(Language.HeaderCharges, ColorStyle, CallEntry.Charges);
+                    Table.AddTableText(Language.HeaderProject, ColorStyle, CallEntry.ProjectNumber);
+                    Table.AddTableText(Language.HeaderID, ColorStyle, CallEntry.CallID.ToString());
+                    Table.AddTableText(Language.HeaderDevice, ColorStyle, DeviceName);
 
-                    errors.RenderTableBodyLine();
+                    Table.RenderTableBodyLine();
 
 
                     if (CurrentCallType == Globals.CallType.Outgoing)
@@ -2789,11 +2789,11 @@ namespace PriviTro
                         InternalCallEntries.Remove(CallEntry);
                 }
 
-                errors.Render();
+                Table.Render();
 
-                Query[OriginalQuery] = errors.Html;
+                Query[OriginalQuery] = Table.Html;
 
-                errors.Dispose();
+                Table.Dispose();
 
                 Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:GlobalAllCallsList:Query", Query);
             }
@@ -3005,7 +3005,7 @@ namespace PriviTro
 
             try
             {
-                HtmlBuilder errors = new HtmlBuilder();
+                HtmlBuilder Table = new HtmlBuilder();
                 string Description = string.Empty, Interval = "60", SizeInBytes = "524288", SplitCharacter = ";";
                 int Frequency = 60;
                 long Size = 524288;
@@ -3076,7 +3076,7 @@ namespace PriviTro
 
                     using RegistryKey Reporting = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services");
 
-                    errors.SetTableName("QueueReport", ref Query);
+                    Table.SetTableName("QueueReport", ref Query);
 
                     if (Reporting != null)
                     {
@@ -3093,15 +3093,15 @@ namespace PriviTro
                             {
                                 Tracing.Webserver.LogLong(Level.Message, "QueueWebserver::HtmlParser:QueueReport:Reporting file exceeded max report size", fileInfo.Length);
 
-                                errors.SetTableName("Report", ref Query);
-                                errors.AddTableHeader("Error");
-                                errors.RenderTableHeader();
+                                Table.SetTableName("Report", ref Query);
+                                Table.AddTableHeader("Error");
+                                Table.RenderTableHeader();
 
-                                errors.AddTableText("Error", "Error", "Report cannot be displayed. File size exceeded maximum report size.");
-                                errors.RenderTableBodyLine();
+                                Table.AddTableText("Error", "Error", "Report cannot be displayed. File size exceeded maximum report size.");
+                                Table.RenderTableBodyLine();
 
-                                errors.AddTableText("Error", "Error", "Change ReportSize parameter in html file to increase this value!");
-                                errors.RenderTableBodyLine();
+                                Table.AddTableText("Error", "Error", "Change ReportSize parameter in html file to increase this value!");
+                                Table.RenderTableBodyLine();
                             }
                             else
                             {
@@ -3113,9 +3113,9 @@ namespace PriviTro
                                     string fileString = fileReader.ReadLine();
                                     string[] firstLine = fileString.Split(new string[] { SplitCharacter }, StringSplitOptions.None);
                                     foreach (string value in firstLine)
-                                        errors.AddTableHeader(columnIndex++.ToString(), value.Replace("\0", ""));
+                                        Table.AddTableHeader(columnIndex++.ToString(), value.Replace("\0", ""));
 
-                                    errors.RenderTableHeader();
+                                    Table.RenderTableHeader();
                                 }
 
                                 while (!fileReader.EndOfStream)
@@ -3124,9 +3124,9 @@ namespace PriviTro
                                     columnIndex = 0;
 
                                     foreach (string value in otherLines)
-                                        errors.AddTableText(columnIndex++.ToString(), string.Empty, value.Replace("\0", ""));
+                                        Table.AddTableText(columnIndex++.ToString(), string.Empty, value.Replace("\0", ""));
 
-                                    errors.RenderTableBodyLine();
+                                    Table.RenderTableBodyLine();
                                 }
 
                                 fileReader.Close();
@@ -3137,15 +3137,15 @@ namespace PriviTro
                         {
                             Tracing.Webserver.LogString(Level.Message, "QueueWebserver::HtmlParser:QueueReport:Reporting file not found", FileName);
 
-                            errors.SetTableName("Report", ref Query);
-                            errors.AddTableHeader("Error");
-                            errors.RenderTableHeader();
+                            Table.SetTableName("Report", ref Query);
+                            Table.AddTableHeader("Error");
+                            Table.RenderTableHeader();
 
-                            errors.AddTableText("Error", "Warning", "Report file '" + HttpUtility.HtmlEncode(FileName) + "' cannot be found.");
-                            errors.RenderTableBodyLine();
+                            Table.AddTableText("Error", "Warning", "Report file '" + HttpUtility.HtmlEncode(FileName) + "' cannot be found.");
+                            Table.RenderTableBodyLine();
 
-                            errors.AddTableText("Error", "Warning", "Maybe report file has not been generated by reporting services yet. Waiting...");
-                            errors.RenderTableBodyLine();
+                            Table.AddTableText("Error", "Warning", "Maybe report file has not been generated by reporting services yet. Waiting...");
+                            Table.RenderTableBodyLine();
                         }
                     }
                     else
@@ -3153,11 +3153,11 @@ namespace PriviTro
                         Tracing.Webserver.LogMessage("QueueWebserver::HtmlParser:QueueReport:Reporting install folder not found");
                     }
 
-                    errors.Render();
+                    Table.Render();
 
-                    Query[OriginalQuery] = errors.Html;
+                    Query[OriginalQuery] = Table.Html;
 
-                    errors.Dispose();
+                    Table.Dispose();
 
                     Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:QueueReport:Query", Query);
                  }
