@@ -394,7 +394,7 @@ namespace PriviTro
             Tracing.Webserver.EnterThread(Level.Message, "QueueWebserver::HtmlParser:QueueList");
 
             HtmlBuilder Table = new HtmlBuilder();
-            HtmlBuilder result = new HtmlBuilder();
+            HtmlBuilder ErrorTable = new HtmlBuilder();
 
             try
             {
@@ -517,12 +517,12 @@ namespace PriviTro
                 // Show error report if errors occured
                 if (Errors.NumberOfErrors() > 0)
                 {
-                    result.SetTableName("QueueErrors");
+                    ErrorTable.SetTableName("QueueErrors");
 
-                    result.AddTableHeader("Error");
-                    result.AddTableHeader("Description");
+                    ErrorTable.AddTableHeader("Error");
+                    ErrorTable.AddTableHeader("Description");
 
-                    result.RenderTableHeader();
+                    ErrorTable.RenderTableHeader();
 
                     lock (Errors.ErrorList)
                     {
@@ -541,49 +541,49 @@ namespace PriviTro
                                     break;
                             }
 
-                            result.AddTableText("Error", ColorStyle, ErrorPair.Value.Number);
-                            result.AddTableText("Description", ColorStyle, ErrorPair.Value.Title);
-                            result.RenderTableBodyLine();
+                            ErrorTable.AddTableText("Error", ColorStyle, ErrorPair.Value.Number);
+                            ErrorTable.AddTableText("Description", ColorStyle, ErrorPair.Value.Title);
+                            ErrorTable.RenderTableBodyLine();
 
-                            result.AddTableText("Error", ColorStyle, "Description");
-                            result.AddTableText("Description", ColorStyle, ErrorPair.Value.Description);
-                            result.RenderTableBodyLine();
+                            ErrorTable.AddTableText("Error", ColorStyle, "Description");
+                            ErrorTable.AddTableText("Description", ColorStyle, ErrorPair.Value.Description);
+                            ErrorTable.RenderTableBodyLine();
 
                             if (ErrorPair.Value.AdvancedDescription != null)
                             {
-                                result.AddTableText("Error", ColorStyle, string.Empty);
-                                result.AddTableText("Description", ColorStyle, ErrorPair.Value.AdvancedDescription.Replace(Environment.NewLine, "<br>"));
-                                result.RenderTableBodyLine();
+                                ErrorTable.AddTableText("Error", ColorStyle, string.Empty);
+                                ErrorTable.AddTableText("Description", ColorStyle, ErrorPair.Value.AdvancedDescription.Replace(Environment.NewLine, "<br>"));
+                                ErrorTable.RenderTableBodyLine();
                             }
 
                             if (ErrorPair.Value.Solution != null)
                             {
-                                result.AddTableText("Error", ColorStyle, "Solution");
-                                result.AddTableText("Description", ColorStyle, ErrorPair.Value.Solution.Replace(Environment.NewLine, "<br>"));
-                                result.RenderTableBodyLine();
+                                ErrorTable.AddTableText("Error", ColorStyle, "Solution");
+                                ErrorTable.AddTableText("Description", ColorStyle, ErrorPair.Value.Solution.Replace(Environment.NewLine, "<br>"));
+                                ErrorTable.RenderTableBodyLine();
                             }
 
                             if (ErrorPair.Value.Exception != null)
                             {
-                                result.AddTableText("Error", ColorStyle, "Exception");
-                                result.AddTableText("Description", ColorStyle, ErrorPair.Value.Exception.ToString().Replace(Environment.NewLine, "<br>"));
-                                result.RenderTableBodyLine();
+                                ErrorTable.AddTableText("Error", ColorStyle, "Exception");
+                                ErrorTable.AddTableText("Description", ColorStyle, ErrorPair.Value.Exception.ToString().Replace(Environment.NewLine, "<br>"));
+                                ErrorTable.RenderTableBodyLine();
                             }
 
-                            result.AddTableText("Error", string.Empty, string.Empty);
-                            result.AddTableText("Description", string.Empty, string.Empty);
-                            result.RenderTableBodyLine();
+                            ErrorTable.AddTableText("Error", string.Empty, string.Empty);
+                            ErrorTable.AddTableText("Description", string.Empty, string.Empty);
+                            ErrorTable.RenderTableBodyLine();
                             
                         }
                     }
 
-                    result.Render();
+                    ErrorTable.Render();
 
                     Table.Html = Table.Html + "<table>" + Environment.NewLine;
                     Table.Html = Table.Html + "<tr height=\"10\"><td></td></tr>" + Environment.NewLine;
                     Table.Html = Table.Html + "</thead>" + Environment.NewLine;
 
-                    Table.Html += result.Html;
+                    Table.Html += ErrorTable.Html;
                 }
 
                 Query["QueueList"] = Table.Html;
@@ -591,7 +591,7 @@ namespace PriviTro
 
                 Table.Dispose();
 
-                result.Dispose();
+                ErrorTable.Dispose();
             }
             catch (Exception ex)
             {
