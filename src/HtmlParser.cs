@@ -765,7 +765,7 @@ namespace PriviTro
                     {
                         rowIndex++;
 
-                        UserEntry uc = null;
+                        UserEntry UserObject = null;
 
                         string UserStateDescription = Language.UserStateUnavailable;
                         string UserStateURI = string.Empty;
@@ -836,10 +836,10 @@ namespace PriviTro
                             rowColor = "ColorSetMemberLoggedOnStateRedirected";
                         }
 
-                        if (CDSCache.TryGetUserObjectFromUserName(pair.Key, out uc) &&
-                            uc.DefaultFwd == 1)
+                        if (CDSCache.TryGetUserObjectFromUserName(pair.Key, out UserObject) &&
+                            UserObject.DefaultFwd == 1)
                         {
-                            if (UserStateLoggedOn && uc.DefaultFwdNum.Equals("Voicemail", StringComparison.OrdinalIgnoreCase))
+                            if (UserStateLoggedOn && UserObject.DefaultFwdNum.Equals("Voicemail", StringComparison.OrdinalIgnoreCase))
                             {
                                 rowColor = "ColorSetMemberLoggedOnStateRedirected";
                             }
@@ -848,12 +848,12 @@ namespace PriviTro
                                 UserStateColorStyle = "ColorSetMemberLoggedOnStateRedirected";
                             
                             UserStateDescription = Language.UserStateRedirected;
-                            UserStateInformation = Language.UserStateForwardingDestination + uc.DefaultFwdNum;
+                            UserStateInformation = Language.UserStateForwardingDestination + UserObject.DefaultFwdNum;
 
-                            UserStateForwardURI = uc.DefaultFwdNum.Equals("Voicemail", StringComparison.OrdinalIgnoreCase) ?
+                            UserStateForwardURI = UserObject.DefaultFwdNum.Equals("Voicemail", StringComparison.OrdinalIgnoreCase) ?
                                 "##9" +
                                 pair.Value.Number +
-                                "#" : uc.DefaultFwdNum;
+                                "#" : UserObject.DefaultFwdNum;
                         }
 
 
