@@ -3380,130 +3380,130 @@ namespace PriviTro
                     else if (Tag.StartsWith("QueueMembersLoggedOnList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOffList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOnOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnOffList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOnAndOff, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOnAndOff, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.None, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.None, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOnCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnCount_Group, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOffCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOffCount_Group, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, fil[0].Groups["group"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if ((Tag.StartsWith("GlobalAllOutgoingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllOutgoingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllOutgoingCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count == 0)
+                        if (TagMatches.Count == 0)
                             continue;
 
-                        if (fil[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.Group, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        if (TagMatches[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.Group, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.User, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.User, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Outgoing, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
                     }
                     else if ((Tag.StartsWith("GlobalAllIncomingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllIncomingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllIncomingCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count == 0)
+                        if (TagMatches.Count == 0)
                             continue;
 
-                        if (fil[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.Group, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        if (TagMatches[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.Group, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.User, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.User, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Incoming, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
                     }
                     else if ((Tag.StartsWith("GlobalAllInternalCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllInternalCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllInternalCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count == 0)
+                        if (TagMatches.Count == 0)
                             continue;
 
-                        if (fil[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.Group, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        if (TagMatches[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.Group, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.User, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.User, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.Internal, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
                     }
                     else if ((Tag.StartsWith("GlobalAllCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalAllCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count == 0)
+                        if (TagMatches.Count == 0)
                             continue;
 
-                        if (fil[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.Group, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        if (TagMatches[0].Groups["type"].Value.Equals("Group", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.Group, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoGroup", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.NoGroup, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.User, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("User", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.User, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
 
-                        else if (fil[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
-                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, fil[0].Groups["value"].Value);
+                        else if (TagMatches[0].Groups["type"].Value.Equals("NoUser", StringComparison.OrdinalIgnoreCase))
+                            GlobalAllCallsList(ref Query, Globals.CallType.All, Globals.FilterType.NoUser, RegexMatch.Groups[1].Value, TagMatches[0].Groups["value"].Value);
                     }
                     else if (Tag.StartsWith("GlobalAllOutgoingCallsList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
@@ -3524,42 +3524,42 @@ namespace PriviTro
                     else if (Tag.StartsWith("Report", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_Report, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueReport(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["name"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueReport(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["name"].Value);
                     }
                     else if (Tag.StartsWith("PersistentProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_PersistentProperty, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            PersistentProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property1"].Value, fil[0].Groups["property2"].Value, fil[0].Groups["property3"].Value, fil[0].Groups["property4"].Value, fil[0].Groups["property5"].Value, fil[0].Groups["property6"].Value);
+                        if (TagMatches.Count != 0)
+                            PersistentProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property1"].Value, TagMatches[0].Groups["property2"].Value, TagMatches[0].Groups["property3"].Value, TagMatches[0].Groups["property4"].Value, TagMatches[0].Groups["property5"].Value, TagMatches[0].Groups["property6"].Value);
                     }
                     else if (Tag.StartsWith("GlobalProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
                         Regex reg = new Regex(Constants.Pattern_GlobalProperty, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            GlobalProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property"].Value);
+                        if (TagMatches.Count != 0)
+                            GlobalProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property"].Value);
                     }
                     else if (Tag.StartsWith("QueueProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard && QueueID != null)
                     {
                         Regex reg = new Regex(Constants.Pattern_QueueProperty, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            QueueProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property"].Value);
+                        if (TagMatches.Count != 0)
+                            QueueProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property"].Value);
                     }
                     else if (Tag.StartsWith("CallProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard && QueueID != null && CallID != null)
                     {
                         Regex reg = new Regex(Constants.Pattern_CallProperty, RegexOptions.IgnoreCase);
-                        MatchCollection fil = reg.Matches(RegexMatch.Groups[0].Value);
+                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
 
-                        if (fil.Count != 0)
-                            CallProperty(ref Query, RegexMatch.Groups[1].Value, fil[0].Groups["property"].Value);
+                        if (TagMatches.Count != 0)
+                            CallProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property"].Value);
                      }
                     else if (Tag.Equals("ReloadValue", StringComparison.OrdinalIgnoreCase))
                     {
