@@ -3379,56 +3379,56 @@ namespace PriviTro
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOnList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueMembersLoggedOnList_Group, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOffList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueMembersLoggedOffList_Group, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOnOffList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnOffList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueMembersLoggedOnOffList_Group, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.LoggedOnAndOff, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersList", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueMembersList_Group, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueMembersList_Group, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueMembersLoggedOnOffList(ref Query, ref ParametersQuery, Globals.FilterType.None, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOnCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOnCount_Group, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueMembersLoggedOnCount_Group, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOn, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if (Tag.StartsWith("QueueMembersLoggedOffCount", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueMembersLoggedOffCount_Group, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueMembersLoggedOffCount_Group, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueMembersLoggedOnOffCount(ref Query, Globals.FilterType.LoggedOff, RegexMatch.Groups[1].Value, TagMatches[0].Groups["group"].Value);
                     }
                     else if ((Tag.StartsWith("GlobalAllOutgoingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllOutgoingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
-                        Regex reg = new Regex(Constants.Pattern_GlobalAllOutgoingCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_GlobalAllOutgoingCallsList_Type, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count == 0)
                             continue;
@@ -3447,8 +3447,8 @@ namespace PriviTro
                     }
                     else if ((Tag.StartsWith("GlobalAllIncomingCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllIncomingCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
-                        Regex reg = new Regex(Constants.Pattern_GlobalAllIncomingCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_GlobalAllIncomingCallsList_Type, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count == 0)
                             continue;
@@ -3467,8 +3467,8 @@ namespace PriviTro
                     }
                     else if ((Tag.StartsWith("GlobalAllInternalCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllInternalCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
-                        Regex reg = new Regex(Constants.Pattern_GlobalAllInternalCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_GlobalAllInternalCallsList_Type, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count == 0)
                             continue;
@@ -3487,8 +3487,8 @@ namespace PriviTro
                     }
                     else if ((Tag.StartsWith("GlobalAllCallsList:", StringComparison.OrdinalIgnoreCase) || Tag.StartsWith("GlobalAllCallsList/Body:", StringComparison.OrdinalIgnoreCase)) && (License.Mode >= License.LicenseType.Standard))
                     {
-                        Regex reg = new Regex(Constants.Pattern_GlobalAllCallsList_Type, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_GlobalAllCallsList_Type, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count == 0)
                             continue;
@@ -3523,40 +3523,40 @@ namespace PriviTro
                     }
                     else if (Tag.StartsWith("Report", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_Report, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_Report, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueReport(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["name"].Value);
                     }
                     else if (Tag.StartsWith("PersistentProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_PersistentProperty, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_PersistentProperty, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             PersistentProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property1"].Value, TagMatches[0].Groups["property2"].Value, TagMatches[0].Groups["property3"].Value, TagMatches[0].Groups["property4"].Value, TagMatches[0].Groups["property5"].Value, TagMatches[0].Groups["property6"].Value);
                     }
                     else if (Tag.StartsWith("GlobalProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard)
                     {
-                        Regex reg = new Regex(Constants.Pattern_GlobalProperty, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_GlobalProperty, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             GlobalProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property"].Value);
                     }
                     else if (Tag.StartsWith("QueueProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard && QueueID != null)
                     {
-                        Regex reg = new Regex(Constants.Pattern_QueueProperty, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_QueueProperty, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             QueueProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property"].Value);
                     }
                     else if (Tag.StartsWith("CallProperty", StringComparison.OrdinalIgnoreCase) && License.Mode >= License.LicenseType.Standard && QueueID != null && CallID != null)
                     {
-                        Regex reg = new Regex(Constants.Pattern_CallProperty, RegexOptions.IgnoreCase);
-                        MatchCollection TagMatches = reg.Matches(RegexMatch.Groups[0].Value);
+                        Regex TagPattern = new Regex(Constants.Pattern_CallProperty, RegexOptions.IgnoreCase);
+                        MatchCollection TagMatches = TagPattern.Matches(RegexMatch.Groups[0].Value);
 
                         if (TagMatches.Count != 0)
                             CallProperty(ref Query, RegexMatch.Groups[1].Value, TagMatches[0].Groups["property"].Value);
