@@ -2622,75 +2622,75 @@ namespace PriviTro
 
                 CachedCalls.TryGetInternalCalls(out InternalCallEntryArray);
 
-                foreach (SWConfigDataClientLib.Proxies.Admin.ActiveCallEntry A in OutgoingCallEntryArray)
+                foreach (SWConfigDataClientLib.Proxies.Admin.ActiveCallEntry Entry in OutgoingCallEntryArray)
                 {
                     if (SelectedCallType != Globals.CallType.Outgoing && SelectedCallType != Globals.CallType.All)
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.Group && !Users.Contains(A.OriginationName.Replace("(call routing)", string.Empty)))
+                    if (SelectedFilterType == Globals.FilterType.Group && !Users.Contains(Entry.OriginationName.Replace("(call routing)", string.Empty)))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.NoGroup && Users.Contains(A.OriginationName.Replace("(call routing)", string.Empty)))
+                    if (SelectedFilterType == Globals.FilterType.NoGroup && Users.Contains(Entry.OriginationName.Replace("(call routing)", string.Empty)))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.User && !A.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase))
+                    if (SelectedFilterType == Globals.FilterType.User && !Entry.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.NoUser && A.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase))
+                    if (SelectedFilterType == Globals.FilterType.NoUser && Entry.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase))
                         continue;
 
 
                     GlobalAllOutgoingCallsCount++;
                     GlobalAllCallsCount++;
 
-                    OutgoingCallEntries.Add(A);
+                    OutgoingCallEntries.Add(Entry);
                 }
 
-                foreach (SWConfigDataClientLib.Proxies.Admin.ActiveCallEntry A in InternalCallEntryArray)
+                foreach (SWConfigDataClientLib.Proxies.Admin.ActiveCallEntry Entry in InternalCallEntryArray)
                 {
                     if (SelectedCallType != Globals.CallType.Internal && SelectedCallType != Globals.CallType.All)
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.Group && !Users.Contains(A.DestinationName.Replace("(call routing)", string.Empty)) && !Users.Contains(A.CalledName.Replace("(call routing)", string.Empty)) && !Users.Contains(A.OriginationName.Replace("(call routing)", string.Empty)))
+                    if (SelectedFilterType == Globals.FilterType.Group && !Users.Contains(Entry.DestinationName.Replace("(call routing)", string.Empty)) && !Users.Contains(Entry.CalledName.Replace("(call routing)", string.Empty)) && !Users.Contains(Entry.OriginationName.Replace("(call routing)", string.Empty)))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.NoGroup && (Users.Contains(A.DestinationName.Replace("(call routing)", string.Empty)) || Users.Contains(A.CalledName.Replace("(call routing)", string.Empty)) || Users.Contains(A.OriginationName.Replace("(call routing)", string.Empty))))
+                    if (SelectedFilterType == Globals.FilterType.NoGroup && (Users.Contains(Entry.DestinationName.Replace("(call routing)", string.Empty)) || Users.Contains(Entry.CalledName.Replace("(call routing)", string.Empty)) || Users.Contains(Entry.OriginationName.Replace("(call routing)", string.Empty))))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.User && !(A.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || A.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || A.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
+                    if (SelectedFilterType == Globals.FilterType.User && !(Entry.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || Entry.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || Entry.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.NoUser && (A.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || A.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || A.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
+                    if (SelectedFilterType == Globals.FilterType.NoUser && (Entry.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || Entry.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || Entry.OriginationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
                         continue;
 
                     GlobalAllInternalCallsCount++;
                     GlobalAllCallsCount++;
 
-                    InternalCallEntries.Add(A);
+                    InternalCallEntries.Add(Entry);
                 }
 
-                foreach (SWConfigDataClientLib.Proxies.Admin.ActiveCallEntry A in IncomingCallEntryArray)
+                foreach (SWConfigDataClientLib.Proxies.Admin.ActiveCallEntry Entry in IncomingCallEntryArray)
                 {
                     if (SelectedCallType != Globals.CallType.Incoming && SelectedCallType != Globals.CallType.All)
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.Group && !Users.Contains(A.DestinationName.Replace("(call routing)", string.Empty)) && !Users.Contains(A.CalledName.Replace("(call routing)", string.Empty)))
+                    if (SelectedFilterType == Globals.FilterType.Group && !Users.Contains(Entry.DestinationName.Replace("(call routing)", string.Empty)) && !Users.Contains(Entry.CalledName.Replace("(call routing)", string.Empty)))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.NoGroup && (Users.Contains(A.DestinationName.Replace("(call routing)", string.Empty)) || Users.Contains(A.CalledName.Replace("(call routing)", string.Empty))))
+                    if (SelectedFilterType == Globals.FilterType.NoGroup && (Users.Contains(Entry.DestinationName.Replace("(call routing)", string.Empty)) || Users.Contains(Entry.CalledName.Replace("(call routing)", string.Empty))))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.User && !(A.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || A.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
+                    if (SelectedFilterType == Globals.FilterType.User && !(Entry.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || Entry.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
                         continue;
 
-                    if (SelectedFilterType == Globals.FilterType.NoUser && (A.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || A.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
+                    if (SelectedFilterType == Globals.FilterType.NoUser && (Entry.DestinationName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase) || Entry.CalledName.Replace("(call routing)", string.Empty).Equals(FilterValue, StringComparison.OrdinalIgnoreCase)))
                         continue;
 
 
                     GlobalAllIncomingCallsCount++;
                     GlobalAllCallsCount++;
 
-                    IncomingCallEntries.Add(A);
+                    IncomingCallEntries.Add(Entry);
                 }
 
                 if (SelectedCallType == Globals.CallType.Outgoing)
