@@ -1006,11 +1006,11 @@ namespace PriviTro
                     return;
                 }
 
-                SortedDictionary<string, UserInfo> loggedInUsersDictionary=new SortedDictionary<string,UserInfo>();
+                SortedDictionary<string, UserInfo> filteredUsersDictionary=new SortedDictionary<string,UserInfo>();
 
-                CachedUserStates.UpdateUserStates(FilterValue, SelectedFilterType, ref loggedInUsersDictionary);
+                CachedUserStates.UpdateUserStates(FilterValue, SelectedFilterType, ref filteredUsersDictionary);
 
-                Query[OriginalQuery] = loggedInUsersDictionary != null ? loggedInUsersDictionary.Count.ToString() : "0";
+                Query[OriginalQuery] = filteredUsersDictionary != null ? filteredUsersDictionary.Count.ToString() : "0";
 
                 Tracing.Webserver.LogDictionary(Level.Message, "QueueWebserver::HtmlParser:QueueMembersLoggedOnOffCount:Query", Query);
             }
