@@ -10,7 +10,7 @@ namespace PriviTro
     public class HtmlBuilder : IDisposable
     {
         private readonly HtmlTextWriter HtmlWriter;
-        private bool Row;
+        private bool OddRow;
         private short TableHeaderAddCounter, TableBodyAddCounter;
         public string Html = string.Empty;
 
@@ -138,8 +138,8 @@ namespace PriviTro
             // The flag flips on every accepted cell, not once per row. The row class therefore
             // depends on how many cells earlier rows held. For example, rows of three cells
             // alternate odd, even, odd.
-            this.Row = !this.Row;
-            string RowType = this.Row ? "ColorSetTableRowOdd" : "ColorSetTableRowEven";
+            this.OddRow = !this.OddRow;
+            string RowType = this.OddRow ? "ColorSetTableRowOdd" : "ColorSetTableRowEven";
             // Only the first cell of a row opens the <tr>. The counter is reset by
             // RenderTableBodyLine, which must be called once per row to close it.
             if (this.TableBodyAddCounter == 0)
