@@ -3120,10 +3120,10 @@ namespace PriviTro
 
                                 while (!fileReader.EndOfStream)
                                 {
-                                    string[] otherLines = fileReader.ReadLine().Split(new string[] { SplitCharacter }, StringSplitOptions.None);
+                                    string[] lineValues = fileReader.ReadLine().Split(new string[] { SplitCharacter }, StringSplitOptions.None);
                                     columnIndex = 0;
 
-                                    foreach (string value in otherLines)
+                                    foreach (string value in lineValues)
                                         Table.AddTableText(columnIndex++.ToString(), string.Empty, value.Replace("\0", ""));
 
                                     Table.RenderTableBodyLine();
