@@ -3111,8 +3111,8 @@ namespace PriviTro
                                 if (!fileReader.EndOfStream)
                                 {
                                     string fileString = fileReader.ReadLine();
-                                    string[] firstLine = fileString.Split(new string[] { SplitCharacter }, StringSplitOptions.None);
-                                    foreach (string value in firstLine)
+                                    string[] headerValues = fileString.Split(new string[] { SplitCharacter }, StringSplitOptions.None);
+                                    foreach (string value in headerValues)
                                         Table.AddTableHeader(columnIndex++.ToString(), value.Replace("\0", ""));
 
                                     Table.RenderTableHeader();
