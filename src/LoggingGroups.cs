@@ -250,7 +250,7 @@ namespace PriviTro
             try
             {
                 // Rows affected
-                int i = 0;
+                int RowsAffected = 0;
 
                 // Reconnect if needed -> VelvodexWare might restart
                 if (LoggingConnection.State != ConnectionState.Open)
@@ -354,17 +354,17 @@ namespace PriviTro
 
                         Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
                         // Execute the SQL String
-                        i = LoggingCommand.ExecuteNonQuery();
+                        RowsAffected = LoggingCommand.ExecuteNonQuery();
                     }
 
                     // Trace the new rows affected
-                    Tracing.Controller.LogInt(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update rows affected", i);
+                    Tracing.Controller.LogInt(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update rows affected", RowsAffected);
                 }
 
                 // The insert runs only when the preceding update touched no rows. So a new
                 // after-call work row is added only when no existing window could be reopened and
                 // extended.
-                if (!String.IsNullOrEmpty(SQLString1) && i == 0)
+                if (!String.IsNullOrEmpty(SQLString1) && RowsAffected == 0)
                 {
                     lock (LoggingConnection)
                     {
@@ -373,11 +373,11 @@ namespace PriviTro
 
                         Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
                         // Execute the SQL String
-                        i = LoggingCommand.ExecuteNonQuery();
+                        RowsAffected = LoggingCommand.ExecuteNonQuery();
                     }
 
                     // Trace the new rows affected
-                    Tracing.Controller.LogInt(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update rows affected", i);
+                    Tracing.Controller.LogInt(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update rows affected", RowsAffected);
                 }
 
                 // Set Result to OK
