@@ -245,7 +245,7 @@ namespace PriviTro
 
             // Track the sql strings
             string SQLString = string.Empty;
-            string SQLString1 = string.Empty;
+            string InsertSQLString = string.Empty;
             
             try
             {
@@ -323,11 +323,11 @@ namespace PriviTro
                         {
                             // This runs only when nothing was reopened, with the same window as
                             // above. Only the open-ended branch also stores the call id.
-                            SQLString1 = string.Format("INSERT INTO [QueueLogonGroups] ([LogOnDate], [LogOffDate], [UserName], [PostProcessing]) VALUES('{0}', '{1}', '{2}', 1)", DateTime.Now.ToString("s"), DateTime.Now.AddSeconds(PostProcessingTime).ToString("s"), EscapeSql(User));
+                            InsertSQLString = string.Format("INSERT INTO [QueueLogonGroups] ([LogOnDate], [LogOffDate], [UserName], [PostProcessing]) VALUES('{0}', '{1}', '{2}', 1)", DateTime.Now.ToString("s"), DateTime.Now.AddSeconds(PostProcessingTime).ToString("s"), EscapeSql(User));
                         }
                         else
                         {
-                            SQLString1 = string.Format("INSERT INTO [QueueLogonGroups] ([LogOnDate], [LogOffDate], [UserName], [PostProcessing], [CallID]) VALUES('{0}', '{1}', '{2}', 1, {3})", DateTime.Now.ToString("s"), DateTime.MaxValue.ToString("s"), EscapeSql(User), FormatCallId(CallId));
+                            InsertSQLString = string.Format("INSERT INTO [QueueLogonGroups] ([LogOnDate], [LogOffDate], [UserName], [PostProcessing], [CallID]) VALUES('{0}', '{1}', '{2}', 1, {3})", DateTime.Now.ToString("s"), DateTime.MaxValue.ToString("s"), EscapeSql(User), FormatCallId(CallId));
                         }
                     }
 
@@ -364,12 +364,12 @@ namespace PriviTro
                 // The insert runs only when the preceding update touched no rows. So a new
                 // after-call work row is added only when no existing window could be reopened and
                 // extended.
-                if (!String.IsNullOrEmpty(SQLString1) && RowsAffected == 0)
+                if (!String.IsNullOrEmpty(InsertSQLString) && RowsAffected == 0)
                 {
                     lock (LoggingConnection)
                     {
                         LoggingCommand.CommandType = CommandType.Text;
-                        LoggingCommand.CommandText = SQLString1;
+                        LoggingCommand.CommandText = InsertSQLString;
 
                         Tracing.Controller.LogSql(Level.Message, "QueueController::LogonGroups:WriteLoggingEntry:SQL update string", LoggingCommand.CommandText);
                         // Execute the SQL String
@@ -390,7 +390,7 @@ namespace PriviTro
                 Tracing.Controller.LogException("QueueController::LogonGroups:WriteLoggingEntry", ex);
 
                 // Write to the eventlog
-                EventLog.WriteEntry(Application.ProductName, SQLString + Environment.NewLine + SQLString1 + Environment.NewLine + ex, EventLogEntryType.Warning);
+                EventLog.WriteEntry(Application.ProductName, SQLString + Environment.NewLine + InsertSQLString + Environment.NewLine + ex, EventLogEntryType.Warning);
 
                 // SQLSTATE 08S01 is the ODBC communication link failure. The connection is rebuilt
                 // so that the next entry can be written, and the current entry is not retried.
