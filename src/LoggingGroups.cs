@@ -48,23 +48,23 @@ namespace PriviTro
                 Int32 LoggingConnectionTimeout = 5;
 
                 // Check if Registry entry exists
-                RegistryKey registryTemp = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare", true);
+                RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare", true);
                 // Without this key every field keeps its default, LoggingType stays "None", and
                 // WriteLoggingEntry writes nothing.
-                if (registryTemp != null)
+                if (softwareKey != null)
                 {
                     // Get registry Entries
-                    LoggingConnectionString = registryTemp.GetValue("LogonGroupsConnectionString", "Driver={Microsoft Text Driver (*.txt; *.csv)};DBQ=" + IO.Path.Combine(Application.StartupPath, @"Reports\Logon groups" + ";Extensions=txt")).ToString();
+                    LoggingConnectionString = softwareKey.GetValue("LogonGroupsConnectionString", "Driver={Microsoft Text Driver (*.txt; *.csv)};DBQ=" + IO.Path.Combine(Application.StartupPath, @"Reports\Logon groups" + ";Extensions=txt")).ToString();
                     // A non-numeric registry value makes Parse throw. The catch below then reports
                     // ERR:00024 and the connection is not opened.
-                    LoggingConnectionTimeout = Int32.Parse(registryTemp.GetValue("LogonGroupsConnectionTimeout", LoggingConnectionTimeout).ToString());
-                    LoggingType = registryTemp.GetValue("LogonGroupsType", "Text").ToString();
-                    LoggingFileIndex = Int32.Parse(registryTemp.GetValue("LogonGroupsFileIndex", 0).ToString());
+                    LoggingConnectionTimeout = Int32.Parse(softwareKey.GetValue("LogonGroupsConnectionTimeout", LoggingConnectionTimeout).ToString());
+                    LoggingType = softwareKey.GetValue("LogonGroupsType", "Text").ToString();
+                    LoggingFileIndex = Int32.Parse(softwareKey.GetValue("LogonGroupsFileIndex", 0).ToString());
                     // The default limit is 5242880 bytes, which is 5 MiB per text file.
-                    LoggingFileMaxSize = Int32.Parse(registryTemp.GetValue("LogonGroupsFileMaxSize", 5242880).ToString());
+                    LoggingFileMaxSize = Int32.Parse(softwareKey.GetValue("LogonGroupsFileMaxSize", 5242880).ToString());
                     // With no stored schema the current file version is the default, so a first
                     // run keeps the index.
-                    LoggingFileSchema = registryTemp.GetValue("LogonGroupsFileSchema", Globals.FileVersion).ToString();
+                    LoggingFileSchema = softwareKey.GetValue("LogonGroupsFileSchema", Globals.FileVersion).ToString();
                     
                     // Up file index counter -> Create new file (Only if I reset the file format/a file already exists)
                     if ((LoggingType.Equals("Text", StringComparison.OrdinalIgnoreCase)) && (LoggingFileSchema != Globals.FileVersion))
@@ -73,21 +73,21 @@ namespace PriviTro
                     }
 
                     // Write registry entries
-                    registryTemp.SetValue("LogonGroupsConnectionStringTextSample", "Driver={Microsoft Text Driver (*.txt; *.csv)};DBQ=" + IO.Path.Combine(Application.StartupPath, @"Reports\Logon groups" + ";Extensions=txt"));
-                    registryTemp.SetValue("LogonGroupsConnectionStringSQLSample", "Driver={SQL Server};Server=(local);Database=CDR;Trusted_Connection=Yes;");
-                    registryTemp.SetValue("LogonGroupsConnectionString", LoggingConnectionString);
-                    registryTemp.SetValue("LogonGroupsConnectionTimeout", LoggingConnectionTimeout);
-                    registryTemp.SetValue("LogonGroupsType", LoggingType);
+                    softwareKey.SetValue("LogonGroupsConnectionStringTextSample", "Driver={Microsoft Text Driver (*.txt; *.csv)};DBQ=" + IO.Path.Combine(Application.StartupPath, @"Reports\Logon groups" + ";Extensions=txt"));
+                    softwareKey.SetValue("LogonGroupsConnectionStringSQLSample", "Driver={SQL Server};Server=(local);Database=CDR;Trusted_Connection=Yes;");
+                    softwareKey.SetValue("LogonGroupsConnectionString", LoggingConnectionString);
+                    softwareKey.SetValue("LogonGroupsConnectionTimeout", LoggingConnectionTimeout);
+                    softwareKey.SetValue("LogonGroupsType", LoggingType);
                     if ((LoggingType.Equals("Text", StringComparison.OrdinalIgnoreCase)))
                     {
-                        registryTemp.SetValue("LogonGroupsFileIndex", LoggingFileIndex);
+                        softwareKey.SetValue("LogonGroupsFileIndex", LoggingFileIndex);
                     }
                     if ((LoggingType.Equals("Text", StringComparison.OrdinalIgnoreCase)))
                     {
-                        registryTemp.SetValue("LogonGroupsFileSchema", Globals.FileVersion);
+                        softwareKey.SetValue("LogonGroupsFileSchema", Globals.FileVersion);
                     }
-                    registryTemp.SetValue("LogonGroupsFileMaxSize", LoggingFileMaxSize);
-                    registryTemp.Close();
+                    softwareKey.SetValue("LogonGroupsFileMaxSize", LoggingFileMaxSize);
+                    softwareKey.Close();
                 }
 
                 // Trace ODBC connection string
@@ -468,12 +468,12 @@ namespace PriviTro
                 if (increaseFileCounter == true)
                 {
                     // Check if Registry entry exists
-                    RegistryKey registryTemp = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare", true);
-                    if (registryTemp != null)
+                    RegistryKey softwareKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Call Queue Controller for VelvodexWare", true);
+                    if (softwareKey != null)
                     {
                         // Write registry entries
-                        registryTemp.SetValue("LogonGroupsFileIndex", ++LoggingFileIndex);
-                        registryTemp.Close();
+                        softwareKey.SetValue("LogonGroupsFileIndex", ++LoggingFileIndex);
+                        softwareKey.Close();
 
                         // Create the next file with its schema section before the insert that follows
                         CheckLoggingFile();
