@@ -382,7 +382,7 @@ namespace PriviTro
             {
                 // text file logging
                 bool lCreateNewFile = false;
-                bool lAddTabelHeader = false;
+                bool lAddTableHeader = false;
                 bool lIncreaseFileIndex = false;
 
                 // path to schema file
@@ -398,7 +398,7 @@ namespace PriviTro
                 {
                     Tracing.Controller.LogString(Level.Message, "QueueController::LogonState:CheckLoggingFile:File not exists, create new file", lPathToLoggingFile);
                     lCreateNewFile = true;
-                    lAddTabelHeader = true;
+                    lAddTableHeader = true;
                 }
                 else
                 {
@@ -408,7 +408,7 @@ namespace PriviTro
                     if (lFileInfo.Length == 0)
                     {
                         Tracing.Controller.LogString(Level.Message, "QueueController::LogonState:CheckLoggingFile:File exists but is empty, add table headers", lPathToLoggingFile);
-                        lAddTabelHeader = true;
+                        lAddTableHeader = true;
                     }
 
                     // if file max size is reached, we increase file index
@@ -430,7 +430,7 @@ namespace PriviTro
                 }
 
                 // add schema and table headers
-                if (lAddTabelHeader)
+                if (lAddTableHeader)
                 {
                     // prepare the schema file
                     File.AppendAllText(lPathToSchemaFile,
