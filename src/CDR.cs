@@ -123,7 +123,7 @@ namespace PriviTro
                 {
                     // When no value is stored, the default points the ODBC text driver at the
                     // Reports\CDR folder beside the executable, taking only .txt files.
-                    CDRConnectionString = SoftwareKey.GetValue("CDRConnectionString", System.String.Concat("Driver={Microsoft Text Driver (*.txt; *.csv)};DBQ=" + System.IO.Path.Combine(Application.StartupPath, "Reports\\CDR;Extensions=txt"))).ToString();
+                    CDRConnectionString = SoftwareKey.GetValue("CDRConnectionString", "Driver={Microsoft Text Driver (*.txt; *.csv)};DBQ=" + System.IO.Path.Combine(Application.StartupPath, "Reports\\CDR;Extensions=txt")).ToString();
                     CDRConnectionTimeout = Int32.Parse(SoftwareKey.GetValue("CDRConnectionTimeout", CDRConnectionTimeout).ToString());
                     CDRType = SoftwareKey.GetValue("CDRType", "Text").ToString();
                     CDRFileIndex = Int32.Parse(SoftwareKey.GetValue("CDRFileIndex", 0).ToString());
