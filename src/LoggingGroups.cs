@@ -148,26 +148,26 @@ namespace PriviTro
                     // table, column, key or index already exists are only traced by ModifyTable.
                     // This lets an older table pick up PostProcessing and CallID while a new one
                     // gets everything.
-                    tableModifications.Add(string.Format(@"CREATE TABLE [dbo].[QueueLogonGroups] (
+                    tableModifications.Add(@"CREATE TABLE [dbo].[QueueLogonGroups] (
 	                                    [ID]  uniqueidentifier ROWGUIDCOL NOT NULL,
 	                                    [LogOnDate] [datetime] NULL,
 	                                    [LogOffDate] [datetime] NULL,
 	                                    [UserGroup] [nvarchar] (255),
 	                                    [UserName] [nvarchar] (255),
 	                                    [PostProcessing] [bit] NULL
-                                        ) ON [PRIMARY]"));
+                                        ) ON [PRIMARY]");
 
 
                     // Table Modifications
-                    tableModifications.Add(string.Format(@"ALTER TABLE [QueueLogonGroups] ADD [PostProcessing] [bit]"));
-                    tableModifications.Add(string.Format(@"ALTER TABLE [dbo].[QueueLogonGroups] WITH NOCHECK ADD CONSTRAINT [PK_QueueLogonGroups] PRIMARY KEY CLUSTERED ([ID]) ON [PRIMARY]"));
-                    tableModifications.Add(string.Format(@"ALTER TABLE [dbo].[QueueLogonGroups] ADD CONSTRAINT [DF_QueueLogonGroups_ID] DEFAULT (newid()) FOR [ID]"));
-                    tableModifications.Add(string.Format(@"CREATE  INDEX [IX_QueueLogonGroupsUserGroup] ON [dbo].[QueueLogonGroups]([UserGroup]) ON [PRIMARY]"));
-                    tableModifications.Add(string.Format(@"CREATE  INDEX [IX_QueueLogonGroupsUserName] ON [dbo].[QueueLogonGroups]([UserName]) ON [PRIMARY]"));
-                    tableModifications.Add(string.Format(@"CREATE  INDEX [IX_QueueLogonGroupsUserLogOnDate] ON [dbo].[QueueLogonGroups]([LogOnDate]) ON [PRIMARY]"));
-                    tableModifications.Add(string.Format(@"CREATE  INDEX [IX_QueueLogonGroupsUserLogOffDate] ON [dbo].[QueueLogonGroups]([LogOffDate]) ON [PRIMARY]"));
+                    tableModifications.Add(@"ALTER TABLE [QueueLogonGroups] ADD [PostProcessing] [bit]");
+                    tableModifications.Add(@"ALTER TABLE [dbo].[QueueLogonGroups] WITH NOCHECK ADD CONSTRAINT [PK_QueueLogonGroups] PRIMARY KEY CLUSTERED ([ID]) ON [PRIMARY]");
+                    tableModifications.Add(@"ALTER TABLE [dbo].[QueueLogonGroups] ADD CONSTRAINT [DF_QueueLogonGroups_ID] DEFAULT (newid()) FOR [ID]");
+                    tableModifications.Add(@"CREATE  INDEX [IX_QueueLogonGroupsUserGroup] ON [dbo].[QueueLogonGroups]([UserGroup]) ON [PRIMARY]");
+                    tableModifications.Add(@"CREATE  INDEX [IX_QueueLogonGroupsUserName] ON [dbo].[QueueLogonGroups]([UserName]) ON [PRIMARY]");
+                    tableModifications.Add(@"CREATE  INDEX [IX_QueueLogonGroupsUserLogOnDate] ON [dbo].[QueueLogonGroups]([LogOnDate]) ON [PRIMARY]");
+                    tableModifications.Add(@"CREATE  INDEX [IX_QueueLogonGroupsUserLogOffDate] ON [dbo].[QueueLogonGroups]([LogOffDate]) ON [PRIMARY]");
                     // CallID is added after creation, so tables created earlier also receive it.
-                    tableModifications.Add(string.Format(@"ALTER TABLE [QueueLogonGroups] ADD [CallID] [nvarchar] (255)"));
+                    tableModifications.Add(@"ALTER TABLE [QueueLogonGroups] ADD [CallID] [nvarchar] (255)");
 
                     // Do modifications
                     ModifyTable(tableModifications);
