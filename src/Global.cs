@@ -115,7 +115,7 @@ namespace PriviTro
                 foreach (KeyValuePair<string, object> item in PropertiesCollection)
                 {
                     string MappingName = String.Empty;
-                    string MappingValue = String.Empty;
+                    string CallerNumber = String.Empty;
                     if (item.Key.StartsWith("GroupDelivery:DeliveryMappingAgent:"))
                     {
                         MappingName = "Agent";
@@ -129,11 +129,11 @@ namespace PriviTro
                     // For keys matching neither prefix, MappingName stays empty and the pattern
                     // "GroupDelivery:DeliveryMapping:" is usually absent, so the lookup below
                     // normally finds no expiration entry and the key is kept.
-                    MappingValue = item.Key.Replace(String.Format("GroupDelivery:DeliveryMapping{0}:", MappingName), "");
+                    CallerNumber = item.Key.Replace(String.Format("GroupDelivery:DeliveryMapping{0}:", MappingName), "");
                     object ExpirationObject;
                     // The expiration value must be a DateTime. Any other type throws an
                     // InvalidCastException here, which aborts the whole sweep and is logged below.
-                    if (PropertiesCollection.TryGetValue(String.Format("GroupDelivery:DeliveryMapping{0}ExpirationTime:{1}", MappingName, MappingValue), out ExpirationObject) && DateTime.Now > (DateTime)ExpirationObject)
+                    if (PropertiesCollection.TryGetValue(String.Format("GroupDelivery:DeliveryMapping{0}ExpirationTime:{1}", MappingName, CallerNumber), out ExpirationObject) && DateTime.Now > (DateTime)ExpirationObject)
                     {
                         EligibleItems.Add(item.Key);
                     }
