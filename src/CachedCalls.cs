@@ -58,7 +58,7 @@ namespace PriviTro {
 			Tracing.Controller.EnterThread(Level.Message, "QueueController::CachedCalls:UpdateActiveCalls");
 
 			bool ADDomainConfigured = false;
-			bool ResolveNumbersEnabled = false;
+			bool DirectoryUnavailable = false;
 
 			try {
 				LockCalls.EnterWriteLock();
@@ -88,7 +88,7 @@ namespace PriviTro {
 				ActiveCalls.Clear();
 				DisplayedNumbers.Clear();
 
-				// ResolveNumbersEnabled starts false and turns true after the first lookup that
+				// DirectoryUnavailable starts false and turns true after the first lookup that
 				// returns null. ResolveNumbers returns null only on an LDAP error, so one
 				// unreachable server stops further lookups for the rest of this pass instead of
 				// waiting out the timeout once per number.
@@ -96,31 +96,31 @@ namespace PriviTro {
 					if (ADDomainConfigured) {
 						// Only numbers that are not yet cached and are not internal users or
 						// groups are sent to the directory.
-						if (!ResolveNumbersEnabled && !String.IsNullOrEmpty(Call.OriginationNumber) && !ResolvedNumbers.ContainsKey(Call.OriginationNumber) && !CDSCache.ContainsUserName(Call.OriginationNumber) && !CDSCache.ContainsGroupName(Call.OriginationNumber) && !CDSCache.ContainsInternalUserNumber(Call.OriginationNumber) && !CDSCache.ContainsInternalGroupNumber(Call.OriginationNumber)) {
+						if (!DirectoryUnavailable && !String.IsNullOrEmpty(Call.OriginationNumber) && !ResolvedNumbers.ContainsKey(Call.OriginationNumber) && !CDSCache.ContainsUserName(Call.OriginationNumber) && !CDSCache.ContainsGroupName(Call.OriginationNumber) && !CDSCache.ContainsInternalUserNumber(Call.OriginationNumber) && !CDSCache.ContainsInternalGroupNumber(Call.OriginationNumber)) {
 							string ResolvedNumber = ResolveNumbers(Call.OriginationNumber);
 							if (ResolvedNumber != null) {
 								ResolvedNumbers[Call.OriginationNumber] = ResolvedNumber;
 							}
 							else {
-								ResolveNumbersEnabled = true;
+								DirectoryUnavailable = true;
 							}
 						}
-						if (!ResolveNumbersEnabled && !String.IsNullOrEmpty(Call.CalledNumber) && !ResolvedNumbers.ContainsKey(Call.CalledNumber) && !CDSCache.ContainsUserName(Call.CalledNumber) && !CDSCache.ContainsGroupName(Call.CalledNumber) && !CDSCache.ContainsInternalUserNumber(Call.CalledNumber) && !CDSCache.ContainsInternalGroupNumber(Call.CalledNumber)) {
+						if (!DirectoryUnavailable && !String.IsNullOrEmpty(Call.CalledNumber) && !ResolvedNumbers.ContainsKey(Call.CalledNumber) && !CDSCache.ContainsUserName(Call.CalledNumber) && !CDSCache.ContainsGroupName(Call.CalledNumber) && !CDSCache.ContainsInternalUserNumber(Call.CalledNumber) && !CDSCache.ContainsInternalGroupNumber(Call.CalledNumber)) {
 							string ResolvedNumber = ResolveNumbers(Call.CalledNumber);
 							if (ResolvedNumber != null) {
 								ResolvedNumbers[Call.CalledNumber] = ResolvedNumber;
 							}
 							else {
-								ResolveNumbersEnabled = true;
+								DirectoryUnavailable = true;
 							}
 						}
-						if (!ResolveNumbersEnabled && !String.IsNullOrEmpty(Call.DestinationNumber) && !ResolvedNumbers.ContainsKey(Call.DestinationNumber) && !CDSCache.ContainsUserName(Call.DestinationNumber) && !CDSCache.ContainsGroupName(Call.DestinationNumber) && !CDSCache.ContainsInternalUserNumber(Call.DestinationNumber) && !CDSCache.ContainsInternalGroupNumber(Call.DestinationNumber)) {
+						if (!DirectoryUnavailable && !String.IsNullOrEmpty(Call.DestinationNumber) && !ResolvedNumbers.ContainsKey(Call.DestinationNumber) && !CDSCache.ContainsUserName(Call.DestinationNumber) && !CDSCache.ContainsGroupName(Call.DestinationNumber) && !CDSCache.ContainsInternalUserNumber(Call.DestinationNumber) && !CDSCache.ContainsInternalGroupNumber(Call.DestinationNumber)) {
 							string ResolvedNumber = ResolveNumbers(Call.DestinationNumber);
 							if (ResolvedNumber != null) {
 								ResolvedNumbers[Call.DestinationNumber] = ResolvedNumber;
 							}
 							else {
-								ResolveNumbersEnabled = true;
+								DirectoryUnavailable = true;
 							}
 						}
 						// The name is replaced only when the cached name is non-empty, so a number
