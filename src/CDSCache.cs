@@ -3007,8 +3007,8 @@ namespace PriviTro
                     Group.LastCalledPosition = 0;
 
                     // Add logged on and logged off members in correct order to new group
-                    Group.MembershipEntryCollection.CopyFrom(((GroupEntry)Groups.PrimaryCollection.GetEntryFromLocalCollectionByName(GroupName)).MembershipEntryCollection);
-                    Group.MembershipEntryCollection.CopyFrom(((GroupEntry)Groups.PrimaryCollection.GetEntryFromLocalCollectionByName(GroupName + " (logged off)")).MembershipEntryCollection);
+                    Group.MembershipEntryCollection.CopyFrom(Groups.PrimaryCollection.GetEntryFromLocalCollectionByName(GroupName).MembershipEntryCollection);
+                    Group.MembershipEntryCollection.CopyFrom(Groups.PrimaryCollection.GetEntryFromLocalCollectionByName(GroupName + " (logged off)").MembershipEntryCollection);
 
                     // Set correct position
                     int Position = 0;

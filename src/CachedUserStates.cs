@@ -214,7 +214,7 @@ namespace PriviTro
                     {
                         UserInfo = new UserInfo
                         {
-                            State = ((IpPbxSrv.PBXConfigUser)User).State,
+                            State = User.State,
                             Updated = DateTime.Now
                         };
                         // The number comes from CDSCache here. The second pass reads it from the
