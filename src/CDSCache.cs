@@ -2413,8 +2413,6 @@ namespace PriviTro
 
         public static RESULT AddRemoveUserToOrFromGroup(String UserName, String GroupName, int MinMembers, int MaxMembers, Boolean Remove, int Logging)
         {
-            Boolean RemoveRequested = true;
-
             // Check license
             if (License.Mode < License.LicenseType.Standard)
                 return RESULT.NotAllowed;
@@ -2514,8 +2512,7 @@ namespace PriviTro
                     }
 
                     // Move user from logged on to logged off group or vice versa
-                    Boolean IsRemove = Remove;
-                    if (!IsRemove)
+                    if (!Remove)
                     {
                         // Trace message
                         Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:AddRemoveUserToOrFromGroup:Moving member from logged off to logged on group", UserName);
@@ -2540,7 +2537,7 @@ namespace PriviTro
                         GroupIDToGroupMembers[GroupOrigin.GroupID].Add(UserID);
                         GroupIDToGroupMembers[GroupLoggedOff.GroupID].Remove(UserID);
                     }
-                    else if (IsRemove == RemoveRequested)
+                    else if (Remove)
                     {
                         // Trace message
                         Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:AddRemoveUserToOrFromGroup:Moving member from logged on to logged off group", UserName);
