@@ -3387,7 +3387,7 @@ namespace PriviTro
                                             Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckLogonState:Autologin set for user", User.Key);
 
                                             // Login/logoff user
-                                            AddRemoveUserToOrFromAllGroups(User.Key, Section.Replace("GroupSet", ""), (State == "logged on" ? 0 : 1) != 0, (AutologoffonFlag.ToString() == "1" ? 1 : 0));
+                                            AddRemoveUserToOrFromAllGroups(User.Key, Section.Replace("GroupSet", ""), State != "logged on", (AutologoffonFlag.ToString() == "1" ? 1 : 0));
                                         }
                                     }
                                 }
