@@ -2859,8 +2859,8 @@ namespace PriviTro
             // Enter
             Tracing.Controller.EnterThread(Level.Message, "QueueController::CDSCache:CheckGroups");
             
-            // Create logged off group flag
-            Boolean IsLoggedOffGroup = false;
+            // Create control group flag
+            Boolean IsControlGroup = false;
             
             try
             {
@@ -2910,12 +2910,12 @@ namespace PriviTro
 
                 // Start regular group, logoff group and queue controller group detection
                 if (GroupName.Equals("Queue (global logon control)", StringComparison.OrdinalIgnoreCase))
-                    IsLoggedOffGroup = true;
+                    IsControlGroup = true;
                 if (GroupName.Equals("Queue (global autologon control)", StringComparison.OrdinalIgnoreCase))
-                    IsLoggedOffGroup = true;
+                    IsControlGroup = true;
 
                 // Exit, no need to check group
-                if (!IsLoggedOffGroup && !ContainsGroupName(GroupName))
+                if (!IsControlGroup && !ContainsGroupName(GroupName))
                 {
                     // Trace message
                     Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckGroups:Group not found, exit function", GroupName);
@@ -2927,7 +2927,7 @@ namespace PriviTro
                 Boolean GroupUpdated = false;
 
                 // Check queue controller standard group if not exists
-                if (IsLoggedOffGroup && !ContainsGroupName(GroupName))
+                if (IsControlGroup && !ContainsGroupName(GroupName))
                 {
                     // Trace message
                     Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckGroups:Group not found, creating group", GroupName);
@@ -2958,7 +2958,7 @@ namespace PriviTro
                     UpdateInternalNumbersOnNextGroupsUpdate = true;
                 }
                 // Check queue controller logged off group if not exists
-                if (!IsLoggedOffGroup && !ContainsGroupName(GroupName + " (logged off)"))
+                if (!IsControlGroup && !ContainsGroupName(GroupName + " (logged off)"))
                 {
                     // Trace message
                     Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckGroups:Group not found, creating group", GroupName + " (logged off)");
@@ -2991,7 +2991,7 @@ namespace PriviTro
                     UpdateInternalNumbersOnNextGroupsUpdate = true;
                 }
                 // Check queue controller sorted group if not exists
-                if (!IsLoggedOffGroup && !ContainsGroupName(GroupName + " (sorted)"))
+                if (!IsControlGroup && !ContainsGroupName(GroupName + " (sorted)"))
                 {
                     // Trace message
                     Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckGroups:Group not found, creating group", GroupName + " (sorted)");
@@ -3034,7 +3034,7 @@ namespace PriviTro
                     UpdateInternalNumbersOnNextGroupsUpdate = true;
                 }
                 // Synchronize sorted group
-                if (!IsLoggedOffGroup && !GroupUpdated)
+                if (!IsControlGroup && !GroupUpdated)
                 {
 
                     // Get groups
