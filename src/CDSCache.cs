@@ -2923,7 +2923,7 @@ namespace PriviTro
                 }
 
                 // Init group success flags
-                Boolean AddMissingLoggedOnMembers = false;
+                Boolean SortedGroupChanged = false;
                 Boolean GroupUpdated = false;
 
                 // Check queue controller standard group if not exists
@@ -3085,7 +3085,7 @@ namespace PriviTro
                             }
 
                             // Update flag
-                            AddMissingLoggedOnMembers = true;
+                            SortedGroupChanged = true;
                         }
                     }
 
@@ -3121,7 +3121,7 @@ namespace PriviTro
                             }
 
                             // Update flag
-                            AddMissingLoggedOnMembers = true;
+                            SortedGroupChanged = true;
                         }
                     }
 
@@ -3142,7 +3142,7 @@ namespace PriviTro
                             MembersToRemove.Add(MemberSorted);
 
                             // Update flag
-                            AddMissingLoggedOnMembers = true;
+                            SortedGroupChanged = true;
                         }
                     }
 
@@ -3157,7 +3157,7 @@ namespace PriviTro
 
                         // The server is written only when something was added or removed, so an
                         // already synchronised group causes no update.
-                        if (AddMissingLoggedOnMembers)
+                        if (SortedGroupChanged)
                         {
                             // Groups update
                             Groups.Update();
