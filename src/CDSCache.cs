@@ -3368,20 +3368,20 @@ namespace PriviTro
                                         Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckLogonState:Section", Section);
 
                                         // Read auto logon/logoff and logging flags
-                                        StringBuilder GroupState = new StringBuilder(255);
+                                        StringBuilder AutoLogOnOffFlag = new StringBuilder(255);
                                         StringBuilder AutologoffonFlag = new StringBuilder(255);
                                         // The value read depends on the new state. A user who logs
                                         // on reads AutoLogOn, and one who logs off reads
                                         // AutoLogOff. A missing key means off, and logging
                                         // defaults to on.
-                                        GetPrivateProfileString(Section, State == "logged on" ? "AutoLogOn" : "AutoLogOff", "0", GroupState, 255, File);
+                                        GetPrivateProfileString(Section, State == "logged on" ? "AutoLogOn" : "AutoLogOff", "0", AutoLogOnOffFlag, 255, File);
                                         GetPrivateProfileString(Section, "AutoLogOnOffLogging", "1", AutologoffonFlag, 255, File);
 
                                         // Debug log
-                                        Tracing.Controller.LogStringBuilder(Level.Message, "QueueController::CDSCache:CheckLogonState:Value", GroupState);
+                                        Tracing.Controller.LogStringBuilder(Level.Message, "QueueController::CDSCache:CheckLogonState:Value", AutoLogOnOffFlag);
 
                                         // Autologon/logoff
-                                        if (GroupState.ToString() == "1")
+                                        if (AutoLogOnOffFlag.ToString() == "1")
                                         {
                                             // Trace message
                                             Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckLogonState:Autologin set for user", User.Key);
