@@ -3369,13 +3369,13 @@ namespace PriviTro
 
                                         // Read auto logon/logoff and logging flags
                                         StringBuilder AutoLogOnOffFlag = new StringBuilder(255);
-                                        StringBuilder AutologoffonFlag = new StringBuilder(255);
+                                        StringBuilder LoggingFlag = new StringBuilder(255);
                                         // The value read depends on the new state. A user who logs
                                         // on reads AutoLogOn, and one who logs off reads
                                         // AutoLogOff. A missing key means off, and logging
                                         // defaults to on.
                                         GetPrivateProfileString(Section, State == "logged on" ? "AutoLogOn" : "AutoLogOff", "0", AutoLogOnOffFlag, 255, File);
-                                        GetPrivateProfileString(Section, "AutoLogOnOffLogging", "1", AutologoffonFlag, 255, File);
+                                        GetPrivateProfileString(Section, "AutoLogOnOffLogging", "1", LoggingFlag, 255, File);
 
                                         // Debug log
                                         Tracing.Controller.LogStringBuilder(Level.Message, "QueueController::CDSCache:CheckLogonState:Value", AutoLogOnOffFlag);
@@ -3387,7 +3387,7 @@ namespace PriviTro
                                             Tracing.Controller.LogString(Level.Message, "QueueController::CDSCache:CheckLogonState:Autologin set for user", User.Key);
 
                                             // Login/logoff user
-                                            AddRemoveUserToOrFromAllGroups(User.Key, Section.Replace("GroupSet", ""), State != "logged on", (AutologoffonFlag.ToString() == "1" ? 1 : 0));
+                                            AddRemoveUserToOrFromAllGroups(User.Key, Section.Replace("GroupSet", ""), State != "logged on", (LoggingFlag.ToString() == "1" ? 1 : 0));
                                         }
                                     }
                                 }
