@@ -20,7 +20,7 @@ namespace PriviTro {
 			
 			Tracing.Controller.EnterThread(Level.Message, "QueueController::CachedUsers:UpdateUsers");
 
-			int FilterFunctionConstant = 0;
+			int IsGroupNumber = 0;
 			try {				
 				string GroupNameNumber2 = GroupNameNumber;
 				if (GroupNameNumber2.Equals("EveryOne", StringComparison.OrdinalIgnoreCase)) {
@@ -29,19 +29,19 @@ namespace PriviTro {
 				// Checks run in this order. A value that matches several kinds is treated as the
 				// first kind it matches.
 				if (CDSCache.ContainsInternalUserNumber(GroupNameNumber2)) {
-					FilterFunctionConstant = 0;
+					IsGroupNumber = 0;
 					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User number", GroupNameNumber2);
 					UserNamesNumbers.Add(GroupNameNumber2);
 				}
 				else
 				if (CDSCache.ContainsUserName(GroupNameNumber2)) {
-					FilterFunctionConstant = 0;
+					IsGroupNumber = 0;
 					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User name", GroupNameNumber2);
 					UserNamesNumbers.Add(GroupNameNumber2);
 				}
 				else
 				if (CDSCache.ContainsInternalGroupNumber(GroupNameNumber2)) {
-					FilterFunctionConstant = 1;
+					IsGroupNumber = 1;
 					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group number", GroupNameNumber2);
 					List<int> GroupMembersPlain = new List<int>();
 					List<int> GroupMembersSorted = new List<int>();
@@ -73,7 +73,7 @@ namespace PriviTro {
 				}
 				else
 				if (CDSCache.ContainsGroupName(GroupNameNumber2)) {
-					FilterFunctionConstant = 0;
+					IsGroupNumber = 0;
 					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", GroupNameNumber2);
 					List<int> GroupMembersPlain = new List<int>();
 					List<int> GroupMembersSorted = new List<int>();
@@ -105,7 +105,7 @@ namespace PriviTro {
 			finally {
 				Tracing.Controller.LeaveThread(Level.Message, "QueueController::CachedUsers:UpdateUsers");
 			}
-			return FilterFunctionConstant;
+			return IsGroupNumber;
 		}
 
 		public static void Dispose() {
