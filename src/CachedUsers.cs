@@ -22,31 +22,31 @@ namespace PriviTro {
 
 			int IsGroupNumber = 0;
 			try {				
-				string GroupNameNumber2 = GroupNameNumber;
-				if (GroupNameNumber2.Equals("EveryOne", StringComparison.OrdinalIgnoreCase)) {
-					GroupNameNumber2 = CDSCache.EveryOneGroup;
+				string ResolvedGroupNameNumber = GroupNameNumber;
+				if (ResolvedGroupNameNumber.Equals("EveryOne", StringComparison.OrdinalIgnoreCase)) {
+					ResolvedGroupNameNumber = CDSCache.EveryOneGroup;
 				}
 				// Checks run in this order. A value that matches several kinds is treated as the
 				// first kind it matches.
-				if (CDSCache.ContainsInternalUserNumber(GroupNameNumber2)) {
+				if (CDSCache.ContainsInternalUserNumber(ResolvedGroupNameNumber)) {
 					IsGroupNumber = 0;
-					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User number", GroupNameNumber2);
-					UserNamesNumbers.Add(GroupNameNumber2);
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User number", ResolvedGroupNameNumber);
+					UserNamesNumbers.Add(ResolvedGroupNameNumber);
 				}
 				else
-				if (CDSCache.ContainsUserName(GroupNameNumber2)) {
+				if (CDSCache.ContainsUserName(ResolvedGroupNameNumber)) {
 					IsGroupNumber = 0;
-					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User name", GroupNameNumber2);
-					UserNamesNumbers.Add(GroupNameNumber2);
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:User name", ResolvedGroupNameNumber);
+					UserNamesNumbers.Add(ResolvedGroupNameNumber);
 				}
 				else
-				if (CDSCache.ContainsInternalGroupNumber(GroupNameNumber2)) {
+				if (CDSCache.ContainsInternalGroupNumber(ResolvedGroupNameNumber)) {
 					IsGroupNumber = 1;
-					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group number", GroupNameNumber2);
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group number", ResolvedGroupNameNumber);
 					List<int> GroupMembersPlain = new List<int>();
 					List<int> GroupMembersSorted = new List<int>();
 					int GroupID;
-					CDSCache.TryGetGroupIDFromInternalNumber(GroupNameNumber2, out GroupID);
+					CDSCache.TryGetGroupIDFromInternalNumber(ResolvedGroupNameNumber, out GroupID);
 					string GroupName;
 					CDSCache.TryGetGroupNameFromGroupID(GroupID, out GroupName);
 					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", GroupName);
@@ -72,12 +72,12 @@ namespace PriviTro {
 					Tracing.Controller.LogCollection(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group member numbers", UserNamesNumbers);
 				}
 				else
-				if (CDSCache.ContainsGroupName(GroupNameNumber2)) {
+				if (CDSCache.ContainsGroupName(ResolvedGroupNameNumber)) {
 					IsGroupNumber = 0;
-					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", GroupNameNumber2);
+					Tracing.Controller.LogString(Level.Message, "QueueController::CachedUsers:UpdateUsers:Group name", ResolvedGroupNameNumber);
 					List<int> GroupMembersPlain = new List<int>();
 					List<int> GroupMembersSorted = new List<int>();
-					string GroupName = GroupNameNumber2;
+					string GroupName = ResolvedGroupNameNumber;
 					CDSCache.TryCheckGroups(GroupName);
 					int GroupIDPlain;
 					if (CDSCache.TryGetGroupIDFromGroupName(GroupName, out GroupIDPlain)) {
