@@ -26,7 +26,7 @@ namespace PriviTro
             object AdditionInformation;
             // A RefreshInterval of zero or less never hits, so every caller then fetches fresh
             // states.
-            if (CachedLogonStatesAdditionalInformation.TryGetValue(GroupName, out AdditionInformation))
+            if (CachedLogonStatesTimeStamps.TryGetValue(GroupName, out AdditionInformation))
             {
                 // Because LogonStates is passed by ref, TryGetValue writes default(null) into it
                 // on a miss, even though the method then returns false.
@@ -54,7 +54,7 @@ namespace PriviTro
         {
             mutex.WaitOne();
             CachedLogonStatesCollection[GroupName] = RealTimeLogonStates;
-            CachedLogonStatesAdditionalInformation[GroupName] = DateTime.Now;
+            CachedLogonStatesTimeStamps[GroupName] = DateTime.Now;
             mutex.ReleaseMutex();
         }
 
@@ -66,7 +66,7 @@ namespace PriviTro
             Dictionary<string, SortedDictionary<string, PBXConfigUser>> CachedLogonStatesCollection =
             new Dictionary<string, SortedDictionary<string, PBXConfigUser>>();
         private static readonly
-            Dictionary<string, object> CachedLogonStatesAdditionalInformation =
+            Dictionary<string, object> CachedLogonStatesTimeStamps =
             new Dictionary<string, object>();
 
         /// <summary>
