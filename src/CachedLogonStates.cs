@@ -23,14 +23,14 @@ namespace PriviTro
             mutex.WaitOne();
 
             bool bResult = false;
-            object AdditionInformation;
+            object TimeStamp;
             // A RefreshInterval of zero or less never hits, so every caller then fetches fresh
             // states.
-            if (CachedLogonStatesTimeStamps.TryGetValue(GroupName, out AdditionInformation))
+            if (CachedLogonStatesTimeStamps.TryGetValue(GroupName, out TimeStamp))
             {
                 // Because LogonStates is passed by ref, TryGetValue writes default(null) into it
                 // on a miss, even though the method then returns false.
-                if ((DateTime.Now.Subtract((DateTime) AdditionInformation).TotalSeconds < RefreshInterval) &&
+                if ((DateTime.Now.Subtract((DateTime) TimeStamp).TotalSeconds < RefreshInterval) &&
                     CachedLogonStatesCollection.TryGetValue(GroupName, out LogonStates))
                 {
                     //Anzahl der Benutzer hochsetzen und Liste holen
