@@ -1473,7 +1473,7 @@ namespace PriviTro
                 String FileDescription = String.Empty;
                 String FileType = String.Empty;
                 String FileCategory = String.Empty;
-                Boolean ContainsAll = true;
+                Boolean ForAllUsers = true;
                 Boolean UploadFile = false;
                 Boolean FileFound = false;
 
@@ -1483,48 +1483,48 @@ namespace PriviTro
                     // Call routing scripts file
                     case "Scripts":
                         FileType = "call routing";
-                        ContainsAll = true;
+                        ForAllUsers = true;
                         FileCategory = "CallRoutingScripts";
                         break;
 
                     // Announcement file
                     case "Soundfiles":
                         FileType = "announcement";
-                        ContainsAll = true;
+                        ForAllUsers = true;
                         FileCategory = "Announcements";
                         break;
 
                     // Skins file
                     case "Skins":
                         FileType = "skin";
-                        ContainsAll = true;
+                        ForAllUsers = true;
                         FileCategory = "Skins";
                         break;
 
                     // Queue logon group configuration files
                     case "Logon groups":
                         FileType = "user config";
-                        ContainsAll = false;
+                        ForAllUsers = false;
                         FileCategory = "QueueUserConfigFiles";
                         break;
 
                     // Queue configuration files
                     case "Queues":
                         FileType = "queue config";
-                        ContainsAll = false;
+                        ForAllUsers = false;
                         FileCategory = "QueueConfigFiles";
                         break;
 
                     // Html custom to replace factory html
                     case "Custom":
                         FileType = "html";
-                        ContainsAll = false;
+                        ForAllUsers = false;
                         FileCategory = "QueueHtmlFiles";
                         break;
                 }
 
                 // File owner failure
-                if (!ContainsAll && QueueControllerUser == null)
+                if (!ForAllUsers && QueueControllerUser == null)
                 {
                     // Trace message
                     Tracing.Controller.LogMessage("QueueController::CDSCache:Replication:Queue controller user not found, exit...");
@@ -1557,7 +1557,7 @@ namespace PriviTro
                     }
 
                     // Check whether there is the newest version of the file in VelvodexWare or not, check it
-                    foreach (FileListEntry File in FilesFacade.GetFileList(FileName, ContainsAll ? FileScope.All : FileScope.User, new String[] { FileCategory }, ContainsAll ? 0 : QueueControllerUser.UserID, false))
+                    foreach (FileListEntry File in FilesFacade.GetFileList(FileName, ForAllUsers ? FileScope.All : FileScope.User, new String[] { FileCategory }, ForAllUsers ? 0 : QueueControllerUser.UserID, false))
                     {
                         // Check name (esp. no branch name)
                         if (File.Name != FileName)
@@ -1593,7 +1593,7 @@ namespace PriviTro
                     Tracing.Controller.LogString(Level.Message, String.Format("QueueController::CDSCache:Replication:Uploading {0} file", FileType), LocalFile);
 
                     // Upload new file
-                    FileListEntry UploadedFile = FilesFacade.AddIpPbxFile(FileName, ContainsAll ? FileScope.All : FileScope.User, FileCategory, ContainsAll ? 0 : QueueControllerUser.UserID, false, false, FileDescription, false, false, String.Empty, LocalFile, true, true);
+                    FileListEntry UploadedFile = FilesFacade.AddIpPbxFile(FileName, ForAllUsers ? FileScope.All : FileScope.User, FileCategory, ForAllUsers ? 0 : QueueControllerUser.UserID, false, false, FileDescription, false, false, String.Empty, LocalFile, true, true);
 
                     // Update file through additional empty upload -> trigger event on all queue servers -> download file on queue servers
                     if (IsMasterServer)
@@ -1634,7 +1634,7 @@ namespace PriviTro
                 String FileName = Path.GetFileName(LocalFile);
                 String FileType = String.Empty;
                 String FileCategory = String.Empty;
-                Boolean ContainsAll = true;
+                Boolean ForAllUsers = true;
 
                 // Find directory
                 switch (Directory.GetParent(LocalFile).Name)
@@ -1642,42 +1642,42 @@ namespace PriviTro
                     // Call routing scripts file
                     case "Scripts":
                         FileType = "call routing";
-                        ContainsAll = true;
+                        ForAllUsers = true;
                         FileCategory = "CallRoutingScripts";
                         break;
 
                     // Announcement file
                     case "Soundfiles":
                         FileType = "announcement";
-                        ContainsAll = true;
+                        ForAllUsers = true;
                         FileCategory = "Announcements";
                         break;
 
                     // Skins file
                     case "Skins":
                         FileType = "skin";
-                        ContainsAll = true;
+                        ForAllUsers = true;
                         FileCategory = "Skins";
                         break;
 
                     // Queue logon group configuration files
                     case "Logon groups":
                         FileType = "user config";
-                        ContainsAll = false;
+                        ForAllUsers = false;
                         FileCategory = "QueueUserConfigFiles";
                         break;
 
                     // Queue configuration files
                     case "Queues":
                         FileType = "queue config";
-                        ContainsAll = false;
+                        ForAllUsers = false;
                         FileCategory = "QueueConfigFiles";
                         break;
 
                     // Html custom to replace factory html
                     case "Custom":
                         FileType = "html";
-                        ContainsAll = false;
+                        ForAllUsers = false;
                         FileCategory = "QueueHtmlFiles";
                         break;
                 }
@@ -1688,7 +1688,7 @@ namespace PriviTro
                     // Lookup uses All scope for every category. For user-scoped categories the
                     // QueueController user id narrows it, and that needs QueueControllerUser to be
                     // set; otherwise the call throws and NotSuccessful is returned.
-                    FileListPrimaryCollection FileFound = FilesFacade.GetFileList(FileName, FileScope.All, new String[] { FileCategory }, ContainsAll ? 0 : QueueControllerUser.UserID, false);
+                    FileListPrimaryCollection FileFound = FilesFacade.GetFileList(FileName, FileScope.All, new String[] { FileCategory }, ForAllUsers ? 0 : QueueControllerUser.UserID, false);
                     if (FileFound.Count != 0)
                     {
                         // Delete all versions of the file -> there should be only one, because no branch names are used
