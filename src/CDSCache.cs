@@ -1688,11 +1688,11 @@ namespace PriviTro
                     // Lookup uses All scope for every category. For user-scoped categories the
                     // QueueController user id narrows it, and that needs QueueControllerUser to be
                     // set; otherwise the call throws and NotSuccessful is returned.
-                    FileListPrimaryCollection FileFound = FilesFacade.GetFileList(FileName, FileScope.All, new String[] { FileCategory }, ForAllUsers ? 0 : QueueControllerUser.UserID, false);
-                    if (FileFound.Count != 0)
+                    FileListPrimaryCollection FoundFiles = FilesFacade.GetFileList(FileName, FileScope.All, new String[] { FileCategory }, ForAllUsers ? 0 : QueueControllerUser.UserID, false);
+                    if (FoundFiles.Count != 0)
                     {
                         // Delete all versions of the file -> there should be only one, because no branch names are used
-                        foreach (FileListEntry File in FileFound)
+                        foreach (FileListEntry File in FoundFiles)
                             FilesFacade.DeleteIpPbxFile(File.FileID);
 
                         // Debug log
