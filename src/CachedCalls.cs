@@ -381,18 +381,18 @@ namespace PriviTro {
 						SearchResponse SearchResponse = (SearchResponse)LDAPConnection.SendRequest(SearchRequest);
 						Tracing.Controller.LogInt(Level.Message, "QueueController::CachedCalls:ResolveNumbers:Search results found", SearchResponse.Entries.Count);
 						if (SearchResponse.Entries.Count > 0) {
-							foreach (SearchResultEntry SearchResultEntry1 in SearchResponse.Entries) {
+							foreach (SearchResultEntry CandidateEntry in SearchResponse.Entries) {
 								int FieldsFilled1 = 0;
-								foreach (string AttributeName in SearchResultEntry1.Attributes.AttributeNames) {
+								foreach (string AttributeName in CandidateEntry.Attributes.AttributeNames) {
 									// Picks the entry with the most non-empty attributes. Ties
 									// keep the earlier entry because the test is strictly greater
 									// than.
-									if (SearchResultEntry1.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Trim() != String.Empty) {
+									if (CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Trim() != String.Empty) {
 										FieldsFilled1++;
 									}
 								}
 								if (FieldsFilled1 > FieldsFilled) {
-									SearchResultEntry = SearchResultEntry1;
+									SearchResultEntry = CandidateEntry;
 									FieldsFilled = FieldsFilled1;
 								}
 							}
@@ -412,14 +412,14 @@ namespace PriviTro {
 					Tracing.Controller.LogMessage("QueueController::CachedCalls:ResolveNumbers:Performing LDAP search");
 					SearchResponse SearchResponse = (SearchResponse)LDAPConnection.SendRequest(SearchRequest);
 					Tracing.Controller.LogInt(Level.Message, "QueueController::CachedCalls:ResolveNumbers:Search results found", SearchResponse.Entries.Count);
-					foreach (SearchResultEntry SearchResultEntry1 in SearchResponse.Entries) {
-						foreach (string AttributeName in SearchResultEntry1.Attributes.AttributeNames) {
+					foreach (SearchResultEntry CandidateEntry in SearchResponse.Entries) {
+						foreach (string AttributeName in CandidateEntry.Attributes.AttributeNames) {
 							// Keeps the entry that has the longest attribute value starting with
 							// "+", skipping values that mention fax or facsimile. An entry with no
 							// such value is never chosen.
-							if (!SearchResultEntry1.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().ToLower().Contains("facsimile") && !SearchResultEntry1.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().ToLower().Contains("fax") && SearchResultEntry1.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().StartsWith("+") && SearchResultEntry1.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Length > LongestNumberLength) {
-								SearchResultEntry = SearchResultEntry1;
-								LongestNumberLength = SearchResultEntry1.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Length;
+							if (!CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().ToLower().Contains("facsimile") && !CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().ToLower().Contains("fax") && CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().StartsWith("+") && CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Length > LongestNumberLength) {
+								SearchResultEntry = CandidateEntry;
+								LongestNumberLength = CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Length;
 							}
 						}
 					}
