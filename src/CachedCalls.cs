@@ -382,18 +382,18 @@ namespace PriviTro {
 						Tracing.Controller.LogInt(Level.Message, "QueueController::CachedCalls:ResolveNumbers:Search results found", SearchResponse.Entries.Count);
 						if (SearchResponse.Entries.Count > 0) {
 							foreach (SearchResultEntry CandidateEntry in SearchResponse.Entries) {
-								int FieldsFilled1 = 0;
+								int CandidateFieldsFilled = 0;
 								foreach (string AttributeName in CandidateEntry.Attributes.AttributeNames) {
 									// Picks the entry with the most non-empty attributes. Ties
 									// keep the earlier entry because the test is strictly greater
 									// than.
 									if (CandidateEntry.Attributes[AttributeName].GetValues(Type.GetType("System.String")).GetValue(0).ToString().Trim() != String.Empty) {
-										FieldsFilled1++;
+										CandidateFieldsFilled++;
 									}
 								}
-								if (FieldsFilled1 > FieldsFilled) {
+								if (CandidateFieldsFilled > FieldsFilled) {
 									SearchResultEntry = CandidateEntry;
-									FieldsFilled = FieldsFilled1;
+									FieldsFilled = CandidateFieldsFilled;
 								}
 							}
 							break;
