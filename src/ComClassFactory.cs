@@ -31,11 +31,11 @@ namespace PriviTro
                 if (pUnkOuter != IntPtr.Zero)
 				{
                     Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:No aggregation");
-                    Marshal.ThrowExceptionForHR(unchecked((int)0x80040110)); // CLASS_E_NOAGGREGATION
+                    Marshal.ThrowExceptionForHR(ComAPI.CLASS_E_NOAGGREGATION);
                 }
 				// Only the IQueueController interface GUID and IUnknown are served; any other
 				// interface ends in E_NOINTERFACE, logged and returned.
-				if (riid == new Guid("F5B47F77-468B-45c7-A80C-6F41C99B7944") || riid == new Guid("00000000-0000-0000-C000-000000000046"))
+				if (riid == new Guid("F5B47F77-468B-45c7-A80C-6F41C99B7944") || riid == new Guid(ComAPI.guidIUnknown))
 				{
                     Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:Calling GetComInterfaceForObject");
                     ppvObject = Marshal.GetComInterfaceForObject(new QueueControllerClass(), typeof(IQueueController));
@@ -44,7 +44,7 @@ namespace PriviTro
 				else
 				{
                     Tracing.ScriptingEngine.LogVerbose("QueueScriptingEngine:No Interface");
-                    Marshal.ThrowExceptionForHR(unchecked((int)0x80004002)); // E_NOINTERFACE
+                    Marshal.ThrowExceptionForHR(ComAPI.E_NOINTERFACE);
 				}
 			}
             catch (Exception e)
