@@ -422,9 +422,9 @@ namespace PriviTro
             if (Result != RESULT.NotSuccessful)
                 return (int)Result;
             
-            // If all 5 attempts still returned NotSuccessful, the numeric 4 is returned instead of
-            // the enum value, because scripts compare against this older constant.
-            return 4; // overrite result to pre 7.12 constant
+            // If all 5 attempts still returned NotSuccessful, NotOK is returned instead, because
+            // scripts compare against this older result.
+            return (int)RESULT.NotOK; // overrite result to pre 7.12 constant
         }
 
         public int RemoveUserFromGroup(string UserName, string GroupName, int MinMembers, int Logging)
@@ -452,9 +452,8 @@ namespace PriviTro
             if (Result != RESULT.NotSuccessful)
                 return (int)Result;
 
-            // After 5 NotSuccessful attempts, the older constant 4 is returned instead of the enum
-            // value.
-            return 4; // overrite result to pre 7.12 constant
+            // After 5 NotSuccessful attempts, the older result NotOK is returned instead.
+            return (int)RESULT.NotOK; // overrite result to pre 7.12 constant
         }
 
         public int AddUserToAllGroups(string UserName, string Set, int Logging)

@@ -352,9 +352,9 @@ namespace PriviTro
         //Senden einer text-message wird nicht unterstützt
         public int SendMessage(string Message, string UserName)
         {
-            // Always returns 4 and does nothing, so callers can tell that text messages are not
-            // supported.
-            return 4;
+            // Always returns NotOK and does nothing, so callers can tell that text messages are
+            // not supported.
+            return (int)RESULT.NotOK;
         }
 
         //Einen Benutzer einer Gruppe hinzufügen oder aus ihr entfernen
