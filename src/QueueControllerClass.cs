@@ -55,7 +55,7 @@ namespace PriviTro
                 // The list is locked because several script threads can call in at once.
                 lock (Globals.ScriptingEngines)
                     foreach (ScriptingEngine Engine in Globals.ScriptingEngines)
-                        if ((object)Script == (object)Engine.PbxScript)
+                        if (Script == Engine.PbxScript)
                         {
                             // Engine already exists
                             ScriptingEngine = Engine;
@@ -95,7 +95,7 @@ namespace PriviTro
             /// 
             lock (Globals.ScriptingEngines)
                 foreach (ScriptingEngine ScriptingEngine in Globals.ScriptingEngines)
-                    if ((object)Script == (object)ScriptingEngine.PbxScript)
+                    if (Script == ScriptingEngine.PbxScript)
                         ParameterValue = ScriptingEngine.GetParameter(ParameterName, DefaultValue);
 
             Tracing.ScriptingEngine.LeaveMethod(Level.Verbose, CallID + ": QueueScriptingEngine::GetParameter");
@@ -110,7 +110,7 @@ namespace PriviTro
             /// 
             lock (Globals.ScriptingEngines)
                 foreach (ScriptingEngine ScriptingEngine in Globals.ScriptingEngines)
-                    if ((object)Script == (object)ScriptingEngine.PbxScript)
+                    if (Script == ScriptingEngine.PbxScript)
                         ScriptingEngine.SetParameter(ParameterName, ParameterValue);
 
 
