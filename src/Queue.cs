@@ -160,10 +160,10 @@ namespace PriviTro
                     {
                         case "1":
                             Tracing.Controller.LogVerbose("QueueController::Queue:AddQueueCall:Adding call at top of queue");
-                            Dictionary<string, Call> NewCollection = new Dictionary<string, Call>(CallsCollection);
+                            Dictionary<string, Call> CallsAfter = new Dictionary<string, Call>(CallsCollection);
                             CallsCollection.Clear();
                             CallsCollection.Add(CallID, Call);
-                            foreach (var element in NewCollection) CallsCollection.Add(element.Key, element.Value);
+                            foreach (var element in CallsAfter) CallsCollection.Add(element.Key, element.Value);
                             break;
                         case "2":
                             Tracing.Controller.LogVerbose("QueueController::Queue:AddQueueCall:Adding call to bottom of queue");
