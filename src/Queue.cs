@@ -167,9 +167,9 @@ namespace PriviTro
                             break;
                         case "2":
                             Tracing.Controller.LogVerbose("QueueController::Queue:AddQueueCall:Adding call to bottom of queue");
-                            Dictionary<string, Call> AllCalls2 = new Dictionary<string, Call>(CallsCollection);
+                            Dictionary<string, Call> CallsBefore = new Dictionary<string, Call>(CallsCollection);
                             CallsCollection.Clear();
-                            foreach (var element in AllCalls2) CallsCollection.Add(element.Key, element.Value);
+                            foreach (var element in CallsBefore) CallsCollection.Add(element.Key, element.Value);
                             CallsCollection.Add(CallID, Call);
                             break;
                         case "3":
