@@ -699,7 +699,7 @@ namespace PriviTro
             int CallbackCalls = 0;
             int VoicemailCalls = 0;
 
-            List<string> TempCallsList = new List<string>();
+            List<string> CallsToRemove = new List<string>();
             try
             {
                 LockQueue.EnterUpgradeableReadLock();
@@ -735,7 +735,7 @@ namespace PriviTro
                         if (DateTime.Now.Subtract(TriggerTime).TotalSeconds > TriggerTimeout)
                         {
                             Tracing.Controller.LogString(Level.Message, "QueueController::Queue:CheckCalls:Remove dead call (dead call trigger timeout expired)", Call.Key);
-                            TempCallsList.Add(Call.Key);
+                            CallsToRemove.Add(Call.Key);
                             // Each removal check ends with continue, so a call is listed at most
                             // once. A call that is removed is never promoted to callback in the
                             // same pass. It has already been counted above.
@@ -751,7 +751,7 @@ namespace PriviTro
                         if (DateTime.Now.Subtract(DisconnectedTime).TotalSeconds > DisconnectTimeout)
                         {
                             Tracing.Controller.LogString(Level.Message, "QueueController::Queue:CheckCalls:Remove disconnected call", Call.Key);
-                            TempCallsList.Add(Call.Key);
+                            CallsToRemove.Add(Call.Key);
                             continue;
                         }
                     }
@@ -764,7 +764,7 @@ namespace PriviTro
                         if (DateTime.Now.Subtract(AbortedTime).TotalSeconds > AbortTimeout)
                         {
                             Tracing.Controller.LogString(Level.Message, "QueueController::Queue:CheckCalls:Remove aborted call", Call.Key);
-                            TempCallsList.Add(Call.Key);
+                            CallsToRemove.Add(Call.Key);
                             continue;
                         }
                     }
@@ -779,7 +779,7 @@ namespace PriviTro
                         if (DateTime.Now.Subtract(LostTime).TotalSeconds > LostTimeout && LostTimeout != 0)
                         {
                             Tracing.Controller.LogString(Level.Message, "QueueController::Queue:CheckCalls:Remove lost call", Call.Key);
-                            TempCallsList.Add(Call.Key);
+                            CallsToRemove.Add(Call.Key);
                             continue;
                         }
                     }
@@ -794,7 +794,7 @@ namespace PriviTro
                         if (DateTime.Now.Subtract(VoicemailFinishedTime).TotalSeconds > VoicemailTimeout && VoicemailTimeout != 0)
                         {
                             Tracing.Controller.LogString(Level.Message, "QueueController::Queue:CheckCalls:Remove voicemail call", Call.Key);
-                            TempCallsList.Add(Call.Key);
+                            CallsToRemove.Add(Call.Key);
                             continue;
                         }
                     }
@@ -809,7 +809,7 @@ namespace PriviTro
 
                 // Removal waits until the loop has finished, because a Dictionary cannot be
                 // changed while it is being enumerated.
-                foreach (string Id in TempCallsList)
+                foreach (string Id in CallsToRemove)
                 {
                     RemoveQueueCall(Id);
                 }
