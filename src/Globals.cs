@@ -234,8 +234,8 @@ namespace PriviTro
                 if (FileArray != null)
                 {
                     MD5     MD5Hash                 = new MD5CryptoServiceProvider();
-                    byte[]  ResourcetMD5HashArray   = MD5Hash.ComputeHash(FileArray);
-                    ResourceFileHash = "MD5:" + BitConverter.ToString(ResourcetMD5HashArray);
+                    byte[]  ResourceMD5HashArray    = MD5Hash.ComputeHash(FileArray);
+                    ResourceFileHash = "MD5:" + BitConverter.ToString(ResourceMD5HashArray);
 
                     Tracing.Controller.LogString(Level.Verbose, "QueueController::Globals:ExtractLocalFile:Resource hash", ResourceFileHash);
                     ResourceFileExists = true;
