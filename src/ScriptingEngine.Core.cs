@@ -170,7 +170,7 @@ namespace PriviTro
 
         bool Connected;
         object Dummy;
-        Destination nDestination;
+        Destination CurrentDestination;
         List<Destination> Destinations = new List<Destination>();
         List<Destination> DeliveredDestinations = new List<Destination>();
         List<DestinationSet> DestinationSets = new List<DestinationSet>();

@@ -20,21 +20,21 @@ namespace PriviTro
 			Queues.SetCallProperty(this.QueueID, this.CallID, "StyleSheet", "ColorSetInactiveConnection");
 			
 			// Set last call time in global properties
-			if (this.nDestination != null && this.Parameters["ConnectedName"] != string.Empty && this.Parameters["ConnectedName"] != "no name found")
+			if (this.CurrentDestination != null && this.Parameters["ConnectedName"] != string.Empty && this.Parameters["ConnectedName"] != "no name found")
 			{
 				LogString(true, string.Format("Setting last call time for {0} ({1}) to: {2}", this.Parameters["ConnectedName"], this.Parameters["ConnectedNumber"], DateTime.Now));
-				LogString(true, string.Format("Setting postprocessing time for {0} ({1}) to: {2} seconds", this.Parameters["ConnectedName"], this.Parameters["ConnectedNumber"], this.nDestination.PostProcessingTime));
+				LogString(true, string.Format("Setting postprocessing time for {0} ({1}) to: {2} seconds", this.Parameters["ConnectedName"], this.Parameters["ConnectedNumber"], this.CurrentDestination.PostProcessingTime));
 				// The work time is stored next to its computed end, so both can be read back under
 				// the same name.
-				Global.SetGlobalProperty("GroupDelivery:PostProcessingTime:" + this.Parameters["ConnectedName"], this.nDestination.PostProcessingTime);
+				Global.SetGlobalProperty("GroupDelivery:PostProcessingTime:" + this.Parameters["ConnectedName"], this.CurrentDestination.PostProcessingTime);
 				// The end of after-call work is now plus PostProcessingTime. For example, 10:00:00
 				// plus 30 seconds gives 10:00:30.
-				Global.SetGlobalProperty("GroupDelivery:PostProcessingEnd:" + this.Parameters["ConnectedName"], DateTime.Now.AddSeconds(this.nDestination.PostProcessingTime));
+				Global.SetGlobalProperty("GroupDelivery:PostProcessingEnd:" + this.Parameters["ConnectedName"], DateTime.Now.AddSeconds(this.CurrentDestination.PostProcessingTime));
 				Global.SetGlobalProperty("GroupDelivery:LastCallTime:" + this.Parameters["ConnectedName"], DateTime.Now);
 				// This key uses the connected number, unlike the keys above, which use the name.
 				Global.SetGlobalProperty("GroupDelivery:LongestWaiting:" + this.Parameters["ConnectedNumber"], DateTime.Now);
 
-				LoggingGroups.WriteLoggingEntry(String.Empty, this.Parameters["ConnectedName"], "postprocessing started", this.nDestination.PostProcessingTime, this.CallID);
+				LoggingGroups.WriteLoggingEntry(String.Empty, this.Parameters["ConnectedName"], "postprocessing started", this.CurrentDestination.PostProcessingTime, this.CallID);
 			}
 			else
 			{

@@ -1238,7 +1238,7 @@ namespace PriviTro
 				if (pickupDestination != string.Empty)
 				{
 					LogString(string.Format("Call {0} from queue {1} has been picked up to destination {2}", CallIdentifier, QueueIdentifier, pickupDestination));
-					nDestination = new Destination()
+					CurrentDestination = new Destination()
 					{
 						Number = pickupDestination,
 						DeliveryTimeout = connectTime,
@@ -1247,12 +1247,12 @@ namespace PriviTro
 						AutoLogOff = AutoLogOffModes.DoNotLogOff,
 						DestinationDevices = DeviceTypes.All
 					};
-					GetDeliveryName(ref this.nDestination);
+					GetDeliveryName(ref this.CurrentDestination);
 				}
-				else if (pickupDestination == string.Empty && nDestination != null && nDestination.StateChecking == StateCheckingModes.Pickup)
+				else if (pickupDestination == string.Empty && CurrentDestination != null && CurrentDestination.StateChecking == StateCheckingModes.Pickup)
 				{
 					LogString(string.Format("Call {0} from queue {1} pickup has been canceled", CallIdentifier, QueueIdentifier));
-					nDestination.StateChecking = StateCheckingModes.Unknown;
+					CurrentDestination.StateChecking = StateCheckingModes.Unknown;
 				}
 				if (Parameters["LastAgentDelivery"] == "1" || Parameters["LastAgentDelivery"] == "2" && Parameters["CallerNumber"] != string.Empty)
 				{
@@ -1274,7 +1274,7 @@ namespace PriviTro
 					if (lastConnectedNumber != string.Empty && DateTime.Now < expirationTime)
 					{
 						LogString(true, string.Format("Caller {0} was connected to {1}:{2}", Parameters["CallerNumber"], mappingKind, lastConnectedNumber));
-						nDestination = new Destination()
+						CurrentDestination = new Destination()
 						{
 							Number = lastConnectedNumber,
 							DestinationSet = 1,
@@ -1286,17 +1286,17 @@ namespace PriviTro
 							AutoLogOff = AutoLogOffModes.DoNotLogOff,
 							DestinationDevices = DeviceTypes.All
 						};
-						GetDeliveryName(ref this.nDestination);
+						GetDeliveryName(ref this.CurrentDestination);
 						// The remembered destination is used only if it is currently deliverable
 						// (state 2). Otherwise normal selection runs.
-						if (CheckLogonState(nDestination, ref alternativeNumbers) == 2)
+						if (CheckLogonState(CurrentDestination, ref alternativeNumbers) == 2)
 						{
-							LogString(true, string.Format("Caller {0} will be connected to {1}:{2} ({3})", new object[] { Parameters["CallerNumber"], mappingKind.ToLower(), nDestination.Name, nDestination.Number }));
+							LogString(true, string.Format("Caller {0} will be connected to {1}:{2} ({3})", new object[] { Parameters["CallerNumber"], mappingKind.ToLower(), CurrentDestination.Name, CurrentDestination.Number }));
 						}
 						else
 						{
-							LogString(true, string.Format("{0} {1} ({2}) is logged off or busy", mappingKind, nDestination.Name, nDestination.Number));
-							nDestination = null;
+							LogString(true, string.Format("{0} {1} ({2}) is logged off or busy", mappingKind, CurrentDestination.Name, CurrentDestination.Number));
+							CurrentDestination = null;
 						}
 					}
 					else
@@ -1363,17 +1363,17 @@ namespace PriviTro
 				}
 				else
 				{
-					if (nDestination != null && nDestination.StateChecking == StateCheckingModes.Pickup)
+					if (CurrentDestination != null && CurrentDestination.StateChecking == StateCheckingModes.Pickup)
 					{
 						LogString(true, "Pickup delivery, call has been picked up");
 						deliver = true;
 					}
-					else if (nDestination != null && nDestination.DeliveryMapping == DeliveryMappingModes.PickupToLastAgent)
+					else if (CurrentDestination != null && CurrentDestination.DeliveryMapping == DeliveryMappingModes.PickupToLastAgent)
 					{
 						LogString(true, "Last agent delivery, call will be delivered to last agent");
 						deliver = true;
 					}
-					else if (nDestination != null && nDestination.DeliveryMapping == DeliveryMappingModes.PickupToLastEmployee)
+					else if (CurrentDestination != null && CurrentDestination.DeliveryMapping == DeliveryMappingModes.PickupToLastEmployee)
 					{
 						LogString(true, "Last employee delivery, call will be delivered to last employee");
 						deliver = true;
@@ -1411,7 +1411,7 @@ namespace PriviTro
 					{
 						// Normal selection runs unless a pickup or last-agent/employee destination
 						// is already chosen.
-						if (nDestination == null || (nDestination != null && nDestination.StateChecking != StateCheckingModes.Pickup && nDestination.DeliveryMapping != DeliveryMappingModes.PickupToLastAgent && nDestination.DeliveryMapping != DeliveryMappingModes.PickupToLastEmployee))
+						if (CurrentDestination == null || (CurrentDestination != null && CurrentDestination.StateChecking != StateCheckingModes.Pickup && CurrentDestination.DeliveryMapping != DeliveryMappingModes.PickupToLastAgent && CurrentDestination.DeliveryMapping != DeliveryMappingModes.PickupToLastEmployee))
 						{
 							foreach (DestinationSet clearedDestinationSet in DestinationSets)
 							{
@@ -1424,7 +1424,7 @@ namespace PriviTro
 							Parameters["AllDestinationsBusy"] = "1";
 							// If no mode picks a destination, the last one is used as the default
 							// target.
-							nDestination = Destinations[Destinations.Count - 1];
+							CurrentDestination = Destinations[Destinations.Count - 1];
 							logonState = 9;
 							deliver = false;
 							int candidateIndex = 0;
@@ -1432,7 +1432,7 @@ namespace PriviTro
 							{
 								case DeliveryModes.Simple:
 									{
-										nDestination = Destinations[0];
+										CurrentDestination = Destinations[0];
 										logonState = CheckLogonState(Destinations[0], ref alternativeNumbers);
 										if (logonState == 2)
 										{
@@ -1446,7 +1446,7 @@ namespace PriviTro
 									{
 										foreach (Destination timeDestination in Destinations)
 										{
-											nDestination = timeDestination;
+											CurrentDestination = timeDestination;
 											// A destination whose threshold has passed is skipped.
 											// Example: with a value of 30 and a queue time of 45,
 											// the next destination is tried.
@@ -1477,7 +1477,7 @@ namespace PriviTro
 									{
 										foreach (Destination sizeDestination in Destinations)
 										{
-											nDestination = sizeDestination;
+											CurrentDestination = sizeDestination;
 											// Same rules as Time, but the threshold is the number
 											// of calls in the queue.
 											if (callsInQueue >= sizeDestination.DeliveryValue)
@@ -1502,7 +1502,7 @@ namespace PriviTro
 									{
 										foreach (Destination preferredDestination in Destinations)
 										{
-											nDestination = preferredDestination;
+											CurrentDestination = preferredDestination;
 											logonState = CheckLogonState(preferredDestination, ref alternativeNumbers);
 											if (logonState != 2)
 											{
@@ -1532,7 +1532,7 @@ namespace PriviTro
 										while (lastActivities.Count != 0)
 										{
 											DateTime oldestActivity = DateTime.Now;
-											nDestination = null;
+											CurrentDestination = null;
 											foreach (Destination candidateDestination in Destinations)
 											{
 												object lastActivity;
@@ -1542,7 +1542,7 @@ namespace PriviTro
 												}
 												if (lastActivity.ToString() == "none")
 												{
-													nDestination = candidateDestination;
+													CurrentDestination = candidateDestination;
 													break;
 												}
 												else if ((DateTime)lastActivity >= oldestActivity)
@@ -1551,19 +1551,19 @@ namespace PriviTro
 												}
 												else
 												{
-													nDestination = candidateDestination;
+													CurrentDestination = candidateDestination;
 													oldestActivity = (DateTime)lastActivity;
 												}
 											}
-											if (nDestination != null)
+											if (CurrentDestination != null)
 											{
-												logonState = CheckLogonState(nDestination, ref alternativeNumbers);
+												logonState = CheckLogonState(CurrentDestination, ref alternativeNumbers);
 												if (logonState == 2)
 												{
 													deliver = true;
 													break;
 												}
-												lastActivities.Remove(nDestination.Number);
+												lastActivities.Remove(CurrentDestination.Number);
 											}
 										}
 										break;
@@ -1630,11 +1630,11 @@ namespace PriviTro
 													break;
 												}
 												LogString(true, string.Format("Sequential delivery mode, checking destination: {0} ({1}/{2})", sequentialAgent.Value, sequentialAgent.Key + 1, sequentialAgents.Count));
-												nDestination = Destinations[sequentialAgent.Key];
+												CurrentDestination = Destinations[sequentialAgent.Key];
 												// The index advances past each checked destination,
 												// so the next pass starts after it.
 												sequentialIndex = sequentialAgent.Key + 1;
-												logonState = CheckLogonState(nDestination, ref alternativeNumbers);
+												logonState = CheckLogonState(CurrentDestination, ref alternativeNumbers);
 												if (logonState == 2)
 												{
 													deliver = true;
@@ -1688,8 +1688,8 @@ namespace PriviTro
 											// cannot take the call.
 											Global.SetGlobalProperty(string.Concat("GroupDelivery:Rotary:", Parameters["ForwardingDestination"]), rotaryAgent.Key + 1);
 											LogString(true, string.Format("Rotary delivery mode, checking destination: {0} ({1}/{2})", rotaryAgent.Value, rotaryAgent.Key + 1, rotaryAgents.Count));
-											nDestination = Destinations[rotaryAgent.Key];
-											logonState = CheckLogonState(nDestination, ref alternativeNumbers);
+											CurrentDestination = Destinations[rotaryAgent.Key];
+											logonState = CheckLogonState(CurrentDestination, ref alternativeNumbers);
 											if (logonState == 2)
 											{
 												deliver = true;
@@ -1709,14 +1709,14 @@ namespace PriviTro
 										{
 											Random random = new Random();
 											candidateIndex = random.Next(Destinations.Count);
-											nDestination = Destinations[candidateIndex];
+											CurrentDestination = Destinations[candidateIndex];
 											LogString(true, string.Format("Random delivery mode, checking destination: {0} ({1}/{2})", Destinations[candidateIndex].Number, candidateIndex + 1, Destinations.Count));
-											if (!checkedNumbers.ContainsKey(nDestination.Number))
+											if (!checkedNumbers.ContainsKey(CurrentDestination.Number))
 											{
-												logonState = CheckLogonState(nDestination, ref alternativeNumbers);
+												logonState = CheckLogonState(CurrentDestination, ref alternativeNumbers);
 												if (logonState != 2)
 												{
-													checkedNumbers[nDestination.Number] = string.Empty;
+													checkedNumbers[CurrentDestination.Number] = string.Empty;
 												}
 												if (logonState == 2)
 												{
@@ -1764,22 +1764,22 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Offline");
 							}
 						}
-						if (nDestination != null)
+						if (CurrentDestination != null)
 						{
 							// Instant delivery proceeds only while the call's position does not
 							// exceed the free members of its destination set. Example: with 2 free
 							// members, positions 1 and 2 are delivered and position 3 waits.
-							if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking != StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0" && DestinationSets[nDestination.DestinationSet - 1].FreeMembers != null && position <= DestinationSets[nDestination.DestinationSet - 1].FreeMembers)
+							if (Parameters["SequenceCompleted"] == "0" && CurrentDestination.StateChecking != StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0" && DestinationSets[CurrentDestination.DestinationSet - 1].FreeMembers != null && position <= DestinationSets[CurrentDestination.DestinationSet - 1].FreeMembers)
 							{
-								LogString(true, string.Format("Instant delivery, call will be delivered independend of queue position, number of free members: {0}", DestinationSets[nDestination.DestinationSet - 1].FreeMembers));
+								LogString(true, string.Format("Instant delivery, call will be delivered independend of queue position, number of free members: {0}", DestinationSets[CurrentDestination.DestinationSet - 1].FreeMembers));
 								deliver = true;
 							}
-							else if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking != StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0")
+							else if (Parameters["SequenceCompleted"] == "0" && CurrentDestination.StateChecking != StateCheckingModes.Pickup && Parameters["InstantDelivery"] == "1" && Parameters["PlayWelcomeBeforeConnect"] == "0" && Parameters["SelectionBeforeFirstConnect"] == "0")
 							{
-								LogString(true, string.Format("Instant delivery, only {0}/{1} free members for instant delivery, waiting for members to become free...", DestinationSets[nDestination.DestinationSet - 1].FreeMembers, position));
+								LogString(true, string.Format("Instant delivery, only {0}/{1} free members for instant delivery, waiting for members to become free...", DestinationSets[CurrentDestination.DestinationSet - 1].FreeMembers, position));
 								deliver = false;
 							}
-							else if (Parameters["SequenceCompleted"] == "0" && nDestination.StateChecking == StateCheckingModes.Pickup)
+							else if (Parameters["SequenceCompleted"] == "0" && CurrentDestination.StateChecking == StateCheckingModes.Pickup)
 							{
 								deliver = true;
 							}
@@ -1805,7 +1805,7 @@ namespace PriviTro
 						}
 						while (transferWaitCount < 10);
 					}
-					if (nDestination != null)
+					if (CurrentDestination != null)
 					{
 						if (deliver && Parameters["SequenceCompleted"] == "0")
 						{
@@ -1816,31 +1816,31 @@ namespace PriviTro
 							{
 								PbxCall.Activate();
 							}
-							if (nDestination.StateChecking == StateCheckingModes.Pickup)
+							if (CurrentDestination.StateChecking == StateCheckingModes.Pickup)
 							{
 								Queues.SetCallProperty(QueueID, CallID, "Status", "Pickup");
-								Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusPickup, nDestination.Number));
+								Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusPickup, CurrentDestination.Number));
 								Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
-								Queues.SetCallProperty(QueueID, CallID, "CDRDestinationName", nDestination.Name);
-								Queues.SetCallProperty(QueueID, CallID, "CDRDestinationNumber", PbxScript.ConvertToCanonical(nDestination.Number));
+								Queues.SetCallProperty(QueueID, CallID, "CDRDestinationName", CurrentDestination.Name);
+								Queues.SetCallProperty(QueueID, CallID, "CDRDestinationNumber", PbxScript.ConvertToCanonical(CurrentDestination.Number));
 								Queues.SetCallProperty(QueueID, CallID, "CDRDeliveredDate", DateTime.Now);
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Pickup");
-								LogString(true, string.Format("Picking up call {0} from queue {1} to {2}({3})...", CallIdentifier, QueueIdentifier, nDestination.Name, nDestination.Number), Color.DarkSeaGreen);
+								LogString(true, string.Format("Picking up call {0} from queue {1} to {2}({3})...", CallIdentifier, QueueIdentifier, CurrentDestination.Name, CurrentDestination.Number), Color.DarkSeaGreen);
 								// A zero device mask is passed as uint.MaxValue, so every device
 								// type is allowed.
-								connectResult = PbxCall.ConnectToEx(nDestination.Number, nDestination.DeliveryTimeout, 0, "", "", ref reserved, nDestination.DestinationDevices == 0 ? uint.MaxValue : (uint)nDestination.DestinationDevices);
-								if (!DeliveredDestinations.Contains(nDestination))
+								connectResult = PbxCall.ConnectToEx(CurrentDestination.Number, CurrentDestination.DeliveryTimeout, 0, "", "", ref reserved, CurrentDestination.DestinationDevices == 0 ? uint.MaxValue : (uint)CurrentDestination.DestinationDevices);
+								if (!DeliveredDestinations.Contains(CurrentDestination))
 								{
-									DeliveredDestinations.Add(nDestination);
+									DeliveredDestinations.Add(CurrentDestination);
 								}
 							}
 							else
 							{
 								// RemoteN modes prefix the dial prefix of remote server N, counted
 								// from 1. Example: Remote3 uses RemoteServers[2].
-								if (nDestination.StateChecking.ToString().Substring(0, 6) == "Remote")
+								if (CurrentDestination.StateChecking.ToString().Substring(0, 6) == "Remote")
 								{
-									dialNumbers = string.Concat(RemoteServers[int.Parse(nDestination.StateChecking.ToString().Substring(nDestination.StateChecking.ToString().Length - 1)) - 1].DialPrefix, nDestination.Number);
+									dialNumbers = string.Concat(RemoteServers[int.Parse(CurrentDestination.StateChecking.ToString().Substring(CurrentDestination.StateChecking.ToString().Length - 1)) - 1].DialPrefix, CurrentDestination.Number);
 								}
 								// "Empty" and "Not set" are sentinel values in alternativeNumbers.
 								// Any other content replaces the number with the ';'-joined
@@ -1859,27 +1859,27 @@ namespace PriviTro
 								{
 									if (dialNumbers == string.Empty)
 									{
-										dialNumbers = nDestination.Number;
+										dialNumbers = CurrentDestination.Number;
 									}
 									Queues.SetCallProperty(QueueID, CallID, "Status", "Alerting");
 									if (Parameters["InstantDelivery"] != "1")
 									{
-										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusAlerting, " (", nDestination.Number, ")"));
+										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusAlerting, " (", CurrentDestination.Number, ")"));
 									}
 									if (Parameters["InstantDelivery"] == "1")
 									{
-										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusAlerting, " (", nDestination.Number, "i)"));
+										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusAlerting, " (", CurrentDestination.Number, "i)"));
 									}
 									Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
-									Queues.SetCallProperty(QueueID, CallID, "CDRDestinationName", nDestination.Name);
-									Queues.SetCallProperty(QueueID, CallID, "CDRDestinationNumber", PbxScript.ConvertToCanonical(nDestination.Number));
+									Queues.SetCallProperty(QueueID, CallID, "CDRDestinationName", CurrentDestination.Name);
+									Queues.SetCallProperty(QueueID, CallID, "CDRDestinationNumber", PbxScript.ConvertToCanonical(CurrentDestination.Number));
 									Queues.SetCallProperty(QueueID, CallID, "CDRDeliveredDate", DateTime.Now);
 									Queues.SetCallProperty(QueueID, CallID, "CDRState", "Alerting");
-									LogString(string.Format("Connecting call {0} from queue {1} to {2}({3}) for {4} seconds", CallIdentifier, QueueIdentifier, nDestination.Name, dialNumbers, nDestination.DeliveryTimeout), Color.DarkSeaGreen);
-									connectResult = PbxCall.ConnectToEx(dialNumbers, nDestination.DeliveryTimeout, 0, "", "", ref reserved, nDestination.DestinationDevices == 0 ? uint.MaxValue : (uint)nDestination.DestinationDevices);
-									if (!DeliveredDestinations.Contains(nDestination))
+									LogString(string.Format("Connecting call {0} from queue {1} to {2}({3}) for {4} seconds", CallIdentifier, QueueIdentifier, CurrentDestination.Name, dialNumbers, CurrentDestination.DeliveryTimeout), Color.DarkSeaGreen);
+									connectResult = PbxCall.ConnectToEx(dialNumbers, CurrentDestination.DeliveryTimeout, 0, "", "", ref reserved, CurrentDestination.DestinationDevices == 0 ? uint.MaxValue : (uint)CurrentDestination.DestinationDevices);
+									if (!DeliveredDestinations.Contains(CurrentDestination))
 									{
-										DeliveredDestinations.Add(nDestination);
+										DeliveredDestinations.Add(CurrentDestination);
 									}
 								}
 							}
@@ -1965,7 +1965,7 @@ namespace PriviTro
 									// The next attempt waits holdTime seconds. Example: a queue
 									// time of 40 with a hold time of 5 gives 45.
 									nextDeliveryTime = queueTime + holdTime;
-									CheckSituationAndSendMail(false, MailNotifications.Error, new Dictionary<string, string>() { { "%reason%", "Rejected" }, { "%deliverednumber%", PbxScript.ConvertToCanonical(nDestination.Number) }, { "%deliveredtime%", queueTime.ToString() } });
+									CheckSituationAndSendMail(false, MailNotifications.Error, new Dictionary<string, string>() { { "%reason%", "Rejected" }, { "%deliverednumber%", PbxScript.ConvertToCanonical(CurrentDestination.Number) }, { "%deliveredtime%", queueTime.ToString() } });
 								}
 								else if (connectResult == PBXResult.PBXTimeout)
 								{
@@ -1973,7 +1973,7 @@ namespace PriviTro
 									Queues.SetCallProperty(QueueID, CallID, "CDRState", "Timeout");
 									queueTime = Convert.ToInt32(Queues.GetCallProperty(QueueID, CallID, "Duration", queueTime));
 									nextDeliveryTime = queueTime + holdTime;
-									CheckSituationAndSendMail(false, MailNotifications.Error, new Dictionary<string, string>() { { "%reason%", "Timeout" }, { "%deliverednumber%", PbxScript.ConvertToCanonical(nDestination.Number) }, { "%deliveredtime%", queueTime.ToString() } });
+									CheckSituationAndSendMail(false, MailNotifications.Error, new Dictionary<string, string>() { { "%reason%", "Timeout" }, { "%deliverednumber%", PbxScript.ConvertToCanonical(CurrentDestination.Number) }, { "%deliveredtime%", queueTime.ToString() } });
 								}
 								else if (connectResult == PBXResult.PBXCallTermDestinationBusy)
 								{
@@ -2023,8 +2023,8 @@ namespace PriviTro
 								{
 									if (deliveryMode == DeliveryModes.LongestWaiting)
 									{
-										LogString(true, string.Format("Save destination number in queue controller global store (GroupDelivery:LongestWaiting:{0}={1})", nDestination.Number, DateTime.Now));
-										Global.SetGlobalProperty(string.Concat("GroupDelivery:LongestWaiting:", nDestination.Number), DateTime.Now);
+										LogString(true, string.Format("Save destination number in queue controller global store (GroupDelivery:LongestWaiting:{0}={1})", CurrentDestination.Number, DateTime.Now));
+										Global.SetGlobalProperty(string.Concat("GroupDelivery:LongestWaiting:", CurrentDestination.Number), DateTime.Now);
 									}
 								}
 							}

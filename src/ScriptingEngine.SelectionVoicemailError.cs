@@ -505,15 +505,15 @@ namespace PriviTro
           Queues.SetCallProperty(QueueID, CallID, "CDRTransferDate", DateTime.Now);
           Queues.SetCallProperty(QueueID, CallID, "CDRState", "Transfering");
           LogString(true, string.Format("Setting last call time for {0} ({1}) to: {2}", Parameters["ConnectedName"], Parameters["ConnectedNumber"], DateTime.Now));
-          LogString(true, string.Format("Setting postprocessing time for {0} ({1}) to: {2} seconds", Parameters["ConnectedName"], Parameters["ConnectedNumber"], nDestination.PostProcessingTime));
-          Global.SetGlobalProperty("GroupDelivery:PostProcessingTime:" + Parameters["ConnectedName"], nDestination.PostProcessingTime);
+          LogString(true, string.Format("Setting postprocessing time for {0} ({1}) to: {2} seconds", Parameters["ConnectedName"], Parameters["ConnectedNumber"], CurrentDestination.PostProcessingTime));
+          Global.SetGlobalProperty("GroupDelivery:PostProcessingTime:" + Parameters["ConnectedName"], CurrentDestination.PostProcessingTime);
           // Example: with PostProcessingTime 30, PostProcessingEnd becomes now plus 30 seconds for
           // the agent who handed the call on.
-          Global.SetGlobalProperty("GroupDelivery:PostProcessingEnd:" + Parameters["ConnectedName"], DateTime.Now.AddSeconds(nDestination.PostProcessingTime));
+          Global.SetGlobalProperty("GroupDelivery:PostProcessingEnd:" + Parameters["ConnectedName"], DateTime.Now.AddSeconds(CurrentDestination.PostProcessingTime));
           Global.SetGlobalProperty("GroupDelivery:LastCallTime:" + Parameters["ConnectedName"], DateTime.Now);
           // This key uses the connected number, while the three above use the connected name.
           Global.SetGlobalProperty("GroupDelivery:LongestWaiting:" + Parameters["ConnectedNumber"], DateTime.Now);
-          LoggingGroups.WriteLoggingEntry(string.Empty, Parameters["ConnectedName"], "postprocessing started", nDestination.PostProcessingTime, CallID);
+          LoggingGroups.WriteLoggingEntry(string.Empty, Parameters["ConnectedName"], "postprocessing started", CurrentDestination.PostProcessingTime, CallID);
 
           string ConnectedNameSuffix = (string)Queues.GetCallProperty(QueueID, CallID, "ConnectedNameSuffix", string.Empty);
           // On the first transfer the plain connected suffix is replaced. Later transfers append a
