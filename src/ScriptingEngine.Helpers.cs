@@ -43,10 +43,10 @@ namespace PriviTro
             // the state.
             const int NoneState     = 9;
 
-            // When flag is true, every destination in the set is examined, so all free members are
+            // When checkWholeSet is true, every destination in the set is examined, so all free members are
             // counted and logged. When it is false, only OuterDestination is checked, and the
             // loops stop at the first free result.
-            var flag = false;
+            var checkWholeSet = false;
             var configObject = new PBXConfigClass();
             PBXDispatchCollection pbxdc = null;
             var line      = NoneState;
@@ -69,7 +69,7 @@ namespace PriviTro
                     {
                         // FreeMembers is counted only once per destination set, on the first check
                         // after the initial delivery; after that it is no longer null.
-                        flag = true;
+                        checkWholeSet = true;
                     }
                 }
                 else
@@ -79,7 +79,7 @@ namespace PriviTro
                     {
                         // Scanning the whole set lets every free member with alerting be added for
                         // secondary ringing.
-                        flag = true;
+                        checkWholeSet = true;
                     }
                 }
             }
@@ -101,9 +101,9 @@ namespace PriviTro
                     continue;
                 }
                 
-                // With flag false, the other indexes of the set are skipped, so freeState counts
+                // With checkWholeSet false, the other indexes of the set are skipped, so freeState counts
                 // only this destination.
-                if (destination.DestinationIndex != OuterDestination.DestinationIndex && flag == false)
+                if (destination.DestinationIndex != OuterDestination.DestinationIndex && checkWholeSet == false)
                 {
                     continue;   
                 }
@@ -152,7 +152,7 @@ namespace PriviTro
                                                 // line free
                                                 LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState));
                                                 // freeState counts free devices across the whole set
-                                                // when flag is true. It becomes the FreeMembers of
+                                                // when checkWholeSet is true. It becomes the FreeMembers of
                                                 // the set.
                                                 freeState++;
                                                 if (destination.DestinationIndex == OuterDestination.DestinationIndex)
@@ -226,7 +226,7 @@ namespace PriviTro
 
                                 // Once the outer destination is free and no full scan is wanted,
                                 // checking its other devices stops here.
-                                if (flag == false && state == FreeState)
+                                if (checkWholeSet == false && state == FreeState)
                                 {
                                     break;
                                 }
@@ -375,7 +375,7 @@ namespace PriviTro
                                             break;
                                         }
                                 }
-                                if (flag == false && state == FreeState)
+                                if (checkWholeSet == false && state == FreeState)
                                 {
                                     break;
                                 }
@@ -510,7 +510,7 @@ namespace PriviTro
 	                    state = FreeState;
                         break;
                 }
-                if (flag == false && state == FreeState)
+                if (checkWholeSet == false && state == FreeState)
                 {
                     break;
                 }
@@ -529,7 +529,7 @@ namespace PriviTro
                 DestinationSets[OuterDestination.DestinationSet - 1].FreeMembers = freeState;
             }
             // From here on, later checks treat this as a non-initial delivery, which affects the
-            // skipping of the calling user and the flag logic.
+            // skipping of the calling user and the checkWholeSet logic.
             Parameters["InitialDelivery"] = "0";
             // One destination that is not logged off clears the "all logged off" flag, and one
             // that is free clears "all busy". The flags are only ever cleared here, never set.
