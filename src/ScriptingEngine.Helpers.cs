@@ -52,7 +52,7 @@ namespace PriviTro
             var line      = NoneState;
             var companion = NoneState;
             var state = 0;
-            var freeState = 0;
+            var freeMembers = 0;
             SelectedDestinations.Clear();
             // This placeholder keeps index 0 valid for the "Not set" checks below. The first free
             // alerting member replaces it.
@@ -101,7 +101,7 @@ namespace PriviTro
                     continue;
                 }
                 
-                // With checkWholeSet false, the other indexes of the set are skipped, so freeState counts
+                // With checkWholeSet false, the other indexes of the set are skipped, so freeMembers counts
                 // only this destination.
                 if (destination.DestinationIndex != OuterDestination.DestinationIndex && checkWholeSet == false)
                 {
@@ -151,10 +151,10 @@ namespace PriviTro
                                             {
                                                 // line free
                                                 LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState));
-                                                // freeState counts free devices across the whole set
+                                                // freeMembers counts free devices across the whole set
                                                 // when checkWholeSet is true. It becomes the FreeMembers of
                                                 // the set.
-                                                freeState++;
+                                                freeMembers++;
                                                 if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                 {
                                                     state = FreeState;
@@ -330,7 +330,7 @@ namespace PriviTro
                                                 {
                                                     // line free
                                                     LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
-                                                    freeState++;
+                                                    freeMembers++;
                                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                     {
                                                         state = FreeState;
@@ -427,7 +427,7 @@ namespace PriviTro
                         }
                         // 999 marks the set as having unlimited free members, because "always"
                         // destinations never run out.
-                        freeState = 999;
+                        freeMembers = 999;
                         break;
                     case StateCheckingModes.Remote1:
                     case StateCheckingModes.Remote2:
@@ -526,7 +526,7 @@ namespace PriviTro
             // overwrite it.
             if (DestinationSets[OuterDestination.DestinationSet - 1].FreeMembers == null)
             {
-                DestinationSets[OuterDestination.DestinationSet - 1].FreeMembers = freeState;
+                DestinationSets[OuterDestination.DestinationSet - 1].FreeMembers = freeMembers;
             }
             // From here on, later checks treat this as a non-initial delivery, which affects the
             // skipping of the calling user and the checkWholeSet logic.
