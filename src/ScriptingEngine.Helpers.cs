@@ -48,7 +48,7 @@ namespace PriviTro
             // loops stop at the first free result.
             var checkWholeSet = false;
             var configObject = new PBXConfigClass();
-            PBXDispatchCollection pbxdc = null;
+            PBXDispatchCollection users = null;
             var line      = NoneState;
             var companion = NoneState;
             var state = 0;
@@ -112,12 +112,12 @@ namespace PriviTro
                 {
                     case StateCheckingModes.Device:
                         // get logged on devices
-                        pbxdc = (PBXDispatchCollection)configObject.GetUserByAddress(destination.Number);
+                        users = (PBXDispatchCollection)configObject.GetUserByAddress(destination.Number);
                         line = NoneState;
-                        foreach (PBXConfigUser pbxcu in pbxdc)
+                        foreach (PBXConfigUser user in users)
                         {
                             // get state
-                            var userState = pbxcu.State;
+                            var userState = user.State;
 
                             // determine if line is locked, but only once if user has multiple devices
                             if (line == NoneState)
@@ -129,10 +129,10 @@ namespace PriviTro
                             }
                             
                             // check if calling user
-                            if (PbxCall.CallingPartyName == pbxcu.Name && Parameters["InitialDelivery"] == "0")
+                            if (PbxCall.CallingPartyName == user.Name && Parameters["InitialDelivery"] == "0")
                             {
                                 // skip calling user when initial delivery is not set
-                                LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (skipped, calling user)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (skipped, calling user)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                             }
                             else
                             {
@@ -141,8 +141,8 @@ namespace PriviTro
                                     case LineFreeState:
                                         {
                                             // determine if we are in post processing state
-                                            var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + pbxcu.Name, DateTime.MinValue);
-                                            var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + pbxcu.Name, 0);
+                                            var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
+                                            var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + user.Name, 0);
                                             // The member is free only if any post-processing has
                                             // ended. The default DateTime.MinValue means none was
                                             // recorded. A stored time of -1 blocks the member
@@ -150,7 +150,7 @@ namespace PriviTro
                                             if(dateTime <= DateTime.Now && postProcessTime != -1)
                                             {
                                                 // line free
-                                                LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState));
+                                                LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState));
                                                 // freeMembers counts free devices across the whole set
                                                 // when checkWholeSet is true. It becomes the FreeMembers of
                                                 // the set.
@@ -170,7 +170,7 @@ namespace PriviTro
                                                             }
                                                             // Only the first number of the user is taken; the
                                                             // loop breaks right after one item.
-                                                            foreach (object number in (PBXVarCollection)pbxcu.Numbers)
+                                                            foreach (object number in (PBXVarCollection)user.Numbers)
                                                             {
                                                                 SelectedDestinations.Add(number.ToString());
                                                                 break;
@@ -182,7 +182,7 @@ namespace PriviTro
                                             else 
                                             {
                                                 // line busy during post processing
-                                                LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime));
+                                                LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime));
                                                 if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                 {
                                                     // This caps the state at busy without lowering a
@@ -195,7 +195,7 @@ namespace PriviTro
                                     case LineLoggedOffState:
                                         {
                                             // user logged off
-                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                             if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                             {
                                                 state = (state > LoggedOffState) ? state : LoggedOffState;
@@ -205,7 +205,7 @@ namespace PriviTro
                                     case DontKnowState:
                                         {
                                             // error getting user or group state
-                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off, error on getting state)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);      					
+                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off, error on getting state)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);      					
                                             if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                             {
                                                 state = (state > LoggedOffState) ? state : LoggedOffState;
@@ -215,7 +215,7 @@ namespace PriviTro
                                     case LineLockState:
                                         {
                                             // user busy
-                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (busy)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (busy)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                             if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                             {
                                                 state = (state > BusyState) ? state : BusyState;
@@ -235,12 +235,12 @@ namespace PriviTro
                         break;
                     case StateCheckingModes.Strict:
                         // get logged on devices
-                        pbxdc = (PBXDispatchCollection)configObject.GetUserByAddress(destination.Number);
+                        users = (PBXDispatchCollection)configObject.GetUserByAddress(destination.Number);
                         line = NoneState;
-                        foreach (PBXConfigUser pbxcu in pbxdc)
+                        foreach (PBXConfigUser user in users)
                         {
                             // get state
-                            var userState = pbxcu.State;
+                            var userState = user.State;
 
                             // determine state
                             companion = DontKnowState;
@@ -264,10 +264,10 @@ namespace PriviTro
                             }
 
                             // check if calling user
-                            if (PbxCall.CallingPartyName == pbxcu.Name && Parameters["InitialDelivery"] == "0")
+                            if (PbxCall.CallingPartyName == user.Name && Parameters["InitialDelivery"] == "0")
                             {
                                 // skip calling user when initial delivery is not set
-                                LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (skipped, calling user)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (skipped, calling user)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                             }
                             else
                             {
@@ -276,7 +276,7 @@ namespace PriviTro
                                     case LoggedOffState:
                                         {
                                             // user logged off
-                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                             if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                             {
                                                 state = (state > LoggedOffState) ? state : LoggedOffState;
@@ -286,7 +286,7 @@ namespace PriviTro
                                     case BusyState:
                                         {
                                             // user busy
-                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (busy)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (busy)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                             if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                             {
                                                 state = (state > BusyState) ? state : BusyState;
@@ -306,7 +306,7 @@ namespace PriviTro
                                             if (line == LineLockState)
                                             {
                                             	// line locked
-                                                LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but line locked)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                                LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but line locked)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                                 // The EvaluateLockedLineAsLoggedOff parameter
                                                 // decides whether a locked line counts as logged off
                                                 // or as busy.
@@ -324,12 +324,12 @@ namespace PriviTro
                                             else
                                             {
                                                 // determine if we are in post processing state
-                                                var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + pbxcu.Name, DateTime.MinValue);
-                                                var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + pbxcu.Name, 0);
+                                                var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
+                                                var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + user.Name, 0);
                                                 if (dateTime <= DateTime.Now && postProcessTime != -1)
                                                 {
                                                     // line free
-                                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                                     freeMembers++;
                                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                     {
@@ -343,7 +343,7 @@ namespace PriviTro
                                                                     SelectedDestinations.Remove("Not set");
                                                                 }
                                                                 // Only the first entry is used.
-                                                                foreach (object number in (PBXVarCollection)pbxcu.Numbers)
+                                                                foreach (object number in (PBXVarCollection)user.Numbers)
                                                                 {
                                                                     SelectedDestinations.Add(number.ToString());
                                                                     break;
@@ -355,7 +355,7 @@ namespace PriviTro
                                                 else
                                                 {
                                                     // line busy during post processing
-                                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime), destination);
+                                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime), destination);
                                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                     {
                                                         state = (state > BusyState) ? state : BusyState;
@@ -367,7 +367,7 @@ namespace PriviTro
                                     case DontKnowState:
                                         {
                                             // error getting user or group state
-                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off, error on getting state)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
+                                            LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (logged off, error on getting state)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
                                             if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                             {
                                                 state = (state > LoggedOffState) ? state : LoggedOffState;
@@ -394,21 +394,21 @@ namespace PriviTro
                         else
                         {
                             // get logged on devices
-                            pbxdc = (PBXDispatchCollection)configObject.GetUserByAddress(destination.Number);
-                            foreach (PBXConfigUser pbxcu in pbxdc)
+                            users = (PBXDispatchCollection)configObject.GetUserByAddress(destination.Number);
+                            foreach (PBXConfigUser user in users)
                             {
                                 // get state
-                                var userState = pbxcu.State;
+                                var userState = user.State;
 
                                 // determine if we are in post processing state
-                                var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + pbxcu.Name, DateTime.MinValue);
-                                var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + pbxcu.Name, 0);
+                                var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
+                                var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + user.Name, 0);
                                 // Even in Always mode, post-processing still marks a member busy.
                                 // Otherwise the member is free regardless of logon state.
                                 if (dateTime > DateTime.Now || postProcessTime == -1)
                                 {
                                     // line busy during post processing
-                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime), destination);
+                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime), destination);
                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                     {
                                         state = (state > BusyState) ? state : BusyState;
@@ -417,7 +417,7 @@ namespace PriviTro
                                 else
                                 {
                                     // user logged off, but still free
-                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (always free)", destination.Number, pbxcu.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, pbxcu.State), destination);
+                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (always free)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, user.State), destination);
                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                     {
                                         state = FreeState;
@@ -543,7 +543,7 @@ namespace PriviTro
             }
 
             // free up resources
-            pbxdc = null;
+            users = null;
             configObject = null;
             return state;
         }
