@@ -141,13 +141,13 @@ namespace PriviTro
                                     case LineFreeState:
                                         {
                                             // determine if we are in post processing state
-                                            var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
+                                            var postProcessingEnd = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
                                             var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + user.Name, 0);
                                             // The member is free only if any post-processing has
                                             // ended. The default DateTime.MinValue means none was
                                             // recorded. A stored time of -1 blocks the member
                                             // indefinitely.
-                                            if(dateTime <= DateTime.Now && postProcessTime != -1)
+                                            if(postProcessingEnd <= DateTime.Now && postProcessTime != -1)
                                             {
                                                 // line free
                                                 LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState));
@@ -182,7 +182,7 @@ namespace PriviTro
                                             else 
                                             {
                                                 // line busy during post processing
-                                                LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime));
+                                                LogString(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, postProcessingEnd));
                                                 if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                 {
                                                     // This caps the state at busy without lowering a
@@ -324,9 +324,9 @@ namespace PriviTro
                                             else
                                             {
                                                 // determine if we are in post processing state
-                                                var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
+                                                var postProcessingEnd = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
                                                 var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + user.Name, 0);
-                                                if (dateTime <= DateTime.Now && postProcessTime != -1)
+                                                if (postProcessingEnd <= DateTime.Now && postProcessTime != -1)
                                                 {
                                                     // line free
                                                     LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, line free)", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState), destination);
@@ -355,7 +355,7 @@ namespace PriviTro
                                                 else
                                                 {
                                                     // line busy during post processing
-                                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime), destination);
+                                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, postProcessingEnd), destination);
                                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                                     {
                                                         state = (state > BusyState) ? state : BusyState;
@@ -401,14 +401,14 @@ namespace PriviTro
                                 var userState = user.State;
 
                                 // determine if we are in post processing state
-                                var dateTime = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
+                                var postProcessingEnd = (DateTime)Global.GetGlobalProperty("GroupDelivery:PostProcessingEnd:" + user.Name, DateTime.MinValue);
                                 var postProcessTime = (int)Global.GetGlobalProperty("GroupDelivery:PostProcessingTime:" + user.Name, 0);
                                 // Even in Always mode, post-processing still marks a member busy.
                                 // Otherwise the member is free regardless of logon state.
-                                if (dateTime > DateTime.Now || postProcessTime == -1)
+                                if (postProcessingEnd > DateTime.Now || postProcessTime == -1)
                                 {
                                     // line busy during post processing
-                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, dateTime), destination);
+                                    LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} State checking: {4} State: {5} (free, but postprocessing until: {6})", destination.Number, user.Name, destination.DestinationSet, destination.DestinationIndex, destination.StateChecking, userState, postProcessingEnd), destination);
                                     if (destination.DestinationIndex == OuterDestination.DestinationIndex)
                                     {
                                         state = (state > BusyState) ? state : BusyState;
