@@ -50,7 +50,7 @@ namespace PriviTro
             var configObject = new PBXConfigClass();
             PBXDispatchCollection users = null;
             var line      = NoneState;
-            var companion = NoneState;
+            var logonState = NoneState;
             var state = 0;
             var freeMembers = 0;
             SelectedDestinations.Clear();
@@ -243,24 +243,24 @@ namespace PriviTro
                             var userState = user.State;
 
                             // determine state
-                            companion = DontKnowState;
+                            logonState = DontKnowState;
                             // A user that is only initialised counts as logged off. Any state
                             // above logged on, such as a call in progress, counts as busy.
                             if (userState == UserState.UserInited)
                             {
-                                companion = LoggedOffState;
+                                logonState = LoggedOffState;
                             }
                             if (userState == UserState.UserStateLoggedOff)
                             {
-                                companion = LoggedOffState;
+                                logonState = LoggedOffState;
                             }
                             if (userState == UserState.UserStateLoggedOn)
                             {
-                                companion = FreeState;
+                                logonState = FreeState;
                             }
                             if (userState > UserState.UserStateLoggedOn)
                             {
-                                companion = BusyState;
+                                logonState = BusyState;
                             }
 
                             // check if calling user
@@ -271,7 +271,7 @@ namespace PriviTro
                             }
                             else
                             {
-                                switch (companion)
+                                switch (logonState)
                                 {
                                     case LoggedOffState:
                                         {
