@@ -913,9 +913,9 @@ namespace PriviTro
 					if (Parameters["RemoteServers"] != "0")
 					{
 						string[] remoteServerEntries = Parameters["RemoteServers"].Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-						for (int k = 0; k < remoteServerEntries.Length; k++)
+						for (int i = 0; i < remoteServerEntries.Length; i++)
 						{
-							string[] remoteServerFields = remoteServerEntries[k].Split(new char[] { ',' });
+							string[] remoteServerFields = remoteServerEntries[i].Split(new char[] { ',' });
 							// Only entries of the form "name,prefix" are kept. Their list
 							// position, starting at 1, is the N of a RemoteN state checking mode.
 							if (remoteServerFields.Length == 2)
@@ -978,9 +978,9 @@ namespace PriviTro
 					if (Parameters["AnnouncementWelcome"] != "0")
 					{
 						string[] welcomeEntries = Parameters["AnnouncementWelcome"].Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-						for (int l = 0; l < welcomeEntries.Length; l++)
+						for (int i = 0; i < welcomeEntries.Length; i++)
 						{
-							string[] welcomeFields = welcomeEntries[l].Split(new char[] { ',' });
+							string[] welcomeFields = welcomeEntries[i].Split(new char[] { ',' });
 							AnnouncementFile welcomeFile = new AnnouncementFile();
 							if (welcomeFields.Length >= 1)
 							{
@@ -1016,9 +1016,9 @@ namespace PriviTro
 					if (Parameters["AnnouncementFile"] != "0")
 					{
 						string[] announcementEntries = Parameters["AnnouncementFile"].Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-						for (int m = 0; m < announcementEntries.Length; m++)
+						for (int i = 0; i < announcementEntries.Length; i++)
 						{
-							string[] announcementFields = announcementEntries[m].Split(new char[] { ',' });
+							string[] announcementFields = announcementEntries[i].Split(new char[] { ',' });
 							AnnouncementFile announcementFile = new AnnouncementFile();
 							if (announcementFields.Length >= 1)
 							{
@@ -1052,9 +1052,9 @@ namespace PriviTro
 					if (Parameters["SelectionFile"] != "0")
 					{
 						string[] selectionEntries = Parameters["SelectionFile"].Split(new char[] { '|' });
-						for (int n = 0; n < selectionEntries.Length; n++)
+						for (int i = 0; i < selectionEntries.Length; i++)
 						{
-							string[] selectionFields = selectionEntries[n].Split(new char[] { ',' });
+							string[] selectionFields = selectionEntries[i].Split(new char[] { ',' });
 							AnnouncementFile selectionFileEntry = new AnnouncementFile();
 							if (selectionFields.Length >= 1)
 							{
@@ -1082,9 +1082,9 @@ namespace PriviTro
 					{
 						LogString(true, "No selection(s) found");
 					}
-					for (int o = 0; o <= 9; o++)
+					for (int digit = 0; digit <= 9; digit++)
 					{
-						LogString(true, string.Format("Selection {0}: {1} Destination: {2}", o, Parameters[string.Concat("SelectionKey", o)], Parameters[string.Concat("SelectionKey", o, "Destination")]));
+						LogString(true, string.Format("Selection {0}: {1} Destination: {2}", digit, Parameters[string.Concat("SelectionKey", digit)], Parameters[string.Concat("SelectionKey", digit, "Destination")]));
 					}
 					LogString(true, string.Format("Selection {0}: {1} Destination: {2}", "*", Parameters["SelectionKeyAsterisk"], Parameters["SelectionKeyAsteriskDestination"]));
 					LogString(true, string.Format("Selection {0}: {1} Destination: {2}", "#", Parameters["SelectionKeyHash"], Parameters["SelectionKeyHashDestination"]));
@@ -1094,9 +1094,9 @@ namespace PriviTro
 					if (Parameters["ColorSchema"] != "0")
 					{
 						string[] colorEntries = Parameters["ColorSchema"].Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-						for (int p = 0; p < colorEntries.Length; p++)
+						for (int i = 0; i < colorEntries.Length; i++)
 						{
-							string[] colorFields = colorEntries[p].Split(new char[] { ',' });
+							string[] colorFields = colorEntries[i].Split(new char[] { ',' });
 							ColorSet colorSet = new ColorSet();
 							if (colorFields.Length >= 1)
 							{
@@ -2233,11 +2233,11 @@ namespace PriviTro
 							string selectionKey = string.Empty;
 							object dtmfInput = null;
 							// Keys set to "Nothing" are left out of the accepted DTMF digits.
-							for (int q = 0; q <= 9; q++)
+							for (int digit = 0; digit <= 9; digit++)
 							{
-								if (!Parameters[string.Concat("SelectionKey", q)].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
+								if (!Parameters[string.Concat("SelectionKey", digit)].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
 								{
-									allowedDigits = string.Concat(allowedDigits, q);
+									allowedDigits = string.Concat(allowedDigits, digit);
 								}
 							}
 							if (!Parameters["SelectionKeyAsterisk"].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
