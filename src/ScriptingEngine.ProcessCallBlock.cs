@@ -135,10 +135,8 @@ namespace PriviTro
 			Parameters["CallingDeviceType"] = PbxCall.CallingDeviceType;
 			Queues.SetCallProperty(QueueID, CallID, "CallerName", Parameters["CallerName"]);
 			Queues.SetCallProperty(QueueID, CallID, "CallerNumber", Parameters["CallerNumber"]);
-			object[] queueTimeInfo = new object[] { queueTime, position, nextActionType, nextActionTime, Parameters["PlayWelcomeBeforeConnect"], Parameters["SelectionBeforeFirstConnect"], Parameters["SelectionAfterFirstConnect"] };
-			LogString(true, string.Format("Queue time: {0} Position: {1} Next action: {2} Next action timeout: {3} Welcome before connect: {4} Selection before connect: {5} Selection after connect: {6}", queueTimeInfo));
-			object[] callerInfo = new object[] { Parameters["CallerName"], Parameters["CallerNumber"], Parameters["CallingDeviceType"] };
-			LogString(true, string.Format("Caller name: {0} Caller number: {1} Calling device: {2}", callerInfo));
+			LogString(true, string.Format("Queue time: {0} Position: {1} Next action: {2} Next action timeout: {3} Welcome before connect: {4} Selection before connect: {5} Selection after connect: {6}", queueTime, position, nextActionType, nextActionTime, Parameters["PlayWelcomeBeforeConnect"], Parameters["SelectionBeforeFirstConnect"], Parameters["SelectionAfterFirstConnect"]));
+			LogString(true, string.Format("Caller name: {0} Caller number: {1} Calling device: {2}", Parameters["CallerName"], Parameters["CallerNumber"], Parameters["CallingDeviceType"]));
 			do
 			{
 				if (Parameters["CustomDelivery"] == "1")
@@ -892,8 +890,7 @@ namespace PriviTro
 					{
 						// Destination indices are 1-based and are renumbered on every rebuild.
 						listedDestination.DestinationIndex = destinationIndex;
-						object[] destinationInfo = new object[] { listedDestination.Number, listedDestination.Name, listedDestination.DestinationSet, listedDestination.DestinationIndex, listedDestination.DeliveryTimeout, listedDestination.DeliveryValue, listedDestination.StateChecking.ToString(), deadCallTriggerTimeout, listedDestination.SupplementaryParameters };
-						LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} Timeout: {4} Threshold: {5} State checking: {6} DeadCallTriggerTimeout: {7} Supplemental parameters: [{8}]", destinationInfo), listedDestination);
+						LogObject(true, string.Format("Destination: {0} Name: {1} Set: {2} Index: {3} Timeout: {4} Threshold: {5} State checking: {6} DeadCallTriggerTimeout: {7} Supplemental parameters: [{8}]", listedDestination.Number, listedDestination.Name, listedDestination.DestinationSet, listedDestination.DestinationIndex, listedDestination.DeliveryTimeout, listedDestination.DeliveryValue, listedDestination.StateChecking.ToString(), deadCallTriggerTimeout, listedDestination.SupplementaryParameters), listedDestination);
 						destinationIndex++;
 					}
 					if (Destinations.Count == 0)
@@ -1003,8 +1000,7 @@ namespace PriviTro
 						{
 							deadCallTriggerTimeout = welcomeLength;
 						}
-						object[] welcomeInfo = new object[] { welcomeIndex, (Parameters["PlayWelcomeBeforeConnect"] == "1" ? "before connect" : "after connect"), welcomeAnnouncementFile.Name, welcomeLength, welcomeAnnouncementFile.Position, deadCallTriggerTimeout };
-						LogString(true, string.Format("Welcome announcement {0} ({1}): {2} Length: {3} Position announcement: {4} Dead call trigger timeout: {5}", welcomeInfo));
+						LogString(true, string.Format("Welcome announcement {0} ({1}): {2} Length: {3} Position announcement: {4} Dead call trigger timeout: {5}", welcomeIndex, (Parameters["PlayWelcomeBeforeConnect"] == "1" ? "before connect" : "after connect"), welcomeAnnouncementFile.Name, welcomeLength, welcomeAnnouncementFile.Position, deadCallTriggerTimeout));
 						welcomeIndex++;
 					}
 					if (WelcomeAnnouncementFiles.Count == 0)
@@ -1039,8 +1035,7 @@ namespace PriviTro
 						{
 							deadCallTriggerTimeout = announcementLength;
 						}
-						object[] announcementInfo = new object[] { announcementListIndex, listedAnnouncementFile.Name, announcementLength, listedAnnouncementFile.Position, deadCallTriggerTimeout };
-						LogString(true, string.Format("Announcement {0}: {1} Length: {2} Position announcement: {3} Dead call trigger timeout: {4}", announcementInfo));
+						LogString(true, string.Format("Announcement {0}: {1} Length: {2} Position announcement: {3} Dead call trigger timeout: {4}", announcementListIndex, listedAnnouncementFile.Name, announcementLength, listedAnnouncementFile.Position, deadCallTriggerTimeout));
 						announcementListIndex++;
 					}
 					if (AnnouncementFiles.Count == 0)
@@ -1074,8 +1069,7 @@ namespace PriviTro
 						{
 							deadCallTriggerTimeout = selectionLength;
 						}
-						object[] selectionInfo = new object[] { selectionIndex, (Parameters["SelectionBeforeFirstConnect"] == "1" ? "before connect" : "after connect"), selectionFile.Name, selectionLength, deadCallTriggerTimeout };
-						LogString(true, string.Format("Selection {0} ({1}): {2} Length: {3} Dead call trigger timeout: {4}", selectionInfo));
+						LogString(true, string.Format("Selection {0} ({1}): {2} Length: {3} Dead call trigger timeout: {4}", selectionIndex, (Parameters["SelectionBeforeFirstConnect"] == "1" ? "before connect" : "after connect"), selectionFile.Name, selectionLength, deadCallTriggerTimeout));
 						selectionIndex++;
 					}
 					if (SelectionFiles.Count == 0)
@@ -1121,8 +1115,7 @@ namespace PriviTro
 					int colorIndex = 1;
 					foreach (ColorSet listedColorSet in ColorSets)
 					{
-						object[] colorInfo = new object[] { colorIndex, listedColorSet.StyleSheet, listedColorSet.Threshold };
-						LogString(true, string.Format("Color {0}: {1} Timeout: {2}", colorInfo));
+						LogString(true, string.Format("Color {0}: {1} Timeout: {2}", colorIndex, listedColorSet.StyleSheet, listedColorSet.Threshold));
 						colorIndex++;
 					}
 					if (ColorSets.Count == 0)
@@ -1181,10 +1174,8 @@ namespace PriviTro
 				Parameters["CallingDeviceType"] = PbxCall.CallingDeviceType;
 				Queues.SetCallProperty(QueueID, CallID, "CallerName", Parameters["CallerName"]);
 				Queues.SetCallProperty(QueueID, CallID, "CallerNumber", Parameters["CallerNumber"]);
-				object[] headQueueInfo = new object[] { queueTime, position, nextActionType, nextActionTime, Parameters["PlayWelcomeBeforeConnect"], Parameters["SelectionBeforeFirstConnect"], Parameters["SelectionAfterFirstConnect"] };
-				LogString(true, string.Format("Queue time: {0} Position: {1} Next action: {2} Next action timeout: {3} Welcome before connect: {4} Selection before connect: {5} Selection after connect: {6}", headQueueInfo));
-				object[] headCallerInfo = new object[] { Parameters["CallerName"], Parameters["CallerNumber"], Parameters["CallingDeviceType"] };
-				LogString(true, string.Format("Caller name: {0} Caller number: {1} Calling device: {2}", headCallerInfo));
+				LogString(true, string.Format("Queue time: {0} Position: {1} Next action: {2} Next action timeout: {3} Welcome before connect: {4} Selection before connect: {5} Selection after connect: {6}", queueTime, position, nextActionType, nextActionTime, Parameters["PlayWelcomeBeforeConnect"], Parameters["SelectionBeforeFirstConnect"], Parameters["SelectionAfterFirstConnect"]));
+				LogString(true, string.Format("Caller name: {0} Caller number: {1} Calling device: {2}", Parameters["CallerName"], Parameters["CallerNumber"], Parameters["CallingDeviceType"]));
 				// The first color set whose threshold is still above the queue time wins, so list
 				// order matters. Example: with thresholds 30,60 and a queue time of 45, the second
 				// set applies. Past every threshold, ColorSetDefault applies.
@@ -1291,7 +1282,7 @@ namespace PriviTro
 						// (state 2). Otherwise normal selection runs.
 						if (CheckLogonState(CurrentDestination, ref alternativeNumbers) == 2)
 						{
-							LogString(true, string.Format("Caller {0} will be connected to {1}:{2} ({3})", new object[] { Parameters["CallerNumber"], mappingKind.ToLower(), CurrentDestination.Name, CurrentDestination.Number }));
+							LogString(true, string.Format("Caller {0} will be connected to {1}:{2} ({3})", Parameters["CallerNumber"], mappingKind.ToLower(), CurrentDestination.Name, CurrentDestination.Number));
 						}
 						else
 						{
@@ -2446,10 +2437,8 @@ namespace PriviTro
 					Parameters["CallingDeviceType"] = PbxCall.CallingDeviceType;
 					Queues.SetCallProperty(QueueID, CallID, "CallerName", Parameters["CallerName"]);
 					Queues.SetCallProperty(QueueID, CallID, "CallerNumber", Parameters["CallerNumber"]);
-					object[] endQueueInfo = new object[] { queueTime, position, nextActionType, nextActionTime, Parameters["PlayWelcomeBeforeConnect"], Parameters["SelectionBeforeFirstConnect"], Parameters["SelectionAfterFirstConnect"] };
-					LogString(true, string.Format("Queue time: {0} Position: {1} Next action: {2} Next action timeout: {3} Welcome before connect: {4} Selection before connect: {5} Selection after connect: {6}", endQueueInfo));
-					object[] endCallerInfo = new object[] { Parameters["CallerName"], Parameters["CallerNumber"], Parameters["CallingDeviceType"] };
-					LogString(true, string.Format("Caller name: {0} Caller number: {1} Calling device: {2}", endCallerInfo));
+					LogString(true, string.Format("Queue time: {0} Position: {1} Next action: {2} Next action timeout: {3} Welcome before connect: {4} Selection before connect: {5} Selection after connect: {6}", queueTime, position, nextActionType, nextActionTime, Parameters["PlayWelcomeBeforeConnect"], Parameters["SelectionBeforeFirstConnect"], Parameters["SelectionAfterFirstConnect"]));
+					LogString(true, string.Format("Caller name: {0} Caller number: {1} Calling device: {2}", Parameters["CallerName"], Parameters["CallerNumber"], Parameters["CallingDeviceType"]));
 					int currentCallId = TryGetCallId();
 					if (currentCallId != CallIDUpdated)
 					{
