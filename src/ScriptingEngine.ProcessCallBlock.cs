@@ -1886,13 +1886,13 @@ namespace PriviTro
 								{
 									LogString(true, string.Format("Setting agent for calling party number {0} to: {1}", Parameters["CallerNumber"], Parameters["ConnectedNumber"]));
 									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingAgent:", Parameters["CallerNumber"]), Parameters["ConnectedNumber"]);
-									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingAgentExpirationTime:", Parameters["CallerNumber"]), DateTime.Now.AddSeconds((double)lastAgentExpirationTimeout));
+									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingAgentExpirationTime:", Parameters["CallerNumber"]), DateTime.Now.AddSeconds(lastAgentExpirationTimeout));
 								}
 								if (Parameters["LastAgentDelivery"] == "2" && Parameters["CallerNumber"] != string.Empty)
 								{
 									LogString(true, string.Format("Setting employee for calling party number {0} to: {1}", Parameters["CallerNumber"], Parameters["ConnectedNumber"]));
 									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingEmployee:", Parameters["CallerNumber"]), Parameters["ConnectedNumber"]);
-									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingEmployeeExpirationTime:", Parameters["CallerNumber"]), DateTime.Now.AddSeconds((double)lastAgentExpirationTimeout));
+									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingEmployeeExpirationTime:", Parameters["CallerNumber"]), DateTime.Now.AddSeconds(lastAgentExpirationTimeout));
 								}
 								if (Parameters["DeletePhoneCallEntryOnConnect"] == "1")
 								{
