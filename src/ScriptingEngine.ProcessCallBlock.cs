@@ -2078,7 +2078,7 @@ namespace PriviTro
 							{
 								PbxCall.PlayMessage(welcomeAnnouncementFile.Name, 0, 0, null);
 							}
-							else if (PbxCall.GetDtmfInput(welcomeAnnouncementFile.Name, 0, 0, Parameters["AnnouncementWelcomeDTMFControlDigits"], 0, ref Dummy, 0, null) == 0)
+							else if (PbxCall.GetDtmfInput(welcomeAnnouncementFile.Name, 0, 0, Parameters["AnnouncementWelcomeDTMFControlDigits"], 0, ref Dummy, 0, null) == PBXResult.PBXSuccess)
 							{
 								PbxCall.PlayMessage((Parameters["AnnouncementWelcomeDTMFControlConfirmation"] == "1" ? "Beep.wav" : "Announcements/Silence_200ms.wav"), 0, 0, null);
 							}
@@ -2157,7 +2157,7 @@ namespace PriviTro
 							{
 								PbxCall.PlayMessage(AnnouncementFiles[announcementIndex].Name, 0, 0, null);
 							}
-							else if (PbxCall.GetDtmfInput(AnnouncementFiles[announcementIndex].Name, 0, 0, Parameters["AnnouncementDTMFControlDigits"], 0, ref Dummy, 0, null) == 0)
+							else if (PbxCall.GetDtmfInput(AnnouncementFiles[announcementIndex].Name, 0, 0, Parameters["AnnouncementDTMFControlDigits"], 0, ref Dummy, 0, null) == PBXResult.PBXSuccess)
 							{
 								PbxCall.PlayMessage((Parameters["AnnouncementDTMFControlConfirmation"] == "1" ? "Beep.wav" : "Announcements/Silence_200ms.wav"), 0, 0, null);
 							}
@@ -2248,7 +2248,7 @@ namespace PriviTro
 							{
 								PbxCall.Activate();
 							}
-							if (PbxCall.GetDtmfInput(SelectionFiles[0].Name, 0, 0, allowedDigits, selectionDtmfTimeout, ref dtmfInput, 0, null) == 0)
+							if (PbxCall.GetDtmfInput(SelectionFiles[0].Name, 0, 0, allowedDigits, selectionDtmfTimeout, ref dtmfInput, 0, null) == PBXResult.PBXSuccess)
 							{
 								PbxCall.PlayMessage((Parameters["SelectionDTMFConfirmation"] == "1" ? "Beep.wav" : "Announcements/Silence_200ms.wav"), 0, 0, null);
 							}
