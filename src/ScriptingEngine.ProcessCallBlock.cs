@@ -649,7 +649,7 @@ namespace PriviTro
 														{
 															destination.PostProcessingTime = 0;
 														}
-														if (destination.Alerting == 0)
+														if (destination.Alerting == AlertingType.All)
 														{
 															destination.Alerting = AlertingType.FreeOnly;
 														}
