@@ -1819,7 +1819,7 @@ namespace PriviTro
 								LogString(true, string.Format("Picking up call {0} from queue {1} to {2}({3})...", CallIdentifier, QueueIdentifier, CurrentDestination.Name, CurrentDestination.Number), Color.DarkSeaGreen);
 								// A zero device mask is passed as uint.MaxValue, so every device
 								// type is allowed.
-								connectResult = PbxCall.ConnectToEx(CurrentDestination.Number, CurrentDestination.DeliveryTimeout, 0, "", "", ref reserved, CurrentDestination.DestinationDevices == 0 ? uint.MaxValue : (uint)CurrentDestination.DestinationDevices);
+								connectResult = PbxCall.ConnectToEx(CurrentDestination.Number, CurrentDestination.DeliveryTimeout, 0, "", "", ref reserved, CurrentDestination.DestinationDevices == DeviceTypes.All ? uint.MaxValue : (uint)CurrentDestination.DestinationDevices);
 								if (!DeliveredDestinations.Contains(CurrentDestination))
 								{
 									DeliveredDestinations.Add(CurrentDestination);
@@ -1867,7 +1867,7 @@ namespace PriviTro
 									Queues.SetCallProperty(QueueID, CallID, "CDRDeliveredDate", DateTime.Now);
 									Queues.SetCallProperty(QueueID, CallID, "CDRState", "Alerting");
 									LogString(string.Format("Connecting call {0} from queue {1} to {2}({3}) for {4} seconds", CallIdentifier, QueueIdentifier, CurrentDestination.Name, dialNumbers, CurrentDestination.DeliveryTimeout), Color.DarkSeaGreen);
-									connectResult = PbxCall.ConnectToEx(dialNumbers, CurrentDestination.DeliveryTimeout, 0, "", "", ref reserved, CurrentDestination.DestinationDevices == 0 ? uint.MaxValue : (uint)CurrentDestination.DestinationDevices);
+									connectResult = PbxCall.ConnectToEx(dialNumbers, CurrentDestination.DeliveryTimeout, 0, "", "", ref reserved, CurrentDestination.DestinationDevices == DeviceTypes.All ? uint.MaxValue : (uint)CurrentDestination.DestinationDevices);
 									if (!DeliveredDestinations.Contains(CurrentDestination))
 									{
 										DeliveredDestinations.Add(CurrentDestination);
