@@ -121,7 +121,7 @@ namespace PriviTro
 				}
 			}
 			int queueTime = 0;
-			int queueAttribute = 0;
+			int queueSizeProperty = 0;
 			int position = 0;
 			int callsInQueue = 0;
 			int announcementIndex = 0;
@@ -1167,7 +1167,7 @@ namespace PriviTro
 				}
 				LogString(string.Format("List event timing and status information (head of loop) for call {0}", QueueIdentifier));
 				queueTime = Convert.ToInt32(Queues.GetCallProperty(QueueID, CallID, "Duration", queueTime));
-				Queues.GetQueueAttributes(QueueID, ref QueueName, ref queueAttribute, ref callsInQueue);
+				Queues.GetQueueAttributes(QueueID, ref QueueName, ref queueSizeProperty, ref callsInQueue);
 				Queues.SetCallProperty(QueueID, CallID, "CDRCallsInQueue", callsInQueue);
 				Parameters["CallerName"] = PbxCall.CallingPartyName;
 				Parameters["CallerNumber"] = PbxScript.ConvertToCanonical(PbxCall.CallingPartyNumber);
