@@ -171,8 +171,7 @@ namespace PriviTro
         Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
         Queues.SetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetActiveConnection");
 
-        string CallbackNumber = string.Empty;
-        CallbackNumber = PbxScript.ConvertToCanonical(PbxCall.CallingPartyNumber);
+        string CallbackNumber = PbxScript.ConvertToCanonical(PbxCall.CallingPartyNumber);
 
         // An empty result means the call brought no usable caller number, so the caller is asked
         // to enter one. With a number present, registration at 217 happens without keypad input.
