@@ -445,11 +445,11 @@ namespace PriviTro
                         var serverIndex = int.Parse(destination.StateChecking.ToString().Substring(destination.StateChecking.ToString().Length - 1)) - 1;
                         string answer = string.Empty;
                         // The destination number is inserted into the query unescaped.
-                        string answerServer = string.Format("http://{0}/UserOrGroupState?UserName={1}", RemoteServers[serverIndex].Name, destination.Number);
+                        string requestUrl = string.Format("http://{0}/UserOrGroupState?UserName={1}", RemoteServers[serverIndex].Name, destination.Number);
                         
                         try
                         {
-                            WebRequest webRequest = WebRequest.Create(answerServer);
+                            WebRequest webRequest = WebRequest.Create(requestUrl);
                             using WebResponse webResponse = webRequest.GetResponse();
                             using StreamReader streamReader = new StreamReader(webResponse.GetResponseStream(), Encoding.ASCII);
                             StringBuilder builder = new StringBuilder();
