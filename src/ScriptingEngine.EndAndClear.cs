@@ -43,7 +43,7 @@ namespace PriviTro
 			
 			// The call properties above must be set before clearing, because BlockClear reads
 			// "Status" back to choose its branch.
-			this.NextAction = ScriptingEngine.Action.Clear;
+			this.NextAction = Action.Clear;
 		}
 
 		// BlockClear
@@ -209,7 +209,7 @@ namespace PriviTro
 			}
 			
 			// Every branch ends here, so the script finishes whichever status was found.
-			this.NextAction = ScriptingEngine.Action.Finished;
+			this.NextAction = Action.Finished;
 		}
 	}
 }

@@ -1161,7 +1161,7 @@ namespace PriviTro
 				{
 					LogString(string.Format("Unable to get call {0} position in queue {1}", CallIdentifier, QueueIdentifier));
 					ReturnValue = 42;
-					NextAction = ScriptingEngine.Action.Error;
+					NextAction = Action.Error;
 					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 					return;
 				}
@@ -1200,7 +1200,7 @@ namespace PriviTro
 					Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
 					Queues.SetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetInactiveConnection");
 					ReturnValue = 48;
-					NextAction = ScriptingEngine.Action.Clear;
+					NextAction = Action.Clear;
 					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 					return;
 				}
@@ -1211,7 +1211,7 @@ namespace PriviTro
 				{
 					LogString(string.Format("Call {0} from queue {1} has reached call timeout", CallIdentifier, QueueIdentifier));
 					ReturnValue = 46;
-					NextAction = ScriptingEngine.Action.QueueVoicemail;
+					NextAction = Action.QueueVoicemail;
 					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 					return;
 				}
@@ -1219,7 +1219,7 @@ namespace PriviTro
 				{
 					LogString(string.Format("Call {0} from queue {1} has reached escalation timeout", CallIdentifier, QueueIdentifier));
 					ReturnValue = 47;
-					NextAction = ScriptingEngine.Action.Escalation;
+					NextAction = Action.Escalation;
 					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 					return;
 				}
@@ -1333,7 +1333,7 @@ namespace PriviTro
 						Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
 						Queues.SetCallProperty(QueueID, CallID, "CDRState", "Offline");
 						ReturnValue = 45;
-						NextAction = ScriptingEngine.Action.LoggedOff;
+						NextAction = Action.LoggedOff;
 						LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 						return;
 					}
@@ -1576,7 +1576,7 @@ namespace PriviTro
 										{
 											LogString(true, "Sequential delivery mode, sequence completed, exit queue...");
 											ReturnValue = 46;
-											NextAction = ScriptingEngine.Action.QueueVoicemail;
+											NextAction = Action.QueueVoicemail;
 											LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 											return;
 										}
@@ -1730,7 +1730,7 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Offline");
 								ReturnValue = 45;
-								NextAction = ScriptingEngine.Action.LoggedOff;
+								NextAction = Action.LoggedOff;
 								LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 								return;
 							}
@@ -1742,7 +1742,7 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Busy");
 								ReturnValue = 45;
-								NextAction = ScriptingEngine.Action.QueueVoicemail;
+								NextAction = Action.QueueVoicemail;
 								LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 								return;
 							}
@@ -1934,7 +1934,7 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "CDRConnectDate", DateTime.Now);
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Connected");
 								ReturnValue = 41;
-								NextAction = ScriptingEngine.Action.WaitForDisconnect;
+								NextAction = Action.WaitForDisconnect;
 								LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 								return;
 							}
@@ -1994,7 +1994,7 @@ namespace PriviTro
 										LogString(true, string.Format("Call {0} from queue {1} has been cancelled by server", CallIdentifier, QueueIdentifier));
 										Queues.SetCallProperty(QueueID, CallID, "CDRState", "Cancelled");
 										ReturnValue = 42;
-										NextAction = ScriptingEngine.Action.Clear;
+										NextAction = Action.Clear;
 										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 										CheckSituationAndSendMail(false, MailNotifications.Error, null);
 										return;
@@ -2318,7 +2318,7 @@ namespace PriviTro
 										{
 											ReturnValue = 65;
 										}
-										NextAction = ScriptingEngine.Action.End;
+										NextAction = Action.End;
 										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 										return;
 									}
@@ -2329,7 +2329,7 @@ namespace PriviTro
 										Parameters["SelectionSimpleCallback"] = "0";
 										Parameters["SelectionAdvancedCallback"] = "0";
 										ReturnValue = 49;
-										NextAction = ScriptingEngine.Action.Selection;
+										NextAction = Action.Selection;
 										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 										return;
 									}
@@ -2339,7 +2339,7 @@ namespace PriviTro
 										Parameters["SelectionSimpleCallback"] = "0";
 										Parameters["SelectionAdvancedCallback"] = "0";
 										ReturnValue = 49;
-										NextAction = ScriptingEngine.Action.Selection;
+										NextAction = Action.Selection;
 										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 										return;
 									}
@@ -2350,7 +2350,7 @@ namespace PriviTro
 										Parameters["SelectionSimpleCallback"] = "1";
 										Parameters["SelectionAdvancedCallback"] = "0";
 										ReturnValue = 49;
-										NextAction = ScriptingEngine.Action.Selection;
+										NextAction = Action.Selection;
 										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 										return;
 									}
@@ -2361,7 +2361,7 @@ namespace PriviTro
 										Parameters["SelectionSimpleCallback"] = "0";
 										Parameters["SelectionAdvancedCallback"] = "1";
 										ReturnValue = 49;
-										NextAction = ScriptingEngine.Action.Selection;
+										NextAction = Action.Selection;
 										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
 										return;
 									}
@@ -2457,7 +2457,7 @@ namespace PriviTro
 					}
 				}
 			}
-			while (NextAction != ScriptingEngine.Action.End && NextAction != ScriptingEngine.Action.Clear && NextAction != ScriptingEngine.Action.Finished);
+			while (NextAction != Action.End && NextAction != Action.Clear && NextAction != Action.Finished);
 		}
 	}
 }
