@@ -525,7 +525,7 @@ namespace PriviTro
 								string supplementary = destinationFields[0].Substring(openIndex, closeIndex - openIndex);
 								supplementary = supplementary.Replace("[", "");
 								supplementary = supplementary.Replace("]", "");
-								destinationFields[0] = destinationFields[0].Replace(string.Concat("[", supplementary, "]"), "");
+								destinationFields[0] = destinationFields[0].Replace("[" + supplementary + "]", "");
 								destination.SupplementaryParameters = supplementary;
 								string[] supplementaryEntries = supplementary.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 								for (int j = 0; j < supplementaryEntries.Length; j++)
@@ -1078,7 +1078,7 @@ namespace PriviTro
 					}
 					for (int digit = 0; digit <= 9; digit++)
 					{
-						LogString(true, string.Format("Selection {0}: {1} Destination: {2}", digit, Parameters[string.Concat("SelectionKey", digit)], Parameters[string.Concat("SelectionKey", digit, "Destination")]));
+						LogString(true, string.Format("Selection {0}: {1} Destination: {2}", digit, Parameters["SelectionKey" + digit], Parameters["SelectionKey" + digit + "Destination"]));
 					}
 					LogString(true, string.Format("Selection {0}: {1} Destination: {2}", "*", Parameters["SelectionKeyAsterisk"], Parameters["SelectionKeyAsteriskDestination"]));
 					LogString(true, string.Format("Selection {0}: {1} Destination: {2}", "#", Parameters["SelectionKeyHash"], Parameters["SelectionKeyHashDestination"]));
@@ -1162,7 +1162,7 @@ namespace PriviTro
 					LogString(string.Format("Unable to get call {0} position in queue {1}", CallIdentifier, QueueIdentifier));
 					ReturnValue = 42;
 					NextAction = Action.Error;
-					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+					LogString(true, "Call queue return value: " + ReturnValue);
 					return;
 				}
 				LogString(string.Format("List event timing and status information (head of loop) for call {0}", QueueIdentifier));
@@ -1201,7 +1201,7 @@ namespace PriviTro
 					Queues.SetCallProperty(QueueID, CallID, "StyleSheet", "ColorSetInactiveConnection");
 					ReturnValue = 48;
 					NextAction = Action.Clear;
-					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+					LogString(true, "Call queue return value: " + ReturnValue);
 					return;
 				}
 				// A zero timeout disables this check, and so does a zero escalation timeout below.
@@ -1212,7 +1212,7 @@ namespace PriviTro
 					LogString(string.Format("Call {0} from queue {1} has reached call timeout", CallIdentifier, QueueIdentifier));
 					ReturnValue = 46;
 					NextAction = Action.QueueVoicemail;
-					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+					LogString(true, "Call queue return value: " + ReturnValue);
 					return;
 				}
 				if ((queueTime >= escalationTimeout && escalationTimeout != 0) || (queueTime == 0 && position == 0 && escalationTimeout != 0))
@@ -1220,7 +1220,7 @@ namespace PriviTro
 					LogString(string.Format("Call {0} from queue {1} has reached escalation timeout", CallIdentifier, QueueIdentifier));
 					ReturnValue = 47;
 					NextAction = Action.Escalation;
-					LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+					LogString(true, "Call queue return value: " + ReturnValue);
 					return;
 				}
 				// A pickup request replaces the destination with a Pickup-mode destination. Such
@@ -1334,7 +1334,7 @@ namespace PriviTro
 						Queues.SetCallProperty(QueueID, CallID, "CDRState", "Offline");
 						ReturnValue = 45;
 						NextAction = Action.LoggedOff;
-						LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+						LogString(true, "Call queue return value: " + ReturnValue);
 						return;
 					}
 					else if (logonState == 0 || logonState == 9)
@@ -1517,7 +1517,7 @@ namespace PriviTro
 											{
 												continue;
 											}
-											lastActivities[waitingDestination.Number] = Global.GetGlobalProperty(string.Concat("GroupDelivery:LongestWaiting:", waitingDestination.Number), "none");
+											lastActivities[waitingDestination.Number] = Global.GetGlobalProperty("GroupDelivery:LongestWaiting:" + waitingDestination.Number, "none");
 											LogString(true, string.Format("Longest waiting delivery mode, destination: {0} Last activity: {1}", waitingDestination.Number, lastActivities[waitingDestination.Number]));
 										}
 										while (lastActivities.Count != 0)
@@ -1577,7 +1577,7 @@ namespace PriviTro
 											LogString(true, "Sequential delivery mode, sequence completed, exit queue...");
 											ReturnValue = 46;
 											NextAction = Action.QueueVoicemail;
-											LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+											LogString(true, "Call queue return value: " + ReturnValue);
 											return;
 										}
 										else if (sequentialIndex > Destinations.Count - 1 && (deliveryMode == DeliveryModes.SequentialAdv2 || deliveryMode == DeliveryModes.SequentialAdv3))
@@ -1643,7 +1643,7 @@ namespace PriviTro
 										// The rotary position is stored globally, keyed by the
 										// whole ForwardingDestination string. All calls using the
 										// same configuration share one rotation.
-										rotaryIndex = (int)Global.GetGlobalProperty(string.Concat("GroupDelivery:Rotary:", Parameters["ForwardingDestination"]), 0);
+										rotaryIndex = (int)Global.GetGlobalProperty("GroupDelivery:Rotary:" + Parameters["ForwardingDestination"], 0);
 										if (rotaryIndex > Destinations.Count - 1)
 										{
 											rotaryIndex = 0;
@@ -1677,7 +1677,7 @@ namespace PriviTro
 											// The position is stored before the check. The next
 											// call starts after this destination even if this one
 											// cannot take the call.
-											Global.SetGlobalProperty(string.Concat("GroupDelivery:Rotary:", Parameters["ForwardingDestination"]), rotaryAgent.Key + 1);
+											Global.SetGlobalProperty("GroupDelivery:Rotary:" + Parameters["ForwardingDestination"], rotaryAgent.Key + 1);
 											LogString(true, string.Format("Rotary delivery mode, checking destination: {0} ({1}/{2})", rotaryAgent.Value, rotaryAgent.Key + 1, rotaryAgents.Count));
 											CurrentDestination = Destinations[rotaryAgent.Key];
 											logonState = CheckLogonState(CurrentDestination, ref alternativeNumbers);
@@ -1731,7 +1731,7 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Offline");
 								ReturnValue = 45;
 								NextAction = Action.LoggedOff;
-								LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+								LogString(true, "Call queue return value: " + ReturnValue);
 								return;
 							}
 							else if (Parameters["AllDestinationsBusy"] == "1" && Parameters["SequenceCompleted"] == "0" && Parameters["StayIfUserBusy"] == "0")
@@ -1743,7 +1743,7 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Busy");
 								ReturnValue = 45;
 								NextAction = Action.QueueVoicemail;
-								LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+								LogString(true, "Call queue return value: " + ReturnValue);
 								return;
 							}
 							else if (Parameters["AllDestinationsLoggedOff"] == "1" && Parameters["SequenceCompleted"] == "0")
@@ -1810,7 +1810,7 @@ namespace PriviTro
 							if (CurrentDestination.StateChecking == StateCheckingModes.Pickup)
 							{
 								Queues.SetCallProperty(QueueID, CallID, "Status", "Pickup");
-								Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusPickup, CurrentDestination.Number));
+								Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", Language.StatusPickup + CurrentDestination.Number);
 								Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
 								Queues.SetCallProperty(QueueID, CallID, "CDRDestinationName", CurrentDestination.Name);
 								Queues.SetCallProperty(QueueID, CallID, "CDRDestinationNumber", PbxScript.ConvertToCanonical(CurrentDestination.Number));
@@ -1831,7 +1831,7 @@ namespace PriviTro
 								// from 1. Example: Remote3 uses RemoteServers[2].
 								if (CurrentDestination.StateChecking.ToString().Substring(0, 6) == "Remote")
 								{
-									dialNumbers = string.Concat(RemoteServers[int.Parse(CurrentDestination.StateChecking.ToString().Substring(CurrentDestination.StateChecking.ToString().Length - 1)) - 1].DialPrefix, CurrentDestination.Number);
+									dialNumbers = RemoteServers[int.Parse(CurrentDestination.StateChecking.ToString().Substring(CurrentDestination.StateChecking.ToString().Length - 1)) - 1].DialPrefix + CurrentDestination.Number;
 								}
 								// "Empty" and "Not set" are sentinel values in alternativeNumbers.
 								// Any other content replaces the number with the ';'-joined
@@ -1855,11 +1855,11 @@ namespace PriviTro
 									Queues.SetCallProperty(QueueID, CallID, "Status", "Alerting");
 									if (Parameters["InstantDelivery"] != "1")
 									{
-										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusAlerting, " (", CurrentDestination.Number, ")"));
+										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", Language.StatusAlerting + " (" + CurrentDestination.Number + ")");
 									}
 									if (Parameters["InstantDelivery"] == "1")
 									{
-										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", string.Concat(Language.StatusAlerting, " (", CurrentDestination.Number, "i)"));
+										Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", Language.StatusAlerting + " (" + CurrentDestination.Number + "i)");
 									}
 									Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "");
 									Queues.SetCallProperty(QueueID, CallID, "CDRDestinationName", CurrentDestination.Name);
@@ -1885,14 +1885,14 @@ namespace PriviTro
 								if (Parameters["LastAgentDelivery"] == "1" && Parameters["CallerNumber"] != string.Empty)
 								{
 									LogString(true, string.Format("Setting agent for calling party number {0} to: {1}", Parameters["CallerNumber"], Parameters["ConnectedNumber"]));
-									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingAgent:", Parameters["CallerNumber"]), Parameters["ConnectedNumber"]);
-									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingAgentExpirationTime:", Parameters["CallerNumber"]), DateTime.Now.AddSeconds(lastAgentExpirationTimeout));
+									Global.SetGlobalProperty("GroupDelivery:DeliveryMappingAgent:" + Parameters["CallerNumber"], Parameters["ConnectedNumber"]);
+									Global.SetGlobalProperty("GroupDelivery:DeliveryMappingAgentExpirationTime:" + Parameters["CallerNumber"], DateTime.Now.AddSeconds(lastAgentExpirationTimeout));
 								}
 								if (Parameters["LastAgentDelivery"] == "2" && Parameters["CallerNumber"] != string.Empty)
 								{
 									LogString(true, string.Format("Setting employee for calling party number {0} to: {1}", Parameters["CallerNumber"], Parameters["ConnectedNumber"]));
-									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingEmployee:", Parameters["CallerNumber"]), Parameters["ConnectedNumber"]);
-									Global.SetGlobalProperty(string.Concat("GroupDelivery:DeliveryMappingEmployeeExpirationTime:", Parameters["CallerNumber"]), DateTime.Now.AddSeconds(lastAgentExpirationTimeout));
+									Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployee:" + Parameters["CallerNumber"], Parameters["ConnectedNumber"]);
+									Global.SetGlobalProperty("GroupDelivery:DeliveryMappingEmployeeExpirationTime:" + Parameters["CallerNumber"], DateTime.Now.AddSeconds(lastAgentExpirationTimeout));
 								}
 								if (Parameters["DeletePhoneCallEntryOnConnect"] == "1")
 								{
@@ -1935,7 +1935,7 @@ namespace PriviTro
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "Connected");
 								ReturnValue = 41;
 								NextAction = Action.WaitForDisconnect;
-								LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+								LogString(true, "Call queue return value: " + ReturnValue);
 								return;
 							}
 							else
@@ -1995,7 +1995,7 @@ namespace PriviTro
 										Queues.SetCallProperty(QueueID, CallID, "CDRState", "Cancelled");
 										ReturnValue = 42;
 										NextAction = Action.Clear;
-										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+										LogString(true, "Call queue return value: " + ReturnValue);
 										CheckSituationAndSendMail(false, MailNotifications.Error, null);
 										return;
 									}
@@ -2015,7 +2015,7 @@ namespace PriviTro
 									if (deliveryMode == DeliveryModes.LongestWaiting)
 									{
 										LogString(true, string.Format("Save destination number in queue controller global store (GroupDelivery:LongestWaiting:{0}={1})", CurrentDestination.Number, DateTime.Now));
-										Global.SetGlobalProperty(string.Concat("GroupDelivery:LongestWaiting:", CurrentDestination.Number), DateTime.Now);
+										Global.SetGlobalProperty("GroupDelivery:LongestWaiting:" + CurrentDestination.Number, DateTime.Now);
 									}
 								}
 							}
@@ -2072,7 +2072,7 @@ namespace PriviTro
 							LogString(string.Format("Playing welcome announcement: {0} from queue {1} {2}", welcomeAnnouncementFile.Name, QueueIdentifier, (Parameters["PlayWelcomeBeforeConnect"] == "1" ? "before first connection attempt" : "")));
 							Queues.SetCallProperty(QueueID, CallID, "Status", "Playing welcome...");
 							Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", Language.StatusPlayingWelcome);
-							Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", string.Concat("(", Path.GetFileName(welcomeAnnouncementFile.Name), ")"));
+							Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "(" + Path.GetFileName(welcomeAnnouncementFile.Name) + ")");
 							Queues.SetCallProperty(QueueID, CallID, "CDRState", "WelcomeAnnouncement");
 							if (Parameters["AnnouncementWelcomeDTMFControlDigits"] == string.Empty)
 							{
@@ -2151,7 +2151,7 @@ namespace PriviTro
 							LogString(true, string.Format("Playing announcement: {0} from queue {1}", AnnouncementFiles[announcementIndex].Name, CallIdentifier));
 							Queues.SetCallProperty(QueueID, CallID, "Status", "Playing announcement");
 							Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", Language.StatusPlayingAnnouncement);
-							Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", string.Concat("(", Path.GetFileName(AnnouncementFiles[announcementIndex].Name), ")"));
+							Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "(" + Path.GetFileName(AnnouncementFiles[announcementIndex].Name) + ")");
 							Queues.SetCallProperty(QueueID, CallID, "CDRState", "Announcement");
 							if (Parameters["AnnouncementDTMFControlDigits"] == string.Empty)
 							{
@@ -2226,23 +2226,23 @@ namespace PriviTro
 							// Keys set to "Nothing" are left out of the accepted DTMF digits.
 							for (int digit = 0; digit <= 9; digit++)
 							{
-								if (!Parameters[string.Concat("SelectionKey", digit)].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
+								if (!Parameters["SelectionKey" + digit].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
 								{
-									allowedDigits = string.Concat(allowedDigits, digit);
+									allowedDigits = allowedDigits + digit;
 								}
 							}
 							if (!Parameters["SelectionKeyAsterisk"].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
 							{
-								allowedDigits = string.Concat(allowedDigits, "*");
+								allowedDigits = allowedDigits + "*";
 							}
 							if (!Parameters["SelectionKeyHash"].Equals("Nothing", StringComparison.OrdinalIgnoreCase))
 							{
-								allowedDigits = string.Concat(allowedDigits, "#");
+								allowedDigits = allowedDigits + "#";
 							}
 							LogString(true, string.Format("Playing selection announcement (wait {0} seconds for dtmf digits {1}): {2}", selectionDtmfTimeout, allowedDigits, SelectionFiles[0].Name));
 							Queues.SetCallProperty(QueueID, CallID, "Status", "Selection menu");
 							Queues.SetCallProperty(QueueID, CallID, "StatusDisplay", Language.StatusSelection);
-							Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", string.Concat("(", Path.GetFileName(SelectionFiles[0].Name), ")"));
+							Queues.SetCallProperty(QueueID, CallID, "StatusSuffix", "(" + Path.GetFileName(SelectionFiles[0].Name) + ")");
 							Queues.SetCallProperty(QueueID, CallID, "CDRState", "SelectionAnnouncement");
 							if (Parameters["PlayHoldMusicOnSelection"] == "0")
 							{
@@ -2291,12 +2291,12 @@ namespace PriviTro
 							}
 							// Keys map to parameter names such as SelectionKeyAsterisk or
 							// SelectionKeyTimeoutDestination. No input selects the Timeout entry.
-							Parameters["SelectionAction"] = Parameters[string.Concat("SelectionKey", selectionKey)];
-							Parameters["SelectionDestination"] = Parameters[string.Concat("SelectionKey", selectionKey, "Destination")];
+							Parameters["SelectionAction"] = Parameters["SelectionKey" + selectionKey];
+							Parameters["SelectionDestination"] = Parameters["SelectionKey" + selectionKey + "Destination"];
 							LogString(true, string.Format("Selection menu: (DTMF: {0} Action: {1} Destination: {2})", dtmfInput, Parameters["SelectionAction"], Parameters["SelectionDestination"]));
 							if (!string.IsNullOrEmpty(pressedDigit))
 							{
-								Queues.SetCallProperty(QueueID, CallID, "CDRState", string.Concat("DTMF", dtmfInput, "pressed"));
+								Queues.SetCallProperty(QueueID, CallID, "CDRState", "DTMF" + dtmfInput + "pressed");
 							}
 							string selectionAction = Parameters["SelectionAction"].ToLower();
 							switch (selectionAction)
@@ -2314,12 +2314,12 @@ namespace PriviTro
 										// The exit code is 65 followed by the pressed digit, for
 										// example 653 for key 3. Plain 65 is used when the result
 										// is not a number.
-										if (!int.TryParse(string.Concat("65", dtmfInput), out ReturnValue))
+										if (!int.TryParse("65" + dtmfInput, out ReturnValue))
 										{
 											ReturnValue = 65;
 										}
 										NextAction = Action.End;
-										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+										LogString(true, "Call queue return value: " + ReturnValue);
 										return;
 									}
 								case "voicemail":
@@ -2330,7 +2330,7 @@ namespace PriviTro
 										Parameters["SelectionAdvancedCallback"] = "0";
 										ReturnValue = 49;
 										NextAction = Action.Selection;
-										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+										LogString(true, "Call queue return value: " + ReturnValue);
 										return;
 									}
 								case "connect":
@@ -2340,7 +2340,7 @@ namespace PriviTro
 										Parameters["SelectionAdvancedCallback"] = "0";
 										ReturnValue = 49;
 										NextAction = Action.Selection;
-										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+										LogString(true, "Call queue return value: " + ReturnValue);
 										return;
 									}
 								case "simplecallback":
@@ -2351,7 +2351,7 @@ namespace PriviTro
 										Parameters["SelectionAdvancedCallback"] = "0";
 										ReturnValue = 49;
 										NextAction = Action.Selection;
-										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+										LogString(true, "Call queue return value: " + ReturnValue);
 										return;
 									}
 								case "advancedcallback":
@@ -2362,7 +2362,7 @@ namespace PriviTro
 										Parameters["SelectionAdvancedCallback"] = "1";
 										ReturnValue = 49;
 										NextAction = Action.Selection;
-										LogString(true, string.Concat("Call queue return value: ", ReturnValue));
+										LogString(true, "Call queue return value: " + ReturnValue);
 										return;
 									}
 								default:
