@@ -151,10 +151,9 @@ namespace PriviTro
 						// Signals the custom delivery handler and waits up to 25 seconds for it to
 						// answer.
 						EventProceed.WaitOne(new TimeSpan(0, 0, 0, 25), false);
-						DateTime customDeliveryEnd = DateTime.Now;
 						// The elapsed time is measured rather than using the WaitOne result.
 						// Anything over 24 seconds is logged as a timeout.
-						if (customDeliveryEnd.Subtract(customDeliveryStart).TotalSeconds > 24)
+						if (DateTime.Now.Subtract(customDeliveryStart).TotalSeconds > 24)
 						{
 							LogList(true, "Custom delivery mode, custom delivery function returned with timeout!!!", ParametersChanged);
 						}
@@ -310,11 +309,9 @@ namespace PriviTro
 				// group membership changes take effect while the call waits.
 				if (updateDestinations || DateTime.Now.Subtract(lastDestinationUpdate).TotalSeconds >= 10)
 				{
-					DateTime updateCheckTime = DateTime.Now;
-					TimeSpan sinceLastUpdate = updateCheckTime.Subtract(lastDestinationUpdate);
 					// The wording distinguishes a timed refresh from a forced one. Only the timed
 					// refresh restarts the 10-second window.
-					if (sinceLastUpdate.TotalSeconds >= 10)
+					if (DateTime.Now.Subtract(lastDestinationUpdate).TotalSeconds >= 10)
 					{
 						LogString(string.Format("Updates possible destinations for {0}", QueueIdentifier));
 						lastDestinationUpdate = DateTime.Now;
@@ -341,8 +338,7 @@ namespace PriviTro
 						{
 							// Mode names are matched in lower case. An unknown mode keeps the
 							// previous value, which starts as Simple.
-							string mode = forwardingEntries[i].ToLower();
-							switch (mode)
+							switch (forwardingEntries[i].ToLower())
 							{
 								case "simple":
 									{
@@ -1698,8 +1694,7 @@ namespace PriviTro
 										// remembered so they are not checked again.
 										do
 										{
-											Random random = new Random();
-											candidateIndex = random.Next(Destinations.Count);
+											candidateIndex = new Random().Next(Destinations.Count);
 											CurrentDestination = Destinations[candidateIndex];
 											LogString(true, string.Format("Random delivery mode, checking destination: {0} ({1}/{2})", Destinations[candidateIndex].Number, candidateIndex + 1, Destinations.Count));
 											if (!checkedNumbers.ContainsKey(CurrentDestination.Number))
@@ -2298,8 +2293,7 @@ namespace PriviTro
 							{
 								Queues.SetCallProperty(QueueID, CallID, "CDRState", "DTMF" + dtmfInput + "pressed");
 							}
-							string selectionAction = Parameters["SelectionAction"].ToLower();
-							switch (selectionAction)
+							switch (Parameters["SelectionAction"].ToLower())
 							{
 								case "nothing":
 									{
