@@ -51,7 +51,7 @@ namespace PriviTro
             PBXDispatchCollection users = null;
             var line      = NoneState;
             var logonState = NoneState;
-            var state = 0;
+            var state = LoggedOffState;
             var freeMembers = 0;
             SelectedDestinations.Clear();
             // This placeholder keeps index 0 valid for the "Not set" checks below. The first free
