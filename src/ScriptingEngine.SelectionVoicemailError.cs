@@ -34,7 +34,7 @@ namespace PriviTro
         ReturnValue = 61; // Selection destination
         LogString(true, "Call queue return value: " + ReturnValue);
 
-        object pIConnectedCallScript = null;
+        object connectedCallScript = null;
         if (Parameters["SelectionProceedWithDestinationScript"] == "1")
         {
           // A held call is taken off hold before the transfer attempt, but only when
@@ -45,7 +45,7 @@ namespace PriviTro
           // Passing 1 lets the destination's own script take over. Only
           // PBXDestinationScriptStarted counts as success here. Any other result falls through to
           // the voicemail and callback steps below.
-          if (PbxCall.ConnectToEx(Parameters["SelectionDestination"], int.Parse(Parameters["ConnectTime"]), 1, string.Empty, string.Empty, ref pIConnectedCallScript, uint.MaxValue) == PBXResult.PBXDestinationScriptStarted)
+          if (PbxCall.ConnectToEx(Parameters["SelectionDestination"], int.Parse(Parameters["ConnectTime"]), 1, string.Empty, string.Empty, ref connectedCallScript, uint.MaxValue) == PBXResult.PBXDestinationScriptStarted)
           {
             Parameters["ConnectedName"] = GetConnectedName();
             Parameters["ConnectedNumber"] = GetConnectedNumber(Parameters["ConnectedName"], PbxCall.ConnectedNumber);
@@ -76,7 +76,7 @@ namespace PriviTro
           LogString(true, string.Format("Connecting call {0} from queue {1} to {2} for {3} seconds", CallIdentifier, QueueIdentifier, Parameters["SelectionDestination"], Parameters["ConnectTime"]), Color.DarkSeaGreen);
           // Passing 0 is a plain connect, and success is PBXSuccess. On failure the method goes on
           // to voicemail or callback.
-          if (PbxCall.ConnectToEx(Parameters["SelectionDestination"], int.Parse(Parameters["ConnectTime"]), 0, string.Empty, string.Empty, ref pIConnectedCallScript, uint.MaxValue) == PBXResult.PBXSuccess)
+          if (PbxCall.ConnectToEx(Parameters["SelectionDestination"], int.Parse(Parameters["ConnectTime"]), 0, string.Empty, string.Empty, ref connectedCallScript, uint.MaxValue) == PBXResult.PBXSuccess)
           {
             Parameters["ConnectedName"] = GetConnectedName();
             Parameters["ConnectedNumber"] = GetConnectedNumber(Parameters["ConnectedName"], PbxCall.ConnectedNumber);
@@ -409,13 +409,13 @@ namespace PriviTro
         ReturnValue = 31;
         LogString(true, "Call queue return value: " + ReturnValue);
 
-        object pIConnectedCallScript = null;
+        object connectedCallScript = null;
         if (Parameters["ActivateCallOnExit"] == "1" && PbxCall.IsOnHold != 0)
           PbxCall.Activate();
         LogString(true, string.Format("Connecting call {0} from queue {1} to {2} for {3} seconds", CallIdentifier, QueueIdentifier, Parameters["ErrorDestination"], Parameters["ErrorDestinationTimeout"]), Color.DarkSeaGreen);
         // Only a started destination script ends this block. Any other result continues to error
         // voicemail or disconnect, with ReturnValue left at 31.
-        if (PbxCall.ConnectToEx(Parameters["ErrorDestination"], int.Parse(Parameters["ErrorDestinationTimeout"]), 1, string.Empty, string.Empty, ref pIConnectedCallScript, uint.MaxValue) == PBXResult.PBXDestinationScriptStarted)
+        if (PbxCall.ConnectToEx(Parameters["ErrorDestination"], int.Parse(Parameters["ErrorDestinationTimeout"]), 1, string.Empty, string.Empty, ref connectedCallScript, uint.MaxValue) == PBXResult.PBXDestinationScriptStarted)
         {
           Parameters["ConnectedName"] = GetConnectedName();
           Parameters["ConnectedNumber"] = GetConnectedNumber(Parameters["ConnectedName"], PbxCall.ConnectedNumber);
